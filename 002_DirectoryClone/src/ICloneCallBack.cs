@@ -1,0 +1,8 @@
+namespace DirectoryClone
+{
+    public interface ICloneCallBack
+    {
+        void OnError(string message);
+        void OnDataReceived(string message);
+    }
+}

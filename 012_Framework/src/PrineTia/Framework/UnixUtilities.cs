@@ -1,0 +1,8 @@
+namespace prineTia.Framework
+{
+    class UnixUtilities
+    {
+        public UnixUtilities()
+        { }
+    }
+}

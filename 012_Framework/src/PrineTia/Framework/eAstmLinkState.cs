@@ -1,0 +1,48 @@
+/*
+ * Holds the states of the ASTM link: idle, sending or receiving a session, and ENQ contention,
+ * busy receiver or interrupt handling.
+ */
+namespace prineTia.Framework
+{
+    /// <summary>
+    /// Members have no explicit values, so they count from 0 in order. None is 0, the default of an
+    /// unset field, and inserting a member renumbers all later ones.
+    /// </summary>
+    public enum eAstmLinkState
+    {
+        /* Neither Nomad or Instrument sides are active
+         */
+        None,
+
+        /* The instrument is not sending anything
+         */
+        Idle,
+
+        /* The Nomad is sending an ENQ byte.  We wait for an ACK from the instrument
+         */
+        EnqOut,
+
+        /* The Nomad is sending an Astm1381Session.  We are waiting for an ACK after the final Frame
+         */
+        SessionOut,
+
+        /* The Nomad has received an Astm1381Session from the instrument
+         */
+        SessionIn,
+
+        /* The Nomad and the instrument are both sending an ENQ byte.
+         * When in this state ignore the instrument's ENQ and continue waiting 
+         * for an ACK to our ENQ request
+         */
+        EnqContention,
+
+        /* If we transmit an ENQ and we receive an ENQ instead of an ACK then 
+         * assume the instrument is busy or something and give up trying to connect
+         */
+        ReceiverBusy,
+
+        /* The Nomad is waiting for a REQUEST RESULT query from the instrument
+         */
+        Interrupt
+    }
+}

@@ -1,0 +1,20 @@
+/*
+ * Holds link states with implicit numbers from 0 (Disconnected) to 10 (Retry).
+ */
+namespace prineTia.Framework
+{
+    public enum eLinkState
+    {
+        Disconnected,
+        Connecting,
+        LoggingIn,
+        NotAuthorized,
+        Established,
+        ShuttingDown,
+        Error,
+        LoggedIn,
+        WaitingForStatus,
+        Pending,
+        Retry
+    }
+}

@@ -1,0 +1,19 @@
+/*
+ * Holds why a transport failed; None means no error, ClosedByHost is 9.
+ */
+namespace prineTia.Framework
+{
+    public enum eTransportError
+    {
+        None,
+        IoError,
+        Timeout,
+        CallbackException,
+        SslException,
+        DnsError,
+        InvalidClient,
+        PathNotFound,
+        Fatal,
+        ClosedByHost
+    }
+}

@@ -1,0 +1,27 @@
+/*
+ * Holds byte-sized error codes; None (0) means no error.
+ */
+namespace prineTia.Framework
+{
+    public enum kvErrorCode : byte
+    {
+        None         = 0,
+        OffLine      = 1,
+        /// <summary>
+        /// OnLine (2) is a state value, not a failure, though it sits in this error set.
+        /// </summary>
+        OnLine       = 2,
+        NoPaper      = 3,
+        NoAnswer     = 4,
+        Busy         = 5,
+        NoDialTone   = 6,
+        BadData      = 7,
+        BadMessage   = 8,
+        BadDevice    = 9,
+        Exception    = 10,
+        FaxSpecific  = 11,
+        WebLicenseExpired = 12,
+        WebNoSuchClient = 13,
+        FileNotFound = 14,
+    }
+}

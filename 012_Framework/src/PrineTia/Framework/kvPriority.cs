@@ -1,0 +1,16 @@
+/*
+ * Holds byte-sized priorities. Immediate to Low are 1 to 4, so ascending sort follows the listed
+ * order; None (0) sorts first and Ignore (5) last.
+ */
+namespace prineTia.Framework
+{
+    public enum kvPriority : byte
+    {
+        None        = 0,
+        Immediate   = 1,
+        High        = 2,
+        Normal      = 3,
+        Low         = 4,
+        Ignore      = 5
+    }
+}

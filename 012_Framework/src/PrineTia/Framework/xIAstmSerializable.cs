@@ -1,0 +1,10 @@
+/*
+ * Lets an object render itself as ASTM text shaped by instruction flags.
+ */
+namespace prineTia.Framework
+{
+    public interface xIAstmSerializable
+    {
+        string Serialize(eAstmSerializeInstructions instructions);
+    }
+}

@@ -1,0 +1,15 @@
+using prineTia.Framework.SQLite;
+
+namespace prineTia.Framework
+{
+    [Table( "param" )]
+    public class xParam 
+    {
+        public string module_name { get; set; }
+        public string name        { get; set; }
+        public string value       { get; set; }
+        public string description { get; set; }
+
+        public xParam() {}
+    }
+}

@@ -1,0 +1,12 @@
+namespace xUpdate.Framework
+{
+    public enum DownloadState
+    {
+        None,
+        Downloading,
+        Complete,
+        Error,
+        Finishing
+    }
+
+}

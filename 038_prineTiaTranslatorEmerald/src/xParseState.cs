@@ -1,0 +1,4 @@
+namespace prineTia.Translator.Emerald
+{
+    public enum xParseState { None, Calibration, Results }
+}
