@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using System.IO;
 using prineTia.Framework;
-using prineTia.Framework.SQLite;
+using SQLite;
 using System.Linq;
 using System.Windows.Forms;
 

@@ -1,5 +1,5 @@
 using prineTia.Framework;
-using prineTia.Framework.SQLite;
+using SQLite;
 
 namespace prineTia.DesktopUI
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using prineTia.Framework;
-using prineTia.Framework.SQLite;
+using SQLite;
 
 namespace prineTia.xLateUI
 {

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using System.Text;
-using prineTia.Framework.SQLite;
+using SQLite;
 
 namespace prineTia.Framework
 {

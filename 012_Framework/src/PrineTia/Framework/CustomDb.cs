@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using prineTia.Framework.SQLite;
+using SQLite;
 
 namespace prineTia.Framework
 {

@@ -10,8 +10,6 @@ using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
 using System.Windows.Forms;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 namespace prineTia.Framework
 {
     public static class Extensions

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
-using prineTia.Framework.SQLite;
-using Newtonsoft.Json;
+using SQLite;
 
 namespace prineTia.Framework
 {

@@ -2,7 +2,7 @@ namespace prineTia.Framework
 {
     public class PhoneNumberInfo
     {
-        public kvKey PhoneType = null;
+        public kvKey PhoneType;
         public string PhoneNumber;
 
         public PhoneNumberInfo() { }

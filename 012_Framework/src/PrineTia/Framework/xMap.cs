@@ -1,4 +1,4 @@
-using prineTia.Framework.SQLite;
+using SQLite;
 
 namespace prineTia.Framework
 {

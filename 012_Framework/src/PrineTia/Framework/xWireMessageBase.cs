@@ -32,7 +32,7 @@ namespace prineTia.Framework
 
         #region construction/destruction
         public xwmWebPortalReport() { }
-        protected xwmWebPortalReport(xwmWebPortalReport other_)
+        protected xwmWebPortalReport(xwmWebPortalReport other_) : base(other_)
         {
             RefMessageUid = other_.RefMessageUid;
             ClientUid = other_.ClientUid;
@@ -93,12 +93,24 @@ namespace prineTia.Framework
 
         public string this[string paramName_, string default_ = null] { set { Params.Add(paramName_, value); } }
         public Guid MessageUid;
-        public kvKey SendingEntityUidType = null;
+        public kvKey SendingEntityUidType;
         public Guid SendingEntityUid;
-        public kvKey RecipientEntityUidType = null;
+        public kvKey RecipientEntityUidType;
         public Guid RecipientEntityUid;
         public Guid SourceDeviceUid;
-        public xParamDictionary Params = null;
+        public xParamDictionary Params = new xParamDictionary();
+
+        protected xWireMessageBase() { }
+        protected xWireMessageBase(xWireMessageBase other_)
+        {
+            MessageUid = other_.MessageUid;
+            SendingEntityUidType = other_.SendingEntityUidType;
+            SendingEntityUid = other_.SendingEntityUid;
+            RecipientEntityUidType = other_.RecipientEntityUidType;
+            RecipientEntityUid = other_.RecipientEntityUid;
+            SourceDeviceUid = other_.SourceDeviceUid;
+            Params = other_.Params.Clone();
+        }
 
         protected void StartMessage()
         {

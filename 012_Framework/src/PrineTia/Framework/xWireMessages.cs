@@ -203,6 +203,126 @@ namespace prineTia.Framework {
             else read(pb_, ref BinaryBlob);
         }
     }
+    [WireMessageTypeTag(kvMessageType.ADT)]
+    public class xwmADT : xWireMessageBase {
+        public kvKey BlobType;
+        public string StringBlob;
+        public byte[] BinaryBlob;
+        public xwmADT() { }
+        protected xwmADT(xwmADT other_) : base(other_) { BlobType = other_.BlobType; StringBlob = other_.StringBlob; BinaryBlob = other_.BinaryBlob.CloneBlob(); }
+        public override object Clone() { return new xwmADT(this); }
+        public static implicit operator Byte[](xwmADT msg_) { return msg_.Serialize(); }
+        protected override void SerializeDerived() {
+            write(BlobType);
+            if (BlobType == kvKey.Text) write(StringBlob);
+            else write(BinaryBlob, fSendBinaryBlobSize: false);
+        }
+        protected override void DeserializeDerived(PacketBuffer pb_) {
+            read(pb_, ref BlobType);
+            if (BlobType == kvKey.Text) read(pb_, ref StringBlob);
+            else read(pb_, ref BinaryBlob);
+        }
+    }
+    [WireMessageTypeTag(kvMessageType.Billing)]
+    public class xwmBilling : xWireMessageBase {
+        public kvKey BlobType;
+        public string StringBlob;
+        public byte[] BinaryBlob;
+        public xwmBilling() { }
+        protected xwmBilling(xwmBilling other_) : base(other_) { BlobType = other_.BlobType; StringBlob = other_.StringBlob; BinaryBlob = other_.BinaryBlob.CloneBlob(); }
+        public override object Clone() { return new xwmBilling(this); }
+        public static implicit operator Byte[](xwmBilling msg_) { return msg_.Serialize(); }
+        protected override void SerializeDerived() {
+            write(BlobType);
+            if (BlobType == kvKey.Text) write(StringBlob);
+            else write(BinaryBlob, fSendBinaryBlobSize: false);
+        }
+        protected override void DeserializeDerived(PacketBuffer pb_) {
+            read(pb_, ref BlobType);
+            if (BlobType == kvKey.Text) read(pb_, ref StringBlob);
+            else read(pb_, ref BinaryBlob);
+        }
+    }
+    [WireMessageTypeTag(kvMessageType.HeartBeat)]
+    public class xwmHeartbeat : xWireMessageBase {
+        public xwmHeartbeat() { }
+        protected xwmHeartbeat(xwmHeartbeat other_) : base(other_) { }
+        public override object Clone() { return new xwmHeartbeat(this); }
+        public static implicit operator Byte[](xwmHeartbeat msg_) { return msg_.Serialize(); }
+        protected override void SerializeDerived() { }
+        protected override void DeserializeDerived(PacketBuffer pb_) { }
+    }
+    [WireMessageTypeTag(kvMessageType.DeviceInfo)]
+    public class xwmDeviceInfo : xWireMessageBase {
+        public List<DeviceInfo> Devices = new List<DeviceInfo>();
+        public xwmDeviceInfo() { }
+        protected xwmDeviceInfo(xwmDeviceInfo other_) : base(other_) { foreach (var item in other_.Devices) Devices.Add(new DeviceInfo(item)); }
+        public override object Clone() { return new xwmDeviceInfo(this); }
+        public static implicit operator Byte[](xwmDeviceInfo msg_) { return msg_.Serialize(); }
+        protected override void SerializeDerived() {
+            writeListHeader(Devices.Count);
+            foreach (DeviceInfo entry in Devices) {
+                write(entry.DeviceUid);
+                write(entry.DeviceType);
+                write(entry.DeviceName);
+                write(entry.DeviceDesc);
+            }
+        }
+        protected override void DeserializeDerived(PacketBuffer pb_) {
+            int count = readListHeader(pb_);
+            for (int i = 0; i < count; i++) {
+                DeviceInfo entry = new DeviceInfo();
+                read(pb_, ref entry.DeviceUid);
+                read(pb_, ref entry.DeviceType);
+                read(pb_, ref entry.DeviceName);
+                read(pb_, ref entry.DeviceDesc);
+                Devices.Add(entry);
+            }
+        }
+    }
+    [WireMessageTypeTag(kvMessageType.InfoRequest)]
+    public class xwmInfoRequest : xWireMessageBase {
+        public xwmInfoRequest() { }
+        protected xwmInfoRequest(xwmInfoRequest other_) : base(other_) { }
+        public override object Clone() { return new xwmInfoRequest(this); }
+        public static implicit operator Byte[](xwmInfoRequest msg_) { return msg_.Serialize(); }
+        protected override void SerializeDerived() { }
+        protected override void DeserializeDerived(PacketBuffer pb_) { }
+    }
+    [WireMessageTypeTag(kvMessageType.Email)]
+    public class xwmEmail : xWireMessageBase {
+        public xwmEmail() { }
+        protected xwmEmail(xwmEmail other_) : base(other_) { }
+        public override object Clone() { return new xwmEmail(this); }
+        public static implicit operator Byte[](xwmEmail msg_) { return msg_.Serialize(); }
+        protected override void SerializeDerived() { }
+        protected override void DeserializeDerived(PacketBuffer pb_) { }
+    }
+    [WireMessageTypeTag(kvMessageType.Fax)]
+    public class xwmFax : xWireMessageBase {
+        public string DocumentName;
+        public PhoneNumberInfo PhoneNumber = new PhoneNumberInfo();
+        public kvPriority Priority = kvPriority.Normal;
+        public byte[] BinaryBlob;
+        public xwmFax() { }
+        protected xwmFax(xwmFax other_) : base(other_) { DocumentName = other_.DocumentName; PhoneNumber = new PhoneNumberInfo(other_.PhoneNumber); Priority = other_.Priority; BinaryBlob = other_.BinaryBlob.CloneBlob(); }
+        public override object Clone() { return new xwmFax(this); }
+        public static implicit operator Byte[](xwmFax msg_) { return msg_.Serialize(); }
+        protected override void SerializeDerived() {
+            write(DocumentName);
+            write(PhoneNumber.PhoneType);
+            write(PhoneNumber.PhoneNumber);
+            write(Priority);
+            write(BinaryBlob, fSendBinaryBlobSize: false);
+        }
+        protected override void DeserializeDerived(PacketBuffer pb_) {
+            read(pb_, ref DocumentName);
+            read(pb_, ref PhoneNumber.PhoneType);
+            read(pb_, ref PhoneNumber.PhoneNumber);
+            read(pb_, ref Priority);
+            read(pb_, ref BinaryBlob);
+        }
+    }
     #endregion xWireMessages...
 
     #region xPortal...

@@ -1,5 +1,5 @@
 using System;
-using prineTia.Framework.SQLite;
+using SQLite;
 
 namespace prineTia.Framework
 {

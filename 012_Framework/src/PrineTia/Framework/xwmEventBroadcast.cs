@@ -45,21 +45,4 @@ namespace prineTia.Framework
             read(pb_, ref ContainerId);
         }
     }
-
-    public enum kvEventStatus : byte
-    {
-        None    = 0,
-        OnLine  = 1,
-        OffLine = 2,
-    }
-    public enum kvEventType : byte
-    {
-        None        =0,
-        Portal      =1,
-        Host        =2,
-        Instrument  =3,
-        Fax         =4,
-        Email       =5,
-        Printer     =6,
-    }
 }

@@ -1,0 +1,9 @@
+/*
+ * Marks a class that raises events through Extensions.FireEvent.
+ */
+namespace prineTia.Framework
+{
+    public interface IEventSource
+    {
+    }
+}

@@ -1,0 +1,39 @@
+// Test helper: a prineTia.db made from the shipped schema in a fresh folder, opened as ConfigDb.
+using System;
+using System.IO;
+using prineTia.Framework;
+using SQLite;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace prineTia.Tests
+{
+    public static class TestDb
+    {
+        public static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "prineTia-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>
+        /// Creates prineTia.db from prineTia.sql plus the given statements, and opens it as the ConfigDb instance.
+        /// </summary>
+        public static ConfigDb Open(params string[] sql_)
+        {
+            string path = Path.Combine(NewDir(), "prineTia.db");
+            using (var db = new SQLiteConnection(path, true))
+            {
+                string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "prineTia.sql"));
+                schema = System.Text.RegularExpressions.Regex.Replace(schema, "^--.*$", "", System.Text.RegularExpressions.RegexOptions.Multiline);
+                foreach (string stmt in (schema + ";" + string.Join(";", sql_)).Split(';'))
+                    if (stmt.Trim().Length > 0)
+                        db.Execute(stmt);
+            }
+            ConfigDb.CloseInstance();
+            return ConfigDb.OpenInstance(path);
+        }
+    }
+}
