@@ -23,6 +23,16 @@ namespace prineTia.Tests
         /// </summary>
         public static ConfigDb Open(params string[] sql_)
         {
+            string path = Create(sql_);
+            ConfigDb.CloseInstance();
+            return ConfigDb.OpenInstance(path);
+        }
+
+        /// <summary>
+        /// Creates prineTia.db from prineTia.sql plus the given statements in a fresh folder; returns its path.
+        /// </summary>
+        public static string Create(params string[] sql_)
+        {
             string path = Path.Combine(NewDir(), "prineTia.db");
             using (var db = new SQLiteConnection(path, true))
             {
@@ -32,8 +42,7 @@ namespace prineTia.Tests
                     if (stmt.Trim().Length > 0)
                         db.Execute(stmt);
             }
-            ConfigDb.CloseInstance();
-            return ConfigDb.OpenInstance(path);
+            return path;
         }
     }
 }

@@ -286,8 +286,10 @@ namespace prineTia.Connector.ClientSerial
 				// overwritten by the next read, which starts only after the callback returns.
 				if (m_ReadBuf == null)
 					m_ReadBuf = new byte[MaxWriteChunkSize];
-				m_stream.BeginRead(m_ReadBuf, 0, m_ReadBuf.Length, 
-					new AsyncCallback(EndAsyncRead), null);
+				// Mono's serial stream serializes BeginRead with BeginWrite, so a pending BeginRead
+				// would hold every write until data arrives: the read runs as a delegate instead.
+				Func<int> read = () => m_stream.Read(m_ReadBuf, 0, m_ReadBuf.Length);
+				read.BeginInvoke(new AsyncCallback(EndAsyncRead), read);
 			}
 		}
 
@@ -296,7 +298,7 @@ namespace prineTia.Connector.ClientSerial
 			try
 			{
 				if (m_fDisconnecting) return;
-				int len = m_stream.EndRead(ar_);
+				int len = ((Func<int>)ar_.AsyncState).EndInvoke(ar_);
 				// Zero bytes read is treated as the end of the stream: pending writes are dropped
 				// and the port is closed with notification.
 				if (len == 0)

@@ -14,6 +14,15 @@ namespace prineTia.Framework
         InvalidClient,
         PathNotFound,
         Fatal,
-        ClosedByHost
+        ClosedByHost,
+
+        // 055 ServerSocket
+        Exception = IoError,
+        ResourceNotFound = InvalidClient,
+        ServiceUnavailable = SslException,
+        Application = CallbackException,
+        // 068 ClientSerial
+        teConnectionUnavailable = IoError,
+        teCallbackException = CallbackException,
     }
 }

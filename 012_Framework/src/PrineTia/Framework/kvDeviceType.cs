@@ -32,5 +32,8 @@ namespace prineTia.Framework
         InBoundResults = 20,
         MicroInstrument = 21,
         ReportPortal   = 22,
+
+        // 049 Passthrough (and the other translators that call themselves so)
+        Translator     = 23,
     }
 }
