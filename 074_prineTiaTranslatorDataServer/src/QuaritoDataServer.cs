@@ -259,17 +259,17 @@ namespace prineTia.Translator.DataServer
         private void HandleMessage(xmDataAvailable xm_)
         {
             m_ps.AppendData(xm_.Data);
-            if (!m_ps.TryParseHeader())
-                return;
-
-            xWireMessageBase xwm = xWireMessageBase.Deserialize(m_ps);
-            if (xwm == null)
+            while (m_ps.TryParseHeader())
             {
-                m_log.Warning("Wire message '" + m_ps.MessageType.ToString() + "' is not mapped in xPluginBase::m_msgTypeMap.");
-                return;
-            }
+                xWireMessageBase xwm = xWireMessageBase.Deserialize(m_ps);
+                if (xwm == null)
+                {
+                    m_log.Warning("Wire message '" + m_ps.MessageType.ToString() + "' is not mapped in xPluginBase::m_msgTypeMap.");
+                    continue;
+                }
 
-            HandleWireMessage((dynamic)xwm);
+                HandleWireMessage((dynamic)xwm);
+            }
         }
 
         #region Wire messages

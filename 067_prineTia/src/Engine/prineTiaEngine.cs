@@ -121,6 +121,9 @@ namespace prineTia.Core
 		{
 			if (xm_.DevInfo != null)
 				m_devices.Add(xm_.DevInfo);
+			// What plug-ins post to QuaritoDataServerUid goes to the module that is the DataServer.
+			if (xm_.DevInfo?.DeviceType == kvDeviceType.DataServer)
+				ConfigDb.Instance.QuaritoDataServerUid = xm_.DevInfo.DeviceUid;
 			if (xm_.fWantDeviceList)
 				m_deviceListWanted.Add(xm_.SourceUid);
 			// The list goes out once every running translator has told its device info.

@@ -75,6 +75,10 @@ namespace prineTia.Framework
         xQueryServerUID,
         xMicro,
         xSyncServer,
-        xEventServer
+        xEventServer,
+
+        // 074 DataServer
+        eModule = EngineUID,
+        eDevice = DeviceUID,
     }
 }

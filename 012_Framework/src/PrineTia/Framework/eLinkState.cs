@@ -15,6 +15,16 @@ namespace prineTia.Framework
         LoggedIn,
         WaitingForStatus,
         Pending,
-        Retry
+        Retry,
+
+        // 074 DataServer
+        eLdtUninit = Disconnected,
+        eLdtChannelConnecting = Connecting,
+        eLdtChannelOpened = LoggingIn,
+        eLdtChannelReady = WaitingForStatus,
+        eLdtChannelAuthenticated = LoggedIn,
+        eLdtChannelOrderActive = Established,
+        eLdtChannelClosing = ShuttingDown,
+        eLdtChannelClosed = Retry + 1,
     }
 }

@@ -24,5 +24,8 @@ namespace prineTia.Framework
         // 068 ClientSerial
         teConnectionUnavailable = IoError,
         teCallbackException = CallbackException,
+        // 074 DataServer
+        eIoError = IoError,
+        eTimeout = Timeout,
     }
 }

@@ -35,5 +35,7 @@ namespace prineTia.Framework
 
         // 049 Passthrough (and the other translators that call themselves so)
         Translator     = 23,
+        // 074 DataServer
+        eDataServer    = DataServer,
     }
 }

@@ -17,6 +17,9 @@ namespace prineTia.Framework
         New      = 8,
         Ignore   = 9,
         Complete = 10,
-        Retry    = 11
+        Retry    = 11,
+
+        // 074 DataServer
+        eSuccess = Success,
     }
 }

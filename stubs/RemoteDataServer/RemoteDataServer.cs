@@ -1,0 +1,178 @@
+/*
+ * Stand-in for the remote data server the DataServer translator (074) logs in to. It listens on a
+ * loopback port, answers xwmLogin with xwmStatus (Success and its own uid, or Failure when it is
+ * set to refuse logins), takes device lists, heartbeats and everything else, prints what it
+ * receives (for results: the source module and the ASTM text of the blob), and sends an xwmOrder
+ * to a module when asked.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using prineTia.Framework;
+
+namespace prineTia.Stubs
+{
+	public class RemoteDataServer
+	{
+		private readonly TcpListener m_listener;
+		private readonly TextWriter m_out;
+		private readonly List<NetworkStream> m_clients = new List<NetworkStream>();
+
+		public Guid ServerUid { get; } = Guid.NewGuid();
+		public bool RefuseLogins { get; set; }
+		public int Port => ((IPEndPoint)m_listener.LocalEndpoint).Port;
+		public event Action<xWireMessageBase> Received;
+
+		public RemoteDataServer(int port_, TextWriter out_)
+		{
+			m_out = out_;
+			m_listener = new TcpListener(IPAddress.Loopback, port_);
+			m_listener.Start();
+			new Thread(AcceptProc) { IsBackground = true }.Start();
+		}
+
+		public void Stop()
+		{
+			m_listener.Stop();
+			lock (m_clients)
+				foreach (NetworkStream s in m_clients)
+					s.Close();
+		}
+
+		/// <summary>
+		/// Sends an order (an ASTM text) to the module with the given uid, through every client.
+		/// </summary>
+		public void SendOrder(Guid moduleUid_, string astm_)
+		{
+			var order = new xwmOrder
+			{
+				SendingEntityUidType = kvKey.DataServerUID,
+				SendingEntityUid = ServerUid,
+				RecipientEntityUidType = kvKey.DeviceUID,
+				RecipientEntityUid = moduleUid_,
+				BlobType = kvKey.ASTM,
+				BinaryBlob = PacketEncoding.GetBytes(astm_),
+			};
+			lock (m_clients)
+				foreach (NetworkStream s in m_clients)
+					Send(s, order);
+			m_out.WriteLine("sent xwmOrder {0} to {1}", order.MessageUid, moduleUid_);
+		}
+
+		private void AcceptProc()
+		{
+			try
+			{
+				while (true)
+				{
+					TcpClient client = m_listener.AcceptTcpClient();
+					m_out.WriteLine("client connected from {0}", client.Client.RemoteEndPoint);
+					NetworkStream stream = client.GetStream();
+					lock (m_clients)
+						m_clients.Add(stream);
+					new Thread(() => ReadProc(stream)) { IsBackground = true }.Start();
+				}
+			}
+			catch (Exception)
+			{
+				// The listener was stopped.
+			}
+		}
+
+		private void ReadProc(NetworkStream stream_)
+		{
+			var ps = new xWireParseState();
+			var buf = new byte[4096];
+			try
+			{
+				int count;
+				while ((count = stream_.Read(buf, 0, buf.Length)) > 0)
+				{
+					ps.AppendData(new PacketBuffer(buf, 0, count, true));
+					while (ps.TryParseHeader())
+						OnMessage(stream_, xWireMessageBase.Deserialize(ps));
+				}
+			}
+			catch (Exception ex)
+			{
+				m_out.WriteLine("client error: {0}", ex.Message);
+			}
+			lock (m_clients)
+				m_clients.Remove(stream_);
+			m_out.WriteLine("client disconnected");
+		}
+
+		private void OnMessage(NetworkStream stream_, xWireMessageBase xwm_)
+		{
+			m_out.WriteLine("received {0} {1} from {2}", xwm_.GetType().Name, xwm_.MessageUid, xwm_.SendingEntityUid);
+			switch (xwm_)
+			{
+				case xwmLogin login:
+					m_out.WriteLine("  login of {0}, heartbeat {1}s", login.SendingEntityName, login.HeartbeatInterval);
+					Send(stream_, new xwmStatus
+					{
+						SendingEntityUidType = kvKey.DataServerUID,
+						SendingEntityUid = ServerUid,
+						RefMessageUid = login.MessageUid,
+						StatusCode = RefuseLogins ? kvStatusCode.Failure : kvStatusCode.Success,
+					});
+					break;
+				case xwmDeviceInfo devices:
+					foreach (DeviceInfo d in devices.Devices)
+						m_out.WriteLine("  device {0} {1} {2}", d.DeviceName, d.DeviceType, d.DeviceUid);
+					break;
+				case xwmResults results:
+					m_out.WriteLine("  results of module {0}:", xwm_.SendingEntityUid);
+					string text = results.BlobType == kvKey.Text ? results.StringBlob : PacketEncoding.GetString(results.BinaryBlob ?? new byte[0]);
+					foreach (string line in text.Split('\r', '\n'))
+						if (line.Length > 0)
+							m_out.WriteLine("    {0}", line);
+					break;
+				case xwmStatusReport report:
+					m_out.WriteLine("  status of {0}: {1} {2} {3}", report.RefMessageUid, report.StatusCode, report.ErrorCode, report.StatusMessage);
+					break;
+			}
+			Received?.Invoke(xwm_);
+		}
+
+		private static void Send(NetworkStream stream_, xWireMessageBase xwm_)
+		{
+			byte[] frame = xwm_.Serialize();
+			lock (stream_)
+				stream_.Write(frame, 0, frame.Length);
+		}
+
+		/// <summary>
+		/// RemoteDataServer.exe --port=N [--refuse-login]; then on standard input
+		/// "order &lt;module uid&gt; &lt;file with the ASTM text&gt;" sends an order, "quit" stops.
+		/// </summary>
+		static int Main(string[] args_)
+		{
+			int port = 0;
+			bool refuse = false;
+			foreach (string arg in args_)
+			{
+				if (arg.StartsWith("--port="))
+					port = int.Parse(arg.Substring(7));
+				else if (arg == "--refuse-login")
+					refuse = true;
+			}
+			var server = new RemoteDataServer(port, Console.Out) { RefuseLogins = refuse };
+			Console.WriteLine("remote data server {0} listening on 127.0.0.1:{1}", server.ServerUid, server.Port);
+			string line;
+			while ((line = Console.ReadLine()) != null && line != "quit")
+			{
+				string[] words = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+				if (words.Length == 3 && words[0] == "order")
+					server.SendOrder(Guid.Parse(words[1]), File.ReadAllText(words[2]).Replace("\r\n", "\r").Replace('\n', '\r'));
+				else if (words.Length > 0)
+					Console.WriteLine("usage: order <module uid> <ASTM file> | quit");
+			}
+			server.Stop();
+			return 0;
+		}
+	}
+}
