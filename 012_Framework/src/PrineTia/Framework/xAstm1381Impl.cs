@@ -102,7 +102,11 @@ namespace prineTia.Framework
                     else
                     {
                         TerminateAstmSession();
-                        m_cb.OnAstmMessageFail(msgOut.Storage);
+                        if (msgOut != null)
+                        {
+                            m_MessagesToDevice.Next();
+                            m_cb.OnAstmMessageFail(msgOut.Storage);
+                        }
                     }
                     break;
 
