@@ -463,7 +463,8 @@ namespace prineTia.Framework
                 case 'F':
                 case 'R':
                 case 'S':
-                    // Consume the initial escape char (E, F, R and S)
+                case 'T':
+                    // Consume the initial escape char (E, F, R, S and T)
                     pb_.ReadByte();
 
                     char c = 'A';

@@ -136,7 +136,7 @@ namespace prineTia.Framework
                     m_cb.OnMessageComplete(false, "Unsupported message type: "+storage_.Header.f09_MessageType+"Received instead of ACK", true);
                     return;
                 }
-                if (storage_.Header.MSA_Segment.f01_AcknowledgementCode != eHL7AckCode.AA)
+                if (storage_.Header.MSA_Segment.f01_AcknowledgementCode != eAcknowledgementCode.ApplicationAccept)
                     m_cb.OnMessageComplete(false, "Host Nak'ed message\n" + storage_.Header.MSA_Segment.f03_Message, true);
                 else
                     m_cb.OnMessageComplete(true, "Host Acked message", true);

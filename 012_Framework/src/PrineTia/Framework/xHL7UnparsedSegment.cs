@@ -1,0 +1,54 @@
+/*
+ * Base of the segments whose fields no caller reads (QAK, QRD, QRF, QPD, RCP, SPM): the text after
+ * the segment id is kept as received and written back unchanged.
+ */
+using System;
+using System.Collections.Generic;
+
+namespace prineTia.Framework {
+
+    public class xHL7UnparsedSegment : xHL7RecordBase {
+        private readonly string m_id;
+        public string Fields = string.Empty;
+
+        protected xHL7UnparsedSegment(xHL7Storage storage_, string id_) : base(storage_) {
+            m_id = id_;
+        }
+
+        public PacketBuffer Serialize(PacketBuffer pb_) {
+            pb_.WriteString(m_id);
+            pb_.Write(Storage.FieldDelimiter);
+            pb_.WriteString(Fields);
+            pb_.Write(Storage.RecordDelimiter);
+            if (Storage.RecordDelimiter1 != 0) pb_.Write(Storage.RecordDelimiter1);
+            return pb_;
+        }
+
+        public bool Deserialize(PacketBuffer pb_) {
+            try {
+                pb_.ConsumeWhitespace();
+
+                var segType = pb_.PeekString(3);
+                if (segType != m_id) {
+                    Storage.ErrorList.Add(string.Format("Expected record id '{0}', read '{1}'", m_id, segType));
+                    return false;
+                }
+                segType = pb_.ReadStringWithLen(3);
+
+                if (!pb_.AtEndOfStream && pb_.PeekByte() == Storage.FieldDelimiter)
+                    pb_.ReadByte();
+
+                var lb = new List<byte>();
+                while (!pb_.AtEndOfStream && !Extensions.IsRecordDelimiter((char)pb_.PeekByte(), Storage))
+                    lb.Add(pb_.ReadByte());
+                Fields = PacketEncoding.GetString(lb);
+                pb_.ConsumeRecord(Storage);
+                return true;
+            }
+            catch (Exception e) {
+                Storage.ErrorList.Add("Exception: " + e.Message);
+                return false;
+            }
+        }
+    }
+}
