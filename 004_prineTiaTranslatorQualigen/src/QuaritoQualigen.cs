@@ -113,6 +113,7 @@ namespace prineTia.Translator.Qualigen
 
         public void OnResultError(string error)
         {
+            m_log.Error("Result not sent: " + error);
         }
 
         private string getFieldValue(List<string> lines, string field)

@@ -300,13 +300,18 @@ namespace prineTia.Translator.Qualigen
         /// </summary>
         private void timeoutEvent(object state)
         {
-            lines = Buffer.GetRangeCopyAsString(0, Buffer.Length).Split(',').ToList();
+            string text = Buffer.GetRangeCopyAsString(0, Buffer.Length);
             Buffer.Clear();
 
-            xAstmStorage astm = Generate_xAstm(lines);
-            if (astm != null)
+            // One result a line.
+            foreach (string line in text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                m_cb.OnResultsAvailable(astm);
+                lines = line.Split(',').ToList();
+                xAstmStorage astm = Generate_xAstm(lines);
+                if (astm != null)
+                {
+                    m_cb.OnResultsAvailable(astm);
+                }
             }
 
             parseState = xParseState.None;

@@ -91,6 +91,7 @@ namespace prineTia.Translator.ServerTunnel
             var t = xwm_.BlobType;
             switch (t)
             {
+                case kvKey.Hl7StringStorage:
                 case kvKey.HL7:
                     {
                         var tempStr = new HL7StringStorage();

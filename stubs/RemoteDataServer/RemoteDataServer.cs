@@ -125,7 +125,7 @@ namespace prineTia.Stubs
 						m_out.WriteLine("  device {0} {1} {2}", d.DeviceName, d.DeviceType, d.DeviceUid);
 					break;
 				case xwmResults results:
-					m_out.WriteLine("  results of module {0}:", xwm_.SendingEntityUid);
+					m_out.WriteLine("  results of module {0}:", xwm_.SourceDeviceUid);
 					string text = results.BlobType == kvKey.Text ? results.StringBlob : PacketEncoding.GetString(results.BinaryBlob ?? new byte[0]);
 					foreach (string line in text.Split('\r', '\n'))
 						if (line.Length > 0)

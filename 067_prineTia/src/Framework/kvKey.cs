@@ -80,5 +80,9 @@ namespace prineTia.Framework
         // 074 DataServer
         eModule = EngineUID,
         eDevice = DeviceUID,
+        // 004 Qualigen
+        Translator = EngineUID,
+        AstmBlob = ASTM,
+        Contact = xEventServer + 1,
     }
 }

@@ -26,5 +26,12 @@ namespace prineTia.Framework
         eLdtChannelOrderActive = Established,
         eLdtChannelClosing = ShuttingDown,
         eLdtChannelClosed = Retry + 1,
+        // 056 ClientTunnel
+        LS_IDLE = Disconnected,
+        LS_CONNECTING = Connecting,
+        LS_CONNECTED = Established,
+        LS_DISCONNECTING = ShuttingDown,
+        LS_ERROR = Error,
+        LS_TERM = eLdtChannelClosed,
     }
 }

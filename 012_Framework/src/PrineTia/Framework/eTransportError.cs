@@ -27,5 +27,9 @@ namespace prineTia.Framework
         // 074 DataServer
         eIoError = IoError,
         eTimeout = Timeout,
+        // 056 ClientTunnel
+        InvalidSocket = InvalidClient,
+        ConnectionReset = ClosedByHost,
+        ConnectionTerminated = Fatal,
     }
 }

@@ -37,5 +37,8 @@ namespace prineTia.Framework
         Translator     = 23,
         // 074 DataServer
         eDataServer    = DataServer,
+        // 006 ServerTunnel, 056 ClientTunnel
+        eTranslator    = Translator,
+        kv_SERVER      = Passthrough,
     }
 }

@@ -21,5 +21,7 @@ namespace prineTia.Framework
 
         // 074 DataServer
         eSuccess = Success,
+        // 056 ClientTunnel
+        kv_SERVER_WANTTUNNEL = 12,
     }
 }

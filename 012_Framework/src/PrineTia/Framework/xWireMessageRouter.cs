@@ -29,7 +29,7 @@ namespace prineTia.Framework
         {
             foreach(var r in m_routes)
             {
-                if (r.src_module_name != m_module.module_name)
+                if (!r.enabled || r.src_module_name != m_module.module_name)
                     continue;
                 var dstModule = (ConfigDbBase<ConfigDb>.Instance)
                     .ReadModule(r.dst_module_name);

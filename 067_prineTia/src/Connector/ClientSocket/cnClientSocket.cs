@@ -1,8 +1,9 @@
 /*
  * The ClientSocket connector: connects out to host_name:port_number when its translator opens the
  * resource, and posts what it reads, what it has sent and the link's errors to the translator, as
- * cnServerSocket does. A failed connect is reported after retry_interval seconds, so a translator
- * that reopens on the error retries at that pace.
+ * cnServerSocket does. A failed connect is reported after retry_interval seconds, as a Timeout
+ * error and the resource closed (translators reopen on the one or the other), so they retry at
+ * that pace.
  */
 using System;
 using System.Net.Sockets;
@@ -53,7 +54,10 @@ namespace prineTia.Connector.ClientSocket
 				string msg = string.Format("Unable to connect to {0}:{1}: {2}", host, port, ex.Message);
 				m_log.Warning(msg);
 				if (!ExitEvent.WaitOne(m_params.ParamInt("retry_interval", "5") * 1000))
+				{
 					PostToParent(new xmTransportError(ModuleUid, Guid.Empty, msg, eTransportError.Timeout));
+					PostToParent(new xmResourceClosed(ModuleUid, Guid.Empty));
+				}
 				return;
 			}
 			m_ResourceUid = Guid.NewGuid();
