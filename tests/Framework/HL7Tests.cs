@@ -9,7 +9,7 @@ namespace prineTia.Tests.Framework
 {
     public class HL7Tests
     {
-        const string Oru =
+        internal const string Oru =
             "MSH|^~\\&|LAB|FAC|HOST|HFAC|20240102103000||ORU^R01|MSG0001|P|2.3|||NE|NE\r" +
             "PID|1|EXT123|INT456||Doe^John^Q||19800101000000|M||||||||||ACC789|123-45-6789\r" +
             "PV1|||WARD^^^CLINIC^^^^^Main ward||||D1^Attend^Amy||||||||||||V100\r" +
@@ -19,14 +19,14 @@ namespace prineTia.Tests.Framework
             "OBX|2|NM|789-8^RBC^LN||4.5|10*6/uL|4.2-5.4||||F\r" +
             "NTE||L|Specimen slightly hemolyzed\r";
 
-        static xHL7Storage Parse(string text_)
+        internal static xHL7Storage Parse(string text_)
         {
             var storage = new xHL7Storage();
             Assert.True(storage.Deserialize(new PacketBuffer(PacketEncoding.GetBytes(text_), false), true), string.Join("\n", storage.ErrorList));
             return storage;
         }
 
-        static string Text(xHL7Storage storage_)
+        internal static string Text(xHL7Storage storage_)
         {
             var pb = storage_.Serialize(new PacketBuffer());
             return pb.GetRangeCopyAsString(0, pb.Length);

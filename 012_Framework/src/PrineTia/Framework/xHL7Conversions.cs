@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using prineTia.DataClasses;
-using prineTia.Database;
 
 namespace prineTia.Framework
 {
@@ -122,9 +120,9 @@ namespace prineTia.Framework
             var encoding = m_params.ParamString("encoding", "|^~\\&").ToCharArray();
             storage.FieldDelimiter = encoding[0];
             storage.ComponentDelimiter = encoding[1];
-            storage.SubComponentDelimiter = encoding[2];
-            storage.RepeatDelimiter = encoding[3];
-            storage.EscapeDelimiter = encoding[4];
+            storage.RepeatDelimiter = encoding[2];
+            storage.EscapeDelimiter = encoding[3];
+            storage.SubComponentDelimiter = encoding[4];
 
             var header = new xHL7Header(storage)
             {
