@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Text;
 using prineTia.Framework;
+using CONTROL = prineTia.Framework.eAstmControlChar;
 
 namespace prineTia.Translator.LabPakResultsIn
 {
@@ -204,10 +205,10 @@ namespace prineTia.Translator.LabPakResultsIn
               sb.Append(m_Encoding[2]);
               sb.Append(m_Encoding[3]);
               sb.Append(m_fieldSeparator);
-              sb.Append(returnField(HL7Fields, eHL7MSH.f05_ReceivingFacility) + m_fieldSeparator);
-              sb.Append(returnField(HL7Fields, eHL7MSH.f03_SendingFacility) + m_fieldSeparator);
               sb.Append(returnField(HL7Fields, eHL7MSH.f04_ReceivingApplication) + m_fieldSeparator);
               sb.Append(returnField(HL7Fields, eHL7MSH.f05_ReceivingFacility) + m_fieldSeparator);
+              sb.Append(returnField(HL7Fields, eHL7MSH.f02_SendingApplication) + m_fieldSeparator);
+              sb.Append(returnField(HL7Fields, eHL7MSH.f03_SendingFacility) + m_fieldSeparator);
               sb.Append(DateTime.Now.ToString("yyyyMMddHHmmss") + m_fieldSeparator);
               sb.Append(m_fieldSeparator);
               sb.Append("ACK" + m_Encoding[0] + "R01" + m_fieldSeparator);

@@ -84,5 +84,10 @@ namespace prineTia.Framework
         Translator = EngineUID,
         AstmBlob = ASTM,
         Contact = xEventServer + 1,
+        // 021 LabPakResultsIn
+        Module = DeviceUID,
+        HL7StringStorage = Hl7StringStorage,
+        Engine = EngineUID,
+        TDServer = DataServerUID,
     }
 }

@@ -33,5 +33,13 @@ namespace prineTia.Framework
         LS_DISCONNECTING = ShuttingDown,
         LS_ERROR = Error,
         LS_TERM = eLdtChannelClosed,
+        // 021 LabPakResultsIn
+        Connected = Established,
+        Disconnecting = ShuttingDown,
+        // 031 LabPakOrdersOut
+        Closed = Disconnected,
+        WaitingForResourceOpen = Connecting,
+        Open = Established,
+        ClosingConnection = ShuttingDown,
     }
 }

@@ -31,5 +31,11 @@ namespace prineTia.Framework
         InvalidSocket = InvalidClient,
         ConnectionReset = ClosedByHost,
         ConnectionTerminated = Fatal,
+        // 021 LabPakResultsIn
+        ResourceClose = ClosedByHost,
+        CommunicationsError = IoError,
+        // 031 LabPakOrdersOut
+        ResourceNotAvailable = IoError,
+        ResourceClosedUnexpectedly = ClosedByHost,
     }
 }

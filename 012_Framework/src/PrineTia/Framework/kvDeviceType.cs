@@ -40,5 +40,7 @@ namespace prineTia.Framework
         // 006 ServerTunnel, 056 ClientTunnel
         eTranslator    = Translator,
         kv_SERVER      = Passthrough,
+        // 021 LabPakResultsIn
+        LabPakResultsIn = HostResults,
     }
 }
