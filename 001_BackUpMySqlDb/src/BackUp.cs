@@ -31,7 +31,7 @@ namespace BackUpMySqlDb
                 }
 
                 string exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                mysqlapp = Path.Combine(exePath, @"mysql.exe");
+                mysqlapp = ToolPath(@"mysql.exe");
 
                 await Task.Run(() =>
                 {
@@ -44,7 +44,8 @@ namespace BackUpMySqlDb
                     process.StartInfo.FileName = "cmd.exe";
                     process.EnableRaisingEvents = true;
 
-                    process.StartInfo.Arguments = " /c " + mysqlapp + " -v -u root " + QuoteArgument(dbName_) + " -pYOUR_DB_PASSWORD <" + QuoteArgument(filePath_);
+                    process.StartInfo.Arguments = " /c " + mysqlapp + " -v -u root " + QuoteArgument(dbName_) + " -p" + DbPassword + " <" + QuoteArgument(filePath_);
+                    UseShellOfPlatform(process.StartInfo);
                     process.OutputDataReceived += new DataReceivedEventHandler(HandleDataReceived);
                     process.ErrorDataReceived += new DataReceivedEventHandler(HandleErrorReceived);
                     process.Start();
@@ -85,7 +86,8 @@ namespace BackUpMySqlDb
                     process.StartInfo.FileName = "cmd.exe";
                     process.EnableRaisingEvents = true;
 
-                    process.StartInfo.Arguments = " /c rar -inul p " + QuoteArgument(filePath_) + " bigdb.sql | MySql.exe -v -u backupuser -pYOUR_DB_PASSWORD <" + QuoteArgument(filePath_);
+                    process.StartInfo.Arguments = " /c " + ToolPath("rar.exe") + " -inul p " + QuoteArgument(filePath_) + " bigdb.sql | " + ToolPath("mysql.exe") + " -v -u backupuser -p" + DbPassword;
+                    UseShellOfPlatform(process.StartInfo);
                     process.OutputDataReceived += new DataReceivedEventHandler(HandleDataReceived);
                     process.ErrorDataReceived += new DataReceivedEventHandler(HandleDataReceived);
                     process.Start();
@@ -122,10 +124,10 @@ namespace BackUpMySqlDb
                 string exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 fullPath = Path.Combine(filePath_, dbName_);
 
-                Environment.SetEnvironmentVariable("MYSQL_PWD", "YOUR_DB_PASSWORD", EnvironmentVariableTarget.Process);
+                Environment.SetEnvironmentVariable("MYSQL_PWD", DbPassword, EnvironmentVariableTarget.Process);
 
-                mysqlapp = Path.Combine(exePath, @"mysqldump.exe");
-                rarPath = Path.Combine(exePath, @"rar.exe");
+                mysqlapp = ToolPath(@"mysqldump.exe");
+                rarPath = ToolPath(@"rar.exe");
 
                 cb.OnDataReceived(mysqlapp, fVerbose);
 
@@ -141,6 +143,7 @@ namespace BackUpMySqlDb
                     process.EnableRaisingEvents = true;
 
                     process.StartInfo.Arguments = " /c " + mysqlapp + " -v -u backupuser --routines --databases " + QuoteArgument(dbName_) + " --hex-blob" + " | " + rarPath + " a " + QuoteArgument("-si" + dbName_ + "-dump.sql") + " -ag_YYYYHHMM" + " " + QuoteArgument(fullPath + ".rar");
+                    UseShellOfPlatform(process.StartInfo);
                     process.OutputDataReceived += new DataReceivedEventHandler(HandleDataReceived);
                     process.ErrorDataReceived += new DataReceivedEventHandler(HandleDataReceived);
                     process.Start();
@@ -159,6 +162,33 @@ namespace BackUpMySqlDb
                 cb.OnError("Exception: " + ex.Message);
                 return false;
             }
+        }
+
+        // The password of the MySQL users root and backupuser, from the environment variable
+        // BACKUP_DB_PASSWORD; the tools find the server through their option files (MYSQL_HOME/my.cnf).
+        static string DbPassword => Environment.GetEnvironmentVariable("BACKUP_DB_PASSWORD");
+
+        // A tool's path: in the folder the environment variable BACKUP_TOOLS_DIR names, else beside
+        // this assembly; off Windows without the .exe (mysql, mysqldump, rar).
+        static string ToolPath(string exeName_)
+        {
+            string folder = Environment.GetEnvironmentVariable("BACKUP_TOOLS_DIR");
+            if (string.IsNullOrEmpty(folder))
+                folder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                exeName_ = Path.GetFileNameWithoutExtension(exeName_);
+            return Path.Combine(folder, exeName_);
+        }
+
+        // Off Windows, runs the "cmd.exe /c" command line through /bin/sh instead (the line one
+        // argument, its backslashes and quotes escaped).
+        static void UseShellOfPlatform(ProcessStartInfo startInfo_)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                return;
+            string commandLine = startInfo_.Arguments.Substring(" /c ".Length);
+            startInfo_.FileName = "/bin/sh";
+            startInfo_.Arguments = "-c \"" + commandLine.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
         }
 
         static bool IsSafeArgument(string value_)

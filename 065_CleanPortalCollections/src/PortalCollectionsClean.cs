@@ -106,7 +106,7 @@ WHERE
 
             }
             catch (Exception ex) {
-                MessageBox.Show("An exception has occured: " + ex.StackTrace);
+                MessageBox.Show("An exception has occured: " + ex.Message);
                 return;
             }
 

@@ -1,0 +1,115 @@
+// Tests of the MySQL tools against MariaDB on loopback: the proxy 065 reads through, 065's clean-up
+// rule (its form needs a display, so the rule runs through the classes it calls) and 001's script run.
+// Unset settings default to the server the README and .ci/run start (127.0.0.1:3307, password "secret").
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BackUpMySqlDb;
+using MySqlClient;
+using prineTia.Framework;
+using Xunit;
+
+namespace MySqlTools.Tests
+{
+    public class MySqlToolsTests
+    {
+        static MySqlToolsTests()
+        {
+            Default("PORTAL_MYSQL", "Server=127.0.0.1;Port=3307;User ID=root;Password=secret");
+            Default("BACKUP_DB_PASSWORD", "secret");
+            Default("BACKUP_TOOLS_DIR", "/usr/bin");
+            if (Environment.GetEnvironmentVariable("MYSQL_HOME") == null)
+            {
+                string home = Path.Combine(Path.GetTempPath(), "mysqltools-tests");
+                Directory.CreateDirectory(home);
+                File.WriteAllText(Path.Combine(home, "my.cnf"), "[client]\nhost=127.0.0.1\nport=3307\n");
+                Environment.SetEnvironmentVariable("MYSQL_HOME", home);
+            }
+        }
+
+        static void Default(string name_, string value_)
+        {
+            if (Environment.GetEnvironmentVariable(name_) == null)
+                Environment.SetEnvironmentVariable(name_, value_);
+        }
+
+        /// <summary>
+        /// A proxy on the data set of portal.sql, loaded afresh.
+        /// </summary>
+        static MySqlClientProxy Load()
+        {
+            var proxy = new MySqlClientProxy();
+            proxy.Delete(File.ReadAllText("portal.sql"));
+            return proxy;
+        }
+
+        static string Samples(MySqlClientProxy proxy_, string db_)
+        {
+            return string.Join(",", proxy_.DtQuery($"SELECT sample_id FROM {db_}.sample ORDER BY sample_id").Rows.Cast<DataRow>().Select((r) => r["sample_id"]));
+        }
+
+        class CallBack : IBackupCallBack
+        {
+            public List<string> Errors = new List<string>();
+            public void OnError(string message) { Errors.Add(message); }
+            public void OnDataReceived(string message, bool fVerbose) { }
+        }
+
+        [Fact]
+        public void ProxyQueriesAndDeletes()
+        {
+            using (var proxy = Load())
+            {
+                Assert.Equal("A100,A101,A200,A300", Samples(proxy, "clinic_a"));
+                Assert.Equal(2, proxy.Delete("DELETE FROM clinic_a.sample WHERE patient_id = 1"));
+                Assert.Equal("A200,A300", Samples(proxy, "clinic_a"));
+            }
+        }
+
+        [Fact]
+        public void CleanUpDeletesThePatientsOfOpenSamplesWithoutXLabOrder()
+        {
+            using (var proxy = Load())
+            {
+                foreach (DataRow c in proxy.DtQuery("SELECT db_name FROM `portal`.`clients` WHERE db_name != '_Def'").Rows)
+                {
+                    string db = "`" + c["db_name"] + "`";
+                    var open = proxy.DtQuery($@"SELECT p.`patient_id`, s.`sample_id` AS `sample_rn`, GROUP_CONCAT(ts.`ts_code` SEPARATOR ', ') AS `collect_pending`
+FROM {db}.`orders` o
+LEFT JOIN {db}.`sample` s ON s.`sid` = o.`sample_sid`
+LEFT JOIN {db}.`patient` p ON p.`patient_id` = s.`patient_id`
+INNER JOIN {db}.`systests` ts ON ts.`ts_id` = o.`test`
+INNER JOIN {db}.`visit` v ON v.`idx` = s.`visit_id`
+LEFT JOIN `xLab`.`samples` xs ON xs.s_accno = s.`sample_id`
+LEFT JOIN `xLab`.`orders` xo ON xo.o_sid = xs.s_id
+WHERE o.`status` = 'O' AND xo.o_sid IS NULL
+GROUP BY `sample_rn`");
+                    foreach (DataRow r in open.Rows)
+                        proxy.Delete($"DELETE FROM {db}.sample WHERE patient_id = {r.ToInt("patient_id", true)}");
+                }
+                Assert.Equal("A200,A300", Samples(proxy, "clinic_a"));
+                Assert.Equal("B300", Samples(proxy, "clinic_b"));
+            }
+        }
+
+        [Fact]
+        public async Task RunScriptDbRunsTheScriptIntoTheDatabase()
+        {
+            using (var proxy = Load())
+            {
+                string file = Path.GetTempFileName();
+                File.WriteAllText(file, "INSERT INTO clients VALUES ('clinic_c');");
+                var cb = new CallBack();
+                Assert.True(await new BackUp(cb).RunScriptDb("portal", file));
+                Assert.Empty(cb.Errors);
+                Assert.Equal(4, proxy.DtQuery("SELECT db_name FROM portal.clients").Rows.Count);
+
+                await new BackUp(cb).RunScriptDb("no_such_db", file);
+                Assert.Contains(cb.Errors, (e) => e.Contains("Unknown database 'no_such_db'"));
+            }
+        }
+    }
+}
