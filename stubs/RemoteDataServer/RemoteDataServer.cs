@@ -3,7 +3,7 @@
  * loopback port, answers xwmLogin with xwmStatus (Success and its own uid, or Failure when it is
  * set to refuse logins), takes device lists, heartbeats and everything else, prints what it
  * receives (for results: the source module and the ASTM text of the blob), and sends an xwmOrder
- * to a module when asked.
+ * or an xwmFax to a module when asked.
  */
 using System;
 using System.Collections.Generic;
@@ -60,6 +60,27 @@ namespace prineTia.Stubs
 				foreach (NetworkStream s in m_clients)
 					Send(s, order);
 			m_out.WriteLine("sent xwmOrder {0} to {1}", order.MessageUid, moduleUid_);
+		}
+
+		/// <summary>
+		/// Sends a fax (a PDF) for the given phone number to the module with the given uid.
+		/// </summary>
+		public void SendFax(Guid moduleUid_, byte[] pdf_, string documentName_, string phoneNumber_)
+		{
+			var fax = new xwmFax
+			{
+				SendingEntityUidType = kvKey.DataServerUID,
+				SendingEntityUid = ServerUid,
+				RecipientEntityUidType = kvKey.DeviceUID,
+				RecipientEntityUid = moduleUid_,
+				DocumentName = documentName_,
+				BinaryBlob = pdf_,
+			};
+			fax.PhoneNumber.PhoneNumber = phoneNumber_;
+			lock (m_clients)
+				foreach (NetworkStream s in m_clients)
+					Send(s, fax);
+			m_out.WriteLine("sent xwmFax {0} to {1}", fax.MessageUid, moduleUid_);
 		}
 
 		private void AcceptProc()
@@ -147,7 +168,8 @@ namespace prineTia.Stubs
 
 		/// <summary>
 		/// RemoteDataServer.exe --port=N [--refuse-login]; then on standard input
-		/// "order &lt;module uid&gt; &lt;file with the ASTM text&gt;" sends an order, "quit" stops.
+		/// "order &lt;module uid&gt; &lt;file with the ASTM text&gt;" sends an order, "fax &lt;module uid&gt;
+		/// &lt;PDF file&gt; &lt;phone number&gt;" a fax, "quit" stops.
 		/// </summary>
 		static int Main(string[] args_)
 		{
@@ -168,8 +190,10 @@ namespace prineTia.Stubs
 				string[] words = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
 				if (words.Length == 3 && words[0] == "order")
 					server.SendOrder(Guid.Parse(words[1]), File.ReadAllText(words[2]).Replace("\r\n", "\r").Replace('\n', '\r'));
+				else if (words.Length == 3 && words[0] == "fax" && words[2].Contains(" "))
+					server.SendFax(Guid.Parse(words[1]), File.ReadAllBytes(words[2].Split(' ')[0]), Path.GetFileName(words[2].Split(' ')[0]), words[2].Split(' ')[1]);
 				else if (words.Length > 0)
-					Console.WriteLine("usage: order <module uid> <ASTM file> | quit");
+					Console.WriteLine("usage: order <module uid> <ASTM file> | fax <module uid> <PDF file> <phone number> | quit");
 			}
 			server.Stop();
 			return 0;

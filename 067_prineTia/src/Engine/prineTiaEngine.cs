@@ -1,7 +1,8 @@
 /*
  * The engine: the root message handler of the plug-ins. It loads the enabled translators of
  * prineTia.db (each loads its own connector), starts them, and passes every routed message a
- * plug-in posts to the plug-in whose module_uid is the message's recipient.
+ * plug-in posts to the plug-in (translator or connector) whose module_uid is the message's
+ * recipient.
  */
 using System;
 using System.Collections.Concurrent;
@@ -17,6 +18,8 @@ namespace prineTia.Core
 		private readonly ILogger m_log;
 		private readonly IPluginActivator m_activator;
 		private readonly Dictionary<Guid, xIPlugin> m_plugins = new Dictionary<Guid, xIPlugin>();
+		// Every running plug-in, connectors too, by module_uid: where routed messages go.
+		private readonly ConcurrentDictionary<Guid, xIPlugin> m_modules = new ConcurrentDictionary<Guid, xIPlugin>();
 		private readonly List<DeviceInfo> m_devices = new List<DeviceInfo>();
 		private readonly List<Guid> m_deviceListWanted = new List<Guid>();
 		private Thread m_MsgQueThread;
@@ -36,6 +39,8 @@ namespace prineTia.Core
 			ConfigDb.OpenInstance(dbPath_);
 			m_log = logged_ == null ? new Logger(this) : new Logger(this, logged_);
 			m_activator = activator_ ?? new PluginActivator();
+			if (m_activator is PluginActivator pa)
+				pa.Loaded += (plugin) => m_modules[plugin.ModuleUid] = plugin;
 		}
 
 		/// <summary>
@@ -60,6 +65,7 @@ namespace prineTia.Core
 				catch (Exception ex)
 				{
 					m_log.Error("Unable to start module {0}: {1}", module.module_name, ex.Message);
+					m_modules.TryRemove(module.module_uid, out _);
 				}
 			}
 			foreach (xIPlugin plugin in m_plugins.Values)
@@ -109,7 +115,7 @@ namespace prineTia.Core
 		private void HandleMessage(xmRoutedMessage xm_)
 		{
 			xIPlugin recipient;
-			if (!m_plugins.TryGetValue(xm_.RecipientUid, out recipient))
+			if (!m_modules.TryGetValue(xm_.RecipientUid, out recipient))
 			{
 				m_log.Warning("{0} from {1}: no running module {2}", xm_.GetType().Name, xm_.SourceUid, xm_.RecipientUid);
 				return;

@@ -14,6 +14,11 @@ namespace prineTia.Framework
     {
         private readonly string m_dir;
 
+        /// <summary>
+        /// Raised for every plug-in this activator has made (translators and their connectors).
+        /// </summary>
+        public event Action<xIPlugin> Loaded;
+
         public PluginActivator(string dir_ = null)
         {
             m_dir = dir_ ?? AppDomain.CurrentDomain.BaseDirectory;
@@ -32,7 +37,9 @@ namespace prineTia.Framework
                 if (type == null)
                     throw new PLuginLoadException("No plug-in type in " + file + " for module " + module_.module_name, null);
                 xParamDictionary p = ConfigDb.Instance.ReadParams(module_.module_type, module_.module_subtype, module_.module_name);
-                return (xIPlugin)Activator.CreateInstance(type, module_, p, this);
+                var plugin = (xIPlugin)Activator.CreateInstance(type, module_, p, this);
+                Loaded?.Invoke(plugin);
+                return plugin;
             }
             catch (PLuginLoadException)
             {

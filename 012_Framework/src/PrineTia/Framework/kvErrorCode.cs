@@ -23,5 +23,8 @@ namespace prineTia.Framework
         WebLicenseExpired = 12,
         WebNoSuchClient = 13,
         FileNotFound = 14,
+
+        // 067 FaxManJrProxy
+        Success      = None,
     }
 }

@@ -4,6 +4,8 @@
  */
 namespace prineTia.Framework
 {
+    // Stored by name in SQLite tables (the fax queue).
+    [SQLite.StoreAsText]
     public enum kvPriority : byte
     {
         None        = 0,

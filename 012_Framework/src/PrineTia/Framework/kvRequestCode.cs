@@ -9,6 +9,9 @@ namespace prineTia.Framework
         Hello         = 1,
         OpenResource  = 2,
         CloseResource = 3,
-        StatusReport  = 4
+        StatusReport  = 4,
+
+        // 067 FaxManJrProxy
+        FaxOperation  = 5,
     }
 }

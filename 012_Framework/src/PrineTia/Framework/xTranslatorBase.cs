@@ -104,5 +104,13 @@ namespace prineTia.Framework
         {
             OnPacketSent?.Invoke(xm_.PacketUid);
         }
+
+        /// <summary>
+        /// A connector's report on a message it handles goes to the data server as the message's status.
+        /// </summary>
+        protected void HandleMessage(xmStatusReport xm_)
+        {
+            SendStatusMessage(xm_.RefMessageUid, xm_.StatusCode, xm_.StatusMessage, xm_.ErrorCode, xm_.Params);
+        }
     }
 }

@@ -7,6 +7,15 @@ using prineTia.Framework;
 
 namespace prineTia.Connector.ClientFax
 {
+	public enum eFaxClass
+	{
+		ClassNotSet = 0,
+		Class1,
+		Class2,
+		Class20,
+		Class21
+	}
+
     public class ClientFaxParams
     {
         public int retry_count;

@@ -110,7 +110,10 @@ namespace prineTia.Connector.ClientFax
             using (var db = new SQLiteConnection(GetDbFilename(thisCallDbFileNameProvider), true))
             {
                 CreateTables(db);
-                db.Update(fields_, typeof(xFaxQueueTable));
+                // fields_ holds message_uid and only the columns to change.
+                var props = fields_.GetType().GetProperties().Where(p => p.Name != "message_uid").ToList();
+                db.Execute("update queue set " + string.Join(", ", props.Select(p => p.Name + " = ?")) + " where message_uid = ?",
+                    props.Select(p => p.GetValue(fields_)).Concat(new[] { fields_.GetType().GetProperty("message_uid").GetValue(fields_) }).ToArray());
             }
         }
 

@@ -1,6 +1,6 @@
 using System;
 
-using prineTia.Framework.CommandLine;
+using CommandLine;
 
 namespace prineTia.Connector.ClientFax.FaxManJrProxy
 {
@@ -9,8 +9,10 @@ namespace prineTia.Connector.ClientFax.FaxManJrProxy
 		[Option("mtx", Required = true, HelpText = "Proxy stop mutex name")]
 		public string StopMutex { get; set; }
 
+		// The parser cannot make a Guid: it reads the text, the property parses it.
 		[Option("rpc", Required = true, HelpText = "Connector's RPC server GUID")]
-		public Guid CnRpcServerUid { get; set; }
+		public string CnRpcServerUidText { get; set; }
+		public Guid CnRpcServerUid => Guid.Parse(CnRpcServerUidText);
 
 		[Option("queue", Required = true, HelpText = "Path to fax queue database")]
 		public string FaxQueueDbPath { get; set; }

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using DataTech.FaxManJr;
-using DataTech.FaxManJr.Exceptions;
 
 using prineTia.Framework;
 

@@ -150,7 +150,7 @@ namespace prineTia.Connector.ClientFax.FaxManJrProxy
 				m_log.Error("Exception: " + e.Message + "\n" + e.StackTrace + "\n");
 
 				// Reflect status back in DB
-				xFaxQueueTable.Update(new { message_uid = fd_.context.message_uid, status = kvStatusCode.Error, status_text = "Exception: " + e.Message, timestamp = DateTime.Now });
+				xFaxQueueTable.Update(new { message_uid = fd_.context.message_uid, status_code = kvStatusCode.Error, status_message = "Exception: " + e.Message, modified = DateTime.Now });
 
 				// Post to parent connector
 				this.RpcPostToParent(new xwmRpcRequest()
@@ -270,7 +270,7 @@ namespace prineTia.Connector.ClientFax.FaxManJrProxy
 				case DataTech.FaxManJr.FaxStatus.FaxSending:
 					{
 						// Transition to Processing (InQueue -> Processing)
-						xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status = kvStatusCode.Processing, timestamp = DateTime.Now });
+						xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status_code = kvStatusCode.Processing, modified = DateTime.Now });
 
 						break;
 					}
@@ -279,7 +279,7 @@ namespace prineTia.Connector.ClientFax.FaxManJrProxy
 					{
 						// Tell queue about page status
 						string msg = "Sending page " + (++fd.context.currentPage).ToString();
-						xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status = kvStatusCode.Processing, status_text = msg, timestamp = DateTime.Now });
+						xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status_code = kvStatusCode.Processing, status_message = msg, modified = DateTime.Now });
 
 						// Tell parent connector about page progress
 						this.RpcPostToParent(new xwmRpcRequest()
@@ -302,7 +302,7 @@ namespace prineTia.Connector.ClientFax.FaxManJrProxy
 					{
 						// Tell queue about progress
 						string msg = String.Format("Sent {0} page(s)", fd.context.currentPage);
-						xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status = kvStatusCode.Processing, status_text = msg, timestamp = DateTime.Now });
+						xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status_code = kvStatusCode.Processing, status_message = msg, modified = DateTime.Now });
 
 						// Tell parent connector
 						this.RpcPostToParent(new xwmRpcRequest()
@@ -338,7 +338,7 @@ namespace prineTia.Connector.ClientFax.FaxManJrProxy
 			string statusStr = String.Format("{0}/{1}, Remote ID: {2}", fax.Speed, fax.FaxResolution, fax.RemoteID.Trim());
 
 			// Update db status and timestamp check
-			xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status_text = statusStr, timestamp = DateTime.Now });
+			xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status_message = statusStr, modified = DateTime.Now });
 
 			// Tell parent connector
 			this.RpcPostToParent(new xwmRpcRequest()
@@ -376,7 +376,7 @@ namespace prineTia.Connector.ClientFax.FaxManJrProxy
 				m_log.Debug3(String.Format("Fax complete: {0}, {1}, {2}", fax.FaxStatus, fax.GeneralError, fd.context.message_uid_str));
 
 				// Transition DB status from processing to success
-				xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status = kvStatusCode.Success, timestamp = DateTime.Now });
+				xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status_code = kvStatusCode.Success, modified = DateTime.Now });
 
 				// Tell parent connector that we succeeded
 				this.RpcPostToParent(new xwmRpcRequest()
@@ -411,7 +411,7 @@ namespace prineTia.Connector.ClientFax.FaxManJrProxy
 				m_log.Debug3(String.Format("Fax retries exhausted: {0}, {1}, {2}", fax.FaxStatus, fax.GeneralError, fd.context.message_uid_str));
 
 				// Reflect status back in DB
-				xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status = kvStatusCode.Failure, status_text = "Error(s): " + err, timestamp = DateTime.Now });
+				xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status_code = kvStatusCode.Failure, status_message = "Error(s): " + err, modified = DateTime.Now });
 
 				// Post to parent connector task
 				this.RpcPostToParent(new xwmRpcRequest()
@@ -446,7 +446,7 @@ namespace prineTia.Connector.ClientFax.FaxManJrProxy
 			m_log.Debug3("Fax retrying message: " + fd.context.message_uid_str);
 
 			// Reflect status back in DB
-			xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status = kvStatusCode.Retry, status_text = String.Format("Retrying {0}/{1} due to error(s): ", fd.context.retry_count, this.m_faxParams.retry_count) + err, timestamp = DateTime.Now });
+			xFaxQueueTable.Update(new { message_uid = fd.context.message_uid, status_code = kvStatusCode.Retry, status_message = String.Format("Retrying {0}/{1} due to error(s): ", fd.context.retry_count, this.m_faxParams.retry_count) + err, modified = DateTime.Now });
 
 			// Post to parent
 			this.RpcPostToParent(new xwmRpcRequest()

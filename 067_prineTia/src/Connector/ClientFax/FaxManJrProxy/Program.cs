@@ -1,6 +1,6 @@
 using prineTia.Connector.ClientFax.FaxManJrProxy;
 using prineTia.Framework;
-using prineTia.Framework.CommandLine;
+using CommandLine;
 
 using System;
 using System.IO;
@@ -92,9 +92,8 @@ namespace prineTia.Connector.ClientFax.FaxManJrProxy
 			// Print broad startup debugging
 			log.Info("Started with args:\r\n\t" + String.Join("\r\n\t", args_) + "\r\n");
 
-			// Use SQLite3 to store faxing data
-			prineTia.Framework.SQLite.SQLite3.BindEnumAsString = true;
-			log.Debug("Opt-in: SQLite3.BindEnumAsString = true");
+			// Use SQLite3 to store faxing data (kvStatusCode and kvPriority are stored by name:
+			// the enums carry sqlite-net's [StoreAsText])
 
 
 
