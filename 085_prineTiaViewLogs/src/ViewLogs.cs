@@ -62,7 +62,7 @@ namespace prineTia.ViewLogs
 
         LL IProvideLoggerContext.MaxLogLevel
         {
-            get { return LL.E; }
+            get { return LL.Error; }
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace prineTia.ViewLogs
                     data = aqe.MessageText;
                     break;
             }
-            data.Replace("\r", "\r\n");
+            data = data.Replace("\r", "\r\n");
             rtb_Data.Clear();
             rtb_Data.AppendText(data);
             rtb_Data.Visible = true;
@@ -319,7 +319,8 @@ namespace prineTia.ViewLogs
         /// <summary>
         /// Empties m_Queue one entry at a time and steps the progress bar once per removal, so the
         /// Maximum taken from Count beforehand is reached exactly. The button is visible only after
-        /// a log has been loaded, so m_Queue is already set when this runs.
+        /// a log has been loaded, so m_Queue is already set when this runs. The grid then keeps only
+        /// its header row, like the emptied list.
         /// </summary>
         private void btn_ClearLog_Click(object sender, EventArgs e)
         {
@@ -334,6 +335,7 @@ namespace prineTia.ViewLogs
                 this.progressBar1.Value++;
             }
             this.progressBar1.Visible = false;
+            fg_queue.Rows.Count = 1;
         }
 
         /// <summary>
