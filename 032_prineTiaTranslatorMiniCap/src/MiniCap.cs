@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
+using eAscii = prineTia.Framework.eAstmControlChar;
 
 
 namespace prineTia.Translator.MiniCap

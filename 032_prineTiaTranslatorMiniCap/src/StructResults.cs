@@ -305,11 +305,4 @@ namespace prineTia.Translator.MiniCap
             return false;
         }
     }
-
-    public interface IMCCallBack
-    {
-        Guid ProvideResourceUid();
-        void OnCompleteMessage();
-        void OnCompleteMessageSent();
-    }
 }

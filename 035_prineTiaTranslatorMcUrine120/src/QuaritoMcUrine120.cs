@@ -1,14 +1,10 @@
-using static prineTia.Framework.EnumHelpers;
 using static prineTia.Framework.StringHelpers;
-using static prineTia.Framework.StringBuilderHelpers;
-using static prineTia.Framework.ExceptionHelpers;
 
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 using prineTia.Framework;
-using static prineTia.Framework.DataItemCodeExtensions;
 
 namespace prineTia.Translator.McUrine120
 {
@@ -145,13 +141,13 @@ namespace prineTia.Translator.McUrine120
                 if (!string.IsNullOrEmpty(saw))
                 {
                     uf.name = name;
-                    uf.flag = saw.Substring(0, 1);
+                    uf.flag = saw.Substring(0, 1).Trim();
 
                     if (sr.qual_value[1] > 0)
-                        uf.qual_value = saw.Substring(sr.qual_value[0], sr.qual_value[1]);
+                        uf.qual_value = saw.Substring(sr.qual_value[0], sr.qual_value[1]).Trim();
 
                     if (sr.quant_value[1] > 0)
-                        uf.quant_value = saw.Substring(sr.quant_value[0], sr.quant_value[1]);
+                        uf.quant_value = saw.Substring(sr.quant_value[0], sr.quant_value[1]).Trim();
 
                 }
             }

@@ -183,6 +183,7 @@ namespace prineTia.Translator.Abacus
                             case "E": { flag = "<"; } break;
                             case " ": break;
                         }
+                        astmResult.f07_ResultAbnormal.Add(flag);
 
                         xAstmRefRange refInfo = new xAstmRefRange(astms);
                         string[] ranges = result_.range.Split('-');
@@ -264,6 +265,7 @@ namespace prineTia.Translator.Abacus
                             case "E": { flag = "<"; } break;
                             case " ": break;
                         }
+                        astmResult.f07_ResultAbnormal.Add(flag);
 
                         xAstmRefRange refInfo = new xAstmRefRange(astms);
                         string[] ranges = result_.range.Split('-');
@@ -336,7 +338,7 @@ namespace prineTia.Translator.Abacus
 
         void HandleMessage(xmResourceOpen xm_)
         {
-            m_log.Debug2($"HandleMessage({nameof(xmConnected)})");
+            m_log.Debug2($"HandleMessage({nameof(xmResourceOpen)})");
             m_ResourceUid = xm_.ResourceUid;
         }
 

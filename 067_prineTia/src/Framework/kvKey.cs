@@ -89,5 +89,36 @@ namespace prineTia.Framework
         HL7StringStorage = Hl7StringStorage,
         Engine = EngineUID,
         TDServer = DataServerUID,
+        // 016 ShimadzuCSV
+        kvModuleUid = DeviceUID,
+        kvRootEngine = EngineUID,
+        kvBinaryStreamWireMessage = ASTM,
+        // 024 CD1800
+        MODULE_UID = DeviceUID,
+        ENGINE_UID = EngineUID,
+        DEVICE_UID = DeviceUID,
+        ASTM_PACKET = ASTM,
+        // 032 MiniCap
+        UID_TYPE_MODULE = DeviceUID,
+        UID_TYPE_APPLICATION = 140,
+        RESULTS_NATIVE = ASTM,
+        // 034 SelectUrine
+        Device = DeviceUID,
+        QuaritoUnit = DeviceUID,
+        DM_xAstm1381 = ASTM,
+        // 035 McUrine120
+        eEntityType_Engine = EngineUID,
+        eEntityType_DataServer = DataServerUID,
+        eDataInterchangeFormat_xAstmStorage = ASTM,
+        // 036 Abacus (and ENGINE_UID)
+        ANALYZER_DEVICE_UID = DeviceUID,
+        ASTM_BLOB = ASTM,
+        // 038 Emerald (and Device)
+        ResourceUid = 141,
+        Astm1381_Frame = ASTM,
+        // 050 API3000
+        GUID__APPLICATION = UID_TYPE_APPLICATION,
+        GUID__CONNECTION = ResourceUid,
+        WBSENDER__RESULTS = ASTM,
     }
 }

@@ -13,6 +13,24 @@ namespace prineTia.Framework
         PartialFrame    = 1,
         CompleteFrame   = 2,
         BadChecksum     = 4,
-        MissingFrameNr  = 8
+        MissingFrameNr  = 8,
+        // 024 CD1800
+        FRAME_FOUND     = CompleteFrame,
+        CORRUPT_FRAME   = BadChecksum,
+        NEED_MORE_DATA  = PartialFrame,
+        // 034 SelectUrine
+        HaveFrame       = CompleteFrame,
+        NeedMoreBytes   = PartialFrame,
+        // 035 McUrine120
+        Complete        = CompleteFrame,
+        Incomplete      = PartialFrame,
+        // 036 Abacus
+        END_OF_FRAME    = CompleteFrame,
+        BAD_CHECKSUM    = BadChecksum,
+        NO_FRAME        = None,
+        NIL             = None,
+        // 038 Emerald
+        Frame           = CompleteFrame,
+        Message         = PartialFrame,
     }
 }

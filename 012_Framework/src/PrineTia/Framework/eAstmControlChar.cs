@@ -46,6 +46,11 @@ namespace prineTia.Framework
         FS  = 0x1C,
         GS  = 0x1D,
         RS  = 0x1E,
-        US  = 0x1F
+        US  = 0x1F,
+        // 024 CD1800
+        Stx = STX,
+        Etx = ETX,
+        Ack = ACK,
+        Nak = NAK,
     }
 }

@@ -41,5 +41,19 @@ namespace prineTia.Framework
         WaitingForResourceOpen = Connecting,
         Open = Established,
         ClosingConnection = ShuttingDown,
+        // 016 ShimadzuCSV
+        eLinkConnecting = Connecting,
+        eLinkConnected = Established,
+        eLinkDisconnected = Disconnected,
+        eLinkStopped = ShuttingDown,
+        // 032 MiniCap
+        eLinkState_Connecting = Connecting,
+        eLinkState_Connected = Established,
+        eLinkState_Disconnected = Disconnected,
+        // 050 API3000
+        LINK_PENDING = Connecting,
+        LINK_ACTIVE = Established,
+        LINK_INACTIVE = Disconnected,
+        LINK_RELEASED = ShuttingDown,
     }
 }

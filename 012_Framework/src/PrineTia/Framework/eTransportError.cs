@@ -37,5 +37,16 @@ namespace prineTia.Framework
         // 031 LabPakOrdersOut
         ResourceNotAvailable = IoError,
         ResourceClosedUnexpectedly = ClosedByHost,
+        // 016 ShimadzuCSV
+        eConnectionError = IoError,
+        // 032 MiniCap
+        TE_Closed = ClosedByHost,
+        TE_OpenFailed = IoError,
+        // 036 Abacus
+        IO_ERROR = IoError,
+        PATH_NOT_FOUND = PathNotFound,
+        TIMEOUT = Timeout,
+        // 050 API3000
+        TRANSPORT_ERROR_OTHER = IoError,
     }
 }

@@ -42,5 +42,19 @@ namespace prineTia.Framework
         kv_SERVER      = Passthrough,
         // 021 LabPakResultsIn
         LabPakResultsIn = HostResults,
+        // 016 ShimadzuCSV
+        kvDataTranslator = Translator,
+        // 024 CD1800
+        ENGINE_PLUGIN  = Translator,
+        // 032 MiniCap
+        DEV_INSTRUMENT = Instrument,
+        // 035 McUrine120
+        QUARITO        = Translator,
+        // 036 Abacus
+        HEMATOLOGY     = Instrument,
+        // 038 Emerald
+        ANALYZER       = Instrument,
+        // 050 API3000
+        DT_DATA_TRANSLATOR = Translator,
     }
 }

@@ -23,5 +23,7 @@ namespace prineTia.Framework
         WebLicenseExpired = 12,
         WebNoSuchClient = 13,
         FileNotFound = 14,
+        // 032 MiniCap
+        NE           = None,
     }
 }

@@ -23,5 +23,8 @@ namespace prineTia.Framework
         eSuccess = Success,
         // 056 ClientTunnel
         kv_SERVER_WANTTUNNEL = 12,
+        // 032 MiniCap
+        SC_COMPLETED = Complete,
+        SC_FAILED = Error,
     }
 }
