@@ -26,5 +26,7 @@ namespace prineTia.Framework
 
         // 067 FaxManJrProxy
         Success      = None,
+        // 032 MiniCap
+        NE           = None,
     }
 }
