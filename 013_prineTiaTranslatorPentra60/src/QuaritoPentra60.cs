@@ -312,11 +312,12 @@ namespace prineTia.Translator.Pentra60
                         newOrder.f03_SpecimenIds.Add(order.f03_SpecimenIds[0]);
                         newOrder.f05_TestIds.Add(order.f05_TestIds[0]);
                         newOrder.f08_SpecimenCollectionTimestamp = order.f08_SpecimenCollectionTimestamp;
+                        newPatient.Orders.Add(newOrder);
                     }
                     storage.Terminator.f03_TerminationCode = @"N";
                 }
 
-                m_AstmImpl.QueMessageToDevice(entry.Storage);
+                m_AstmImpl.QueMessageToDevice(storage);
                 return;
             }
         }
@@ -359,6 +360,7 @@ namespace prineTia.Translator.Pentra60
 
         protected override void InitializeTranslator()
         {
+            m_RoutedMsgBuffer.ReadFromDisk();
             m_AstmImpl.Initialize(this);
 
             if (m_params[@"download_type"] != @"QueryBased")

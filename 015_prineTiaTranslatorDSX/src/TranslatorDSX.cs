@@ -236,6 +236,7 @@ namespace prineTia.Translator.DSX
                                 };
 
                                 dsxMsg.MessagesUids.Add(ppq.MessageUid);
+                                uploads.Add(ppq);
 
                                 m_DeviceMsgQue.Add(dsxMsg);
                                 requestDownload = true;

@@ -225,6 +225,9 @@ namespace prineTia.Translator.Architect
                 case ">":
                   flag = "H";
                   break;
+                default:
+                  flag = res.f07_ResultAbnormal[0];
+                  break;
               }
 
               res.f07_ResultAbnormal[0] = flag;
@@ -364,7 +367,7 @@ namespace prineTia.Translator.Architect
       {
         xwmOrder xwm = xm_.xwmMessage as xwmOrder;
 
-        PacketBuffer pb = new PacketBuffer(xwm.BinaryBlob);
+        PacketBuffer pb = new PacketBuffer(xwm.BinaryBlob, false);
 
         xAstmStorage storage = new xAstmStorage();
 

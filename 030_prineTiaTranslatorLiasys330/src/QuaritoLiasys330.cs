@@ -310,6 +310,7 @@ namespace prineTia.Translator.Liasys330
             // Data is transformed into one big message.
             var newStorage = new xAstmStorage();
             var newHeader = new xAstmHeader(newStorage);
+            newStorage.Header = newHeader;
 
             int newPatientSeqNr = 1;
 
@@ -343,8 +344,8 @@ namespace prineTia.Translator.Liasys330
                     newPat.f03_PracticeId = patient.f03_PracticeId;
                     newPat.f04_LabId = patient.f04_LabId;
                     newPat.f06_Patient = patient.f06_Patient.Clone(msg.Storage);
-                    patient.f06_Patient.c03_Initial = "";
-                    patient.f06_Patient.c04_Suffix = "";
+                    newPat.f06_Patient.c03_Initial = "";
+                    newPat.f06_Patient.c04_Suffix = "";
                     newPat.f08_DOB = patient.f08_DOB;
                     newPat.f09_Sex = patient.f09_Sex;
                     newHeader.Patients.Add(newPat);
@@ -357,9 +358,9 @@ namespace prineTia.Translator.Liasys330
                         {
                             var newOrder = new xAstmOrder(newStorage);
                             newOrder.f02_SequenceNr = newOrderSeqNr++;
-                            newOrder.f03_SpecimenIds[0] = order.f03_SpecimenIds[0];
-                            newOrder.f05_TestIds[0] = newTest;
-                            newOrder.f06_Priorities[0] = order.f06_Priorities[0];
+                            newOrder.f03_SpecimenIds.Add(order.f03_SpecimenIds[0]);
+                            newOrder.f05_TestIds.Add(newTest);
+                            newOrder.f06_Priorities.Add(order.f06_Priorities[0]);
                             newOrder.f12_ActionCode = order.f12_ActionCode;
 
                             var specType = string.Empty;
@@ -377,7 +378,7 @@ namespace prineTia.Translator.Liasys330
                                     break;
                             }
 
-                            order.f26_RecordType = "O";
+                            newOrder.f26_RecordType = "O";
                             newOrder.f16_SpecimenDescriptor.c01_SpecimenType = specType;
                             newPat.Orders.Add(newOrder);
                         }

@@ -89,5 +89,44 @@ namespace prineTia.Framework
         HL7StringStorage = Hl7StringStorage,
         Engine = EngineUID,
         TDServer = DataServerUID,
+
+        // 003 Excell22
+        qkCiEngine = EngineUID,
+        qkUnknown = None,
+        qkASTM_1381_00 = ASTM,
+        // 007 Obvelio
+        MESSAGE_PROCESSOR = EngineUID,
+        MESSAGE_ROUTER = DataServerUID,
+        MESSAGE_TYPE_ASTM = ASTM,
+        // 010 BioRadD10
+        QUARITO_UID = EngineUID,
+        DATASERVER_UID = DataServerUID,
+        ASTM5_STORAGE = ASTM,
+        // 013 Pentra60
+        UID_MODULE = DeviceUID,
+        UID_ALL_TRANSLATORS = 60,
+        XCD_BLOB_RAW_DATA = ASTM,
+        // 015 DSX
+        ENGINE = EngineUID,
+        DATASERVER = DataServerUID,
+        // 019 Architect
+        eEntityUid = EngineUID,
+        eWorkstationUid = DataServerUID,
+        eAstmStorage = ASTM,
+        // 023 GenericASTM
+        ASTM_1381_01 = ASTM,
+        HL7_2511 = HL7,
+        // 030 Liasys330
+        KeyType_Engine = EngineUID,
+        KeyType_All = UID_ALL_TRANSLATORS,
+        KeyType_Astm1381_Storage = ASTM,
+        // 037 SysmexXP
+        SrcExternal = EngineUID,
+        DstUnspec = None,
+        XmlStorage = ASTM,
+        // 040 DCAVantage
+        Device = DeviceUID,
+        DataServer = DataServerUID,
+        NamedObjectAstm = ASTM,
     }
 }

@@ -43,6 +43,36 @@ namespace prineTia.Framework
 
         /* The Nomad is waiting for a REQUEST RESULT query from the instrument
          */
-        Interrupt
+        Interrupt,
+
+        // The names each translator gives the link when its connection opens (Idle: the only state
+        // in which xAstm1381Impl takes an ENQ or sends) or fails (None).
+        // 003 Excell22
+        qLsOpen = Idle,
+        qLsClosed = None,
+        // 007 Obvelio
+        ASTM_LINK_CONNECTED = Idle,
+        ASTM_LINK_IDLE = Idle,
+        // 010 BioRadD10 (and 013 Pentra60, 037 SysmexXP)
+        CONNECTED = Idle,
+        DISCONNECTED = None,
+        // 015 DSX
+        SENDER_ASTM_ENABLED = Idle,
+        SENDER_ASTM_DISABLED = None,
+        // 019 Architect
+        eConnected = Idle,
+        eDisconnected = None,
+        // 023 GenericASTM
+        LinkEstablished = Idle,
+        // 030 Liasys330
+        AstmLinkState_Connected = Idle,
+        AstmLinkState_Disconnected = None,
+        // 037 SysmexXP
+        UNINITALIZED = None,
+        // 040 DCAVantage
+        Closed = None,
+        // 043 AsIsASTM
+        ALS_LINKING = Idle,
+        ALS_DISCONNECTED = None,
     }
 }

@@ -41,5 +41,50 @@ namespace prineTia.Framework
         WaitingForResourceOpen = Connecting,
         Open = Established,
         ClosingConnection = ShuttingDown,
+
+        // 003 Excell22
+        qLsConnecting = Connecting,
+        qLsOnline = Established,
+        qLsOffline = Disconnected,
+        qLsDestroying = ShuttingDown,
+        // 007 Obvelio
+        INITIALIZING = Connecting,
+        AVAILABLE = Established,
+        DISCONNECTED = Disconnected,
+        SHUTTING_DOWN = ShuttingDown,
+        // 010 BioRadD10
+        ATTEMPT_CON = Connecting,
+        CONNECTED = Established,
+        DISABLED = Disconnected,
+        GRACEFUL_DISCON = ShuttingDown,
+        // 013 Pentra60 (and 015 DSX; CONNECTED, DISCONNECTED above)
+        CONNECTING = Connecting,
+        DESTROYING = ShuttingDown,
+        // 015 DSX
+        OFFLINE = Disconnected,
+        // 019 Architect
+        eConnecting = Connecting,
+        eConnected = Established,
+        eDisconnected = Disconnected,
+        eDestroying = ShuttingDown,
+        // 023 GenericASTM
+        LinkOk = Established,
+        Exiting = ShuttingDown,
+        // 030 Liasys330
+        LinkState_Connecting = Connecting,
+        LinkState_Connected = Established,
+        LinkState_Disconnected = Disconnected,
+        LinkState_Destroying = ShuttingDown,
+        // 037 SysmexXP (CONNECTED, SHUTTING_DOWN above)
+        LISTENING = Connecting,
+        IDLE = Disconnected,
+        // 040 DCAVantage (Connected, Closed above)
+        Opening = Connecting,
+        Closing = ShuttingDown,
+        // 043 AsIsASTM
+        LS_OPENING = Connecting,
+        LS_OPEN = Established,
+        LS_CLOSING = ShuttingDown,
+        LS_UNKNOWN = Disconnected,
     }
 }

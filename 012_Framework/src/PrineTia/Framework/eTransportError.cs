@@ -37,5 +37,38 @@ namespace prineTia.Framework
         // 031 LabPakOrdersOut
         ResourceNotAvailable = IoError,
         ResourceClosedUnexpectedly = ClosedByHost,
+
+        // 003 Excell22
+        qTeLostConnection = IoError,
+        qTeUnableToOpen = Timeout,
+        // 007 Obvelio
+        CONNECT_FAIL = Timeout,
+        WRITE_FAIL = IoError,
+        // 010 BioRadD10
+        ERROR_IN = IoError,
+        ERROR_OUT = 60,
+        // 013 Pentra60
+        RESOURCE_NOT_FOUND = InvalidClient,
+        RESOURCE_IN_USE = 61,
+        // 015 DSX
+        CONNECT_FAILED = Timeout,
+        CONNECTION_LOST = IoError,
+        // 019 Architect
+        eShutdown = ClosedByHost,
+        eConnectLost = IoError,
+        // 023 GenericASTM
+        ConnectionFailed = Timeout,
+        InvalidResource = InvalidClient,
+        // 030 Liasys330
+        TransportError_PortClosed = ClosedByHost,
+        TransportError_PortLost = IoError,
+        // 037 SysmexXP
+        CLOSED = ClosedByHost,
+        CONNECTION_FAILED = Timeout,
+        // 040 DCAVantage
+        ResourceClosed = ClosedByHost,
+        // 043 AsIsASTM
+        TE_CONNECT_FAILED = Timeout,
+        TE_GENERIC = IoError,
     }
 }

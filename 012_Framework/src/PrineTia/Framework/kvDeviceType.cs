@@ -42,5 +42,26 @@ namespace prineTia.Framework
         kv_SERVER      = Passthrough,
         // 021 LabPakResultsIn
         LabPakResultsIn = HostResults,
+
+        // 003 Excell22
+        qDtTranslator = Translator,
+        // 007 Obvelio
+        RESULTS = InBoundResults,
+        // 010 BioRadD10
+        TRANSLATOR_QUARITO_DEVICE = Translator,
+        // 013 Pentra60
+        DEVICE_INSTRUMENT = Instrument,
+        // 015 DSX
+        DSx = Instrument,
+        // 023 GenericASTM
+        NONE = None,
+        // 030 Liasys330
+        DeviceType_Analyzer = Instrument,
+        // 037 SysmexXP
+        ASTM = Instrument,
+        // 040 DCAVantage
+        LabAnalyzer = Instrument,
+        // 043 AsIsASTM
+        DEVTYPE_ANALYZER = Instrument,
     }
 }

@@ -23,5 +23,10 @@ namespace prineTia.Framework
         WebLicenseExpired = 12,
         WebNoSuchClient = 13,
         FileNotFound = 14,
+
+        // 037 SysmexXP
+        NoError = None,
+        // 043 AsIsASTM
+        ERRORNONE = None,
     }
 }

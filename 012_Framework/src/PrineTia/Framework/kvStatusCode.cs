@@ -23,5 +23,32 @@ namespace prineTia.Framework
         eSuccess = Success,
         // 056 ClientTunnel
         kv_SERVER_WANTTUNNEL = 12,
+
+        // 003 Excell22
+        qkScComplete = Complete,
+        qkScError = Error,
+        // 007 Obvelio
+        DOWNLOAD_SUCCESS = Complete,
+        NEGATIVE_ACK = Error,
+        // 010 BioRadD10
+        NOT_SUPPORTED = Failure,
+        // 013 Pentra60
+        OK = Complete,
+        E_FAIL = Error,
+        // 015 DSX
+        kStatus_OperationCompleted = Complete,
+        kStatus_OperationInvalid = Error,
+        // 019 Architect
+        eAUSendComplete = Complete,
+        eFail = Error,
+        // 030 Liasys330
+        StatusCode_Pass = Complete,
+        StatusCode_Fail = Error,
+        // 037 SysmexXP
+        TransmitError = Failure,
+        // 040 DCAVantage
+        ORDER_REJECTED = Failure,
+        // 043 AsIsASTM
+        SC_CANCELLED = 60,
     }
 }

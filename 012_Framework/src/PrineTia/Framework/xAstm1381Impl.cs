@@ -238,7 +238,15 @@ namespace prineTia.Framework
                 if (recStack.Count == 0)
                 {
                     pb.Clear();
-                    m_cb.OnAstmMessageReceived(storage);
+                    try
+                    {
+                        m_cb.OnAstmMessageReceived(storage);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A message the translator cannot take is dropped; the link goes on.
+                        m_log.Error("Exception from OnAstmMessageReceived: " + ex.Message + "\n" + ex.StackTrace);
+                    }
                     storage = null;
                 }
             }
