@@ -56,5 +56,26 @@ namespace prineTia.Framework
         ANALYZER       = Instrument,
         // 050 API3000
         DT_DATA_TRANSLATOR = Translator,
+
+        // 003 Excell22
+        qDtTranslator = Translator,
+        // 007 Obvelio
+        RESULTS = InBoundResults,
+        // 010 BioRadD10
+        TRANSLATOR_QUARITO_DEVICE = Translator,
+        // 013 Pentra60
+        DEVICE_INSTRUMENT = Instrument,
+        // 015 DSX
+        DSx = Instrument,
+        // 023 GenericASTM
+        NONE = None,
+        // 030 Liasys330
+        DeviceType_Analyzer = Instrument,
+        // 037 SysmexXP
+        ASTM = Instrument,
+        // 040 DCAVantage
+        LabAnalyzer = Instrument,
+        // 043 AsIsASTM
+        DEVTYPE_ANALYZER = Instrument,
     }
 }

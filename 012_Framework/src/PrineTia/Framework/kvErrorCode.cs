@@ -28,5 +28,9 @@ namespace prineTia.Framework
         Success      = None,
         // 032 MiniCap
         NE           = None,
+        // 037 SysmexXP
+        NoError = None,
+        // 043 AsIsASTM
+        ERRORNONE = None,
     }
 }
