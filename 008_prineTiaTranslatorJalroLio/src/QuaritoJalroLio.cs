@@ -26,7 +26,7 @@ namespace prineTia.Translator.JalroLio {
         protected override void InitializeHl7Translator() {
             // Every date this translator writes uses this format, with the time included after the
             // date.
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");   //Must be long format
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");   //Must be long format
 
             // Each map is created only when its parameter is on, and every parameter defaults to
             // true; otherwise this method leaves the map untouched. Keys are incoming codes and

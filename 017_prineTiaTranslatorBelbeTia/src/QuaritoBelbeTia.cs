@@ -21,7 +21,7 @@ namespace prineTia.Translator.BelbeTia
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
 
             // A missing parameter defaults to true, so the map is built unless the parameter is
             // explicitly false.

@@ -10,7 +10,7 @@ namespace prineTia.Translator.BrameVia
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
             if (m_params.ParamBool("xlate_relationship", "true"))
             {
                 m_mapRelationship = new xParamDictionary { { "SEL", "1" }, { "SPO", "2" }, { "SON", "3" }, { "DAU", "3" }, { "CHD", "3" }, { "OTH", "4" } };

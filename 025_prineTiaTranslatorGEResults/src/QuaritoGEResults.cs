@@ -23,7 +23,7 @@ namespace prineTia.Translator.GEResults
         protected override void InitializeHl7Translator()
         {
             //  set date and time for internal format
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
 
             //  translate race
             if (m_params.ParamBool("xlate_race", "true"))

@@ -17,7 +17,7 @@ namespace prineTia.Translator.EvleLor
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
 
             // When this flag is false, m_mapRelationship is not assigned by this method, so no
             // relationship table is built here.

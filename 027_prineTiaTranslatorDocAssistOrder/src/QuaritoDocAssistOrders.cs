@@ -15,7 +15,7 @@ namespace prineTia.Translator.DocAssistOrders
 
         protected override void InitializeHl7Translator()
         {            
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
         }
 
         protected override xmDeviceInfoAvailable ProcessDeviceInfoReq(xmDeviceInfoReq xm_)

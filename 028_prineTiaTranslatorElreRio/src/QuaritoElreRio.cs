@@ -17,7 +17,7 @@ namespace prineTia.Translator.ElreRio
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
 
             // Each table is built only when its flag is on; otherwise the field is not assigned
             // here.

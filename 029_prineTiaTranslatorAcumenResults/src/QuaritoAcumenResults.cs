@@ -15,7 +15,7 @@ namespace prineTia.Translator.AcumenResults
 
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
 
             if (m_params.ParamBool("xlate_relationship", "true"))
             {

@@ -21,7 +21,7 @@ namespace prineTia.Translator.GEOrders
 
 		protected override void InitializeHl7Translator()
 		{
-			m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+			m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
             // The race map is built only when xlate_race is true, which is the default; otherwise
             // this method leaves m_mapRace untouched.
             if (m_params.ParamBool("xlate_race", "true"))

@@ -22,7 +22,7 @@ namespace prineTia.Translator.MyChartResults
 
 		protected override void InitializeHl7Translator()
 		{
-			m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss");
+			m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss");
 
 			// Each map is on unless its param is set to false, and when it is off its field is not
 			// assigned here. Codes on the left translate to the right, so sex U becomes N.

@@ -15,7 +15,7 @@ namespace prineTia.Translator.GreenwayResultsOut
 
         protected override void InitializeHl7Translator ()
         {
-            m_xHL7Impl.SetDateTimeFormat ("yyyyMMddhhmmss");
+            m_xHL7Impl.SetDateTimeFormat ("yyyyMMddHHmmss");
 
             // The map is built only when the parameter is true, which is its default; otherwise it
             // is not assigned here.

@@ -25,7 +25,7 @@ namespace prineTia.Translator.BrivoRix
 		/// </summary>
 		protected override void InitializeHl7Translator() {
 			// Configure this class to avoid some built-in functionality.
-			m_xHL7Impl.SetDateTimeFormat ("yyyyMMddhhmmss");
+			m_xHL7Impl.SetDateTimeFormat ("yyyyMMddHHmmss");
 
 			// Cross map Referrer/Relationships
 			if (m_params.ParamBool("xlate_relationship", "true"))

@@ -16,7 +16,7 @@ namespace prineTia.Translator.MyChartOrders
         public QuaritoMyChartOrders(xModule module_, xParamDictionary params_, IPluginActivator activator_) : base(module_, params_, activator_) { }
         protected override void InitializeHl7Translator()
         {
-            m_xHL7Impl.SetDateTimeFormat("yyyyMMddhhmmss.ffffzzzz");
+            m_xHL7Impl.SetDateTimeFormat("yyyyMMddHHmmss.ffffzzzz");
 
             // When a parameter is false, its map is not assigned here.
             if (m_params.ParamBool("xlate_race", "true"))

@@ -2,8 +2,8 @@
  * Stand-in for the remote data server the DataServer translator (074) logs in to. It listens on a
  * loopback port, answers xwmLogin with xwmStatus (Success and its own uid, or Failure when it is
  * set to refuse logins), takes device lists, heartbeats and everything else, prints what it
- * receives (for results: the source module and the ASTM text of the blob), and sends an xwmOrder
- * to a module when asked.
+ * receives (for results, orders and ADT: the source module and the text of the blob), and sends an
+ * xwmOrder or xwmResults to a module when asked.
  */
 using System;
 using System.Collections.Generic;
@@ -60,6 +60,28 @@ namespace prineTia.Stubs
 				foreach (NetworkStream s in m_clients)
 					Send(s, order);
 			m_out.WriteLine("sent xwmOrder {0} to {1}", order.MessageUid, moduleUid_);
+		}
+
+		/// <summary>
+		/// Sends results (the text of an ASTM or HL7 message, as blobType_ says) to the module with the
+		/// given uid, through every client; returns the message uid.
+		/// </summary>
+		public Guid SendResults(Guid moduleUid_, kvKey blobType_, string text_)
+		{
+			var results = new xwmResults
+			{
+				SendingEntityUidType = kvKey.DataServerUID,
+				SendingEntityUid = ServerUid,
+				RecipientEntityUidType = kvKey.DeviceUID,
+				RecipientEntityUid = moduleUid_,
+				BlobType = blobType_,
+				BinaryBlob = PacketEncoding.GetBytes(text_),
+			};
+			lock (m_clients)
+				foreach (NetworkStream s in m_clients)
+					Send(s, results);
+			m_out.WriteLine("sent xwmResults {0} to {1}", results.MessageUid, moduleUid_);
+			return results.MessageUid;
 		}
 
 		private void AcceptProc()
@@ -125,17 +147,27 @@ namespace prineTia.Stubs
 						m_out.WriteLine("  device {0} {1} {2}", d.DeviceName, d.DeviceType, d.DeviceUid);
 					break;
 				case xwmResults results:
-					m_out.WriteLine("  results of module {0}:", xwm_.SourceDeviceUid);
-					string text = results.BlobType == kvKey.Text ? results.StringBlob : PacketEncoding.GetString(results.BinaryBlob ?? new byte[0]);
-					foreach (string line in text.Split('\r', '\n'))
-						if (line.Length > 0)
-							m_out.WriteLine("    {0}", line);
+					PrintBlob("results", xwm_.SourceDeviceUid, results.BlobType == kvKey.Text ? results.StringBlob : PacketEncoding.GetString(results.BinaryBlob ?? new byte[0]));
+					break;
+				case xwmOrder order:
+					PrintBlob("order", xwm_.SourceDeviceUid, order.BlobType == kvKey.Text ? order.StringBlob : PacketEncoding.GetString(order.BinaryBlob ?? new byte[0]));
+					break;
+				case xwmADT adt:
+					PrintBlob("ADT", xwm_.SourceDeviceUid, adt.BlobType == kvKey.Text ? adt.StringBlob : PacketEncoding.GetString(adt.BinaryBlob ?? new byte[0]));
 					break;
 				case xwmStatusReport report:
 					m_out.WriteLine("  status of {0}: {1} {2} {3}", report.RefMessageUid, report.StatusCode, report.ErrorCode, report.StatusMessage);
 					break;
 			}
 			Received?.Invoke(xwm_);
+		}
+
+		private void PrintBlob(string what_, Guid sourceUid_, string text_)
+		{
+			m_out.WriteLine("  {0} of module {1}:", what_, sourceUid_);
+			foreach (string line in text_.Split('\r', '\n'))
+				if (line.Length > 0)
+					m_out.WriteLine("    {0}", line);
 		}
 
 		private static void Send(NetworkStream stream_, xWireMessageBase xwm_)
@@ -147,7 +179,8 @@ namespace prineTia.Stubs
 
 		/// <summary>
 		/// RemoteDataServer.exe --port=N [--refuse-login]; then on standard input
-		/// "order &lt;module uid&gt; &lt;file with the ASTM text&gt;" sends an order, "quit" stops.
+		/// "order &lt;module uid&gt; &lt;file with the ASTM text&gt;" sends an order,
+		/// "results &lt;module uid&gt; ASTM|HL7 &lt;file&gt;" results, "quit" stops.
 		/// </summary>
 		static int Main(string[] args_)
 		{
@@ -168,8 +201,13 @@ namespace prineTia.Stubs
 				string[] words = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
 				if (words.Length == 3 && words[0] == "order")
 					server.SendOrder(Guid.Parse(words[1]), File.ReadAllText(words[2]).Replace("\r\n", "\r").Replace('\n', '\r'));
+				else if (words.Length == 3 && words[0] == "results" && words[2].Contains(" "))
+				{
+					string[] rest = words[2].Split(new[] { ' ' }, 2);
+					server.SendResults(Guid.Parse(words[1]), (kvKey)Enum.Parse(typeof(kvKey), rest[0]), File.ReadAllText(rest[1]).Replace("\r\n", "\r").Replace('\n', '\r'));
+				}
 				else if (words.Length > 0)
-					Console.WriteLine("usage: order <module uid> <ASTM file> | quit");
+					Console.WriteLine("usage: order <module uid> <ASTM file> | results <module uid> ASTM|HL7 <file> | quit");
 			}
 			server.Stop();
 			return 0;

@@ -42,5 +42,29 @@ namespace prineTia.Framework
         kv_SERVER      = Passthrough,
         // 021 LabPakResultsIn
         LabPakResultsIn = HostResults,
+        // 008 JalroLio
+        CLIENT = HostResults,
+        // 017 BelbeTia
+        Medical = HostOrders,
+        // 020 BrameVia
+        Lis = HostResults,
+        // 025 GEResults
+        IAI = HostResults,
+        // 027 DocAssistOrders
+        quaritoExtLis = HostOrders,
+        // 028 ElreRio
+        TRANSLATOR = Translator,
+        // 033 GEOrders
+        vMergeOrders = HostOrders,
+        // 039 MyChartResults
+        TradingPartner = HostResults,
+        // 042 GreenwayResultsOut
+        Application = HostResults,
+        // 054 DocAssistResults
+        WorkList = HostResults,
+        // 078 BrivoRix
+        HL7_TRANSLATOR = Translator,
+        // 079 MyChartOrders
+        UNIT = HostOrders,
     }
 }

@@ -18,6 +18,7 @@ namespace prineTia.Framework {
         public xHL7PatientInfo f06_MothersMaiden;
         public DateTimeOffset f07_DOB = new DateTimeOffset();
         public string f08_sex = string.Empty;
+        public string f10_Race = string.Empty;
         public string f18_AccountNo = string.Empty;
         public string f19_SSN = string.Empty;
 
@@ -48,7 +49,7 @@ namespace prineTia.Framework {
                 f07_DOB.Serialize(Storage.DateTimeFormat),
                 f08_sex,
                 string.Empty,
-                string.Empty,
+                f10_Race,
                 string.Empty,
                 string.Empty,
                 string.Empty,
@@ -99,7 +100,9 @@ namespace prineTia.Framework {
                 f06_MothersMaiden.Deserialize(pb_.NextHL7Field(Storage));
                 DateTimeOffsetExtensions.ParseInternal(pb_.NextHL7Field(Storage).Contents, out f07_DOB);
                 f08_sex = pb_.NextHL7Field(Storage).Contents;
-                for (int nr = 9; nr <= 17; nr++)
+                f_ = pb_.NextHL7Field(Storage);
+                f10_Race = pb_.NextHL7Field(Storage).Contents;
+                for (int nr = 11; nr <= 17; nr++)
                     f_ = pb_.NextHL7Field(Storage);
                 f18_AccountNo = pb_.NextHL7Field(Storage).Contents;
                 f19_SSN = pb_.NextHL7Field(Storage).Contents;
