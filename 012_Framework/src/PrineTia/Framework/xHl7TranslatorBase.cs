@@ -217,13 +217,13 @@ namespace prineTia.Framework
                 return;
             }
 
+            Audit(storage_, kvStatusCode.Complete);
             SendAck(ack, eAcknowledgementCode.ApplicationAccept, string.Empty);
             xwm.SendingEntityUidType = kvKey.EngineUID;
             xwm.SendingEntityUid = ConfigDb.Instance.EngineUid;
             xwm.RecipientEntityUidType = kvKey.DataServerUID;
             xwm.SourceDeviceUid = ModuleUid;
             PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, xwm));
-            Audit(storage_, kvStatusCode.Complete);
         }
 
         public void OnHL7MessageSent(xHL7Storage storage_) { }
