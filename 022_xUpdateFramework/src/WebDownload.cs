@@ -2,12 +2,14 @@ using System;
 using System.IO;
 using System.Net;
 using System.ComponentModel;
+using System.Configuration;
 
 namespace xUpdate.Framework
 {
     public static class WebDownload {
         static xUpdateControl controlName { get; set; }
-        public static string oUrl = "http://www.updates-host.example/downloads/";
+        // The update server: setting UpdateServerUrl in the program's .exe.config, else the default.
+        public static string oUrl = ConfigurationManager.AppSettings["UpdateServerUrl"] ?? "http://www.updates-host.example/downloads/";
         public static string downloadError { get; set; }
         public static DownloadState downloadState { get; set; }
 

@@ -42,6 +42,15 @@ namespace xUpdate.Framework
     }
 
     /// <summary>
+    /// The server folder, under a product's folder, that holds its latest updater (xUpdate.zip):
+    /// Release, or Beta when the launcher asks for the beta; the same for every product.
+    /// </summary>
+    public static String GetVersionPath(bool beta_, String product_)
+    {
+      return beta_ ? "Beta" : "Release";
+    }
+
+    /// <summary>
     /// Returns false when the user declines to close a running program or a service will not stop;
     /// other failures are rethrown as a plain Exception carrying only the message.
     /// </summary>

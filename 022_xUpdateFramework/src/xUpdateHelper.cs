@@ -99,7 +99,7 @@ namespace xUpdate.Framework
             }
             catch (Exception exp)
             {
-                if (useUserControl) controlName.rtbAdd("File Copy Exception: " + exp.Message,isError_ : true);
+                if (useUserControl) controlName.rtbAdd("File Copy Exception: " + exp.Message,error_: true);
                 else throw new Exception("File Copy Exception: " + exp.Message);
                 return;
             }
@@ -122,7 +122,7 @@ namespace xUpdate.Framework
                     }
                     catch (Exception exp)
                     {
-                        controlName.rtbAdd("Deleting Scripts Exception: " + exp.Message, isError_: true);
+                        controlName.rtbAdd("Deleting Scripts Exception: " + exp.Message, error_: true);
                     }
                 }
             }
@@ -681,7 +681,7 @@ namespace xUpdate.Framework
             }
             catch (Exception exp)
             {
-                controlName.rtbAdd("**Error backing up "+sourceDB + Environment.NewLine+ exp.Message,isError_: true);
+                controlName.rtbAdd("**Error backing up "+sourceDB + Environment.NewLine+ exp.Message,error_: true);
                 return false;
             }
 

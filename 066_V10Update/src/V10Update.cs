@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime;
 using System.Windows.Forms;
+using System.Configuration;
 
 using System.Security.Cryptography;
 using FileDownloader;
@@ -14,6 +15,7 @@ using FileExtractor;
 using AsyncTypes;
 using Extensions;
 using prineTia.Framework;
+using xUpdateDownload = xUpdate.Framework.xUpdateDownload;
 
 namespace V10.Update
 {
@@ -264,7 +266,8 @@ namespace V10.Update
 
                     xUpdateDownload dlItem = m_DlQue.Dequeue();
 
-                    string txtUri = "https://www.updates.example/downloads/" + dlItem.ftpPath;
+                    // The update server: setting UpdateServerUrl in V10.Update.exe.config, else the default.
+                    string txtUri = (ConfigurationManager.AppSettings["UpdateServerUrl"] ?? "https://www.updates.example/downloads/") + dlItem.ftpPath;
                     Uri urlCheck;
                     if (!Uri.TryCreate(txtUri, UriKind.Absolute, out urlCheck) || urlCheck.Scheme != Uri.UriSchemeHttps)
                     {
