@@ -55,7 +55,7 @@ namespace MigrateWsTo20
             // ntb_DbPort
             // 
             this.ntb_DbPort.Location = new System.Drawing.Point(476, 64);
-            this.ntb_DbPort.Maximum = 0;
+            this.ntb_DbPort.Maximum = 65535;
             this.ntb_DbPort.Name = "ntb_DbPort";
             this.ntb_DbPort.Size = new System.Drawing.Size(100, 20);
             this.ntb_DbPort.TabIndex = 101;

@@ -91,8 +91,8 @@ namespace MigrateWsTo20
         //Xml Port Number Stuff
         string m_QsPortNumber = "10010";
         /// <summary>
-        /// These two fields, not the text boxes, are what CreateXml writes into the client settings
-        /// file: the local machine name and this port string.
+        /// These two fields are what CreateXml writes into the client settings file: the URL and port
+        /// that verifIP_PortAsync reached when Confirm was clicked.
         /// </summary>
         string m_QsUrl = Environment.MachineName;
         /// <summary>
@@ -118,6 +118,7 @@ namespace MigrateWsTo20
             m_LogP.rtb_Progress = rtb_Progress;
             m_LogP.Pb = Pb_Download;
             //Log File Name and Dir
+            m_ProgramDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TorsaLor");
             m_LogP.m_LogFilePath = Path.Combine(m_ProgramDataPath, "MigrateLog");
             m_LogP.createLogFile("Migrate");
             m_LogP.rtbAdd("Working Dir: " + Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),false);
@@ -149,7 +150,6 @@ namespace MigrateWsTo20
             // The data paths below hang off the common application data folder, while the program
             // paths use a fixed C: Program Files folder. m_Redistributables, set above, is the
             // source root for every new file that btn_Next_Click copies in.
-            m_ProgramDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TorsaLor");
             m_xQueryServerXmlPath = Path.Combine(m_ProgramDataPath, "xQueryServer");
             m_xQueryClientXmlPath = Path.Combine(m_ProgramDataPath, "xQueryClient");
             m_xDataServerXmlPath = Path.Combine(m_ProgramDataPath, "xDataServer");
@@ -377,9 +377,10 @@ namespace MigrateWsTo20
                 {
                     if (d.IsReady == true)
                     {
-                        // Only the drive named C:\ is read. If it is absent or not ready,
-                        // AvailableFreeSpace stays 0 and the method returns false.
-                        if (d.Name == @"C:\")
+                        // Only the drive of the backup folders is read (C:\ on Windows, / under
+                        // Mono). If it is not ready, AvailableFreeSpace stays 0 and the method
+                        // returns false.
+                        if (d.Name == Path.GetPathRoot(m_ProgramDataBackup))
                         {
                             AvailableFreeSpace = d.AvailableFreeSpace;
                             var TotalSize = d.TotalSize;
@@ -483,6 +484,9 @@ namespace MigrateWsTo20
                 {
                     await client.ConnectAsync(IP, port);
                     portIsOpen = client.Connected;
+                    // The client settings file gets the address that answered.
+                    m_QsUrl = IP;
+                    m_QsPortNumber = port.ToString();
                     client.Close();
                 }
                 catch (ArgumentNullException)
