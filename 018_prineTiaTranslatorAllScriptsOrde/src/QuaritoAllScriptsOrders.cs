@@ -139,7 +139,7 @@ namespace prineTia.Translator.AllScriptsOrders
         {
         }
 
-        public void OnMessageComplete(bool pass_, string statusmsg_ = "Successfully sent")
+        public void OnMessageComplete(bool pass_, string statusmsg_ = "Successfully sent", bool fClear = true)
         {
         }
 

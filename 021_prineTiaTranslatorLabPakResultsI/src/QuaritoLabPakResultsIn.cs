@@ -268,7 +268,7 @@ namespace prineTia.Translator.LabPakResultsIn
               RecipientEntityUid = Guid.Empty,
               SourceDeviceUid = ModuleUid,
               BlobType = kvKey.HL7,
-              StringBlob = String.Join("\n", lines)
+              BinaryBlob = PacketEncoding.GetBytes(String.Join("\r", lines))
 
 
             };

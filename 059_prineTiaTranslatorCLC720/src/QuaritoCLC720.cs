@@ -221,14 +221,14 @@ namespace prineTia.Translator.CLC720
 
                     PacketBuffer ORMbuf = new PacketBuffer();
                     msh_fields = getSegmentFields("MSH");
-                    ORMbuf.Write(11);
+                    ORMbuf.Write((byte)11);
                     msh_fields[mshType] = "ACK^R01";
                     ORMbuf.WriteString(String.Join("|",msh_fields));
-                    ORMbuf.Write(13);
+                    ORMbuf.Write((byte)13);
                     ORMbuf.WriteString("MSA|AA|" + msh_fields[mshControlId] + "|Message accepted|||0|");
-                    ORMbuf.Write(13);
-                    ORMbuf.Write(28);
-                    ORMbuf.Write(13);
+                    ORMbuf.Write((byte)13);
+                    ORMbuf.Write((byte)28);
+                    ORMbuf.Write((byte)13);
 
                     int ackDelay = 500;       // default 500 milliseconds
                     if (m_params.ContainsKey("ack_delay"))
@@ -283,20 +283,20 @@ namespace prineTia.Translator.CLC720
                         m_log.Debug("Found an Order for MindRay Query");
                         PacketBuffer QRYbuf = new PacketBuffer();
                         msh_fields = getSegmentFields("MSH");
-                        QRYbuf.Write(11);
+                        QRYbuf.Write((byte)11);
                         string msh_str = "MSH|^~\\&|||TorsaLor|xLab|20070723170707||QCK^Q02|1|P|2.3.1||||||ASCII|||";
                         string[] msh = msh_str.Split('|');
                         msh[6] = (DateTime.Now).ToString("yyyyMMddHHmmss");
                         QRYbuf.WriteString(String.Join("|", msh));
-                        QRYbuf.Write(13);
+                        QRYbuf.Write((byte)13);
                         QRYbuf.WriteString("MSA|AA|" + msh_fields[mshControlId] + "|Message accepted|||0|");
-                        QRYbuf.Write(13);
+                        QRYbuf.Write((byte)13);
                         QRYbuf.WriteString("ERR|0|");
-                        QRYbuf.Write(13);
+                        QRYbuf.Write((byte)13);
                         QRYbuf.WriteString("QAK|SR|OK|");
-                        QRYbuf.Write(13);
-                        QRYbuf.Write(28);
-                        QRYbuf.Write(13);
+                        QRYbuf.Write((byte)13);
+                        QRYbuf.Write((byte)28);
+                        QRYbuf.Write((byte)13);
 
                         int AckDelay = 500;       // default 500 milliseconds
                         if (m_params.ContainsKey("ack_delay"))
@@ -320,18 +320,18 @@ namespace prineTia.Translator.CLC720
                         m_log.Debug("No order for requested Sample Id");
                         PacketBuffer QRYbuf = new PacketBuffer();
                         msh_fields = getSegmentFields("MSH");
-                        QRYbuf.Write(11);
+                        QRYbuf.Write((byte)11);
                         msh_fields[mshType] = "QCK^Q02";
                         QRYbuf.WriteString(String.Join("|", msh_fields));
-                        QRYbuf.Write(13);
+                        QRYbuf.Write((byte)13);
                         QRYbuf.WriteString("MSA|AA|" + msh_fields[mshControlId] + "|Message accepted|||0|");
-                        QRYbuf.Write(13);
+                        QRYbuf.Write((byte)13);
                         QRYbuf.WriteString("ERR|0|");
-                        QRYbuf.Write(13);
+                        QRYbuf.Write((byte)13);
                         QRYbuf.WriteString("QAK|SR|NF|");
-                        QRYbuf.Write(13);
-                        QRYbuf.Write(28);
-                        QRYbuf.Write(13);
+                        QRYbuf.Write((byte)13);
+                        QRYbuf.Write((byte)28);
+                        QRYbuf.Write((byte)13);
 
                         int AckDelay = 500;       // default 500 milliseconds
                         if (m_params.ContainsKey("ack_delay"))
@@ -694,24 +694,24 @@ namespace prineTia.Translator.CLC720
             string[] MSHInfo = getSegmentFields("MSH");
                             
             PacketBuffer pb = new PacketBuffer();
-            pb.Write(11);
+            pb.Write((byte)11);
 
             pb.WriteString(@"MSH|^~\&|||TorsaLor|xLab|");
             string strCurTime = DateTime.Now.ToString("yyyyMMddHHmmss");
             pb.WriteString(strCurTime);
             pb.WriteString(@"||DSR^Q03|1|P|2.3.1||||||ASCII|||");
-            pb.Write(13);
+            pb.Write((byte)13);
             pb.WriteString("MSA|AA|" + MSHInfo[mshControlId] + "|Message accepted|||0|");
-            pb.Write(13);
+            pb.Write((byte)13);
             pb.WriteString("ERR|0|");
-            pb.Write(13);
+            pb.Write((byte)13);
             pb.WriteString("QAK|SR|OK|");
-            pb.Write(13);
+            pb.Write((byte)13);
 
             string[] QRDInfo = getSegmentFields("QRD");
             string result = String.Join("|", QRDInfo);
             pb.WriteString(result);
-            pb.Write(13);
+            pb.Write((byte)13);
 
             string qrfString = "QRF|xLab|20070723170749|20070723170749|||RCT|COR|ALL||";
             string[] qrf = qrfString.Split('|');
@@ -719,7 +719,7 @@ namespace prineTia.Translator.CLC720
             qrf[3] = DateTime.Now.ToString("yyyyMMddHHmmss");
             qrfString = String.Join("|", qrf);
             pb.WriteString(qrfString);
-            pb.Write(13);
+            pb.Write((byte)13);
 
             for (int i = 1; i < 29; i++)
             {
@@ -730,48 +730,48 @@ namespace prineTia.Translator.CLC720
                     case 1:
                     case 2:
                         pb.WriteString("|||");
-                        pb.Write(13);
+                        pb.Write((byte)13);
                         continue;
 
                     case 3:
                         string DSP3 = header.Storage.Header.Patients[0].f06_Patient.c02_FirstName + " " + header.Storage.Header.Patients[0].f06_Patient.c01_LastName;
                         pb.WriteString(DSP3 + "|||");
-                        pb.Write(13);
+                        pb.Write((byte)13);
                         continue;
 
                     case 4:
                         string DSP4 = header.Storage.Header.Patients[0].f08_DOB.ToString("yyyyMMddHHmmss");
                         pb.WriteString(DSP4 + "|||");
-                        pb.Write(13);
+                        pb.Write((byte)13);
                         continue;
 
                     case 5:
                         string DSP5 = header.Storage.Header.Patients[0].f09_Sex;
                         pb.WriteString(DSP5 + "|||");
-                        pb.Write(13);
+                        pb.Write((byte)13);
                         continue;
                     
                     case 21:
                         string DSP21 = header.Storage.Header.Patients[0].Orders[0].f03_SpecimenIds[0];
                         pb.WriteString(DSP21 + "|||");
-                        pb.Write(13);
+                        pb.Write((byte)13);
                         continue;
 
                     case 22:
                         string DSP22 = header.Storage.Header.Patients[0].Orders[0].f03_SpecimenIds[0];
                         pb.WriteString(DSP22 + "|||");
-                        pb.Write(13);
+                        pb.Write((byte)13);
                         continue;
 
                     case 23:
                         string DSP23 = DateTime.Now.ToString("yyyyMMddHHmmss");
                         pb.WriteString(DSP23 + "|||");
-                        pb.Write(13);
+                        pb.Write((byte)13);
                         continue;
 
                     case 24:
                         pb.WriteString( "N|||");
-                        pb.Write(13);
+                        pb.Write((byte)13);
                         continue;
 
                     case 26:
@@ -787,19 +787,19 @@ namespace prineTia.Translator.CLC720
                                 pb.WriteString("|||");
                                 break;
                         }
-                        pb.Write(13);
+                        pb.Write((byte)13);
                         continue;
 
                     case 27:
                     case 28:
                         pb.WriteString("LAB|||");
-                        pb.Write(13);
+                        pb.Write((byte)13);
                         continue;
 
                     case 25:
                     default:
                         pb.WriteString("|||");
-                        pb.Write(13);
+                        pb.Write((byte)13);
                         continue;
                 }
             }
@@ -810,14 +810,14 @@ namespace prineTia.Translator.CLC720
                 pb.WriteString("DSP|" + cnt.ToString()+"||");
                 cnt++;
                 pb.WriteString(thisTest.c04_TestCode + "^^^|||");
-                pb.Write(13);
+                pb.Write((byte)13);
             }
 
             pb.WriteString("DSC||");
-            pb.Write(13);
+            pb.Write((byte)13);
 
-            pb.Write(28);
-            pb.Write(13);
+            pb.Write((byte)28);
+            pb.Write((byte)13);
 
             int AckDelay = 500;       // default 500 milliseconds
             if (m_params.ContainsKey("ack_delay"))

@@ -219,7 +219,7 @@ namespace prineTia.Translator.AbacusHL7
                     msa.f02_MessageControlId = received.Header.f10_MessageControlId;
 
                     PacketBuffer ackPb = new PacketBuffer();
-                    ackStorage.Serialize(ackPb);
+                    ackStorage.SerializeToWireFormat(ackPb);
                     WriteDataToConnector(m_ResourceUid, ackPb);
                     m_ResultQueue.Add(qe);
 

@@ -38,6 +38,8 @@ namespace prineTia.Translator.LiteDM
         {
             m_HL7Impl.Initialize(this, this, "yyyyMMddHHmmss");
             m_router.Initialise(this, m_module);
+            // The connector reports each packet it has written; that ends the message in progress.
+            OnPacketSent += (packetUid_) => OnHL7MessageSent(null);
 
 
             m_RoutedMsgBuffer.ReadFromDisk();

@@ -277,6 +277,8 @@ namespace prineTia.Translator.PracticeFusionOrders
             {
                 m_DataState = eDataState.None;
             }
+            // Poll again: a host that is away now may be back by then.
+            startTimer();
         }
         #endregion
 

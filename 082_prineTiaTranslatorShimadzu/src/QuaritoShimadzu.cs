@@ -383,7 +383,7 @@ namespace prineTia.Translator.Shimadzu
                         RecordDelimiter = (char)eAstmControlChar.VT
                     };
                     store.DateTimeFormat = "yyyyMMddHHmm";
-                    store.Deserialize(entry.Storage, compress_: true);
+                    store.Deserialize(entry.Storage, fReadChildren_: true);
 
                     var pbl = HL7toAstmResults(store);
                     foreach(var pb in pbl)
@@ -441,7 +441,7 @@ namespace prineTia.Translator.Shimadzu
                 var wm = xm_.xwmMessage as xwmOrder;
                 var pb = new PacketBuffer(wm.BinaryBlob, false);
                 var astm = new xAstmStorage();
-                if (astm.Deserialize(pb, compress_: true) == false)
+                if (astm.Deserialize(pb, fReadChildren_: true) == false)
                 {
                     m_log.Error("Unable to deserilize ASTM from " + wm.GetType() + ", " + wm.MessageUid);
                     return;

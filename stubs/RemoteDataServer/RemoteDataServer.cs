@@ -2,8 +2,8 @@
  * Stand-in for the remote data server the DataServer translator (074) logs in to. It listens on a
  * loopback port, answers xwmLogin with xwmStatus (Success and its own uid, or Failure when it is
  * set to refuse logins), takes device lists, heartbeats and everything else, prints what it
- * receives (for results: the source module and the ASTM text of the blob), and sends an xwmOrder
- * to a module when asked.
+ * receives (for results and orders: the source module and the text of the blob), and sends an
+ * xwmOrder or xwmResults to a module when asked.
  */
 using System;
 using System.Collections.Generic;
@@ -60,6 +60,26 @@ namespace prineTia.Stubs
 				foreach (NetworkStream s in m_clients)
 					Send(s, order);
 			m_out.WriteLine("sent xwmOrder {0} to {1}", order.MessageUid, moduleUid_);
+		}
+
+		/// <summary>
+		/// Sends results (an ASTM text) to the module with the given uid, through every client.
+		/// </summary>
+		public void SendResults(Guid moduleUid_, string astm_)
+		{
+			var results = new xwmResults
+			{
+				SendingEntityUidType = kvKey.DataServerUID,
+				SendingEntityUid = ServerUid,
+				RecipientEntityUidType = kvKey.DeviceUID,
+				RecipientEntityUid = moduleUid_,
+				BlobType = kvKey.ASTM,
+				BinaryBlob = PacketEncoding.GetBytes(astm_),
+			};
+			lock (m_clients)
+				foreach (NetworkStream s in m_clients)
+					Send(s, results);
+			m_out.WriteLine("sent xwmResults {0} to {1}", results.MessageUid, moduleUid_);
 		}
 
 		private void AcceptProc()
@@ -131,6 +151,12 @@ namespace prineTia.Stubs
 						if (line.Length > 0)
 							m_out.WriteLine("    {0}", line);
 					break;
+				case xwmOrder order:
+					m_out.WriteLine("  order of module {0}:", xwm_.SourceDeviceUid);
+					foreach (string line in PacketEncoding.GetString(order.BinaryBlob ?? new byte[0]).Split('\r', '\n'))
+						if (line.Length > 0)
+							m_out.WriteLine("    {0}", line);
+					break;
 				case xwmStatusReport report:
 					m_out.WriteLine("  status of {0}: {1} {2} {3}", report.RefMessageUid, report.StatusCode, report.ErrorCode, report.StatusMessage);
 					break;
@@ -147,7 +173,8 @@ namespace prineTia.Stubs
 
 		/// <summary>
 		/// RemoteDataServer.exe --port=N [--refuse-login]; then on standard input
-		/// "order &lt;module uid&gt; &lt;file with the ASTM text&gt;" sends an order, "quit" stops.
+		/// "order &lt;module uid&gt; &lt;file with the ASTM text&gt;" sends an order, "results ..." the
+		/// same as results, "quit" stops.
 		/// </summary>
 		static int Main(string[] args_)
 		{
@@ -168,8 +195,10 @@ namespace prineTia.Stubs
 				string[] words = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
 				if (words.Length == 3 && words[0] == "order")
 					server.SendOrder(Guid.Parse(words[1]), File.ReadAllText(words[2]).Replace("\r\n", "\r").Replace('\n', '\r'));
+				else if (words.Length == 3 && words[0] == "results")
+					server.SendResults(Guid.Parse(words[1]), File.ReadAllText(words[2]).Replace("\r\n", "\r").Replace('\n', '\r'));
 				else if (words.Length > 0)
-					Console.WriteLine("usage: order <module uid> <ASTM file> | quit");
+					Console.WriteLine("usage: order|results <module uid> <ASTM file> | quit");
 			}
 			server.Stop();
 			return 0;

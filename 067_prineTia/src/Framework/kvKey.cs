@@ -89,5 +89,32 @@ namespace prineTia.Framework
         HL7StringStorage = Hl7StringStorage,
         Engine = EngineUID,
         TDServer = DataServerUID,
+        // 005 BS200
+        Task = DataServerUID,
+        ResultsMessage_xASTM = ASTM,
+        // 018 AllScriptsOrders
+        kvKeyEngineUid = EngineUID,
+        kvKeyPharmacyUid = DataServerUID,
+        kvKeyBlobHL7Packet = HL7,
+        // 059 CLC720
+        kvKeyAppUid = EngineUID,
+        kvKeyBroadcastChannel = DataServerUID,
+        kvKeyBlobStructASTM = ASTM,
+        // 070 AbacusHL7
+        kvEngine = EngineUID,
+        kvData = DataServerUID,
+        kvDiskBlob = ASTM,
+        // 077 LiteDM
+        module = EngineUID,
+        root = DataServerUID,
+        @byte = ASTM,
+        // 081 PracticeFusionOrders
+        SEND_TO_MODULE_UID = EngineUID,
+        SEND_TO_ALL_PARENTS = DataServerUID,
+        BLOB_HL7 = HL7,
+        // 082 Shimadzu
+        K_MODULE = EngineUID,
+        K_QUARITO = DataServerUID,
+        D_BLOB_TYPE_ASTM_STORAGE_RESULTS_V1_0_0 = ASTM,
     }
 }

@@ -74,6 +74,14 @@ namespace prineTia.Framework
         }
 
         /// <summary>
+        /// A packet buffer over a copy of the given bytes.
+        /// </summary>
+        public PacketBuffer(byte[] data_)
+            : this(data_, true)
+        {
+        }
+
+        /// <summary>
         /// A public constructor which creates a new packet buffer from you passing in a byte array
         /// of data. You can specify the start index and the length of the bytes to use.
         /// </summary>

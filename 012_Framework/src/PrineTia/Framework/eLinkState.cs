@@ -41,5 +41,40 @@ namespace prineTia.Framework
         WaitingForResourceOpen = Connecting,
         Open = Established,
         ClosingConnection = ShuttingDown,
+        // 005 BS200
+        CommLinkWantConnect = Connecting,
+        CommLinkConnected = Established,
+        CommLinkDisconnected = Disconnected,
+        CommLinkWantDisconnect = ShuttingDown,
+        // 018 AllScriptsOrders
+        Destroying = ShuttingDown,
+        // 057 PracticeFusionResults
+        eLinkStateOpening = Connecting,
+        eLinkStateOpen = Established,
+        eLinkStateClosing = ShuttingDown,
+        eLinkStateClosed = Disconnected,
+        eLinkTransportError = Error,
+        // 059 CLC720
+        kvLsWaitForOpenResource = Connecting,
+        kvLsOpen = Established,
+        kvLsClosing = ShuttingDown,
+        kvLsSeekingResource = Disconnected,
+        // 070 AbacusHL7
+        Closing = ShuttingDown,
+        NotConnected = Disconnected,
+        // 077 LiteDM
+        CONNECTING = Connecting,
+        LINKED = Established,
+        DISCONNECTING = ShuttingDown,
+        DISCONNECTED = Disconnected,
+        // 081 PracticeFusionOrders
+        LS_OPEN = Established,
+        LS_OFFLINE = Disconnected,
+        LS_BLOCKED = Error,
+        // 082 Shimadzu
+        Opening = Connecting,
+        Listening = Established,
+        CLOSING = ShuttingDown,
+        Uninitialized = Disconnected,
     }
 }

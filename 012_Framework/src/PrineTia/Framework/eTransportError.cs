@@ -37,5 +37,21 @@ namespace prineTia.Framework
         // 031 LabPakOrdersOut
         ResourceNotAvailable = IoError,
         ResourceClosedUnexpectedly = ClosedByHost,
+        // 005 BS200
+        LocalClosed = 120,
+        RemoteClosed = ClosedByHost,
+        // 018 AllScriptsOrders
+        Disconnected = ClosedByHost,
+        ConnectionRefused = 121,
+        // 059 CLC720
+        kvTeClosed = ClosedByHost,
+        // 070 AbacusHL7
+        LostConnection = ClosedByHost,
+        // 077 LiteDM
+        CLOSED = ClosedByHost,
+        FAIL = IoError,
+        TIMEOUT = Timeout,
+        // 082 Shimadzu
+        ResourceClosed = ClosedByHost,
     }
 }

@@ -42,5 +42,21 @@ namespace prineTia.Framework
         kv_SERVER      = Passthrough,
         // 021 LabPakResultsIn
         LabPakResultsIn = HostResults,
+        // 005 BS200
+        Analyzer = Instrument,
+        // 018 AllScriptsOrders
+        kvDeviceTypeHIS = HostOrders,
+        // 057 PracticeFusionResults
+        eHS = HostResults,
+        // 059 CLC720
+        DeviceIA = Instrument,
+        // 070 AbacusHL7
+        dtTranslator = Translator,
+        // 077 LiteDM
+        translator = Translator,
+        // 081 PracticeFusionOrders
+        DEVICE_UI = HostOrders,
+        // 082 Shimadzu
+        INPUT_OUTPUT = Instrument,
     }
 }

@@ -23,5 +23,10 @@ namespace prineTia.Framework
         WebLicenseExpired = 12,
         WebNoSuchClient = 13,
         FileNotFound = 14,
+
+        // 057 PracticeFusionResults
+        eSuccess = None,
+        // 059 CLC720
+        kvEcNONE = None,
     }
 }

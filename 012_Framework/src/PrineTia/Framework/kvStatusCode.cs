@@ -23,5 +23,19 @@ namespace prineTia.Framework
         eSuccess = Success,
         // 056 ClientTunnel
         kv_SERVER_WANTTUNNEL = 12,
+        // 005 BS200
+        Done = Complete,
+        Fail = Failure,
+        // 057 PracticeFusionResults
+        e2Success = Success,
+        e3Failed = Failure,
+        // 059 CLC720
+        kvScSuccessful = Success,
+        // 077 LiteDM
+        complete = Complete,
+        fail = Failure,
+        // 082 Shimadzu
+        OK = Success,
+        E_COMMAND_REJECTED = Error,
     }
 }
