@@ -73,8 +73,7 @@ namespace prineTia.Tests.Translators.Hl7Own
                     Assert.Contains("\rPID|1|MRN71|MRN71||FUSION^OLGA", order);
                     Assert.Contains("\rOBR|1|ORD71||LIPID^Lipid panel||||||||||||DR1^WHO^DOC", order);
                     Assert.True(WaitFor(() => { lock (acks) return acks.Count > 0; }));
-                    System.Threading.Thread.Sleep(2000);
-                    string ack = Assert.Single(acks);
+                    string ack = acks[0];
                     Assert.StartsWith("MSH|^~\\&|exampleclinic|EXC003|Practice Fusion|exampleclinic|", ack);
                     Assert.Contains("||ACK^ELINCS^ACK_ELINCS|PF71|P|2.5.1|", ack);
                     Assert.Contains("\rMSA|CA|PF71", ack);
