@@ -48,7 +48,7 @@ namespace prineTia.Tests.Translators.Astm1
                 Thread.Sleep(1000);
                 run.Restart();
                 Assert.Equal("O|1|S1313||^^^DIF", run.Receive()[2]);
-                Assert.Equal(kvStatusCode.Complete, run.Status().StatusCode);
+                Assert.Equal(kvStatusCode.Success, run.Status().StatusCode);
             }
         }
     }

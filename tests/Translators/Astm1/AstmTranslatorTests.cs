@@ -74,7 +74,7 @@ namespace prineTia.Tests.Translators.Astm1
 
                 run.Order(Lis, "P|1|PID13|LAB13||Poe^Max||19700215|M|||||DR9^House", "O|1|S1313||^^^DIF\\^^^RET|S||20240105080000||||A||||BLD", "R|1|^^^WBC|1|x||N||F", "L|1|N");
                 Assert.Equal(new[] { "H|\\^&", "P|1||LAB13||Poe^Max||19700215|M", "O|1|S1313||^^^DIF|||20240105080000", "L|1|N" }, run.Receive());
-                Assert.Equal(kvStatusCode.Complete, run.Status().StatusCode);
+                Assert.Equal(kvStatusCode.Success, run.Status().StatusCode);
             }
         }
 

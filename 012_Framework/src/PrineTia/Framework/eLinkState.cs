@@ -100,5 +100,35 @@ namespace prineTia.Framework
         LS_OPEN = Established,
         LS_CLOSING = ShuttingDown,
         LS_UNKNOWN = Disconnected,
+        // 005 BS200
+        CommLinkWantConnect = Connecting,
+        CommLinkConnected = Established,
+        CommLinkDisconnected = Disconnected,
+        CommLinkWantDisconnect = ShuttingDown,
+        // 018 AllScriptsOrders
+        Destroying = ShuttingDown,
+        // 057 PracticeFusionResults
+        eLinkStateOpening = Connecting,
+        eLinkStateOpen = Established,
+        eLinkStateClosing = ShuttingDown,
+        eLinkStateClosed = Disconnected,
+        eLinkTransportError = Error,
+        // 059 CLC720
+        kvLsWaitForOpenResource = Connecting,
+        kvLsOpen = Established,
+        kvLsClosing = ShuttingDown,
+        kvLsSeekingResource = Disconnected,
+        // 070 AbacusHL7
+        NotConnected = Disconnected,
+        // 077 LiteDM
+        LINKED = Established,
+        DISCONNECTING = ShuttingDown,
+        // 081 PracticeFusionOrders
+        LS_OFFLINE = Disconnected,
+        LS_BLOCKED = Error,
+        // 082 Shimadzu
+        Listening = Established,
+        CLOSING = ShuttingDown,
+        Uninitialized = Disconnected,
     }
 }

@@ -81,5 +81,18 @@ namespace prineTia.Framework
         // 043 AsIsASTM
         TE_CONNECT_FAILED = Timeout,
         TE_GENERIC = IoError,
+        // 005 BS200
+        LocalClosed = 120,
+        RemoteClosed = ClosedByHost,
+        // 018 AllScriptsOrders
+        Disconnected = ClosedByHost,
+        ConnectionRefused = 121,
+        // 059 CLC720
+        kvTeClosed = ClosedByHost,
+        // 070 AbacusHL7
+        LostConnection = ClosedByHost,
+        // 077 LiteDM
+        FAIL = IoError,
+        // 082 Shimadzu
     }
 }

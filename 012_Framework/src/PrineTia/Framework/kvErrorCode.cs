@@ -32,5 +32,9 @@ namespace prineTia.Framework
         NoError = None,
         // 043 AsIsASTM
         ERRORNONE = None,
+        // 057 PracticeFusionResults
+        eSuccess = None,
+        // 059 CLC720
+        kvEcNONE = None,
     }
 }

@@ -37,8 +37,7 @@ namespace prineTia.Framework
         NEGATIVE_ACK = Error,
         // 010 BioRadD10
         NOT_SUPPORTED = Failure,
-        // 013 Pentra60
-        OK = Complete,
+        // 013 Pentra60 (and OK, below)
         E_FAIL = Error,
         // 015 DSX
         kStatus_OperationCompleted = Complete,
@@ -55,5 +54,19 @@ namespace prineTia.Framework
         ORDER_REJECTED = Failure,
         // 043 AsIsASTM
         SC_CANCELLED = 60,
+        // 005 BS200
+        Done = Complete,
+        Fail = Failure,
+        // 057 PracticeFusionResults
+        e2Success = Success,
+        e3Failed = Failure,
+        // 059 CLC720
+        kvScSuccessful = Success,
+        // 077 LiteDM
+        complete = Complete,
+        fail = Failure,
+        // 082 Shimadzu
+        OK = Success,
+        E_COMMAND_REJECTED = Error,
     }
 }
