@@ -248,7 +248,7 @@ namespace prineTia.Translator.Vitros250
                 var order = xm_.xwmMessage as xwmOrder;
                 var buffer = new PacketBuffer(order.BinaryBlob, false);
                 xAstmStorage storage = new xAstmStorage();
-                if (!storage.Deserialize(buffer, header: true))
+                if (!storage.Deserialize(buffer, true))
                 {
                     m_log.Error("Unable to deserilize ASTM from " + order.GetType()?.ToString() + ", " + order.MessageUid.ToString());
                     return;

@@ -126,7 +126,7 @@ namespace prineTia.Translator.AccessII {
           res.RecipientEntityUidType = eXlatorEntityType.Router;
           res.RecipientEntityUid = Guid.Empty;
           res.SourceDeviceUid = ModuleUid;
-          res.BlobType = kvKey.eXwmDataType.AstmTextPkt;
+          res.BlobType = kvKey.AstmTextPkt;
           res.BinaryBlob = storage_.Serialize(pb2).GetRangeCopy(0, pb2.Length);
           xwmResults resultsMsg = res;
 
@@ -220,7 +220,7 @@ namespace prineTia.Translator.AccessII {
     private void HandleMessage(xmRoutedWireMessage xm_) {
       xwmOrder order_ = xm_.xwmMessage as xwmOrder;
       if (order_ != null) {
-        if (order_.BlobType != kvKey.eXwmDataType.AstmTextPkt) {
+        if (order_.BlobType != kvKey.AstmTextPkt) {
           m_log.Error(string.Format("Bad BlobType {0}", order_.BlobType));
           return;
         }

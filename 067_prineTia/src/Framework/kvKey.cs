@@ -89,5 +89,46 @@ namespace prineTia.Framework
         HL7StringStorage = Hl7StringStorage,
         Engine = EngineUID,
         TDServer = DataServerUID,
+        // 044 Abaxis
+        KEY_GUID_MODULE = EngineUID,
+        KEY_GUID_USER = 80,
+        KEY_BLOB_TYPE_ASTM = ASTM,
+        // 045 Pentra400
+        KeyEngineUid = EngineUID,
+        KeyDeviceUid = DeviceUID,
+        KeyAll = ASTM,
+        // 047 Panther
+        mc_engine = EngineUID,
+        mc_NoneSpecified = None,
+        xm_astm_blob = ASTM,
+        // 048 Vitros250
+        xModule = EngineUID,
+        prineTia = EngineUID,
+        xAstm = ASTM,
+        // 052 Act2Diff
+        UidModule = DeviceUID,
+        UidEngine = EngineUID,
+        UidDevice = DeviceUID,
+        WireResults = ASTM,
+        // 053 Pictus
+        HOST_ID = EngineUID,
+        BROADCAST_ID = 81,
+        BT_ASTM = ASTM,
+        // 058 Liaison
+        Callback = 82,
+        AstmStorage = ASTM,
+        // 060 Liasys450
+        WireMessage = 83,
+        AstmDataServerBlob = ASTM,
+        // 071 AccessII (eXlatorEntityType.Router)
+        Router = 84,
+        AstmTextPkt = ASTM,
+        // 080 Pictus400
+        MODULE_UID = EngineUID,
+        ENGINE_UID = EngineUID,
+        // 084 SysmexXS
+        ENTITY_MODULE_UID = EngineUID,
+        ENTITY_SYSTEM = EngineUID,
+        ASTM_1381_OBJECT = ASTM,
     }
 }

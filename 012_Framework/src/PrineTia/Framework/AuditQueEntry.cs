@@ -19,6 +19,8 @@ namespace prineTia.Framework
             storageText = Text,
             storageMessage = HL7,
             storageAstm = Astm,
+            // 053 Pictus
+            ASTM = Astm,
         }
 
         // IDiskQueueEntry Interface Members.

@@ -43,6 +43,39 @@ namespace prineTia.Framework
 
         /* The Nomad is waiting for a REQUEST RESULT query from the instrument
          */
-        Interrupt
+        Interrupt,
+
+        // Every "link open/idle" name means Idle, every "link down" name None (the state before the
+        // resource is open, in which xAstm1381Impl takes no ENQ).
+        // 044 Abaxis
+        LINK_IDLE = Idle,
+        LINK_DISCONNECTED = None,
+        // 045 Pentra400
+        T1_IDLE = Idle,
+        NO_CONNECTION = None,
+        // 047 Panther
+        waitingselection = Idle,
+        disconnecting = None,
+        // 048 Vitros250, 080 Pictus400
+        CONNECTED = Idle,
+        DISCONNECTED = None,
+        // 052 Act2Diff
+        eIdle = Idle,
+        eDisconnected = None,
+        // 053 Pictus
+        ALS_AWAITING_INST = Idle,
+        ALS_RESET = None,
+        // 058 Liaison
+        Defucnct = None,
+        // 060 Liasys450
+        Receiving = Idle,
+        // 071 AccessII
+        IDLE = Idle,
+        RESET_CONNECTION = None,
+        // 080 Pictus400
+        NOT_CONNECTED = None,
+        // 084 SysmexXS
+        READY_IDLE = Idle,
+        LINK_DOWN = None,
     }
 }

@@ -42,5 +42,21 @@ namespace prineTia.Framework
         kv_SERVER      = Passthrough,
         // 021 LabPakResultsIn
         LabPakResultsIn = HostResults,
+        // 044 Abaxis
+        DEV_QUARITO    = Translator,
+        // 045 Pentra400
+        Analyzer       = Instrument,
+        // 047 Panther
+        translator     = Translator,
+        // 048 Vitros250
+        BloodChemAnalyzer = Instrument,
+        // 053 Pictus
+        DT_ANNALYTIC   = Instrument,
+        // 071 AccessII
+        INSTRUMENT     = Instrument,
+        // 080 Pictus400
+        ANALYZER       = Instrument,
+        // 084 SysmexXS
+        TRANSLATOR     = Translator,
     }
 }

@@ -23,5 +23,10 @@ namespace prineTia.Framework
         WebLicenseExpired = 12,
         WebNoSuchClient = 13,
         FileNotFound = 14,
+
+        // 058 Liaison
+        NoError      = None,
+        // 071 AccessII, 080 Pictus400
+        NONE         = None,
     }
 }
