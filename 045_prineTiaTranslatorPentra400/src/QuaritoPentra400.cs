@@ -101,7 +101,7 @@ namespace prineTia.Translator.Pentra400
                         {
                             // 0   1   2   3   4    5
                             //  : ^ 9 9 8 6 2 9 ^ 0:
-                            string[] toks = order.f03_SpecimenIds[0].Split(storage_.ComponentDelimiter);
+                            string[] toks = order.f03_SpecimenIds.ToArray();
                             if (toks.Length < 6)
                             {
                                 m_log.Error("Control Order O.2 does not contain Lot Number");
@@ -371,6 +371,7 @@ namespace prineTia.Translator.Pentra400
                                 order.f16_SpecimenDescriptor.c01_SpecimenType = "3";
                                 break;
                         }
+                        pat.Orders.Add(order);
                     }
                     astmMsg.Terminator.f03_TerminationCode = "N";
                     pb = new PacketBuffer();

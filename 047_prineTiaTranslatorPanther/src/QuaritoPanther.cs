@@ -173,6 +173,7 @@ namespace prineTia.Translator.Panther
                     pt.FormatDateTime_f08 = "yyyyMMdd";
                     foreach (xAstmOrder ord in pt.Orders)
                     {
+                        ord.f06_Priorities.Remove(String.Empty);     //  The blank component a blank O-6 reads as
                         ord.f06_Priorities.Add("R");
                     }
                 }
@@ -269,6 +270,11 @@ namespace prineTia.Translator.Panther
                 {
                     this.SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.mc_sndme_completed, "Download Complete");
                 }
+                else if (vmMsg.Value.GuidList != null)      //  The answer to a query: the orders it carries
+                {
+                    foreach (Guid uid in vmMsg.Value.GuidList.FindAll(g => g != Guid.Empty))
+                        this.SendStatusMessage(uid, kvStatusCode.mc_sndme_completed, "Download Complete");
+                }
                 vmMsg.Value = null;
             }
             
@@ -294,7 +300,7 @@ namespace prineTia.Translator.Panther
                 List<xAstmQueueEntry> tmpQueList = new List<xAstmQueueEntry>();
                 foreach (String sid in qry.f03_StartingRangeId.c01_Repeats)
                 {
-                    xAstmQueueEntry que = xAstmUtil.makeQueue(qry.f03_StartingRangeId.c02_SpecimenId, this.m_RoutedMsgBuffer);
+                    xAstmQueueEntry que = xAstmUtil.makeQueue(sid, this.m_RoutedMsgBuffer);
                     if(que == null)
                     {
                         xAstmStorage nxtStore = new xAstmStorage();
@@ -465,6 +471,7 @@ namespace prineTia.Translator.Panther
                                     break;
                             }
                             rslt.f07_ResultAbnormal[0] = tmpFlags;
+                            tmpFlags = String.Empty;
                         }
                         
                     }

@@ -173,8 +173,8 @@ namespace prineTia.Translator.Liasys450
                     vmResAllTerminator = vmResAllQu.Storage.Terminator.Clone(vmResAllQu.Storage);
                     vmResAllStg.Terminator = vmResAllTerminator;
 
-                    // start after the first one and copy
-                    for (int i = 1; i < vmResQuList.Count; i++)
+                    // copy the patients of every queued order
+                    for (int i = 0; i < vmResQuList.Count; i++)
                     {
 
                         // loop through all
@@ -482,8 +482,8 @@ namespace prineTia.Translator.Liasys450
                 newPatient.f03_PracticeId = ptRcd.f03_PracticeId;
                 newPatient.f04_LabId = ptRcd.f04_LabId;
                 newPatient.f06_Patient = ptRcd.f06_Patient.Clone(vmMessage.Storage);
-                ptRcd.f06_Patient.c03_Initial = "";
-                ptRcd.f06_Patient.c04_Suffix = "";
+                newPatient.f06_Patient.c03_Initial = "";
+                newPatient.f06_Patient.c04_Suffix = "";
                 
                 newPatient.f08_DOB = ptRcd.f08_DOB;
                 newPatient.f09_Sex = ptRcd.f09_Sex;

@@ -222,7 +222,9 @@ namespace prineTia.Translator.Pictus400
                                     }
                                 },
                                 f06_Priorities = order.f06_Priorities,
-                                f08_SpecimenCollectionTimestamp = order.f08_SpecimenCollectionTimestamp
+                                f08_SpecimenCollectionTimestamp = order.f08_SpecimenCollectionTimestamp,
+                                f12_ActionCode = order.f12_ActionCode,                  // as mapped above
+                                f16_SpecimenDescriptor = order.f16_SpecimenDescriptor
                             };
                             astmStorage.Header.Patients[0].Orders.Add(xastmOrder);
                            
@@ -598,6 +600,7 @@ namespace prineTia.Translator.Pictus400
                     f13_Version = "1394-97",
                     f14_Timestamp = DateTime.Now
                 };
+                storage.Terminator.f03_TerminationCode = next.Storage.Terminator.f03_TerminationCode;    // L|1|I when no order was found
                 //Len 30 max
                 foreach (xAstmPatient patient in next.Storage.Header.Patients)
                 {
