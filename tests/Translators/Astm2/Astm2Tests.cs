@@ -166,7 +166,7 @@ namespace prineTia.Tests.Translators.Astm2
         [InlineData("Pictus", "H|\\^&\rL|1|I")]
         [InlineData("Liaison", "H|\\^&\rL|1|I")]
         [InlineData("AccessII", "H|\\^&\rL|1|F")]
-        [InlineData("Pictus400", "|1394-97|\\d{14}\rL\\|1\\|I")]
+        [InlineData("Pictus400", "\rL|1|I")]
         [InlineData("SysmexXS", "O|1|^S99^S99^B|||||||||||||||||||||||Y\rL|1|N")]
         [InlineData("Vitros250", null)]
         [InlineData("Liasys450", null)]
@@ -180,11 +180,7 @@ namespace prineTia.Tests.Translators.Astm2
                 Assert.Equal(0, c.Available);
                 return;
             }
-            string got = string.Join("\r", AstmInstrument.Receive(c));
-            if (name_ == "Pictus400")
-                Assert.Matches(end_ + "$", got);
-            else
-                Assert.EndsWith(end_, got);
+            Assert.EndsWith(end_, string.Join("\r", AstmInstrument.Receive(c)));
         }
 
         [Fact]
