@@ -74,5 +74,34 @@ namespace prineTia.Framework
         // 043 AsIsASTM
         ALS_LINKING = Idle,
         ALS_DISCONNECTED = None,
+        // Every "link open/idle" name means Idle, every "link down" name None (the state before the
+        // resource is open, in which xAstm1381Impl takes no ENQ).
+        // 044 Abaxis
+        LINK_IDLE = Idle,
+        LINK_DISCONNECTED = None,
+        // 045 Pentra400
+        T1_IDLE = Idle,
+        NO_CONNECTION = None,
+        // 047 Panther
+        waitingselection = Idle,
+        disconnecting = None,
+        // 048 Vitros250, 080 Pictus400
+        // 052 Act2Diff
+        eIdle = Idle,
+        // 053 Pictus
+        ALS_AWAITING_INST = Idle,
+        ALS_RESET = None,
+        // 058 Liaison
+        Defucnct = None,
+        // 060 Liasys450
+        Receiving = Idle,
+        // 071 AccessII
+        IDLE = Idle,
+        RESET_CONNECTION = None,
+        // 080 Pictus400
+        NOT_CONNECTED = None,
+        // 084 SysmexXS
+        READY_IDLE = Idle,
+        LINK_DOWN = None,
     }
 }

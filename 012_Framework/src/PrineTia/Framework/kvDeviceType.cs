@@ -117,5 +117,17 @@ namespace prineTia.Framework
         DEVICE_UI = HostOrders,
         // 082 Shimadzu
         INPUT_OUTPUT = Instrument,
+        // 044 Abaxis
+        DEV_QUARITO    = Translator,
+        // 045 Pentra400
+        // 047 Panther
+        // 048 Vitros250
+        BloodChemAnalyzer = Instrument,
+        // 053 Pictus
+        DT_ANNALYTIC   = Instrument,
+        // 071 AccessII
+        INSTRUMENT     = Instrument,
+        // 080 Pictus400
+        // 084 SysmexXS
     }
 }

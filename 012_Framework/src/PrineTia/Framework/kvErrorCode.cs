@@ -36,5 +36,8 @@ namespace prineTia.Framework
         eSuccess = None,
         // 059 CLC720
         kvEcNONE = None,
+        // 058 Liaison
+        // 071 AccessII, 080 Pictus400
+        NONE         = None,
     }
 }
