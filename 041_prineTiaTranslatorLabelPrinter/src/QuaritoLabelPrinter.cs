@@ -209,7 +209,7 @@ namespace prineTia.Translator.LabelPrinter
         private void HandleMessage(xmDeviceInfoReq xm_)
         {
             xmDeviceInfoAvailable xmda = new xmDeviceInfoAvailable(this.ModuleUid);
-            xmda.DevInfo = new DeviceInfo() { DeviceUid = this.ModuleUid, DeviceType = kvDeviceType.CELL_COUNTER, DeviceName = this.ModuleName, DeviceDesc = m_module.description };
+            xmda.DevInfo = new DeviceInfo() { DeviceUid = this.ModuleUid, DeviceType = kvDeviceType.LabelPrinter, DeviceName = this.ModuleName, DeviceDesc = m_module.description };
             PostToParent(xmda);
         }
 

@@ -253,8 +253,9 @@ namespace prineTia.Translator.Vidas30
 								{
 									//send nak
 									m_trans.WriteDataToConnector(m_cb.ProvideResourceUid(), eAstmControlChar.NAK);
-									// After a NAK the buffered data stays in place. The
-									// instrument's retransmission is appended to it.
+									// After a NAK the bad block is dropped, so the
+									// instrument's retransmission is checked on its own.
+									Buffer.Clear();
 									VidasLineState = eVidasLineState.Stx;//better luck next time/stay here
 									break;
 								}
@@ -279,6 +280,7 @@ namespace prineTia.Translator.Vidas30
 								{
 									//send nak
 									m_trans.WriteDataToConnector(m_cb.ProvideResourceUid(), eAstmControlChar.NAK);
+									Buffer.Clear();
 									VidasLineState = eVidasLineState.Stx;//better luck next time/stay here
 									break;
 								}
@@ -492,7 +494,7 @@ namespace prineTia.Translator.Vidas30
 							// The entry leaves the in-memory queue and the disk-backed buffer only
 							// here or on final rejection. Anything still queued at shutdown is
 							// reloaded by InitializeTranslator.
-							SendStatusMessage(vmGuid.Value.xwmMessageUid, kvStatusCode.OK, Environment.NewLine + "Download to Vidas complete: " + vmGuid.Value.Storage[0],kvErrorCode.UNCLASSIFIED_ERROR,null);
+							SendStatusMessage(vmGuid.Value.xwmMessageUid, kvStatusCode.OK, Environment.NewLine + "Download to Vidas complete: " + vmGuid.Value.Storage[0],kvErrorCode.None,null);
 							m_ToDeviceMsgQue.Remove(vmGuid.Value);
 							m_RoutedMsgBuffer.Remove(vmGuid.Value);
 							vmGuid.Value = null;
@@ -719,7 +721,7 @@ namespace prineTia.Translator.Vidas30
 
 				// A qualitative value produces a second result with the next sequence number and
 				// the test code suffixed "-q".
-				if (qn != string.Empty)
+				if (qn.Trim() != string.Empty)
 				{
 					//append the QN test as its own result
 					xAstmResult rqn = result.Clone(msg);

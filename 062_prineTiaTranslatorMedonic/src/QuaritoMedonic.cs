@@ -394,7 +394,7 @@ public class QuaritoMedonic : xTranslatorBase {
 
                     parseState = xParseState.Start;
                     retval = eAstm1381ParseResult.NO_DATA_RETURNED;
-                    break;
+                    goto case xParseState.Start;
                 }
             case xParseState.Start: {
                     //Start parsing header until complete msg is in buffer

@@ -288,6 +288,7 @@ namespace prineTia.Translator.StatusPlus
             try
             {
                 xAstmStorage storage = new xAstmStorage();
+                seqNr = 1;
                 
 
                 xAstmHeader hdr = storage.Header;

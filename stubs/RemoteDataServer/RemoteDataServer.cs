@@ -3,7 +3,7 @@
  * loopback port, answers xwmLogin with xwmStatus (Success and its own uid, or Failure when it is
  * set to refuse logins), takes device lists, heartbeats and everything else, prints what it
  * receives (for results: the source module and the ASTM text of the blob), and sends an xwmOrder
- * to a module when asked.
+ * or an xwmPrint (a label job as text) to a module when asked.
  */
 using System;
 using System.Collections.Generic;
@@ -60,6 +60,26 @@ namespace prineTia.Stubs
 				foreach (NetworkStream s in m_clients)
 					Send(s, order);
 			m_out.WriteLine("sent xwmOrder {0} to {1}", order.MessageUid, moduleUid_);
+		}
+
+		/// <summary>
+		/// Sends a print job (its text) to the module with the given uid, through every client.
+		/// </summary>
+		public void SendPrint(Guid moduleUid_, string text_)
+		{
+			var print = new xwmPrint
+			{
+				SendingEntityUidType = kvKey.DataServerUID,
+				SendingEntityUid = ServerUid,
+				RecipientEntityUidType = kvKey.DeviceUID,
+				RecipientEntityUid = moduleUid_,
+				BlobType = kvKey.Text,
+				StringBlob = text_,
+			};
+			lock (m_clients)
+				foreach (NetworkStream s in m_clients)
+					Send(s, print);
+			m_out.WriteLine("sent xwmPrint {0} to {1}", print.MessageUid, moduleUid_);
 		}
 
 		private void AcceptProc()
@@ -147,7 +167,8 @@ namespace prineTia.Stubs
 
 		/// <summary>
 		/// RemoteDataServer.exe --port=N [--refuse-login]; then on standard input
-		/// "order &lt;module uid&gt; &lt;file with the ASTM text&gt;" sends an order, "quit" stops.
+		/// "order &lt;module uid&gt; &lt;file with the ASTM text&gt;" sends an order, "print &lt;module uid&gt;
+		/// &lt;file&gt;" a print job with the file's text, "quit" stops.
 		/// </summary>
 		static int Main(string[] args_)
 		{
@@ -168,8 +189,10 @@ namespace prineTia.Stubs
 				string[] words = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
 				if (words.Length == 3 && words[0] == "order")
 					server.SendOrder(Guid.Parse(words[1]), File.ReadAllText(words[2]).Replace("\r\n", "\r").Replace('\n', '\r'));
+				else if (words.Length == 3 && words[0] == "print")
+					server.SendPrint(Guid.Parse(words[1]), File.ReadAllText(words[2]));
 				else if (words.Length > 0)
-					Console.WriteLine("usage: order <module uid> <ASTM file> | quit");
+					Console.WriteLine("usage: order <module uid> <ASTM file> | print <module uid> <file> | quit");
 			}
 			server.Stop();
 			return 0;

@@ -89,5 +89,31 @@ namespace prineTia.Framework
         HL7StringStorage = Hl7StringStorage,
         Engine = EngineUID,
         TDServer = DataServerUID,
+        // 046 Vidas30
+        SWITCH_MODULE_UID = EngineUID,
+        HOST_SESSION_UID = DataServerUID,
+        X_ASTR_STRUCT = ASTM,
+        // 051 Urisys1100
+        AstmStorage = ASTM,
+        EngineUid = EngineUID,
+        ServerApp = DataServerUID,
+        // 062 Medonic
+        QuaritoModuleUid = DeviceUID,
+        QuaritoUid = DataServerUID,
+        kvMessageDataType_xAstm = ASTM,
+        // 072 AU400
+        AllModules = DataServerUID,
+        ASTM_Storage = ASTM,
+        // 073 CX5
+        Key_xModuleUid = EngineUID,
+        Key_prineTiaUid = DataServerUID,
+        QuaritoLrrCommLibType_AstmStorage = ASTM,
+        // 075 Envoy500
+        kvkEngineUid = EngineUID,
+        kvkClusterUid = DataServerUID,
+        kvkASTM_Event = ASTM,
+        // 083 StatusPlus
+        QuaritoDataServer = DataServerUID,
+        QuaritoResults = ASTM,
     }
 }

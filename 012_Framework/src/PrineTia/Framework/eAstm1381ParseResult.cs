@@ -13,6 +13,14 @@ namespace prineTia.Framework
         PartialFrame    = 1,
         CompleteFrame   = 2,
         BadChecksum     = 4,
-        MissingFrameNr  = 8
+        MissingFrameNr  = 8,
+
+        // 051 Urisys1100, 083 StatusPlus
+        Complete = CompleteFrame,
+        Incomplete = PartialFrame,
+        NeedMoreInfo = PartialFrame,
+        // 062 Medonic
+        NO_DATA_RETURNED = None,
+        COMPLETE_MSG_RETURNED = CompleteFrame,
     }
 }

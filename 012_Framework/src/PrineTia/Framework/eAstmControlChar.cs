@@ -46,6 +46,12 @@ namespace prineTia.Framework
         FS  = 0x1C,
         GS  = 0x1D,
         RS  = 0x1E,
-        US  = 0x1F
+        US  = 0x1F,
+
+        // 075 Envoy500
+        CHR_STX = STX,
+        CHR_ACK = ACK,
+        CHR_NACK = NAK,
+        CHR_EOT = EOT,
     }
 }

@@ -41,5 +41,27 @@ namespace prineTia.Framework
         WaitingForResourceOpen = Connecting,
         Open = Established,
         ClosingConnection = ShuttingDown,
+        // 041 LabelPrinter (closed by the printer: reconnects, as when disconnected, once a label waits)
+        eDC1_FROM_CONN = Disconnected,
+        eCR1_FROM_CONN = Disconnected,
+        eCR2_TO_CONN = Connecting,
+        eCR4_FROM_CONN = Established,
+        eDC2_TO_CONN = ShuttingDown,
+        eIO_FROM_CONN = Error,
+        eCLOSED = eLdtChannelClosed,
+        // 046 Vidas30
+        ATTEMPTING_LINK_OPEN = Connecting,
+        READY = Established,
+        DEMANDING_CLOSED = Disconnected,
+        // 062 Medonic
+        LINK_CONNECT_INIT = Connecting,
+        // 073 CX5
+        CONNECTING = Connecting,
+        CONNECTED = Established,
+        DETACHING = ShuttingDown,
+        DETACHED = Disconnected,
+        // 075 Envoy500
+        Initialized = Connecting,
+        TearDownInProgress = ShuttingDown,
     }
 }

@@ -37,5 +37,21 @@ namespace prineTia.Framework
         // 031 LabPakOrdersOut
         ResourceNotAvailable = IoError,
         ResourceClosedUnexpectedly = ClosedByHost,
+        // 041 LabelPrinter
+        eCONNECTION_ESTABLISHMENT_ERROR = Timeout,
+        eCONNECTION_RESET = IoError,
+        eCONNECTION_CLOSED = ClosedByHost,
+        // 046 Vidas30
+        CannotConnectToVehicle = Timeout,
+        LostConnectionToVehicle = IoError,
+        // 072 AU400
+        PortUnavailable = Timeout,
+        ReadAbort = IoError,
+        // 073 CX5
+        OPEN_FAILURE = Timeout,
+        CONNECTION_CLOSED = IoError,
+        // 075 Envoy500
+        ConnectFailure = Timeout,
+        ShutDown = IoError,
     }
 }

@@ -42,5 +42,15 @@ namespace prineTia.Framework
         kv_SERVER      = Passthrough,
         // 021 LabPakResultsIn
         LabPakResultsIn = HostResults,
+        // 046 Vidas30
+        SMART = Instrument,
+        // 051 Urisys1100
+        OverWatchCats = Instrument,
+        // 062 Medonic
+        CellCounter = Instrument,
+        // 073 CX5
+        ANALYZER = Instrument,
+        // 075 Envoy500
+        kvdtAnalyzer = Instrument,
     }
 }

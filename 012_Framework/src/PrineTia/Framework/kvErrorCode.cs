@@ -23,5 +23,10 @@ namespace prineTia.Framework
         WebLicenseExpired = 12,
         WebNoSuchClient = 13,
         FileNotFound = 14,
+
+        // 041 LabelPrinter
+        NONE = None,
+        // 046 Vidas30
+        UNCLASSIFIED_ERROR = 160,
     }
 }

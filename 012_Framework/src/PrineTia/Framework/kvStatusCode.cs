@@ -23,5 +23,20 @@ namespace prineTia.Framework
         eSuccess = Success,
         // 056 ClientTunnel
         kv_SERVER_WANTTUNNEL = 12,
+        // 041 LabelPrinter
+        LOG1_STATUS_SUCCESS = Success,
+        LOG1_STATUS_ERROR = Error,
+        // 046 Vidas30
+        OK = Success,
+        ERROR = Error,
+        // 072 AU400
+        ObservationCompletedSuccessfully = Complete,
+        ObservationDiscarded = Ignore,
+        // 073 CX5
+        ACK_OK = Success,
+        ACK_CRITICAL = Error,
+        // 075 Envoy500
+        kvscCommandComplete = Complete,
+        kvscTranslatorMessageError = Error,
     }
 }
