@@ -3,7 +3,7 @@
  * loopback port, answers xwmLogin with xwmStatus (Success and its own uid, or Failure when it is
  * set to refuse logins), takes device lists, heartbeats and everything else, prints what it
  * receives (for results, orders and ADT: the source module and the text of the blob), and sends an
- * xwmOrder, xwmResults or xwmFax to a module when asked.
+ * xwmOrder, xwmResults, xwmFax or xwmPrint to a module when asked.
  */
 using System;
 using System.Collections.Generic;
@@ -105,6 +105,26 @@ namespace prineTia.Stubs
 			m_out.WriteLine("sent xwmFax {0} to {1}", fax.MessageUid, moduleUid_);
 		}
 
+		/// <summary>
+		/// Sends a print job (its text) to the module with the given uid, through every client.
+		/// </summary>
+		public void SendPrint(Guid moduleUid_, string text_)
+		{
+			var print = new xwmPrint
+			{
+				SendingEntityUidType = kvKey.DataServerUID,
+				SendingEntityUid = ServerUid,
+				RecipientEntityUidType = kvKey.DeviceUID,
+				RecipientEntityUid = moduleUid_,
+				BlobType = kvKey.Text,
+				StringBlob = text_,
+			};
+			lock (m_clients)
+				foreach (NetworkStream s in m_clients)
+					Send(s, print);
+			m_out.WriteLine("sent xwmPrint {0} to {1}", print.MessageUid, moduleUid_);
+		}
+
 		private void AcceptProc()
 		{
 			try
@@ -202,7 +222,8 @@ namespace prineTia.Stubs
 		/// RemoteDataServer.exe --port=N [--refuse-login]; then on standard input
 		/// "order &lt;module uid&gt; &lt;file with the ASTM text&gt;" sends an order,
 		/// "results &lt;module uid&gt; ASTM|HL7 &lt;file&gt;" results, "fax &lt;module uid&gt; &lt;PDF file&gt;
-		/// &lt;phone number&gt;" a fax, "quit" stops.
+		/// &lt;phone number&gt;" a fax, "print &lt;module uid&gt; &lt;file&gt;" a print job with the file's text,
+		/// "quit" stops.
 		/// </summary>
 		static int Main(string[] args_)
 		{
@@ -230,8 +251,10 @@ namespace prineTia.Stubs
 				}
 				else if (words.Length == 3 && words[0] == "fax" && words[2].Contains(" "))
 					server.SendFax(Guid.Parse(words[1]), File.ReadAllBytes(words[2].Split(' ')[0]), Path.GetFileName(words[2].Split(' ')[0]), words[2].Split(' ')[1]);
+				else if (words.Length == 3 && words[0] == "print")
+					server.SendPrint(Guid.Parse(words[1]), File.ReadAllText(words[2]));
 				else if (words.Length > 0)
-					Console.WriteLine("usage: order <module uid> <ASTM file> | results <module uid> ASTM|HL7 <file> | fax <module uid> <PDF file> <phone number> | quit");
+					Console.WriteLine("usage: order <module uid> <ASTM file> | results <module uid> ASTM|HL7 <file> | fax <module uid> <PDF file> <phone number> | print <module uid> <file> | quit");
 			}
 			server.Stop();
 			return 0;

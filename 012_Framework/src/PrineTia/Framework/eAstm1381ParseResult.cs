@@ -32,5 +32,11 @@ namespace prineTia.Framework
         // 038 Emerald
         Frame           = CompleteFrame,
         Message         = PartialFrame,
+
+        // 051 Urisys1100, 083 StatusPlus
+        NeedMoreInfo = PartialFrame,
+        // 062 Medonic
+        NO_DATA_RETURNED = None,
+        COMPLETE_MSG_RETURNED = CompleteFrame,
     }
 }

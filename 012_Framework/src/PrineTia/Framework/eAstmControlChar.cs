@@ -52,5 +52,11 @@ namespace prineTia.Framework
         Etx = ETX,
         Ack = ACK,
         Nak = NAK,
+
+        // 075 Envoy500
+        CHR_STX = STX,
+        CHR_ACK = ACK,
+        CHR_NACK = NAK,
+        CHR_EOT = EOT,
     }
 }

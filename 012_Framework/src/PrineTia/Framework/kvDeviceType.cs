@@ -129,5 +129,14 @@ namespace prineTia.Framework
         INSTRUMENT     = Instrument,
         // 080 Pictus400
         // 084 SysmexXS
+        // 046 Vidas30
+        SMART = Instrument,
+        // 051 Urisys1100
+        OverWatchCats = Instrument,
+        // 062 Medonic
+        CellCounter = Instrument,
+        // 073 CX5
+        // 075 Envoy500
+        kvdtAnalyzer = Instrument,
     }
 }

@@ -39,5 +39,8 @@ namespace prineTia.Framework
         // 058 Liaison
         // 071 AccessII, 080 Pictus400
         NONE         = None,
+        // 041 LabelPrinter
+        // 046 Vidas30
+        UNCLASSIFIED_ERROR = 160,
     }
 }

@@ -90,5 +90,18 @@ namespace prineTia.Framework
         // 084 SysmexXS
         Completed_Successfully = Success,
         Completed_Unsuccessfully = Failure,
+        // 041 LabelPrinter
+        LOG1_STATUS_SUCCESS = Success,
+        LOG1_STATUS_ERROR = Error,
+        // 046 Vidas30
+        // 072 AU400
+        ObservationCompletedSuccessfully = Complete,
+        ObservationDiscarded = Ignore,
+        // 073 CX5
+        ACK_OK = Success,
+        ACK_CRITICAL = Error,
+        // 075 Envoy500
+        kvscCommandComplete = Complete,
+        kvscTranslatorMessageError = Error,
     }
 }
