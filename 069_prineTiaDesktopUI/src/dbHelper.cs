@@ -6,6 +6,8 @@ using prineTia.Framework;
 using SQLite;
 using System.Linq;
 using System.Windows.Forms;
+// The module status is the framework's eoModuleStatus.
+using eStatus = prineTia.Framework.eoModuleStatus;
 
 namespace prineTia.DesktopUI
 {

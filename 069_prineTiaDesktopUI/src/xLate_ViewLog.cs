@@ -53,7 +53,7 @@ namespace prineTia.DesktopUI
         /// </summary>
         string IProvideLoggerContext.CallerName { get { return "xLateUI"; } }
         string IProvideLoggerContext.LogDirectory { get { return "xLate"; } }
-        LL IProvideLoggerContext.MaxLogLevel { get { return LL.DEBUG; } }
+        LL IProvideLoggerContext.MaxLogLevel { get { return LL.Debug; } }
 
         /// <summary>
         /// Stays true until the constructor ends, because setting SelectedIndex raises
@@ -106,7 +106,7 @@ namespace prineTia.DesktopUI
             {
                 // Create the Queues
                 //
-                m_DestLogQue = new DiskBackedSyncList<HL7LogEntry>(m_log, Path.Combine(new String[] { (db.DatabaseDir + "\\" + route.dst_module_name + "-Log.db") }));
+                m_DestLogQue = new DiskBackedSyncList<HL7LogEntry>(m_log, Path.Combine(new String[] { db.DatabaseDir, route.dst_module_name + "-Log.db" }));
 
                 // Find the modules
                 //
@@ -141,15 +141,16 @@ namespace prineTia.DesktopUI
                     fg_Destination.Rows[fg_Destination.Rows.Count - 1]["Uid"] = m_DestLogQue[j].MessageUid;
                     fg_Destination.Rows[fg_Destination.Rows.Count - 1]["Status"] = m_DestLogQue[j].Storage.Status;
                     fg_Destination.Rows[fg_Destination.Rows.Count - 1]["DateTime"] = m_DestLogQue[j].Timestamp.ToString("MM/dd/yyyy HH:mm:ss");
-                    // The second stored line of each message is shown as the patient. An entry
-                    // with fewer than two lines throws here, which stops the loop and leaves the
-                    // rows added so far.
-                    fg_Destination.Rows[fg_Destination.Rows.Count - 1]["PID"] = m_DestLogQue[j].Storage.Lines[1];
+                    // The second stored line of each message is shown as the patient; a one-line
+                    // message shows none.
+                    fg_Destination.Rows[fg_Destination.Rows.Count - 1]["PID"] = m_DestLogQue[j].Storage.Lines.Count > 1 ? m_DestLogQue[j].Storage.Lines[1] : string.Empty;
                 }
 
                 fg_Destination.AutoSizeCols();
                 fg_Destination.ExtendLastCol = true;
 
+                // Each route change subscribes again, so the previous subscription goes first.
+                fg_Destination.MouseClick -= fg_Destination_MouseClick;
                 fg_Destination.MouseClick += fg_Destination_MouseClick;
             }
             catch (System.Exception ex)
@@ -190,7 +191,7 @@ namespace prineTia.DesktopUI
             {
                 // Create the Queues
                 //
-                m_SourceLogQue = new DiskBackedSyncList<HL7LogEntry>(m_log, Path.Combine(new String[] { (db.DatabaseDir + "\\" + route.src_module_name + "-Log.db") }));
+                m_SourceLogQue = new DiskBackedSyncList<HL7LogEntry>(m_log, Path.Combine(new String[] { db.DatabaseDir, route.src_module_name + "-Log.db" }));
 
                 // Find the modules
                 //
@@ -222,12 +223,13 @@ namespace prineTia.DesktopUI
                     fg_Source.Rows.Add();
                     fg_Source.Rows[fg_Source.Rows.Count - 1]["Uid"] = m_SourceLogQue[j].MessageUid; 
                     fg_Source.Rows[fg_Source.Rows.Count - 1]["DateTime"] = m_SourceLogQue[j].Timestamp.ToString("MM/dd/yyyy HH:mm:ss");
-                    fg_Source.Rows[fg_Source.Rows.Count - 1]["PID"] = m_SourceLogQue[j].Storage.Lines[1];
+                    fg_Source.Rows[fg_Source.Rows.Count - 1]["PID"] = m_SourceLogQue[j].Storage.Lines.Count > 1 ? m_SourceLogQue[j].Storage.Lines[1] : string.Empty;
                 }
 
                 fg_Source.AutoSizeCols();
                 fg_Source.ExtendLastCol = true;
 
+                fg_Source.MouseClick -= fg_Source_MouseClick;
                 fg_Source.MouseClick += fg_Source_MouseClick;
             }
             catch (System.Exception ex)
