@@ -89,5 +89,74 @@ namespace prineTia.Framework
         HL7StringStorage = Hl7StringStorage,
         Engine = EngineUID,
         TDServer = DataServerUID,
+        // 016 ShimadzuCSV
+        kvModuleUid = DeviceUID,
+        kvRootEngine = EngineUID,
+        kvBinaryStreamWireMessage = ASTM,
+        // 024 CD1800
+        MODULE_UID = DeviceUID,
+        ENGINE_UID = EngineUID,
+        DEVICE_UID = DeviceUID,
+        ASTM_PACKET = ASTM,
+        // 032 MiniCap
+        UID_TYPE_MODULE = DeviceUID,
+        UID_TYPE_APPLICATION = 140,
+        RESULTS_NATIVE = ASTM,
+        // 034 SelectUrine
+        Device = DeviceUID,
+        QuaritoUnit = DeviceUID,
+        DM_xAstm1381 = ASTM,
+        // 035 McUrine120
+        eEntityType_Engine = EngineUID,
+        eEntityType_DataServer = DataServerUID,
+        eDataInterchangeFormat_xAstmStorage = ASTM,
+        // 036 Abacus (and ENGINE_UID)
+        ANALYZER_DEVICE_UID = DeviceUID,
+        ASTM_BLOB = ASTM,
+        // 038 Emerald (and Device)
+        ResourceUid = 141,
+        Astm1381_Frame = ASTM,
+        // 050 API3000
+        GUID__APPLICATION = UID_TYPE_APPLICATION,
+        GUID__CONNECTION = ResourceUid,
+        WBSENDER__RESULTS = ASTM,
+
+        // 003 Excell22
+        qkCiEngine = EngineUID,
+        qkUnknown = None,
+        qkASTM_1381_00 = ASTM,
+        // 007 Obvelio
+        MESSAGE_PROCESSOR = EngineUID,
+        MESSAGE_ROUTER = DataServerUID,
+        MESSAGE_TYPE_ASTM = ASTM,
+        // 010 BioRadD10
+        QUARITO_UID = EngineUID,
+        DATASERVER_UID = DataServerUID,
+        ASTM5_STORAGE = ASTM,
+        // 013 Pentra60
+        UID_MODULE = DeviceUID,
+        UID_ALL_TRANSLATORS = 60,
+        XCD_BLOB_RAW_DATA = ASTM,
+        // 015 DSX
+        ENGINE = EngineUID,
+        DATASERVER = DataServerUID,
+        // 019 Architect
+        eEntityUid = EngineUID,
+        eWorkstationUid = DataServerUID,
+        eAstmStorage = ASTM,
+        // 023 GenericASTM
+        ASTM_1381_01 = ASTM,
+        HL7_2511 = HL7,
+        // 030 Liasys330
+        KeyType_Engine = EngineUID,
+        KeyType_All = UID_ALL_TRANSLATORS,
+        KeyType_Astm1381_Storage = ASTM,
+        // 037 SysmexXP
+        SrcExternal = EngineUID,
+        DstUnspec = None,
+        XmlStorage = ASTM,
+        // 040 DCAVantage (and Device)
+        DataServer = DataServerUID,
+        NamedObjectAstm = ASTM,
     }
 }

@@ -42,5 +42,40 @@ namespace prineTia.Framework
         kv_SERVER      = Passthrough,
         // 021 LabPakResultsIn
         LabPakResultsIn = HostResults,
+        // 016 ShimadzuCSV
+        kvDataTranslator = Translator,
+        // 024 CD1800
+        ENGINE_PLUGIN  = Translator,
+        // 032 MiniCap
+        DEV_INSTRUMENT = Instrument,
+        // 035 McUrine120
+        QUARITO        = Translator,
+        // 036 Abacus
+        HEMATOLOGY     = Instrument,
+        // 038 Emerald
+        ANALYZER       = Instrument,
+        // 050 API3000
+        DT_DATA_TRANSLATOR = Translator,
+
+        // 003 Excell22
+        qDtTranslator = Translator,
+        // 007 Obvelio
+        RESULTS = InBoundResults,
+        // 010 BioRadD10
+        TRANSLATOR_QUARITO_DEVICE = Translator,
+        // 013 Pentra60
+        DEVICE_INSTRUMENT = Instrument,
+        // 015 DSX
+        DSx = Instrument,
+        // 023 GenericASTM
+        NONE = None,
+        // 030 Liasys330
+        DeviceType_Analyzer = Instrument,
+        // 037 SysmexXP
+        ASTM = Instrument,
+        // 040 DCAVantage
+        LabAnalyzer = Instrument,
+        // 043 AsIsASTM
+        DEVTYPE_ANALYZER = Instrument,
     }
 }

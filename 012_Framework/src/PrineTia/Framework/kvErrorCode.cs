@@ -26,5 +26,11 @@ namespace prineTia.Framework
 
         // 067 FaxManJrProxy
         Success      = None,
+        // 032 MiniCap
+        NE           = None,
+        // 037 SysmexXP
+        NoError = None,
+        // 043 AsIsASTM
+        ERRORNONE = None,
     }
 }
