@@ -65,6 +65,31 @@ namespace prineTia.DesktopUI
                 throw (new Exception("Cannot Locate prineTia DB"));
             }
         }
+        /// <summary>
+        /// Opens prineTia.db and xInstall.db in one folder (the program's --db-path=) instead of the
+        /// ProgramData folders.
+        /// </summary>
+        public dbHelper(string dbDir_)
+        {
+            m_idbName = @"xInstall.db";
+            m_idbDir = dbDir_;
+            m_idbPath = Path.Combine(m_idbDir, m_idbName);
+
+            m_xdbName = @"prineTia.db";
+            m_xdbBackupName = @"prineTia.bak";
+            m_xdbDir = dbDir_;
+            m_xdbPath = Path.Combine(m_xdbDir, m_xdbName);
+            m_xBackupPath = Path.Combine(m_xdbDir, m_xdbBackupName);
+
+            if (!File.Exists(m_idbPath))
+            {
+                throw (new Exception("Cannot locate Install DB"));
+            }
+            if (!File.Exists(m_xdbPath))
+            {
+                throw (new Exception("Cannot Locate prineTia DB"));
+            }
+        }
         public bool deleteDBQueue(string dbQueueName)
         {
             bool status = true;
@@ -149,7 +174,13 @@ namespace prineTia.DesktopUI
         {
             using (SQLiteConnection cnn = new SQLiteConnection(m_xdbPath, true))
             {
-                return cnn.Update(module);
+                // module and param have no primary key for Update: the row is the one of that name.
+                return cnn.Execute(@"Update module
+                             set enabled = ?, ordinal = ?, module_type = ?, module_subtype = ?, parent_module_name = ?,
+                                image_name = ?, ui_image_name = ?, ui_display_name = ?, module_uid = ?, description = ?
+                             where module_name = ?",
+                    module.enabled, module.ordinal, module.module_type, module.module_subtype, module.parent_module_name,
+                    module.image_name, module.ui_image_name, module.ui_display_name, module.module_uid, module.description, module.module_name);
             }
         }
         public int insertParam(prineTia.Framework.xParam param)
@@ -164,7 +195,7 @@ namespace prineTia.DesktopUI
         {
             using (SQLiteConnection cnn = new SQLiteConnection(m_xdbPath, true))
             {
-                return cnn.Update(param);
+                return cnn.Execute("Update param set value = ? Where module_name = ? And name = ?", param.value, param.module_name, param.name);
             }
         }
 
