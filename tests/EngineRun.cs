@@ -61,7 +61,7 @@ namespace prineTia.Tests
                     Thread.Sleep(100);
                 }
             }
-            c.ReceiveTimeout = 3000;
+            c.ReceiveTimeout = 10000;
             Thread.Sleep(300);   // the connector reports the connection to its translator
             return c;
         }

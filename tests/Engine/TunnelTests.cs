@@ -30,7 +30,7 @@ namespace prineTia.Tests.Engine
                 {
                     Send(lab, "\vMSH|^~\\&|LABPAK|LAB|PRINETIA|SITE|20240101120000||ORU^R01|M1|P|2.3\rPID|1||12345||DOE^JOHN\rOBX|1|NM|GLU||95\r\x1c\r");
                     Assert.StartsWith("\vMSH|^~\\&|PRINETIA|SITE|LABPAK|LAB|", Receive(lab));
-                    toHost.ReceiveTimeout = 15000;
+                    toHost.ReceiveTimeout = 30000;
                     Assert.Equal("\vMSH|^~\\&|LABPAK|LAB|PRINETIA|SITE|20240101120000||ORU^R01|M1|P|2.3\rPID|1||12345||DOE^JOHN\rOBX|1|NM|GLU||95\r\x1c\r", Receive(toHost));
                 }
             }

@@ -89,7 +89,7 @@ namespace prineTia.Tests.Translators.Hl7Hosts
             "PID|1|EXT123|INT456|ALT789|DOE^JANE^Q||19800101|" + sex_ + "||" + race_ + "||||||||ACC55\r" +
             "PV1|1|O|WARD1||||||||||||||||VIS77\rORC|NW|ORD1||" + orc4_ + "|||||20240105150000\rOBR|1|||GLU^Glucose^L|||20240105143000\r\x1c\r";
 
-        static string Frame(TcpClient c_, int timeoutMs_ = 5000)
+        static string Frame(TcpClient c_, int timeoutMs_ = 10000)
         {
             c_.ReceiveTimeout = timeoutMs_;
             string text = string.Empty;

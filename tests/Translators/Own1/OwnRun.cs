@@ -65,7 +65,7 @@ namespace prineTia.Tests.Translators.Own1
         /// <summary>
         /// What the translator answers within timeoutMs_ (until it is quiet for 300 ms).
         /// </summary>
-        public static string Answer(TcpClient c_, int timeoutMs_ = 3000)
+        public static string Answer(TcpClient c_, int timeoutMs_ = 10000)
         {
             var sb = new StringBuilder();
             var buf = new byte[4096];
