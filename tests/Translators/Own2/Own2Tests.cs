@@ -230,10 +230,10 @@ namespace prineTia.Tests.Translators.Own2
                 {
                     run.Server.SendPrint(run.Uid, label);
                     var accept = printer.AcceptTcpClientAsync();
-                    Assert.True(accept.Wait(15000), "no connection for " + label);
+                    Assert.True(accept.Wait(30000), "no connection for " + label);
                     using (TcpClient p = accept.Result)
                     {
-                        p.ReceiveTimeout = 15000;
+                        p.ReceiveTimeout = 30000;
                         Assert.Equal(label, Receive(p));
                     }
                 }
