@@ -12,17 +12,12 @@ namespace prineTia.Framework
 {
     public class PluginActivator : IPluginActivator
     {
-        private readonly string m_dir;
+        private readonly string m_dir = AppDomain.CurrentDomain.BaseDirectory;
 
         /// <summary>
         /// Raised for every plug-in this activator has made (translators and their connectors).
         /// </summary>
         public event Action<xIPlugin> Loaded;
-
-        public PluginActivator(string dir_ = null)
-        {
-            m_dir = dir_ ?? AppDomain.CurrentDomain.BaseDirectory;
-        }
 
         public xIPlugin LoadPlugin(xModule module_)
         {

@@ -27,13 +27,7 @@ public class xAstmMfrInfo : xAstmRecordBase
 
     public bool Deserialize(PacketBuffer pb_, bool fReadChildren_)
     {
-        if (NextRecordId(pb_) != 'M')
-        {
-            Storage.ErrorList.Add($"Expected record id 'M', read '{(pb_.AtEndOfStream ? ' ' : (char)pb_.PeekByte())}'");
-            return false;
-        }
-        pb_.ReadByte();
-        if (!pb_.AtEndOfStream && pb_.PeekByte() == Storage.FieldDelimiter) pb_.ReadByte();
+        if (!ReadRecordId(pb_, 'M')) return false;
 
         List<byte> lb = new List<byte>();
         while (!pb_.AtEndOfStream && pb_.PeekByte() != Storage.RecordDelimiter)

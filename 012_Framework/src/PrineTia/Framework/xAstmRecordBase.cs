@@ -95,10 +95,27 @@ public abstract class xAstmRecordBase
     /// </summary>
     protected List<xAstmField> ReadFields(PacketBuffer pb_, char id_)
     {
+        if (!ReadRecordId(pb_, id_)) return null;
+
+        List<xAstmField> fields = new List<xAstmField>();
+        int firstNr = id_ == 'H' ? 3 : 2;
+        while (fields.Count < firstNr)
+            fields.Add(new xAstmField(Storage));
+        while (!pb_.AtEndOfStream && pb_.PeekByte() != Storage.RecordDelimiter)
+            fields.Add(pb_.NextAstmField(Storage));
+        return fields;
+    }
+
+    /// <summary>
+    /// Reads the record id (for H, the delimiters after it) and the field delimiter. False, with an
+    /// error in the storage, when the next record is not id_.
+    /// </summary>
+    protected bool ReadRecordId(PacketBuffer pb_, char id_)
+    {
         if (NextRecordId(pb_) != id_)
         {
             Storage.ErrorList.Add($"Expected record id '{id_}', read '{(pb_.AtEndOfStream ? ' ' : (char)pb_.PeekByte())}'");
-            return null;
+            return false;
         }
         pb_.ReadByte();
         if (id_ == 'H')
@@ -110,14 +127,7 @@ public abstract class xAstmRecordBase
             Storage.EscapeDelimiter = (char)pb_.ReadByte();
         }
         if (!pb_.AtEndOfStream && pb_.PeekByte() == Storage.FieldDelimiter) pb_.ReadByte();
-
-        List<xAstmField> fields = new List<xAstmField>();
-        int firstNr = id_ == 'H' ? 3 : 2;
-        while (fields.Count < firstNr)
-            fields.Add(new xAstmField(Storage));
-        while (!pb_.AtEndOfStream && pb_.PeekByte() != Storage.RecordDelimiter)
-            fields.Add(pb_.NextAstmField(Storage));
-        return fields;
+        return true;
     }
 
     protected xAstmField Field(List<xAstmField> fields_, int nr_)

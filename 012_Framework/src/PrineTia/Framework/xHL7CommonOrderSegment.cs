@@ -22,9 +22,7 @@ namespace prineTia.Framework {
         }
 
         public PacketBuffer Serialize(PacketBuffer pb_) {
-            pb_.WriteString(id);
-            pb_.Write(Storage.FieldDelimiter);
-            pb_.WriteString(xUtil.JoinComponents(TrimBlankFields, Storage.FieldDelimiter,
+            WriteSegment(pb_, id, xUtil.JoinComponents(TrimBlankFields, Storage.FieldDelimiter,
                 f01_OrderControl,
                 f02_PlacerOrderNumber,
                 f03_FillerOrderNumber,
@@ -38,8 +36,6 @@ namespace prineTia.Framework {
                 string.Empty,
                 f12_OrderingProvider.Serialize()
                 ));
-            pb_.Write(Storage.RecordDelimiter);
-            if (Storage.RecordDelimiter1 != 0) pb_.Write(Storage.RecordDelimiter1);
 
             foreach (var obr in OBR)
                 obr.Serialize(pb_);
@@ -51,17 +47,8 @@ namespace prineTia.Framework {
         /// </summary>
         public bool Deserialize(PacketBuffer pb_) {
             try {
-                pb_.ConsumeWhitespace();
-
-                var segType = pb_.PeekString(3);
-                if (segType != id) {
-                    Storage.ErrorList.Add(string.Format("Expected record id '{0}', read '{1}'", id, segType));
+                if (!ReadSegmentId(pb_, id))
                     return false;
-                }
-                segType = pb_.ReadStringWithLen(3);
-
-                if (!pb_.AtEndOfStream && pb_.PeekByte() == Storage.FieldDelimiter)
-                    pb_.ReadByte();
 
                 f01_OrderControl = pb_.NextHL7Field(Storage).Contents;
                 f02_PlacerOrderNumber = pb_.NextHL7Field(Storage).Contents;

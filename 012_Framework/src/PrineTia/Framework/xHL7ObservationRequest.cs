@@ -54,11 +54,7 @@ namespace prineTia.Framework {
             fields[24] = f25_ResultStatus;
             fields[26] = f27_Priority;
 
-            pb_.WriteString(id);
-            pb_.Write(Storage.FieldDelimiter);
-            pb_.WriteString(xUtil.JoinComponents(TrimBlankFields, Storage.FieldDelimiter, fields));
-            pb_.Write(Storage.RecordDelimiter);
-            if (Storage.RecordDelimiter1 != 0) pb_.Write(Storage.RecordDelimiter1);
+            WriteSegment(pb_, id, xUtil.JoinComponents(TrimBlankFields, Storage.FieldDelimiter, fields));
 
             foreach (var nte in NTE)
                 nte.Serialize(pb_);
@@ -72,17 +68,8 @@ namespace prineTia.Framework {
         /// </summary>
         public bool Deserialize(PacketBuffer pb_) {
             try {
-                pb_.ConsumeWhitespace();
-
-                var segType = pb_.PeekString(3);
-                if (segType != id) {
-                    Storage.ErrorList.Add(string.Format("Expected record id '{0}', read '{1}'", id, segType));
+                if (!ReadSegmentId(pb_, id))
                     return false;
-                }
-                segType = pb_.ReadStringWithLen(3);
-
-                if (!pb_.AtEndOfStream && pb_.PeekByte() == Storage.FieldDelimiter)
-                    pb_.ReadByte();
 
                 for (int nr = 1; nr <= 27; nr++) {
                     var f_ = pb_.NextHL7Field(Storage);

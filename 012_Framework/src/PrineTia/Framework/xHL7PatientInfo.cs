@@ -24,15 +24,12 @@ namespace prineTia.Framework
 
         public bool Deserialize(xHL7Field field)
         {
-            switch (field.Components.Count)
-            {
-                case 0: return false;
-                default:
-                case 4: c04_Suffix = field.Components[3]; goto case 3;
-                case 3: c03_Initial = field.Components[2]; goto case 2;
-                case 2: c02_FirstName = field.Components[1]; goto case 1;
-                case 1: c01_LastName = field.Components[0]; break;
-            }
+            if (field.Components.Count == 0)
+                return false;
+            c01_LastName = field.Components[0];
+            c02_FirstName = field.Components[1];
+            c03_Initial = field.Components[2];
+            c04_Suffix = field.Components[3];
             return true;
         }
     }

@@ -31,9 +31,7 @@ namespace prineTia.Framework {
         }
 
         public PacketBuffer Serialize(PacketBuffer pb_) {
-            pb_.WriteString(id);
-            pb_.Write(Storage.FieldDelimiter);
-            pb_.WriteString(xUtil.JoinComponents(TrimBlankFields, Storage.FieldDelimiter,
+            WriteSegment(pb_, id, xUtil.JoinComponents(TrimBlankFields, Storage.FieldDelimiter,
                 f01_SequenceNr.ToString(),
                 f02_ValueType,
                 f03_TestIds.Serialize(),
@@ -51,8 +49,6 @@ namespace prineTia.Framework {
                 f15_ProducerId.Serialize(),
                 f16_ObserverId.Serialize()
                 ));
-            pb_.Write(Storage.RecordDelimiter);
-            if (Storage.RecordDelimiter1 != 0) pb_.Write(Storage.RecordDelimiter1);
 
             foreach (var nte in NTE)
                 nte.Serialize(pb_);
@@ -64,17 +60,8 @@ namespace prineTia.Framework {
         /// </summary>
         public bool Deserialize(PacketBuffer pb_) {
             try {
-                pb_.ConsumeWhitespace();
-
-                var segType = pb_.PeekString(3);
-                if (segType != id) {
-                    Storage.ErrorList.Add(string.Format("Expected record id '{0}', read '{1}'", id, segType));
+                if (!ReadSegmentId(pb_, id))
                     return false;
-                }
-                segType = pb_.ReadStringWithLen(3);
-
-                if (!pb_.AtEndOfStream && pb_.PeekByte() == Storage.FieldDelimiter)
-                    pb_.ReadByte();
 
                 var f_ = pb_.NextHL7Field(Storage);
                 if (!Int32.TryParse(f_.Contents, out f01_SequenceNr))

@@ -27,16 +27,13 @@ namespace prineTia.Framework
 
         public bool Deserialize(xHL7Field field)
         {
-            switch (field.Components.Count)
-            {
-                case 0: return false;
-                default:
-                case 5: c05_AltText = field.Components[4]; goto case 4;
-                case 4: c04_AltId = field.Components[3]; goto case 3;
-                case 3: c03_CodingSystem = field.Components[2]; goto case 2;
-                case 2: c02_TestName = field.Components[1]; goto case 1;
-                case 1: c01_TestId = field.Components[0]; break;
-            }
+            if (field.Components.Count == 0)
+                return false;
+            c01_TestId = field.Components[0];
+            c02_TestName = field.Components[1];
+            c03_CodingSystem = field.Components[2];
+            c04_AltId = field.Components[3];
+            c05_AltText = field.Components[4];
             return true;
         }
     }

@@ -16,27 +16,14 @@ namespace prineTia.Framework {
         }
 
         public PacketBuffer Serialize(PacketBuffer pb_) {
-            pb_.WriteString(m_id);
-            pb_.Write(Storage.FieldDelimiter);
-            pb_.WriteString(Fields);
-            pb_.Write(Storage.RecordDelimiter);
-            if (Storage.RecordDelimiter1 != 0) pb_.Write(Storage.RecordDelimiter1);
+            WriteSegment(pb_, m_id, Fields);
             return pb_;
         }
 
         public bool Deserialize(PacketBuffer pb_) {
             try {
-                pb_.ConsumeWhitespace();
-
-                var segType = pb_.PeekString(3);
-                if (segType != m_id) {
-                    Storage.ErrorList.Add(string.Format("Expected record id '{0}', read '{1}'", m_id, segType));
+                if (!ReadSegmentId(pb_, m_id))
                     return false;
-                }
-                segType = pb_.ReadStringWithLen(3);
-
-                if (!pb_.AtEndOfStream && pb_.PeekByte() == Storage.FieldDelimiter)
-                    pb_.ReadByte();
 
                 var lb = new List<byte>();
                 while (!pb_.AtEndOfStream && !Extensions.IsRecordDelimiter((char)pb_.PeekByte(), Storage))

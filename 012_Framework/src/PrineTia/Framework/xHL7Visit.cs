@@ -36,27 +36,14 @@ namespace prineTia.Framework {
             fields[18] = f19_VisitId;
             fields[43] = f44_AdmitTimeStamp.Serialize(Storage.DateTimeFormat);
 
-            pb_.WriteString(id);
-            pb_.Write(Storage.FieldDelimiter);
-            pb_.WriteString(xUtil.JoinComponents(TrimBlankFields, Storage.FieldDelimiter, fields));
-            pb_.Write(Storage.RecordDelimiter);
-            if (Storage.RecordDelimiter1 != 0) pb_.Write(Storage.RecordDelimiter1);
+            WriteSegment(pb_, id, xUtil.JoinComponents(TrimBlankFields, Storage.FieldDelimiter, fields));
             return pb_;
         }
 
         public bool Deserialize(PacketBuffer pb_) {
             try {
-                pb_.ConsumeWhitespace();
-
-                var segType = pb_.PeekString(3);
-                if (segType != id) {
-                    Storage.ErrorList.Add(string.Format("Expected record id '{0}', read '{1}'", id, segType));
+                if (!ReadSegmentId(pb_, id))
                     return false;
-                }
-                segType = pb_.ReadStringWithLen(3);
-
-                if (!pb_.AtEndOfStream && pb_.PeekByte() == Storage.FieldDelimiter)
-                    pb_.ReadByte();
 
                 for (int nr = 1; nr <= 44; nr++) {
                     var f_ = pb_.NextHL7Field(Storage);

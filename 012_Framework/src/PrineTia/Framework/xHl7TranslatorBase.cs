@@ -92,7 +92,6 @@ namespace prineTia.Framework
 
         protected override void DestroyTranslator()
         {
-            m_xHL7Timers.stopTimer();
             m_xHL7Timers.distroyTimer();
             m_xHL7Impl.Destroy();
         }

@@ -54,8 +54,7 @@ namespace prineTia.Framework
 
         public void Post(xmIMessage xm_)
         {
-            if (!MsgQue.IsAddingCompleted)
-                MsgQue.Add(xm_);
+            MsgQue.Add(xm_);
         }
 
         public void PostToParent(xmIMessage xm_)
@@ -66,8 +65,8 @@ namespace prineTia.Framework
         public abstract void ReceiveMessage(xmIMessage xm_);
 
         /// <summary>
-        /// Takes the messages a plug-in has no HandleMessage overload for (xmQuit, xmStatusReport,
-        /// ...): the plug-ins dispatch with HandleMessage((dynamic)xm_).
+        /// Takes the messages a plug-in has no HandleMessage overload for: the plug-ins dispatch with
+        /// HandleMessage((dynamic)xm_).
         /// </summary>
         protected void HandleMessage(xmIMessage xm_)
         {

@@ -41,7 +41,6 @@ namespace prineTia.Framework
         protected void write(bool value_) { m_pb.Write(kvDataType.Bool).Write(value_ ? (byte)1 : (byte)0); }
         protected void write(short value_) { m_pb.Write(kvDataType.Int16).Write(value_); }
         protected void write(int value_) { m_pb.Write(kvDataType.Int32).Write(value_); }
-        protected void write(long value_) { m_pb.Write(kvDataType.Int64).Write(value_); }
         protected void write(DateTime value_) { m_pb.Write(kvDataType.UtcDateTime).Write(value_.ToUniversalTime().Ticks); }
         protected void write(kvKey value_) { writeByte(kvDataType.Key, (byte)value_); }
         protected void write(kvDeviceType value_) { writeByte(kvDataType.DeviceType, (byte)value_); }
@@ -75,7 +74,6 @@ namespace prineTia.Framework
         protected static void read(PacketBuffer pb_, ref bool value_) { expect(pb_, kvDataType.Bool); value_ = pb_.ReadByte() != 0; }
         protected static void read(PacketBuffer pb_, ref short value_) { expect(pb_, kvDataType.Int16); value_ = pb_.ReadInt16(); }
         protected static void read(PacketBuffer pb_, ref int value_) { expect(pb_, kvDataType.Int32); value_ = pb_.ReadInt32(); }
-        protected static void read(PacketBuffer pb_, ref long value_) { expect(pb_, kvDataType.Int64); value_ = pb_.ReadInt64(); }
         protected static void read(PacketBuffer pb_, ref DateTime value_) { expect(pb_, kvDataType.UtcDateTime); value_ = new DateTime(pb_.ReadInt64(), DateTimeKind.Utc).ToLocalTime(); }
         protected static void read(PacketBuffer pb_, ref kvKey value_) { value_ = (kvKey)readByte(pb_, kvDataType.Key); }
         protected static void read(PacketBuffer pb_, ref kvDeviceType value_) { value_ = (kvDeviceType)readByte(pb_, kvDataType.DeviceType); }

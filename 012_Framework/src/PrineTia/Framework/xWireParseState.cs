@@ -14,7 +14,6 @@ namespace prineTia.Framework
         private int m_bodyLength;
 
         public kvMessageType MessageType { get; private set; }
-        public eWireParseStateError Error { get; private set; }
         /// <summary>
         /// The body of the message TryParseHeader found, read from its start.
         /// </summary>
@@ -30,24 +29,16 @@ namespace prineTia.Framework
         {
             m_buf = null;
             if (m_data.Length < c_headerSize)
-            {
-                Error = eWireParseStateError.BufferNoHeader;
                 return false;
-            }
             MessageType = (kvMessageType)m_data[0];
             m_bodyLength = m_data[1] | (m_data[2] << 8) | (m_data[3] << 16) | (m_data[4] << 24);
             if (m_bodyLength < 0)
             {
-                Error = eWireParseStateError.BadBodySize;
                 m_data.Clear();
                 return false;
             }
             if (m_data.Length < c_headerSize + m_bodyLength)
-            {
-                Error = eWireParseStateError.BufferBodyIncomplete;
                 return false;
-            }
-            Error = eWireParseStateError.None;
             m_buf = new PacketBuffer(m_data.GetRangeCopy(c_headerSize, m_bodyLength), false);
             return true;
         }
