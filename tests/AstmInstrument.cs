@@ -8,7 +8,7 @@ namespace prineTia.Tests
 {
     public static class AstmInstrument
     {
-        public const byte ENQ = 5, ACK = 6, NAK = 0x15, EOT = 4, STX = 2, ETX = 3, CR = 13, LF = 10;
+        public const byte ENQ = 5, ACK = 6, NAK = 0x15, EOT = 4, STX = 2, ETX = 3, LF = 10;
 
         /// <summary>
         /// One frame: STX, frame number, the record and CR, ETX, the mod-256 checksum in hex, CR LF.

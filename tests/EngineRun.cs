@@ -34,11 +34,23 @@ namespace prineTia.Tests
             return sb.ToString();
         }
 
-        public static prineTiaEngine Start(StringBuilder log_, params string[] sql_)
+        /// <summary>
+        /// The rows of the DataServer on a ClientSocket to the stand-in data server on port_.
+        /// </summary>
+        public static string DataServer(int port_) => Module("DataServer", "DataServer", "DataServer", "ClientSocket",
+            "host_name", "127.0.0.1", "port_number", port_.ToString(), "retry_interval", "1");
+
+        public static Guid Uid(string name_) => ConfigDb.Instance.ReadModule(name_).module_uid;
+
+        public static prineTiaEngine Start(StringBuilder log_, params string[] sql_) => Run(TestDb.Create(sql_), log_);
+
+        /// <summary>
+        /// Starts the engine on the prineTia.db, logging into log_.
+        /// </summary>
+        public static prineTiaEngine Run(string db_, StringBuilder log_)
         {
-            string db = TestDb.Create(sql_);
             ConfigDb.CloseInstance();
-            var engine = new prineTiaEngine(db, null, (s) => { lock (log_) log_.Append(s); });
+            var engine = new prineTiaEngine(db_, null, (s) => { lock (log_) log_.Append(s); });
             engine.Start();
             return engine;
         }
@@ -97,6 +109,28 @@ namespace prineTia.Tests
                 Thread.Sleep(100);
             }
             return condition_();
+        }
+
+        /// <summary>
+        /// Waits up to 10 s for the text in the engine's log.
+        /// </summary>
+        public static bool Logged(StringBuilder log_, string text_) => WaitFor(() => { lock (log_) return log_.ToString().Contains(text_); });
+
+        /// <summary>
+        /// Reads until the text ends with end_ (or the seconds pass); returns what came.
+        /// </summary>
+        public static string ReadUntil(TcpClient c_, string end_, int seconds_ = 10)
+        {
+            var sb = new StringBuilder();
+            var buf = new byte[4096];
+            for (DateTime stop = DateTime.Now.AddSeconds(seconds_); DateTime.Now < stop && !sb.ToString().EndsWith(end_);)
+            {
+                if (c_.Available > 0)
+                    sb.Append(Encoding.ASCII.GetString(buf, 0, c_.GetStream().Read(buf, 0, buf.Length)));
+                else
+                    Thread.Sleep(20);
+            }
+            return sb.ToString();
         }
     }
 }

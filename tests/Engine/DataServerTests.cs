@@ -12,9 +12,6 @@ namespace prineTia.Tests.Engine
 {
     public class DataServerTests
     {
-        static string DataServer(int port_) => Module("DataServer", "DataServer", "DataServer", "ClientSocket",
-            "host_name", "127.0.0.1", "port_number", port_.ToString(), "retry_interval", "1");
-
         static string Qualigen(int port_) => Module("Qualigen", "Qualigen", "Qualigen", "ServerSocket", "port_number", port_.ToString());
 
         static List<xwmResults> Results(RemoteDataServer server_)
@@ -61,7 +58,7 @@ namespace prineTia.Tests.Engine
             var engine = Start(log, DataServer(serverPort));
             try
             {
-                Assert.True(WaitFor(() => { lock (log) return log.ToString().Contains("DataServer refused login."); }));
+                Assert.True(Logged(log, "DataServer refused login."));
                 System.Threading.Thread.Sleep(2500);
                 Assert.Equal(1, logins);
             }

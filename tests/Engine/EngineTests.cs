@@ -11,31 +11,7 @@ namespace prineTia.Tests.Engine
         static string Passthrough(string name_, int port_) => Module(name_, "Passthrough", "Passthrough", "ServerSocket", "port_number", port_.ToString());
 
         [Fact]
-        public void BytesSentToAArriveAtBAlongTheRouteOnly()
-        {
-            int portA = FreePort(), portB = FreePort();
-            var engine = Start(new StringBuilder(), Passthrough("A", portA), Passthrough("B", portB),
-                "insert into route values (1, 'A', 'B', '')");
-            try
-            {
-                using (TcpClient a = Connect(portA), b = Connect(portB))
-                {
-                    Send(a, "ABC\r");
-                    Assert.Equal("ABC\r", Receive(b));
-
-                    Send(b, "back");
-                    a.ReceiveTimeout = 1000;
-                    Assert.Null(Receive(a));
-                }
-            }
-            finally
-            {
-                engine.Stop();
-            }
-        }
-
-        [Fact]
-        public void ADisabledModuleIsNotStartedAndMessagesForItAreDropped()
+        public void BytesGoAlongTheRoutesOnlyAndThoseForADisabledModuleAreDropped()
         {
             int portA = FreePort(), portB = FreePort(), portC = FreePort();
             var log = new StringBuilder();
@@ -48,6 +24,10 @@ namespace prineTia.Tests.Engine
                     Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, portB));
                     Send(a, "XYZ");
                     Assert.Equal("XYZ", Receive(c));
+
+                    Send(c, "back");
+                    a.ReceiveTimeout = 1000;
+                    Assert.Null(Receive(a));
                 }
                 lock (log)
                     Assert.Contains("no running module", log.ToString());

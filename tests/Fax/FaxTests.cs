@@ -52,7 +52,7 @@ namespace prineTia.Tests.Fax
             server.Received += (xwm) => { linked |= xwm is xwmDeviceInfo; if (xwm is xwmStatusReport r) lock (reports) reports.Add(r); };
             Guid faxConnector = Guid.NewGuid();
             var engine = Start(new StringBuilder(),
-                Module("DataServer", "DataServer", "DataServer", "ClientSocket", "host_name", "127.0.0.1", "port_number", serverPort.ToString()),
+                DataServer(serverPort),
                 Module("Fax", "Passthrough", "Passthrough", "ClientFax", "rpc_server_uid", Guid.NewGuid().ToString(), "stop_mutex", "fax-test-" + faxConnector),
                 $"update module set module_uid = '{faxConnector}' where module_name = 'Fax-c'");
             try

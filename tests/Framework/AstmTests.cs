@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.IO;
 using System.Linq;
 using prineTia.Framework;
 using Xunit;
@@ -54,28 +53,6 @@ namespace prineTia.Tests.Framework
         }
 
         [Fact]
-        public void StoredOrdersAreFoundBySpecimenAfterReopen()
-        {
-            string path = Path.Combine(TestDb.NewDir(), "Astm-queue.db");
-            var queue = new DiskBackedSyncList<xAstmQueueEntry>(null, path);
-            foreach (string text in new[] { Message, Message.Replace("SID1^2", "SID9") })
-            {
-                var storage = new xAstmStorage();
-                storage.Deserialize(new PacketBuffer(PacketEncoding.GetBytes(text), false), true);
-                queue.Add(new xAstmQueueEntry { MessageUid = Guid.NewGuid(), ContainerXwmType = "order", Storage = storage });
-            }
-
-            var reopened = new DiskBackedSyncList<xAstmQueueEntry>(null, path);
-            reopened.ReadFromDisk();
-            xAstmQueueEntry entry = xAstmUtil.makeQueue("SID9", reopened);
-            Assert.Same(reopened[1], entry);
-            var pb = new PacketBuffer();
-            Assert.Equal(Message.Replace("SID1^2", "SID9"), pb.GetRangeCopyAsString(0, entry.Storage.Serialize(pb).Length));
-            Assert.Null(xAstmUtil.makeQueue("SID2", reopened));
-            Assert.Equal(2, xAstmUtil.makeQueueList(reopened).Count);
-        }
-
-        [Fact]
         public void CodesAreMappedThroughTheMapTable()
         {
             TestDb.Open("insert into map (module_name, map_type, src_code, dst_code, dst_description, dst_units) values ('Astm', 'R', 'GLU', 'GLUC', 'Glucose', 'mmol/L')",
@@ -91,28 +68,6 @@ namespace prineTia.Tests.Framework
         }
 
         [Fact]
-        public void FramesFromTheDeviceAreAckedAndDeliveredAtEot()
-        {
-            using (var link = new Link())
-            {
-                link.FromDevice(Enq);
-                Assert.Equal(Ack, link.NextWrite());
-                int nr = 1;
-                foreach (string record in new[] { "H|\\^&|||ANALYZER\r", "P|1|PAT7\r", "L|1|N\r" })
-                {
-                    link.FromDevice(Frame(nr++, record));
-                    Assert.Equal(Ack, link.NextWrite());
-                }
-                link.FromDevice(Eot);
-
-                Assert.True(link.Received.TryTake(out xAstmStorage storage, 5000));
-                Assert.Equal("ANALYZER", storage.Header.f05_SenderId[0]);
-                Assert.Equal("PAT7", storage.Header.Patients.Single().f03_PracticeId);
-                Assert.Equal("N", storage.Terminator.f03_TerminationCode);
-            }
-        }
-
-        [Fact]
         public void QueuedStorageGoesOutAsEnqFramesAndEot()
         {
             using (var link = new Link())
@@ -124,10 +79,10 @@ namespace prineTia.Tests.Framework
 
                 Assert.Equal(Enq, link.NextWrite());
                 int nr = 1;
-                foreach (string record in new[] { "H|\\^&\r", "P|1|PAT7\r", "L|1|N\r" })
+                foreach (string record in new[] { "H|\\^&", "P|1|PAT7", "L|1|N" })
                 {
                     link.FromDevice(Ack);
-                    Assert.Equal(Frame(nr++, record), link.NextWrite());
+                    Assert.Equal(AstmInstrument.Frame(nr++, record), link.NextWrite());
                 }
                 link.FromDevice(Ack);
                 Assert.Equal(Eot, link.NextWrite());
@@ -162,16 +117,6 @@ namespace prineTia.Tests.Framework
         #region Link through a translator and a connector
         static readonly byte[] Enq = { 0x05 }, Ack = { 0x06 }, Nak = { 0x15 }, Eot = { 0x04 };
 
-        /// <summary>
-        /// STX, frame number, text, ETX, the checksum (sum of number, text and ETX) in hex, CR LF.
-        /// </summary>
-        static byte[] Frame(int nr_, string text_)
-        {
-            byte[] body = PacketEncoding.GetBytes((char)('0' + nr_) + text_ + "\x03");
-            string sum = (body.Sum(b => b) & 0xFF).ToString("X2");
-            return new byte[] { 0x02 }.Concat(body).Concat(PacketEncoding.GetBytes(sum + "\r\n")).ToArray();
-        }
-
         static xParamDictionary Quiet() => new xParamDictionary { ["log_level"] = "None" };
 
         class CaptureConnector : xConnectorBase
@@ -190,7 +135,6 @@ namespace prineTia.Tests.Framework
         class AstmTranslator : xTranslatorBase, IAstm1381Callback
         {
             public xAstm1381Impl Impl = new xAstm1381Impl();
-            public BlockingCollection<xAstmStorage> Received = new BlockingCollection<xAstmStorage>();
             public BlockingCollection<xAstmStorage> Sent = new BlockingCollection<xAstmStorage>();
             public BlockingCollection<xAstmStorage> Failed = new BlockingCollection<xAstmStorage>();
 
@@ -204,7 +148,7 @@ namespace prineTia.Tests.Framework
             ILogger IAstm1381Callback.ProvideLogger() => m_log;
             string IAstm1381Callback.ProvideModuleName() => ModuleName;
             void IAstm1381Callback.OnAstmMessageSent(xAstmStorage storage_) => Sent.Add(storage_);
-            void IAstm1381Callback.OnAstmMessageReceived(xAstmStorage storage_) => Received.Add(storage_);
+            void IAstm1381Callback.OnAstmMessageReceived(xAstmStorage storage_) { }
             void IAstm1381Callback.OnAstmMessageFail(xAstmStorage storage_) => Failed.Add(storage_);
             void IAstm1381Callback.SendToDevice(eAstmControlChar val_) => WriteDataToConnector(Guid.Empty, val_);
             void IAstm1381Callback.SendToDevice(Guid frameUid_, PacketBuffer pb_) => WriteDataToConnector(Guid.Empty, frameUid_, pb_);
@@ -222,8 +166,6 @@ namespace prineTia.Tests.Framework
                 Translator.Impl.Initialize(Translator);
                 Translator.Impl.AstmLinkState = eAstmLinkState.Idle;   // as translators do on xmResourceOpen
             }
-
-            public BlockingCollection<xAstmStorage> Received => Translator.Received;
 
             public void FromDevice(byte[] data_) => Translator.Impl.HandleNewData(new PacketBuffer(data_, true));
 

@@ -32,7 +32,7 @@ namespace prineTia.Tests.Translators.Astm1
             {
                 run.Next<xwmDeviceInfo>();
                 foreach (string name in others.Concat(new[] { "T" }))
-                    run.Server.SendOrder(ConfigDb.Instance.ReadModule(name).module_uid, "H|\\^&\rP|1\rO|1|S1||^^^GLU\rL|1|N\r");
+                    run.Server.SendOrder(Uid(name), "H|\\^&\rP|1\rO|1|S1||^^^GLU\rL|1|N\r");
                 for (int i = 0; i < 4; i++)
                     Assert.Equal(kvStatusCode.Error, run.Status().StatusCode);
             }

@@ -2,11 +2,8 @@
 // instrument connected to it, and the DataServer logged in to the stand-in remote data server.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Text;
-using prineTia.Core;
 using prineTia.Framework;
 using prineTia.Stubs;
 using Xunit;
@@ -16,11 +13,8 @@ namespace prineTia.Tests.Translators.Astm1
 {
     public sealed class AstmRun : IDisposable
     {
-        public readonly RemoteDataServer Server;
-        public readonly StringBuilder Log = new StringBuilder();
         public readonly int Port = FreePort();
-        private readonly List<xWireMessageBase> m_received = new List<xWireMessageBase>();
-        private prineTiaEngine m_engine;
+        private readonly ServerRun m_run;
         private TcpClient m_instrument;
 
         /// <summary>
@@ -29,32 +23,16 @@ namespace prineTia.Tests.Translators.Astm1
         /// </summary>
         public AstmRun(string image_, string downloadType_, params string[] sql_)
         {
-            int serverPort = FreePort();
-            Server = new RemoteDataServer(serverPort, TextWriter.Null);
-            Server.Received += (xwm) => { lock (m_received) m_received.Add(xwm); };
-            var sql = new List<string>
-            {
-                Module("DataServer", "DataServer", "DataServer", "ClientSocket", "host_name", "127.0.0.1", "port_number", serverPort.ToString(), "retry_interval", "1"),
-                Module("T", image_, image_, "ServerSocket", "port_number", Port.ToString()),
-            };
+            var sql = new List<string> { Module("T", image_, image_, "ServerSocket", "port_number", Port.ToString()) };
             if (downloadType_ != null)
                 sql.Add("insert into param values ('T', 'download_type', '" + downloadType_ + "', '')");
             sql.AddRange(sql_);
-            m_engine = Start(Log, sql.ToArray());
+            m_run = new ServerRun(sql.ToArray());
         }
 
-        public TcpClient Instrument
-        {
-            get
-            {
-                if (m_instrument == null)
-                {
-                    m_instrument = Connect(Port);
-                    m_instrument.ReceiveTimeout = 10000;
-                }
-                return m_instrument;
-            }
-        }
+        public RemoteDataServer Server => m_run.Server;
+
+        public TcpClient Instrument => m_instrument ?? (m_instrument = Connect(Port));
 
         /// <summary>
         /// Stops the engine and starts it again on the same prineTia.db, the instrument away.
@@ -64,13 +42,11 @@ namespace prineTia.Tests.Translators.Astm1
             string db = ConfigDb.Instance.DatabasePath;
             m_instrument?.Close();
             m_instrument = null;
-            m_engine.Stop();
-            ConfigDb.CloseInstance();
-            m_engine = new prineTiaEngine(db, null, (s) => { lock (Log) Log.Append(s); });
-            m_engine.Start();
+            m_run.Engine.Stop();
+            m_run.Engine = Run(db, m_run.Log);
         }
 
-        public Guid Uid => ConfigDb.Instance.ReadModule("T").module_uid;
+        public Guid Uid => EngineRun.Uid("T");
 
         public void Send(params string[] records_) => AstmInstrument.Send(Instrument, records_);
 
@@ -85,7 +61,7 @@ namespace prineTia.Tests.Translators.Astm1
 
         public xwmStatusReport Status() => Next<xwmStatusReport>();
 
-        public bool Logged(string text_) => WaitFor(() => { lock (Log) return Log.ToString().Contains(text_); });
+        public bool Logged(string text_) => EngineRun.Logged(m_run.Log, text_);
 
         /// <summary>
         /// Takes the first message of type T the server got, waiting up to 10 s.
@@ -95,27 +71,22 @@ namespace prineTia.Tests.Translators.Astm1
             T found = null;
             Assert.True(WaitFor(() =>
             {
-                lock (m_received)
+                lock (m_run.Received)
                 {
-                    found = m_received.OfType<T>().FirstOrDefault();
-                    m_received.Remove(found);
+                    found = m_run.Received.OfType<T>().FirstOrDefault();
+                    m_run.Received.Remove(found);
                     return found != null;
                 }
             }), "no " + typeof(T).Name + " at the server");
             return found;
         }
 
-        public bool Got<T>() where T : xWireMessageBase
-        {
-            lock (m_received)
-                return m_received.OfType<T>().Any();
-        }
+        public bool Got<T>() where T : xWireMessageBase => m_run.Of<T>().Any();
 
         public void Dispose()
         {
             m_instrument?.Close();
-            m_engine.Stop();
-            Server.Stop();
+            m_run.Dispose();
         }
     }
 }

@@ -2,14 +2,10 @@
 // 044-084 of part 2, each over its own ServerSocket with an instrument connected to it.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
-using prineTia.Core;
 using prineTia.Framework;
-using prineTia.Stubs;
 using Xunit;
 using static prineTia.Tests.EngineRun;
 
@@ -35,17 +31,12 @@ namespace prineTia.Tests.Translators.Astm2
             new[] { "SysmexXS", "SysmexXS", "Auto" },
         };
 
-        readonly RemoteDataServer m_server;
-        readonly prineTiaEngine m_engine;
+        readonly ServerRun m_run;
         readonly Dictionary<string, TcpClient> m_clients = new Dictionary<string, TcpClient>();
-        readonly List<xWireMessageBase> m_received = new List<xWireMessageBase>();
 
         public Astm2Engine()
         {
-            int serverPort = FreePort();
-            m_server = new RemoteDataServer(serverPort, TextWriter.Null);
-            m_server.Received += (xwm) => { lock (m_received) m_received.Add(xwm); };
-            var sql = new List<string> { Module("DataServer", "DataServer", "DataServer", "ClientSocket", "host_name", "127.0.0.1", "port_number", serverPort.ToString(), "retry_interval", "1") };
+            var sql = new List<string>();
             var ports = new Dictionary<string, int>();
             foreach (string[] t in s_Translators)
             {
@@ -53,15 +44,12 @@ namespace prineTia.Tests.Translators.Astm2
                 sql.Add(Module(t[0], t[1], t[1], "ServerSocket", "port_number", ports[t[0]].ToString()));
                 sql.Add(string.Format("insert into param values ('{0}', 'download_type', '{1}', ''); insert into param values ('{0}', 'download_period', '1', '');", t[0], t[2]));
             }
-            m_engine = Start(new StringBuilder(), sql.ToArray());
+            m_run = new ServerRun(sql.ToArray());
             try
             {
                 Assert.True(WaitFor(() => Of<xwmDeviceInfo>(Guid.Empty).Count > 0));
                 foreach (string[] t in s_Translators)
-                {
                     m_clients[t[0]] = Connect(ports[t[0]]);
-                    m_clients[t[0]].ReceiveTimeout = 10000;
-                }
             }
             catch
             {
@@ -72,16 +60,10 @@ namespace prineTia.Tests.Translators.Astm2
 
         public TcpClient Client(string name_) => m_clients[name_];
 
-        public Guid Uid(string name_) => ConfigDb.Instance.ReadModule(name_).module_uid;
-
         /// <summary>
         /// The wire messages of the type from the module (Guid.Empty: from anyone) the stand-in has received.
         /// </summary>
-        public List<T> Of<T>(Guid source_) where T : xWireMessageBase
-        {
-            lock (m_received)
-                return m_received.OfType<T>().Where(x => source_ == Guid.Empty || x.SourceDeviceUid == source_).ToList();
-        }
+        public List<T> Of<T>(Guid source_) where T : xWireMessageBase => m_run.Of<T>().Where(x => source_ == Guid.Empty || x.SourceDeviceUid == source_).ToList();
 
         /// <summary>
         /// Sends the records as the instrument and returns the ASTM text of each xwmResults the
@@ -114,7 +96,7 @@ namespace prineTia.Tests.Translators.Astm2
 
         public void SendOrder(string name_, string[] order_)
         {
-            m_server.SendOrder(Uid(name_), string.Join("\r", order_) + "\r");
+            m_run.Server.SendOrder(Uid(name_), string.Join("\r", order_) + "\r");
         }
 
         /// <summary>
@@ -133,8 +115,7 @@ namespace prineTia.Tests.Translators.Astm2
         {
             foreach (TcpClient c in m_clients.Values)
                 c.Close();
-            m_engine.Stop();
-            m_server.Stop();
+            m_run.Dispose();
         }
     }
 }

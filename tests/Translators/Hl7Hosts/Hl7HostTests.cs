@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Text;
-using prineTia.Core;
 using prineTia.Framework;
 using prineTia.Stubs;
 using Xunit;
@@ -18,40 +16,26 @@ namespace prineTia.Tests.Translators.Hl7Hosts
     {
         static readonly string[] Names = { "JalroLio", "BelbeTia", "BrameVia", "GEResults", "EvleLor", "DocAssistOrders", "ElreRio",
             "AcumenResults", "GEOrders", "MyChartResults", "GreenwayResultsOut", "DocAssistResults", "TelteRix", "BrivoRix", "MyChartOrders" };
-        public readonly RemoteDataServer Server;
-        public readonly List<xWireMessageBase> Received = new List<xWireMessageBase>();
         public readonly Dictionary<string, int> Ports = new Dictionary<string, int>();
-        readonly prineTiaEngine m_engine;
+        readonly ServerRun m_run;
 
         public Hl7HostEngine()
         {
-            int serverPort = FreePort();
-            Server = new RemoteDataServer(serverPort, TextWriter.Null);
-            Server.Received += (xwm) => { lock (Received) Received.Add(xwm); };
-            var sql = new List<string> { Module("DataServer", "DataServer", "DataServer", "ClientSocket", "host_name", "127.0.0.1", "port_number", serverPort.ToString(), "retry_interval", "1"),
-                "insert into param values ('GEOrders', 'pid_field', '3', '')", "insert into param values ('GreenwayResultsOut', 'ack_timeout', '1', '')" };
+            var sql = new List<string> { "insert into param values ('GEOrders', 'pid_field', '3', '')", "insert into param values ('GreenwayResultsOut', 'ack_timeout', '1', '')" };
             foreach (string name in Names)
             {
                 Ports[name] = FreePort();
                 sql.Add(Module(name, name, name, "ServerSocket", "port_number", Ports[name].ToString()));
             }
-            m_engine = Start(new StringBuilder(), sql.ToArray());
+            m_run = new ServerRun(sql.ToArray());
             Assert.True(WaitFor(() => Find<xwmDeviceInfo>(x => true) != null));
         }
 
-        public void Dispose()
-        {
-            m_engine.Stop();
-            Server.Stop();
-        }
+        public RemoteDataServer Server => m_run.Server;
 
-        public Guid Uid(string name_) => ConfigDb.Instance.ReadModule(name_).module_uid;
+        public void Dispose() => m_run.Dispose();
 
-        public T Find<T>(Func<T, bool> match_) where T : xWireMessageBase
-        {
-            lock (Received)
-                return Received.OfType<T>().LastOrDefault(match_);
-        }
+        public T Find<T>(Func<T, bool> match_) where T : xWireMessageBase => m_run.Of<T>().LastOrDefault(match_);
 
         public xwmStatusReport Status(Guid refUid_)
         {
@@ -89,20 +73,6 @@ namespace prineTia.Tests.Translators.Hl7Hosts
             "PID|1|EXT123|INT456|ALT789|DOE^JANE^Q||19800101|" + sex_ + "||" + race_ + "||||||||ACC55\r" +
             "PV1|1|O|WARD1||||||||||||||||VIS77\rORC|NW|ORD1||" + orc4_ + "|||||20240105150000\rOBR|1|||GLU^Glucose^L|||20240105143000\r\x1c\r";
 
-        static string Frame(TcpClient c_, int timeoutMs_ = 10000)
-        {
-            c_.ReceiveTimeout = timeoutMs_;
-            string text = string.Empty;
-            while (!text.EndsWith("\x1c\r"))
-            {
-                string part = Receive(c_);
-                if (part == null || part.Length == 0)
-                    return text.Length == 0 ? null : text;
-                text += part;
-            }
-            return text;
-        }
-
         static void Ack(TcpClient c_, string oru_, string code_) =>
             Send(c_, "\vMSH|^~\\&|HOST|CLINIC|PRINETIA|LAB|20240105153100||ACK^R01|A1|P|2.3\rMSA|" + code_ + "|" + oru_.Split('|')[9] + "\r\x1c\r");
 
@@ -119,8 +89,8 @@ namespace prineTia.Tests.Translators.Hl7Hosts
         {
             using (TcpClient host = Connect(m_run.Ports[name_]))
             {
-                Guid uid = m_run.Server.SendResults(m_run.Uid(name_), kvKey.HL7, Oru);
-                string oru = Frame(host);
+                Guid uid = m_run.Server.SendResults(Uid(name_), kvKey.HL7, Oru);
+                string oru = ReadUntil(host, "\x1c\r");
                 Assert.StartsWith("\vMSH|", oru);
                 Assert.Contains("|20240105143000|", oru);
                 foreach (string part in expected_)
@@ -143,9 +113,9 @@ namespace prineTia.Tests.Translators.Hl7Hosts
             using (TcpClient host = Connect(m_run.Ports[name_]))
             {
                 Send(host, Orm(type_, sex_, race_));
-                Assert.Contains("MSA|AA|C1\r", Frame(host));
+                Assert.Contains("MSA|AA|C1\r", ReadUntil(host, "\x1c\r"));
             }
-            Guid uid = m_run.Uid(name_);
+            Guid uid = Uid(name_);
             Assert.True(WaitFor(() => m_run.Find<xWireMessageBase>(x => x.SourceDeviceUid == uid && (x is xwmOrder || x is xwmADT)) != null));
             var xwm = m_run.Find<xWireMessageBase>(x => x.SourceDeviceUid == uid && (x is xwmOrder || x is xwmADT));
             Assert.Equal(type_ == "ADT^A04", xwm is xwmADT);
@@ -158,13 +128,13 @@ namespace prineTia.Tests.Translators.Hl7Hosts
         [Fact]
         public void AnAckedResultIsAuditedAndANakedOneIsReportedAndDropped()
         {
-            Guid module = m_run.Uid("JalroLio"), naked;
+            Guid module = Uid("JalroLio"), naked;
             using (TcpClient host = Connect(m_run.Ports["JalroLio"]))
             {
                 m_run.Server.SendResults(module, kvKey.HL7, Oru.Replace("INT456", "MRN-ACK"));
-                Ack(host, Frame(host), "AA");
+                Ack(host, ReadUntil(host, "\x1c\r"), "AA");
                 naked = m_run.Server.SendResults(module, kvKey.HL7, Oru.Replace("INT456", "MRN-NAK"));
-                Ack(host, Frame(host), "AE");
+                Ack(host, ReadUntil(host, "\x1c\r"), "AE");
                 Assert.Equal("Host Nak'ed message\n", m_run.Status(naked).StatusMessage);
             }
             var audit = m_run.Audit("JalroLio-audit.db");
@@ -182,8 +152,8 @@ namespace prineTia.Tests.Translators.Hl7Hosts
             Guid late;
             using (TcpClient host = Connect(m_run.Ports["GreenwayResultsOut"]))
             {
-                late = m_run.Server.SendResults(m_run.Uid("GreenwayResultsOut"), kvKey.HL7, Oru.Replace("INT456", "MRN-LATE"));
-                Assert.Contains("|MRN-LATE|", Frame(host));
+                late = m_run.Server.SendResults(Uid("GreenwayResultsOut"), kvKey.HL7, Oru.Replace("INT456", "MRN-LATE"));
+                Assert.Contains("|MRN-LATE|", ReadUntil(host, "\x1c\r"));
                 Assert.StartsWith("No ACK from the host within 1 s", m_run.Status(late).StatusMessage);
             }
             var queue = new DiskBackedSyncList<xHL7LogEntry>(null, Path.Combine(ConfigDb.Instance.DatabaseDir, "GreenwayResultsOut-queue.db"));
@@ -191,7 +161,7 @@ namespace prineTia.Tests.Translators.Hl7Hosts
             Assert.Equal(late, queue.Peek().MessageUid);
             using (TcpClient host = Connect(m_run.Ports["GreenwayResultsOut"]))
             {
-                string again = Frame(host);
+                string again = ReadUntil(host, "\x1c\r");
                 Assert.Contains("|MRN-LATE|", again);
                 Ack(host, again, "AA");
                 Assert.True(WaitFor(() => m_run.Find<xwmStatusReport>(s => s.RefMessageUid == late && s.StatusCode == kvStatusCode.Complete) != null));
@@ -203,14 +173,14 @@ namespace prineTia.Tests.Translators.Hl7Hosts
         {
             using (TcpClient host = Connect(m_run.Ports["JalroLio"]))
             {
-                Guid uid = m_run.Server.SendResults(m_run.Uid("JalroLio"), kvKey.HL7, Oru.Replace("ZPS|1|MAINLAB\r", ""));
+                Guid uid = m_run.Server.SendResults(Uid("JalroLio"), kvKey.HL7, Oru.Replace("ZPS|1|MAINLAB\r", ""));
                 Assert.Equal("PrisaLix Exception:\nRequires a ZPS Segment!", m_run.Status(uid).StatusMessage);
-                Assert.Null(Frame(host, 500));
+                Assert.Empty(ReadUntil(host, "\x1c\r", 1));
             }
             using (TcpClient host = Connect(m_run.Ports["BelbeTia"]))
             {
                 Send(host, Orm("ORM^O01", "F", "B", "A123").Replace("|C1|", "|C2|"));
-                Assert.Contains("MSA|AE|C2|Partner Exception: ORC field 4 missing a Decimal Point\r", Frame(host));
+                Assert.Contains("MSA|AE|C2|Partner Exception: ORC field 4 missing a Decimal Point\r", ReadUntil(host, "\x1c\r"));
             }
             Assert.Contains(m_run.Audit("BelbeTia-auditerrors.db").Find(e => true), e => e.MessageText.Contains("Decimal Point"));
             Assert.Null(m_run.Find<xwmOrder>(x => PacketEncoding.GetString(x.BinaryBlob).Contains("|C2|")));

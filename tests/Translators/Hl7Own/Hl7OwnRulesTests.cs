@@ -64,7 +64,7 @@ namespace prineTia.Tests.Translators.Hl7Own
             {
                 using (var run = new Hl7Run(PracticeFusionTests.Rest("PF-results", "PracticeFusionResults", port, "res1_endpoint", "/results", "res1_method", "POST")))
                 {
-                    run.Server.SendResults(ModuleUid("PF-results"), kvKey.ASTM, "H|\\^&\rP|1\rO|1|S62||^^^GLU\rR|1|^^^GLU|96\rL|1|N\r");
+                    run.Server.SendResults(Uid("PF-results"), kvKey.ASTM, "H|\\^&\rP|1\rO|1|S62||^^^GLU\rR|1|^^^GLU|96\rL|1|N\r");
                     xwmStatusReport status = run.Received<xwmStatusReport>();
                     Assert.Equal(kvStatusCode.Failure, status.StatusCode);
                     Assert.StartsWith("Host Nak'ed message", status.StatusMessage);
@@ -85,7 +85,7 @@ namespace prineTia.Tests.Translators.Hl7Own
             {
                 using (var run = new Hl7Run(PracticeFusionTests.Rest("PF-orders", "PracticeFusionOrders", port, "polling_period", "1", "res1_endpoint", "/orders", "res1_method", "GET")))
                 {
-                    Assert.True(WaitFor(() => { lock (run.Log) return run.Log.ToString().Contains("Rest Transport Error"); }));
+                    Assert.True(Logged(run.Log, "Rest Transport Error"));
                     host = new RestHost(port, TextWriter.Null);
                     host.Give("/api/orders", PracticeFusionTests.Orm);
                     Assert.Contains("|ORM^O01|PF71|", run.OrderText("PF-orders"));

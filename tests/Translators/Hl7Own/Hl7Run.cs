@@ -1,12 +1,8 @@
 // Test helper for the translators that frame HL7 themselves: the engine with its DataServer linked
-// to the stand-in remote data server, the translator's rows, and the instrument's end of a socket.
+// to the stand-in remote data server, and the translator's rows.
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Text;
-using prineTia.Core;
 using prineTia.Framework;
 using prineTia.Stubs;
 using Xunit;
@@ -16,10 +12,7 @@ namespace prineTia.Tests.Translators.Hl7Own
 {
     public sealed class Hl7Run : IDisposable
     {
-        public RemoteDataServer Server { get; }
-        public StringBuilder Log { get; } = new StringBuilder();
-        private readonly List<xWireMessageBase> m_received = new List<xWireMessageBase>();
-        private readonly prineTiaEngine m_engine;
+        private readonly ServerRun m_run;
 
         /// <summary>
         /// Starts the stand-in server and the engine with the DataServer and the given rows; returns
@@ -27,20 +20,15 @@ namespace prineTia.Tests.Translators.Hl7Own
         /// </summary>
         public Hl7Run(params string[] sql_)
         {
-            int port = FreePort();
-            Server = new RemoteDataServer(port, TextWriter.Null);
-            Server.Received += (xwm_) => { lock (m_received) m_received.Add(xwm_); };
-            var sql = new List<string> { Module("DataServer", "DataServer", "DataServer", "ClientSocket", "host_name", "127.0.0.1", "port_number", port.ToString(), "retry_interval", "1") };
-            sql.AddRange(sql_);
-            m_engine = Start(Log, sql.ToArray());
+            m_run = new ServerRun(sql_);
             Received<xwmDeviceInfo>();
         }
 
-        public void Dispose()
-        {
-            m_engine.Stop();
-            Server.Stop();
-        }
+        public RemoteDataServer Server => m_run.Server;
+
+        public StringBuilder Log => m_run.Log;
+
+        public void Dispose() => m_run.Dispose();
 
         /// <summary>
         /// A translator's rows: it and its connector (with the connector's params), then the
@@ -61,9 +49,7 @@ namespace prineTia.Tests.Translators.Hl7Own
 
         public static string Mllp(string text_) => "\v" + text_ + "\x1c\r";
 
-        public static Guid ModuleUid(string name_) => ConfigDb.Instance.ReadModule(name_).module_uid;
-
-        public void SendOrder(string module_, string astm_) => Server.SendOrder(ModuleUid(module_), astm_);
+        public void SendOrder(string module_, string astm_) => Server.SendOrder(Uid(module_), astm_);
 
         /// <summary>
         /// The first message of the type the server has received that matches (waits up to 10 s).
@@ -71,23 +57,23 @@ namespace prineTia.Tests.Translators.Hl7Own
         public T Received<T>(Func<T, bool> match_ = null) where T : xWireMessageBase
         {
             T found = null;
-            WaitFor(() => { lock (m_received) return (found = m_received.OfType<T>().FirstOrDefault(match_ ?? ((x_) => true))) != null; });
+            WaitFor(() => (found = m_run.Of<T>().FirstOrDefault(match_ ?? ((x_) => true))) != null);
             Assert.NotNull(found);
             return found;
         }
 
         /// <summary>
-        /// The text of the blob of the first results (or order) the given module sent.
+        /// The text of the blob of the first results the given module sent.
         /// </summary>
         public string ResultsText(string module_)
         {
-            Guid uid = ModuleUid(module_);
+            Guid uid = Uid(module_);
             return PacketEncoding.GetString(Received<xwmResults>((r_) => r_.SourceDeviceUid == uid).BinaryBlob);
         }
 
         public string OrderText(string module_)
         {
-            Guid uid = ModuleUid(module_);
+            Guid uid = Uid(module_);
             xwmOrder order = Received<xwmOrder>((o_) => o_.SourceDeviceUid == uid);
             Assert.Equal(kvKey.HL7, order.BlobType);
             return PacketEncoding.GetString(order.BinaryBlob);
@@ -99,25 +85,7 @@ namespace prineTia.Tests.Translators.Hl7Own
         public int StatusCount(kvStatusCode status_)
         {
             System.Threading.Thread.Sleep(1000);
-            lock (m_received)
-                return m_received.OfType<xwmStatusReport>().Count((r_) => r_.StatusCode == status_);
-        }
-
-        /// <summary>
-        /// Reads until the text ends with end_ (or the seconds pass); returns what came.
-        /// </summary>
-        public static string ReadUntil(TcpClient c_, string end_, int seconds_ = 5)
-        {
-            var sb = new StringBuilder();
-            var buf = new byte[4096];
-            for (DateTime stop = DateTime.Now.AddSeconds(seconds_); DateTime.Now < stop && !sb.ToString().EndsWith(end_);)
-            {
-                if (c_.Available > 0)
-                    sb.Append(Encoding.ASCII.GetString(buf, 0, c_.GetStream().Read(buf, 0, buf.Length)));
-                else
-                    System.Threading.Thread.Sleep(20);
-            }
-            return sb.ToString();
+            return m_run.Of<xwmStatusReport>().Count((r_) => r_.StatusCode == status_);
         }
     }
 }

@@ -60,7 +60,7 @@ namespace prineTia.Tests.Translators.Hl7Own
                 using (TcpClient toHost = listener.AcceptTcpClient())
                 {
                     Send(lab, Mllp(Oru));
-                    Assert.Equal(Mllp(Oru), ReadUntil(toHost, "\x1c\r", 10));
+                    Assert.Equal(Mllp(Oru), ReadUntil(toHost, "\x1c\r"));
                 }
             }
             finally

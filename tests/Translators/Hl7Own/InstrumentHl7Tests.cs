@@ -72,8 +72,9 @@ namespace prineTia.Tests.Translators.Hl7Own
                 Assert.Equal("\vMSH|^~\\&|prineTia\rPID|1||PID3||POE^ANN\rOBR|1|L300||^CBC\r\x1c\r\vMSH|^~\\&|prineTia\rPID|1||PID4||LOE^BEN\rOBR|1|L301||^CBC\r\x1c\r", orders);
                 Send(dm, Mllp("MSH|^~\\&|LiteDM|LAB|||20240101120000||ORU^R01|22|P|2.3\rPID|1||PID3||POE^ANN\rORC|RE|L300\rOBR|1|L300||CBC^Complete blood count\rOBX|1|NM|WBC^White cells||7.2|10*9/l|4-10|N|||F\r"));
                 Assert.Equal("\vMSH|^~\\&|LiteDM|LAB|||20240101120000||ACK^|22|P|2.3\r\nMSA|AA|22\r\n\x1c\r", ReadUntil(dm, "\x1c\r"));
-                Assert.Contains("\rO|1|L300||^Complete blood count^^CBC|", run.ResultsText("LiteDM"));
-                Assert.Contains("\rR|1|^White cells^^WBC|7.2|10*9/l|", run.ResultsText("LiteDM"));
+                string astm = run.ResultsText("LiteDM");
+                Assert.Contains("\rO|1|L300||^Complete blood count^^CBC|", astm);
+                Assert.Contains("\rR|1|^White cells^^WBC|7.2|10*9/l|", astm);
                 Assert.Equal(2, run.StatusCount(kvStatusCode.Complete));
             }
         }

@@ -5,7 +5,6 @@ using prineTia.Framework;
 using prineTia.Stubs;
 using Xunit;
 using static prineTia.Tests.EngineRun;
-using static prineTia.Tests.Translators.Hl7Own.Hl7Run;
 
 namespace prineTia.Tests.Translators.Hl7Own
 {
@@ -41,7 +40,7 @@ namespace prineTia.Tests.Translators.Hl7Own
             {
                 using (var run = new Hl7Run(Rest("PF-results", "PracticeFusionResults", port, "res1_endpoint", "/results", "res1_method", "POST")))
                 {
-                    run.Server.SendResults(ModuleUid("PF-results"), kvKey.ASTM, "H|\\^&|||LIS\rP|1|PF61|PF61||FUSE^PAT\rO|1|S61|S61F|^^^GLU|R\rR|1|^^^GLU|95|mg/dL|70-99|N||F\rL|1|N\r");
+                    run.Server.SendResults(Uid("PF-results"), kvKey.ASTM, "H|\\^&|||LIS\rP|1|PF61|PF61||FUSE^PAT\rO|1|S61|S61F|^^^GLU|R\rR|1|^^^GLU|95|mg/dL|70-99|N||F\rL|1|N\r");
                     xwmStatusReport status = run.Received<xwmStatusReport>();
                     Assert.Equal(kvStatusCode.Success, status.StatusCode);
                     Assert.Equal("Host Acked message", status.StatusMessage);

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using prineTia.Core;
 using prineTia.Framework;
 using prineTia.Stubs;
 using Xunit;
@@ -17,28 +16,23 @@ namespace prineTia.Tests.Translators.Own1
 {
     public sealed class OwnRun : IDisposable
     {
-        public readonly RemoteDataServer Server;
         public readonly int Port = FreePort();
         public readonly string Dir = TestDb.NewDir();
-        readonly List<xWireMessageBase> m_received = new List<xWireMessageBase>();
-        readonly prineTiaEngine m_engine;
+        readonly ServerRun m_run;
 
         /// <summary>
         /// Translator T over a ServerSocket on Port, or over a ServerFileIO reading Dir (fileExt_ given).
         /// </summary>
         public OwnRun(string image_, string fileExt_ = null)
         {
-            int serverPort = FreePort();
-            Server = new RemoteDataServer(serverPort, TextWriter.Null);
-            Server.Received += (xwm) => { lock (m_received) m_received.Add(xwm); };
             string connector = fileExt_ == null
                 ? Module("T", image_, image_, "ServerSocket", "port_number", Port.ToString())
                 : Module("T", image_, image_, "ServerFileIO", "file_unc", Dir, "file_name", "*", "file_ext", fileExt_, "polling_period", "1", "file_vtfs", "True");
-            m_engine = Start(new StringBuilder(),
-                Module("DataServer", "DataServer", "DataServer", "ClientSocket", "host_name", "127.0.0.1", "port_number", serverPort.ToString(), "retry_interval", "1"),
-                connector);
+            m_run = new ServerRun(connector);
             Wait<xwmDeviceInfo>(1);
         }
+
+        public RemoteDataServer Server => m_run.Server;
 
         public Guid ModuleUid => Wait<xwmDeviceInfo>(1)[0].Devices.First((d) => d.DeviceName == "T").DeviceUid;
 
@@ -48,7 +42,7 @@ namespace prineTia.Tests.Translators.Own1
         public List<X> Wait<X>(int count_) where X : xWireMessageBase
         {
             List<X> list = null;
-            Assert.True(WaitFor(() => { lock (m_received) list = m_received.OfType<X>().ToList(); return list.Count >= count_; }), "waiting for " + typeof(X).Name);
+            Assert.True(WaitFor(() => (list = m_run.Of<X>()).Count >= count_), "waiting for " + typeof(X).Name);
             return list;
         }
 
@@ -94,10 +88,6 @@ namespace prineTia.Tests.Translators.Own1
             File.Move(tmp, Path.Combine(Dir, name_));
         }
 
-        public void Dispose()
-        {
-            m_engine.Stop();
-            Server.Stop();
-        }
+        public void Dispose() => m_run.Dispose();
     }
 }

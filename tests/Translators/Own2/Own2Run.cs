@@ -1,12 +1,10 @@
 // Test helper: the engine with one translator and the DataServer logged in to the stand-in data
 // server; collects what the stand-in receives, and reads the instrument's end of a connection.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
-using prineTia.Core;
 using prineTia.Framework;
 using prineTia.Stubs;
 using Xunit;
@@ -15,11 +13,9 @@ namespace prineTia.Tests.Translators.Own2
 {
     public sealed class Own2Run : IDisposable
     {
-        public RemoteDataServer Server { get; }
         public int Port { get; } = EngineRun.FreePort();
         public Guid Uid { get; }
-        readonly prineTiaEngine m_engine;
-        readonly List<xWireMessageBase> m_received = new List<xWireMessageBase>();
+        readonly ServerRun m_run;
 
         /// <summary>
         /// The translator name_ (subtype and image name_) over a ServerSocket on Port.
@@ -30,19 +26,12 @@ namespace prineTia.Tests.Translators.Own2
 
         public Own2Run(string name_, string connector_, string[] connectorParams_, params string[] sql_)
         {
-            int serverPort = EngineRun.FreePort();
-            Server = new RemoteDataServer(serverPort, TextWriter.Null);
-            Server.Received += (xwm) => { lock (m_received) m_received.Add(xwm); };
-            var rows = new List<string>
-            {
-                EngineRun.Module("DataServer", "DataServer", "DataServer", "ClientSocket", "host_name", "127.0.0.1", "port_number", serverPort.ToString(), "retry_interval", "1"),
-                EngineRun.Module(name_, name_, name_, connector_, connectorParams_ ?? new[] { "port_number", Port.ToString() }),
-            };
-            rows.AddRange(sql_);
-            m_engine = EngineRun.Start(new StringBuilder(), rows.ToArray());
-            Uid = ConfigDb.Instance.ReadModule(name_).module_uid;
+            m_run = new ServerRun(new[] { EngineRun.Module(name_, name_, name_, connector_, connectorParams_ ?? new[] { "port_number", Port.ToString() }) }.Concat(sql_).ToArray());
+            Uid = EngineRun.Uid(name_);
             Wait<xwmDeviceInfo>();
         }
+
+        public RemoteDataServer Server => m_run.Server;
 
         /// <summary>
         /// The n-th message of type T the stand-in received (waits up to 15 s).
@@ -50,7 +39,7 @@ namespace prineTia.Tests.Translators.Own2
         public T Wait<T>(int n_ = 1) where T : xWireMessageBase
         {
             T found = null;
-            Assert.True(EngineRun.WaitFor(() => { lock (m_received) return (found = m_received.OfType<T>().Skip(n_ - 1).FirstOrDefault()) != null; }, 15000),
+            Assert.True(EngineRun.WaitFor(() => (found = m_run.Of<T>().Skip(n_ - 1).FirstOrDefault()) != null, 15000),
                 typeof(T).Name + " " + n_ + " not received");
             return found;
         }
@@ -82,10 +71,6 @@ namespace prineTia.Tests.Translators.Own2
             return sb.ToString();
         }
 
-        public void Dispose()
-        {
-            m_engine.Stop();
-            Server.Stop();
-        }
+        public void Dispose() => m_run.Dispose();
     }
 }
