@@ -50,7 +50,7 @@ namespace prineTia.Tests
         public static prineTiaEngine Run(string db_, StringBuilder log_)
         {
             ConfigDb.CloseInstance();
-            var engine = new prineTiaEngine(db_, null, (s) => { lock (log_) log_.Append(s); });
+            var engine = new prineTiaEngine(db_, (s) => { lock (log_) log_.Append(s); });
             engine.Start();
             return engine;
         }

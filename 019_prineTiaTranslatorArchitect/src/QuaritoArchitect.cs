@@ -367,7 +367,7 @@ namespace prineTia.Translator.Architect
       {
         xwmOrder xwm = xm_.xwmMessage as xwmOrder;
 
-        PacketBuffer pb = new PacketBuffer(xwm.BinaryBlob, false);
+        PacketBuffer pb = new PacketBuffer(xwm.BinaryBlob);
 
         xAstmStorage storage = new xAstmStorage();
 

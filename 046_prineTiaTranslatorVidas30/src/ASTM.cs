@@ -1,16 +1,18 @@
-// The control bytes of the Vidas line (the ASCII values of eAstmControlChar), as byte constants.
+// The control bytes of the Vidas line (eAstmControlChar's), as byte constants.
+using prineTia.Framework;
+
 namespace prineTia.Translator.Vidas30
 {
     public static class ASTM
     {
-        public const byte STX = 0x02;
-        public const byte ETX = 0x03;
-        public const byte EOT = 0x04;
-        public const byte ENQ = 0x05;
-        public const byte ACK = 0x06;
-        public const byte LF = 0x0A;
-        public const byte CR = 0x0D;
-        public const byte GS = 0x1D;
-        public const byte RS = 0x1E;
+        public const byte STX = (byte)eAstmControlChar.STX;
+        public const byte ETX = (byte)eAstmControlChar.ETX;
+        public const byte EOT = (byte)eAstmControlChar.EOT;
+        public const byte ENQ = (byte)eAstmControlChar.ENQ;
+        public const byte ACK = (byte)eAstmControlChar.ACK;
+        public const byte LF = (byte)eAstmControlChar.LF;
+        public const byte CR = (byte)eAstmControlChar.CR;
+        public const byte GS = (byte)eAstmControlChar.GS;
+        public const byte RS = (byte)eAstmControlChar.RS;
     }
 }

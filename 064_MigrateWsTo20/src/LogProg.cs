@@ -52,13 +52,7 @@ namespace LoggingAndProgress
 
         public void ResetProgress(int max_)
         {
-            Pb.InvokeIfRequired(pb =>
-            {
-                pb.Value = 0;
-                pb.Minimum = 0;
-                pb.Maximum = max_;
-                pb.Visible = true;
-            });
+            Pb.InvokeIfRequired(pb => pb.Reset(max_));
         }
 
         public void IncProgress()

@@ -118,13 +118,8 @@ namespace prineTia.DesktopUI
                 m_.module_connector.module_uid = orig_.module_connector.module_uid;
             }
             m_.module.description = m_.module_param.ParamString("device_descr", m_.module.description);
-            foreach (xModule module in new[] { m_.module, m_.module_connector })
-            {
-                if (m_dbh.moduleExists(module.module_name, out _))
-                    m_dbh.updateModule(module);
-                else
-                    m_dbh.insertModule(module);
-            }
+            m_db.InsertOrReplaceModule(m_.module);
+            m_db.InsertOrReplaceModule(m_.module_connector);
             SaveParams(m_.module.module_name, m_.module_param);
             SaveParams(m_.module_connector.module_name, m_.connector_param);
             if (m_.status == eoModuleStatus.New)
@@ -133,15 +128,8 @@ namespace prineTia.DesktopUI
 
         private void SaveParams(string module_, xParamDictionary params_)
         {
-            var stored = m_dbh.readParam(module_);
             foreach (var kvp in params_)
-            {
-                var param = new xParam { module_name = module_, name = kvp.Key, value = kvp.Value };
-                if (stored.ContainsKey(kvp.Key))
-                    m_dbh.updateParam(param);
-                else
-                    m_dbh.insertParam(param);
-            }
+                m_db.InsertOrReplaceParam(new xParam { module_name = module_, name = kvp.Key, value = kvp.Value });
         }
     }
 }

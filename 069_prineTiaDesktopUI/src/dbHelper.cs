@@ -40,51 +40,39 @@ namespace prineTia.DesktopUI
         private string m_xdbBackupName;
 
         public dbHelper()
+            : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"TorsaLor\xInstall"),
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"TorsaLor\prineTia"))
         {
-            //ProgramData
-            m_idbName = @"xInstall.db";
-            m_idbDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"TorsaLor\xInstall");
-            m_idbPath = Path.Combine(m_idbDir, m_idbName);
-
-            //prineTia.db - used as initial setup information.
-            m_xdbName = @"prineTia.db";
-            m_xdbBackupName = @"prineTia.bak";
-            m_xdbDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"TorsaLor\prineTia");
-            m_xdbPath = Path.Combine(m_xdbDir, m_xdbName);
-            m_xBackupPath = Path.Combine(m_xdbDir, m_xdbBackupName);
-
-            // Problem?
-            if (!File.Exists(m_idbPath))
-            {
-                throw (new Exception("Cannot locate Install DB"));
-            }
-
-            // Problem?
-            if (!File.Exists(m_xdbPath))
-            {
-                throw (new Exception("Cannot Locate prineTia DB"));
-            }
         }
         /// <summary>
         /// Opens prineTia.db and xInstall.db in one folder (the program's --db-path=) instead of the
         /// ProgramData folders.
         /// </summary>
         public dbHelper(string dbDir_)
+            : this(dbDir_, dbDir_)
         {
+        }
+        private dbHelper(string idbDir_, string xdbDir_)
+        {
+            //ProgramData
             m_idbName = @"xInstall.db";
-            m_idbDir = dbDir_;
+            m_idbDir = idbDir_;
             m_idbPath = Path.Combine(m_idbDir, m_idbName);
 
+            //prineTia.db - used as initial setup information.
             m_xdbName = @"prineTia.db";
             m_xdbBackupName = @"prineTia.bak";
-            m_xdbDir = dbDir_;
+            m_xdbDir = xdbDir_;
             m_xdbPath = Path.Combine(m_xdbDir, m_xdbName);
             m_xBackupPath = Path.Combine(m_xdbDir, m_xdbBackupName);
 
+            // Problem?
             if (!File.Exists(m_idbPath))
             {
                 throw (new Exception("Cannot locate Install DB"));
             }
+
+            // Problem?
             if (!File.Exists(m_xdbPath))
             {
                 throw (new Exception("Cannot Locate prineTia DB"));
@@ -174,13 +162,7 @@ namespace prineTia.DesktopUI
         {
             using (SQLiteConnection cnn = new SQLiteConnection(m_xdbPath, true))
             {
-                // module and param have no primary key for Update: the row is the one of that name.
-                return cnn.Execute(@"Update module
-                             set enabled = ?, ordinal = ?, module_type = ?, module_subtype = ?, parent_module_name = ?,
-                                image_name = ?, ui_image_name = ?, ui_display_name = ?, module_uid = ?, description = ?
-                             where module_name = ?",
-                    module.enabled, module.ordinal, module.module_type, module.module_subtype, module.parent_module_name,
-                    module.image_name, module.ui_image_name, module.ui_display_name, module.module_uid, module.description, module.module_name);
+                return cnn.Update(module);
             }
         }
         public int insertParam(prineTia.Framework.xParam param)
@@ -195,7 +177,7 @@ namespace prineTia.DesktopUI
         {
             using (SQLiteConnection cnn = new SQLiteConnection(m_xdbPath, true))
             {
-                return cnn.Execute("Update param set value = ? Where module_name = ? And name = ?", param.value, param.module_name, param.name);
+                return cnn.Update(param);
             }
         }
 

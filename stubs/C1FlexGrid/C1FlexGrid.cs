@@ -151,8 +151,6 @@ namespace C1.Win.C1FlexGrid
                 set
                 {
                     int n = Math.Max(value - 1, 0);
-                    if (n == 0)
-                        GridRows.Clear();
                     while (GridRows.Count > n)
                         GridRows.RemoveAt(GridRows.Count - 1);
                     if (GridRows.Count < n)

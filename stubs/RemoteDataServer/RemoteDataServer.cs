@@ -49,17 +49,10 @@ namespace prineTia.Stubs
 		{
 			var order = new xwmOrder
 			{
-				SendingEntityUidType = kvKey.DataServerUID,
-				SendingEntityUid = ServerUid,
-				RecipientEntityUidType = kvKey.DeviceUID,
-				RecipientEntityUid = moduleUid_,
 				BlobType = kvKey.ASTM,
 				BinaryBlob = PacketEncoding.GetBytes(astm_),
 			};
-			lock (m_clients)
-				foreach (NetworkStream s in m_clients)
-					Send(s, order);
-			m_out.WriteLine("sent xwmOrder {0} to {1}", order.MessageUid, moduleUid_);
+			SendTo(moduleUid_, order);
 		}
 
 		/// <summary>
@@ -70,17 +63,10 @@ namespace prineTia.Stubs
 		{
 			var results = new xwmResults
 			{
-				SendingEntityUidType = kvKey.DataServerUID,
-				SendingEntityUid = ServerUid,
-				RecipientEntityUidType = kvKey.DeviceUID,
-				RecipientEntityUid = moduleUid_,
 				BlobType = blobType_,
 				BinaryBlob = PacketEncoding.GetBytes(text_),
 			};
-			lock (m_clients)
-				foreach (NetworkStream s in m_clients)
-					Send(s, results);
-			m_out.WriteLine("sent xwmResults {0} to {1}", results.MessageUid, moduleUid_);
+			SendTo(moduleUid_, results);
 			return results.MessageUid;
 		}
 
@@ -91,18 +77,11 @@ namespace prineTia.Stubs
 		{
 			var fax = new xwmFax
 			{
-				SendingEntityUidType = kvKey.DataServerUID,
-				SendingEntityUid = ServerUid,
-				RecipientEntityUidType = kvKey.DeviceUID,
-				RecipientEntityUid = moduleUid_,
 				DocumentName = documentName_,
 				BinaryBlob = pdf_,
 			};
 			fax.PhoneNumber.PhoneNumber = phoneNumber_;
-			lock (m_clients)
-				foreach (NetworkStream s in m_clients)
-					Send(s, fax);
-			m_out.WriteLine("sent xwmFax {0} to {1}", fax.MessageUid, moduleUid_);
+			SendTo(moduleUid_, fax);
 		}
 
 		/// <summary>
@@ -112,17 +91,25 @@ namespace prineTia.Stubs
 		{
 			var print = new xwmPrint
 			{
-				SendingEntityUidType = kvKey.DataServerUID,
-				SendingEntityUid = ServerUid,
-				RecipientEntityUidType = kvKey.DeviceUID,
-				RecipientEntityUid = moduleUid_,
 				BlobType = kvKey.Text,
 				StringBlob = text_,
 			};
+			SendTo(moduleUid_, print);
+		}
+
+		/// <summary>
+		/// Sends the message from this server to the module with the given uid, through every client.
+		/// </summary>
+		private void SendTo(Guid moduleUid_, xWireMessageBase xwm_)
+		{
+			xwm_.SendingEntityUidType = kvKey.DataServerUID;
+			xwm_.SendingEntityUid = ServerUid;
+			xwm_.RecipientEntityUidType = kvKey.DeviceUID;
+			xwm_.RecipientEntityUid = moduleUid_;
 			lock (m_clients)
 				foreach (NetworkStream s in m_clients)
-					Send(s, print);
-			m_out.WriteLine("sent xwmPrint {0} to {1}", print.MessageUid, moduleUid_);
+					Send(s, xwm_);
+			m_out.WriteLine("sent {0} {1} to {2}", xwm_.GetType().Name, xwm_.MessageUid, moduleUid_);
 		}
 
 		private void AcceptProc()
@@ -250,7 +237,10 @@ namespace prineTia.Stubs
 					server.SendResults(Guid.Parse(words[1]), (kvKey)Enum.Parse(typeof(kvKey), rest[0]), File.ReadAllText(rest[1]).Replace("\r\n", "\r").Replace('\n', '\r'));
 				}
 				else if (words.Length == 3 && words[0] == "fax" && words[2].Contains(" "))
-					server.SendFax(Guid.Parse(words[1]), File.ReadAllBytes(words[2].Split(' ')[0]), Path.GetFileName(words[2].Split(' ')[0]), words[2].Split(' ')[1]);
+				{
+					string[] rest = words[2].Split(' ');
+					server.SendFax(Guid.Parse(words[1]), File.ReadAllBytes(rest[0]), Path.GetFileName(rest[0]), rest[1]);
+				}
 				else if (words.Length == 3 && words[0] == "print")
 					server.SendPrint(Guid.Parse(words[1]), File.ReadAllText(words[2]));
 				else if (words.Length > 0)

@@ -27,7 +27,7 @@ namespace prineTia.Core
 			if (Directory.Exists(dbPath))
 				dbPath = Path.Combine(dbPath, "prineTia.db");
 
-			var engine = new prineTiaEngine(dbPath, null, Console.Write);
+			var engine = new prineTiaEngine(dbPath, Console.Write);
 			engine.Start();
 			UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
 			engine.Stop();

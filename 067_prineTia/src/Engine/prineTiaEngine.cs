@@ -16,7 +16,7 @@ namespace prineTia.Core
 	public class prineTiaEngine : xIMessageQueHandler, IProvideLoggerContext
 	{
 		private readonly ILogger m_log;
-		private readonly IPluginActivator m_activator;
+		private readonly PluginActivator m_activator = new PluginActivator();
 		private readonly Dictionary<Guid, xIPlugin> m_plugins = new Dictionary<Guid, xIPlugin>();
 		// Every running plug-in, connectors too, by module_uid: where routed messages go.
 		private readonly ConcurrentDictionary<Guid, xIPlugin> m_modules = new ConcurrentDictionary<Guid, xIPlugin>();
@@ -34,13 +34,11 @@ namespace prineTia.Core
 		string IProvideLoggerContext.CallerName => "prineTia";
 		LL IProvideLoggerContext.MaxLogLevel => ((IProvideLoggerContext)ConfigDb.Instance).MaxLogLevel;
 
-		public prineTiaEngine(string dbPath_, IPluginActivator activator_ = null, Action<string> logged_ = null)
+		public prineTiaEngine(string dbPath_, Action<string> logged_ = null)
 		{
 			ConfigDb.OpenInstance(dbPath_);
 			m_log = logged_ == null ? new Logger(this) : new Logger(this, logged_);
-			m_activator = activator_ ?? new PluginActivator();
-			if (m_activator is PluginActivator pa)
-				pa.Loaded += (plugin) => m_modules[plugin.ModuleUid] = plugin;
+			m_activator.Loaded += (plugin) => m_modules[plugin.ModuleUid] = plugin;
 		}
 
 		/// <summary>

@@ -52,9 +52,8 @@ namespace prineTia.Connector.ServerFileIO
 		{
 			if (xm_.ResourceUid != m_ResourceUid || m_ResourceUid == Guid.Empty)
 				return;
-			Guid resourceUid = m_ResourceUid;
 			StopPolling();
-			PostToParent(new xmResourceClosed(ModuleUid, resourceUid));
+			PostToParent(new xmResourceClosed(ModuleUid, xm_.ResourceUid));
 		}
 
 		private void HandleMessage(xmWriteData xm_)
@@ -139,7 +138,7 @@ namespace prineTia.Connector.ServerFileIO
 		private static byte[] Frame(byte[] data_)
 		{
 			var pb = new PacketBuffer();
-			pb.Write((byte)eAstmControlChar.VT).Write(data_).Write((byte)eAstmControlChar.FS).Write((byte)eAstmControlChar.CR);
+			pb.Write(eAstmControlChar.VT).Write(data_).Write(eAstmControlChar.FS).Write(eAstmControlChar.CR);
 			return pb.GetRangeCopy(0, pb.Length);
 		}
 
