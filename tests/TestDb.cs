@@ -35,14 +35,19 @@ namespace prineTia.Tests
         {
             string path = Path.Combine(NewDir(), "prineTia.db");
             using (var db = new SQLiteConnection(path, true))
-            {
-                string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "prineTia.sql"));
-                schema = System.Text.RegularExpressions.Regex.Replace(schema, "^--.*$", "", System.Text.RegularExpressions.RegexOptions.Multiline);
-                foreach (string stmt in (schema + ";" + string.Join(";", sql_)).Split(';'))
-                    if (stmt.Trim().Length > 0)
-                        db.Execute(stmt);
-            }
+                Exec(db, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "prineTia.sql")) + ";" + string.Join(";", sql_));
             return path;
+        }
+
+        /// <summary>
+        /// Executes an SQL script: its lines starting with -- are dropped, the rest is split on ';'.
+        /// </summary>
+        public static void Exec(SQLiteConnection db_, string text_)
+        {
+            text_ = System.Text.RegularExpressions.Regex.Replace(text_, "^--.*$", "", System.Text.RegularExpressions.RegexOptions.Multiline);
+            foreach (string stmt in text_.Split(';'))
+                if (stmt.Trim().Length > 0)
+                    db_.Execute(stmt);
         }
     }
 }

@@ -24,9 +24,7 @@ namespace DesktopUI.Tests
         {
             using (var idb = new SQLiteConnection(Path.Combine(m_db.DatabaseDir, "xInstall.db"), true))
                 foreach (string file in new[] { "xInstall.sql", "xInstall-catalogue.sql" })
-                    foreach (string stmt in string.Join("\n", File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file)).Where((l) => !l.StartsWith("--"))).Split(';'))
-                        if (stmt.Trim().Length > 0)
-                            idb.Execute(stmt);
+                    TestDb.Exec(idb, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file)));
             m_dbi = new InstallDb(Path.Combine(m_db.DatabaseDir, "xInstall.db"));
             m_host = new ModuleList(m_db, m_dbi, new dbHelper(m_db.DatabaseDir));
         }

@@ -1,15 +1,16 @@
 // Tests of the MySQL tools against MariaDB on loopback: the proxy 065 reads through, 065's clean-up
-// rule (its form needs a display, so the rule runs through the classes it calls) and 001's script run.
+// (its form's Proceed, on an X display) and 001's script run.
 // Unset settings default to the server the README and .ci/run start (127.0.0.1:3307, password "secret").
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using BackUpMySqlDb;
+using CleanPortalCollections;
 using MySqlClient;
-using prineTia.Framework;
 using Xunit;
 
 namespace MySqlTools.Tests
@@ -72,24 +73,12 @@ namespace MySqlTools.Tests
         [Fact]
         public void CleanUpDeletesThePatientsOfOpenSamplesWithoutXLabOrder()
         {
+            using (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) ? new DesktopUI.Tests.Xvfb() : null)
             using (var proxy = Load())
             {
-                foreach (DataRow c in proxy.DtQuery("SELECT db_name FROM `portal`.`clients` WHERE db_name != '_Def'").Rows)
-                {
-                    string db = "`" + c["db_name"] + "`";
-                    var open = proxy.DtQuery($@"SELECT p.`patient_id`, s.`sample_id` AS `sample_rn`, GROUP_CONCAT(ts.`ts_code` SEPARATOR ', ') AS `collect_pending`
-FROM {db}.`orders` o
-LEFT JOIN {db}.`sample` s ON s.`sid` = o.`sample_sid`
-LEFT JOIN {db}.`patient` p ON p.`patient_id` = s.`patient_id`
-INNER JOIN {db}.`systests` ts ON ts.`ts_id` = o.`test`
-INNER JOIN {db}.`visit` v ON v.`idx` = s.`visit_id`
-LEFT JOIN `xLab`.`samples` xs ON xs.s_accno = s.`sample_id`
-LEFT JOIN `xLab`.`orders` xo ON xo.o_sid = xs.s_id
-WHERE o.`status` = 'O' AND xo.o_sid IS NULL
-GROUP BY `sample_rn`");
-                    foreach (DataRow r in open.Rows)
-                        proxy.Delete($"DELETE FROM {db}.sample WHERE patient_id = {r.ToInt("patient_id", true)}");
-                }
+                // The form needs an X display; Proceed reads PORTAL_MYSQL and shows no message box on success.
+                using (var form = new PortalCollectionsClean())
+                    typeof(PortalCollectionsClean).GetMethod("btn_Proceed_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
                 Assert.Equal("A200,A300", Samples(proxy, "clinic_a"));
                 Assert.Equal("B300", Samples(proxy, "clinic_b"));
             }

@@ -15,34 +15,26 @@ namespace Updater.Tests
     {
         public string Root { get; } = NewDir();
         public string Url { get; }
-        Process m_Http, m_Xvfb;
+        Process m_Http;
+        DesktopUI.Tests.Xvfb m_Xvfb;
 
         public ServedFiles()
         {
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
-            {
-                m_Xvfb = Start("Xvfb", "-displayfd 1 -nolisten tcp", true);
-                Environment.SetEnvironmentVariable("DISPLAY", ":" + m_Xvfb.StandardOutput.ReadLine());
-            }
+                m_Xvfb = new DesktopUI.Tests.Xvfb();
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            m_Http = Start("python3", $"-m http.server {port} --bind 127.0.0.1 --directory \"{Root}\"", false);
+            m_Http = Process.Start(new ProcessStartInfo("python3", $"-m http.server {port} --bind 127.0.0.1 --directory \"{Root}\"") { UseShellExecute = false, RedirectStandardError = true });
+            m_Http.ErrorDataReceived += (s, e) => { };
+            m_Http.BeginErrorReadLine();
             Url = $"http://127.0.0.1:{port}/";
             for (int i = 0; i < 100; i++, Thread.Sleep(100))
             {
                 try { new TcpClient("127.0.0.1", port).Close(); return; }
                 catch (SocketException) { }
             }
-        }
-
-        static Process Start(string file_, string args_, bool fReadOutput_)
-        {
-            var p = Process.Start(new ProcessStartInfo(file_, args_) { UseShellExecute = false, RedirectStandardOutput = fReadOutput_, RedirectStandardError = true });
-            p.ErrorDataReceived += (s, e) => { };
-            p.BeginErrorReadLine();
-            return p;
         }
 
         public static string NewDir()
@@ -66,7 +58,7 @@ namespace Updater.Tests
         public void Dispose()
         {
             m_Http.Kill();
-            m_Xvfb?.Kill();
+            m_Xvfb?.Dispose();
         }
     }
 
