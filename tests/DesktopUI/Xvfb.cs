@@ -1,5 +1,6 @@
-// Test helper: Windows Forms under Mono needs an X display, so the screens' tests start their own
-// Xvfb (it picks a free display number) and point DISPLAY at it before the first control is made.
+// Test helper: Windows Forms under Mono needs an X display. With DISPLAY unset, the screens' tests
+// start their own Xvfb (it picks a free display number) and point DISPLAY at it before the first
+// control is made; .ci/run gives all of them one display (xvfb-run).
 using System;
 using System.Diagnostics;
 using Xunit;
@@ -12,6 +13,8 @@ namespace DesktopUI.Tests
 
         public Xvfb()
         {
+            if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+                return;
             m_server = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp -screen 0 1280x1024x24")
             {
                 UseShellExecute = false,
@@ -23,6 +26,8 @@ namespace DesktopUI.Tests
 
         public void Dispose()
         {
+            if (m_server == null)
+                return;
             m_server.Kill();
             m_server.WaitForExit();
         }

@@ -73,7 +73,7 @@ namespace MySqlTools.Tests
         [Fact]
         public void CleanUpDeletesThePatientsOfOpenSamplesWithoutXLabOrder()
         {
-            using (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) ? new DesktopUI.Tests.Xvfb() : null)
+            using (new DesktopUI.Tests.Xvfb())
             using (var proxy = Load())
             {
                 // The form needs an X display; Proceed reads PORTAL_MYSQL and shows no message box on success.

@@ -20,8 +20,7 @@ namespace Updater.Tests
 
         public ServedFiles()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
-                m_Xvfb = new DesktopUI.Tests.Xvfb();
+            m_Xvfb = new DesktopUI.Tests.Xvfb();
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -58,7 +57,7 @@ namespace Updater.Tests
         public void Dispose()
         {
             m_Http.Kill();
-            m_Xvfb?.Dispose();
+            m_Xvfb.Dispose();
         }
     }
 
