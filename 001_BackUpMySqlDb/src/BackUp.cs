@@ -86,7 +86,7 @@ namespace BackUpMySqlDb
                     process.StartInfo.FileName = "cmd.exe";
                     process.EnableRaisingEvents = true;
 
-                    process.StartInfo.Arguments = " /c " + ToolPath("rar.exe") + " -inul p " + QuoteArgument(filePath_) + " bigdb.sql | " + ToolPath("mysql.exe") + " -v -u backupuser -p" + DbPassword;
+                    process.StartInfo.Arguments = " /c " + ToolPath("rar.exe") + " -inul p " + QuoteArgument(filePath_) + " " + QuoteArgument(dbName_ + "-dump.sql") + " | " + ToolPath("mysql.exe") + " -v -u backupuser -p" + DbPassword;
                     UseShellOfPlatform(process.StartInfo);
                     process.OutputDataReceived += new DataReceivedEventHandler(HandleDataReceived);
                     process.ErrorDataReceived += new DataReceivedEventHandler(HandleDataReceived);
@@ -209,6 +209,7 @@ namespace BackUpMySqlDb
                 if (msg == null)
                     return;
 
+                fDumpedSuccessfully = false;
                 cb.OnError(msg);
             }
         }

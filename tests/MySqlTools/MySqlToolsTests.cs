@@ -1,9 +1,10 @@
 // Tests of the MySQL tools against MariaDB on loopback: the proxy 065 reads through, 065's clean-up
-// (its form's Proceed, on an X display) and 001's script run.
+// (its form's Proceed, on an X display), 001's script run and its dump and restore.
 // Unset settings default to the server the README and .ci/run start (127.0.0.1:3307, password "secret").
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -21,7 +22,9 @@ namespace MySqlTools.Tests
         {
             Default("PORTAL_MYSQL", "Server=127.0.0.1;Port=3307;User ID=root;Password=secret");
             Default("BACKUP_DB_PASSWORD", "secret");
-            Default("BACKUP_TOOLS_DIR", "/usr/bin");
+            // One tools folder: mysql and mysqldump linked beside the rar stand-in the build copies here.
+            Process.Start("ln", "-sf /usr/bin/mysql /usr/bin/mysqldump " + AppDomain.CurrentDomain.BaseDirectory).WaitForExit();
+            Default("BACKUP_TOOLS_DIR", AppDomain.CurrentDomain.BaseDirectory);
             if (Environment.GetEnvironmentVariable("MYSQL_HOME") == null)
             {
                 string home = Path.Combine(Path.GetTempPath(), "mysqltools-tests");
@@ -96,8 +99,22 @@ namespace MySqlTools.Tests
                 Assert.Empty(cb.Errors);
                 Assert.Equal(4, proxy.DtQuery("SELECT db_name FROM portal.clients").Rows.Count);
 
-                await new BackUp(cb).RunScriptDb("no_such_db", file);
+                Assert.False(await new BackUp(cb).RunScriptDb("no_such_db", file));
                 Assert.Contains(cb.Errors, (e) => e.Contains("Unknown database 'no_such_db'"));
+            }
+        }
+
+        [Fact]
+        public async Task RestoreDbCompressedRestoresTheDumpOfDumpDbCompressed()
+        {
+            using (var proxy = Load())
+            {
+                string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+                Assert.True(await new BackUp(new CallBack()).DumpDbCompressed("portal", folder));
+                proxy.Delete("DROP DATABASE portal");
+                // The archive's name is dated: portal_YYYYHHMM.rar.
+                Assert.True(await new BackUp(new CallBack()).RestoreDbCompressed("portal", Directory.GetFiles(folder, "portal_*.rar").Single()));
+                Assert.Equal(3, proxy.DtQuery("SELECT db_name FROM portal.clients").Rows.Count);
             }
         }
     }
