@@ -205,11 +205,11 @@ namespace prineTia.Translator.Emerald
                 for (int idx = 0; idx < sResultArray.Length; idx++)
                 {
                     var result = new xAstmResult(aStm);
-                    order.Results.Add(result);
 
                     var resultFields = getFields(frame_, sResultArray[idx]);
                     if (resultFields != null)
                     {
+                        order.Results.Add(result);
                         result.f02_SequenceNr = seq++;
                         result.f03_TestIds.Add(new xAstmTestInfo(aStm) { c04_TestCode = resultFields[0] });
                         double _result;

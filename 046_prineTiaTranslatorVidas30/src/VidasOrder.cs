@@ -45,8 +45,6 @@ namespace prineTia.Translator.Vidas30
             if (crlf_term["GS"])
             {
                 AddCrLf();
-                // Takes the two CR LF bytes just written back out of the checksum range.
-                vdx -= 2;
             }
 
             int ofst = 1;

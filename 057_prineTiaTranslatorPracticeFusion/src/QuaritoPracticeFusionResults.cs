@@ -147,6 +147,8 @@ namespace prineTia.Translator.PracticeFusionResults
                 onMessageComplete(false, "Message Transport Error:\n" + xm_.Message);
                 m_DataState = eDataState.None;
             }
+            // Open again: a host that is away now may be back for the next result.
+            ConnectToResource();
         }
 
         private void HandleMessage(xmError xm_)

@@ -114,6 +114,29 @@ namespace prineTia.Tests.Framework
             }
         }
 
+        [Fact]
+        public void AFrameWithAWrongChecksumIsNakedAndTakenOnceWhenSentAgain()
+        {
+            using (var link = new Link())
+            {
+                link.FromDevice(Enq);
+                Assert.Equal(Ack, link.NextWrite());
+                byte[] frame = AstmInstrument.Frame(1, "H|\\^&|||LIS");
+                byte[] bad = (byte[])frame.Clone();
+                bad[bad.Length - 3] = (byte)(bad[bad.Length - 3] == '0' ? '1' : '0');
+                link.FromDevice(bad);
+                Assert.Equal(Nak, link.NextWrite());
+                link.FromDevice(frame);
+                Assert.Equal(Ack, link.NextWrite());
+                link.FromDevice(AstmInstrument.Frame(2, "L|1|N"));
+                Assert.Equal(Ack, link.NextWrite());
+                link.FromDevice(Eot);
+                Assert.True(link.Translator.Received.TryTake(out xAstmStorage received, 5000));
+                Assert.Equal("LIS", received.Header.f05_SenderId[0]);
+                Assert.False(link.Translator.Received.TryTake(out xAstmStorage _, 500), "the frame was taken twice");
+            }
+        }
+
         #region Link through a translator and a connector
         static readonly byte[] Enq = { 0x05 }, Ack = { 0x06 }, Nak = { 0x15 }, Eot = { 0x04 };
 
@@ -137,6 +160,7 @@ namespace prineTia.Tests.Framework
             public xAstm1381Impl Impl = new xAstm1381Impl();
             public BlockingCollection<xAstmStorage> Sent = new BlockingCollection<xAstmStorage>();
             public BlockingCollection<xAstmStorage> Failed = new BlockingCollection<xAstmStorage>();
+            public BlockingCollection<xAstmStorage> Received = new BlockingCollection<xAstmStorage>();
 
             public AstmTranslator(CaptureConnector connector_) : base(new xModule { module_name = "AstmTranslator", module_uid = Guid.NewGuid() }, Quiet(), null)
             {
@@ -148,7 +172,7 @@ namespace prineTia.Tests.Framework
             ILogger IAstm1381Callback.ProvideLogger() => m_log;
             string IAstm1381Callback.ProvideModuleName() => ModuleName;
             void IAstm1381Callback.OnAstmMessageSent(xAstmStorage storage_) => Sent.Add(storage_);
-            void IAstm1381Callback.OnAstmMessageReceived(xAstmStorage storage_) { }
+            void IAstm1381Callback.OnAstmMessageReceived(xAstmStorage storage_) => Received.Add(storage_);
             void IAstm1381Callback.OnAstmMessageFail(xAstmStorage storage_) => Failed.Add(storage_);
             void IAstm1381Callback.SendToDevice(eAstmControlChar val_) => WriteDataToConnector(Guid.Empty, val_);
             void IAstm1381Callback.SendToDevice(Guid frameUid_, PacketBuffer pb_) => WriteDataToConnector(Guid.Empty, frameUid_, pb_);

@@ -77,6 +77,28 @@ namespace prineTia.Tests.Translators.Hl7Own
         }
 
         [Fact]
+        public void TheResultsPosterOpensAgainAfterTheHostWasAway()
+        {
+            int port = FreePort();
+            RestHost host = null;
+            try
+            {
+                using (var run = new Hl7Run(PracticeFusionTests.Rest("PF-results", "PracticeFusionResults", port, "res1_endpoint", "/results", "res1_method", "POST")))
+                {
+                    run.Server.SendResults(Uid("PF-results"), kvKey.ASTM, "H|\\^&\rP|1\rO|1|S63||^^^GLU\rR|1|^^^GLU|97\rL|1|N\r");
+                    Assert.StartsWith("Message Transport Error", run.Received<xwmStatusReport>().StatusMessage);
+                    host = new RestHost(port, TextWriter.Null);
+                    run.Server.SendResults(Uid("PF-results"), kvKey.ASTM, "H|\\^&\rP|1\rO|1|S64||^^^GLU\rR|1|^^^GLU|98\rL|1|N\r");
+                    Assert.NotNull(run.Received<xwmStatusReport>(s_ => s_.StatusCode == kvStatusCode.Success));
+                }
+            }
+            finally
+            {
+                host?.Stop();
+            }
+        }
+
+        [Fact]
         public void TheOrderPollerPollsAgainAfterTheHostWasAway()
         {
             int port = FreePort();

@@ -147,6 +147,7 @@ namespace prineTia.Tests.Translators.Own1
                 Assert.Contains("\rR|1|^^^WBC|7.1|||H||F|", r);
                 Assert.Contains("\rR|2|^^^PLT|95|||LL||F|", r);
                 Assert.Contains("\rR|3|^^^GRA|4.5|||>||F|", r);
+                Assert.Equal(3, r.Split('\r').Count(line => line.StartsWith("R|")));
             }
         }
     }

@@ -92,6 +92,22 @@ namespace prineTia.Tests.Translators.Own2
             }
         }
 
+        [Fact]
+        public void AVidasOrderGoesOutInBlocksWhoseChecksumEndsAtGs()
+        {
+            using (var run = new Own2Run("Vidas30", "insert into param values ('Vidas30', 'crlf_term_list', 'GS', '')"))
+            using (TcpClient c = Connect(run.Port))
+            {
+                run.Server.SendOrder(run.Uid, Order);
+                Assert.Equal("\x05", ReadUntil(c, '\x05'));
+                Send(c, "\x06");
+                string block = ReadUntil(c, '\x1d');
+                Assert.Equal("\x02\x1emtmpr|piPID77|si|ciS123|rtGLU|\r\n\x1d", block);
+                Assert.Equal("\r\n", ReadUntil(c, '\n'));
+                Assert.Equal(Hex(block.Substring(1).Sum(ch => ch)) + "\r\n", ReadUntil(c, '\n'));
+            }
+        }
+
         static string AuFrame(string text_)
         {
             int bcc = 3;

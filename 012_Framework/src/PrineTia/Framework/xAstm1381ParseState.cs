@@ -37,7 +37,7 @@ public class xAstm1381ParseState
             if (Buffer[crlf - 1] != 0x0D || Buffer[crlf] != 0x0A) return eAstm1381ParseResult.PartialFrame;
             byte calcdChksum = xAstmUtil.ChecksumMod256(Buffer.RawUnsafeBuffer, stx + 1, chksumStart - 2 - stx);
 
-            eAstm1381ParseResult parseResult = eAstm1381ParseResult.None;
+            eAstm1381ParseResult parseResult = recdChksum == calcdChksum ? eAstm1381ParseResult.None : eAstm1381ParseResult.BadChecksum;
 
             frame_ = new xAstm1381Frame(Buffer.GetRangeCopy(stx + 2, (etb > 0 ? etb : etx) - (stx + 2)), frameNr, etx > 0 ? eAstmControlChar.ETX : eAstmControlChar.ETB, recdChksum);
             Buffer.RemoveRange(stx, crlf - stx + 1);
