@@ -1,8 +1,10 @@
-// Tests of the updater library (022): the update XML read into its queues, the Last-Modified
-// check against the served file, and the extract of a good and of a bad zip.
+// Tests of the updater library (022): the update XML read into its queues, the prineTia section
+// with its service in Mono's registry, the Last-Modified check against the served file, and the
+// extract of a good and of a bad zip.
 using System;
 using System.IO;
 using System.IO.Compression;
+using Microsoft.Win32;
 using xUpdate.Framework;
 using Xunit;
 
@@ -55,6 +57,35 @@ namespace Updater.Tests
             Assert.True(xUpdateConfig.Initialize(config, m => false));
             Assert.All(xUpdateConfig.m_DownloadList, d => Assert.Null(d.dstPath));
             Assert.Empty(xUpdateConfig.m_ScriptList);
+        }
+
+        [Fact]
+        public void PrineTiaSectionStopsTheRegisteredServiceAndSetsItsDbPath()
+        {
+            // Mono keeps Registry.LocalMachine under this folder: set before the first registry use.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", m_Dir);
+            string bin = Path.Combine(m_Dir, "prineTia", "bin"), downloads = Path.Combine(m_Dir, "downloads"), key = @"SYSTEM\CurrentControlSet\Services\prineTia";
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key))
+                k.SetValue("ImagePath", Path.Combine(bin, "prineTiaCore.exe"));
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "prineTia.Core.exe"), "1");
+            string zip = Path.Combine(m_Dir, "bin.zip");
+            using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+            using (var w = new StreamWriter(z.CreateEntry("prineTia.Core.exe").Open()))
+                w.Write("2");
+            m_Served.Serve("prineTia/Release/AnyCPU/bin.zip", File.ReadAllBytes(zip), DateTime.UtcNow.AddDays(-1));
+            string config = Path.Combine(m_Dir, "Config.xml");
+            File.WriteAllText(config, $@"<xUpdate><prineTia>
+  <update><serviceName>prineTia</serviceName><dbPath>{m_Dir}</dbPath><dbName>prineTia.db</dbName></update>
+  <progs><ftpPath>prineTia/Release</ftpPath><fileName>bin.zip</fileName><downloadPath>{downloads}</downloadPath><extractPath>{bin}</extractPath></progs>
+</prineTia></xUpdate>");
+
+            Assert.True(xUpdateConfig.Initialize(config, m => false));
+            WebDownload.DownloadWait(Assert.Single(xUpdateConfig.m_DownloadList, d => d.dstPath != null));
+            Assert.True(xUpdateHelper.Extract(Assert.Single(xUpdateConfig.m_ExtractList, x => x.dstPath != null)));
+            Assert.Equal("2", File.ReadAllText(Path.Combine(bin, "prineTia.Core.exe")));
+            Assert.Equal("1", File.ReadAllText(Path.Combine(bin + "-backup", "prineTia.Core.exe")));
+            Assert.Equal($"\"{bin}/prineTiaCore.exe\" --db-path=\"{m_Dir}/prineTia.db\"", Registry.LocalMachine.OpenSubKey(key).GetValue("ImagePath"));
         }
 
         [Fact]

@@ -2,7 +2,8 @@
  * Stops Windows services and reports whether they are installed and in which state, through
  * ServiceController; reads and rewrites a service's command line (its ImagePath in the registry).
  * Mono has no service control manager (ServiceController throws NotImplementedException): there
- * every service counts as not installed and StopService throws.
+ * a service counts as installed when its registry key has an ImagePath, and an installed service as
+ * stopped (StopService returns); one not installed is not found and StopService throws.
  */
 using System;
 using System.IO;
@@ -26,7 +27,7 @@ namespace prineTia.Framework
             }
             catch (NotImplementedException)
             {
-                return false;
+                return ServiceInfo(serviceName_).exepath != null;
             }
         }
 
@@ -46,7 +47,7 @@ namespace prineTia.Framework
             }
             catch (NotImplementedException)
             {
-                return ServiceState.NotFound;
+                return ServiceIsInstalled(serviceName_) ? ServiceState.Stopped : ServiceState.NotFound;
             }
         }
 
@@ -57,8 +58,15 @@ namespace prineTia.Framework
         {
             using (ServiceController sc = new ServiceController(serviceName_))
             {
-                if (sc.Status == ServiceControllerStatus.Stopped)
+                try
+                {
+                    if (sc.Status == ServiceControllerStatus.Stopped)
+                        return;
+                }
+                catch (NotImplementedException) when (ServiceIsInstalled(serviceName_))
+                {
                     return;
+                }
                 if (sc.Status != ServiceControllerStatus.StopPending)
                     sc.Stop();
                 sc.WaitForStatus(ServiceControllerStatus.Stopped, s_StopTimeout);
