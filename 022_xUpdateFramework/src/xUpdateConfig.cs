@@ -144,7 +144,7 @@ namespace xUpdate.Framework
                     // Read from the root document rather than from this element, so it depends on
                     // prineTia being a direct child of the root.
                     var srcPath = xElement.Element("prineTia")?.Element("progs")?.Element("extractPath")?.Value;
-                    string exe = Path.Combine(progPath, srcPath, "prineTiaCore.exe");
+                    string exe = Path.Combine(progPath, srcPath, "prineTia.Core.exe");
 
                     prineTia.Framework.ServiceInstaller.UpdateServiceDbPath(data.updateScript.serviceName, exe, dd, "--db-path=");
                   }

@@ -66,7 +66,7 @@ namespace Updater.Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", m_Dir);
             string bin = Path.Combine(m_Dir, "prineTia", "bin"), downloads = Path.Combine(m_Dir, "downloads"), key = @"SYSTEM\CurrentControlSet\Services\prineTia";
             using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key))
-                k.SetValue("ImagePath", Path.Combine(bin, "prineTiaCore.exe"));
+                k.SetValue("ImagePath", Path.Combine(bin, "prineTia.Core.exe"));
             Directory.CreateDirectory(bin);
             File.WriteAllText(Path.Combine(bin, "prineTia.Core.exe"), "1");
             string zip = Path.Combine(m_Dir, "bin.zip");
@@ -85,7 +85,7 @@ namespace Updater.Tests
             Assert.True(xUpdateHelper.Extract(Assert.Single(xUpdateConfig.m_ExtractList, x => x.dstPath != null)));
             Assert.Equal("2", File.ReadAllText(Path.Combine(bin, "prineTia.Core.exe")));
             Assert.Equal("1", File.ReadAllText(Path.Combine(bin + "-backup", "prineTia.Core.exe")));
-            Assert.Equal($"\"{bin}/prineTiaCore.exe\" --db-path=\"{m_Dir}/prineTia.db\"", Registry.LocalMachine.OpenSubKey(key).GetValue("ImagePath"));
+            Assert.Equal($"\"{bin}/prineTia.Core.exe\" --db-path=\"{m_Dir}/prineTia.db\"", Registry.LocalMachine.OpenSubKey(key).GetValue("ImagePath"));
         }
 
         [Fact]
