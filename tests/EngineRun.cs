@@ -1,5 +1,6 @@
 // Test helper: runs the real engine on a prineTia.db made from the shipped schema, on loopback ports.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -12,13 +13,24 @@ namespace prineTia.Tests
 {
     public static class EngineRun
     {
+        static readonly HashSet<int> s_GivenPorts = new HashSet<int>();
+
+        /// <summary>
+        /// A free port not given before in this run: the engines of test classes running at the same
+        /// time must not be handed one port twice.
+        /// </summary>
         public static int FreePort()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
+            lock (s_GivenPorts)
+                while (true)
+                {
+                    var l = new TcpListener(IPAddress.Loopback, 0);
+                    l.Start();
+                    int port = ((IPEndPoint)l.LocalEndpoint).Port;
+                    l.Stop();
+                    if (s_GivenPorts.Add(port))
+                        return port;
+                }
         }
 
         /// <summary>
