@@ -9,19 +9,26 @@ namespace DirectoryClone
     {
         static int m_totalCount = 0;
         static int m_filesProcessed = 0;
+        static int m_depth = 0;
 
         public async static Task<bool> CloneDirAsync(string SourceDir, string DestDir, Action<xLab.Enums.State, string, long, long> progress_)
         {
-            m_filesProcessed = 0;
-            m_totalCount = 0;
+            if (m_depth == 0)
+            {
+                m_filesProcessed = 0;
+                m_totalCount = 0;
+            }
             try
             {
                 if (!Directory.Exists(DestDir))
                 {
                     Directory.CreateDirectory(DestDir);
                 }
-                m_totalCount = TotalFileCount(SourceDir);
-                progress_?.Invoke(xLab.Enums.State.InProgress, $"Total Files to copy {m_totalCount}", m_totalCount, 0);
+                if (m_depth == 0)
+                {
+                    m_totalCount = TotalFileCount(SourceDir);
+                    progress_?.Invoke(xLab.Enums.State.InProgress, $"Total Files to copy {m_totalCount}", m_totalCount, 0);
+                }
             }
             catch(Exception e)
             {
@@ -33,14 +40,16 @@ namespace DirectoryClone
             {
                 foreach (string sourceSubDir in Directory.GetDirectories(SourceDir))
                 {
-                    m_filesProcessed++;
                     var destSubDir = Path.GetFileName(sourceSubDir);
                     if (!Directory.Exists(Path.Combine(DestDir, destSubDir)))
                     {
                         Directory.CreateDirectory(Path.Combine(DestDir, destSubDir));
                     }
 
-                    if(!CloneDirAsync(sourceSubDir, Path.Combine(DestDir, destSubDir), progress_).Result)
+                    m_depth++;
+                    var cloned = CloneDirAsync(sourceSubDir, Path.Combine(DestDir, destSubDir), progress_).Result;
+                    m_depth--;
+                    if(!cloned)
                     {
                         return false;
                     }
@@ -62,7 +71,10 @@ namespace DirectoryClone
                 progress_?.Invoke(xLab.Enums.State.Error, e.Message, m_totalCount, m_totalCount);
                 return false;
             }
-            progress_?.Invoke(xLab.Enums.State.Done, "Completed", m_totalCount, m_filesProcessed);
+            if (m_depth == 0)
+            {
+                progress_?.Invoke(xLab.Enums.State.Done, "Completed", m_totalCount, m_filesProcessed);
+            }
             return true;
         }
 
@@ -70,7 +82,7 @@ namespace DirectoryClone
         {
             var count = 0;
             
-            count += GetFileCount(path);
+            count += Directory.GetFiles(path).Length;
             foreach (var dic in Directory.EnumerateDirectories(path))
             {
                 count += GetFileCount(dic);
