@@ -88,7 +88,7 @@ namespace prineTia.Translator.Excell22
                                     }
                                     break;
                                 }
-                            astmOrder.f03_SpecimenIds[0] = DateTime.Now.ToString("MMddhhmmss") + suffix;
+                            astmOrder.f03_SpecimenIds[0] = DateTime.Now.ToString("MMddHHmmss") + suffix;
 
                         }
                         int sidSetting = 0;
@@ -398,7 +398,7 @@ namespace prineTia.Translator.Excell22
                     }
                     foreach (xAstmOrder order in patient.Orders)
                     {
-                        xAstmTestInfo info = order.f05_TestIds[0];
+                        xAstmTestInfo info = order.f05_TestIds.FirstOrDefault() ?? new xAstmTestInfo(entry.Storage);
                         info.c04_TestCode = "CBC";
                         order.f05_TestIds.Clear();
                         order.f05_TestIds.Add(info);
