@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using prineTia.Framework;
 
 namespace prineTia.Translator.Qualigen
@@ -141,7 +142,7 @@ namespace prineTia.Translator.Qualigen
 
             for(int i=0;i<value.Length; i++)
             {
-                if (Char.IsNumber(value[i]))
+                if (Char.IsNumber(value[i]) || value[i] == '.' || value[i] == '+' || value[i] == '-')
                 {
                     val += value[i];
                 }
@@ -154,7 +155,7 @@ namespace prineTia.Translator.Qualigen
             if (val != string.Empty)
             {
                 decimal d;
-                if(Decimal.TryParse(val, out d))
+                if(Decimal.TryParse(val, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
                 {
                     result.value = d;
                 }
