@@ -121,7 +121,8 @@ namespace prineTia.Translator.BS200
          */
         private void createList()
         {
-            string[] allLines = Buffer.GetRangeCopyAsString(1, Buffer.Length-1).Split('\r');
+            int end = Buffer.GetPatternPosition(0, new byte[] { 0x1C, 0x0d });
+            string[] allLines = Buffer.GetRangeCopyAsString(1, end - 1).Split('\r');
             lines.Clear();
             foreach (var line in allLines)
             {
@@ -172,11 +173,11 @@ namespace prineTia.Translator.BS200
 
                 getFrame();
 
-                if (m_DataState == eDataState.Complete)
+                while (m_DataState == eDataState.Complete)
                 {
                     m_DataState = eDataState.Idle;
                     PacketBuffer buff = generateASTM();
-                    if (buff == null) return;
+                    if (buff == null) { getFrame(); continue; }
                     byte[] rawMsg = buff.GetRangeCopy(0, buff.Length);
                     var mb = new xwmResults()
                     {
@@ -189,6 +190,7 @@ namespace prineTia.Translator.BS200
                         BinaryBlob = buff.GetRangeCopy(0, buff.Length)
                     };
                     PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid,mb));
+                    getFrame();
 
                 }
 
