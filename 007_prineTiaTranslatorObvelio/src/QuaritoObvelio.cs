@@ -86,7 +86,7 @@ namespace prineTia.Translator.Obvelio
       {
         foreach(xAstmPatient patient in storage_.Header.Patients)
         {
-          foreach(xAstmOrder order in patient.Orders)
+          foreach(xAstmOrder order in patient.Orders.ToList())
           {
             // Only "A" , "C" and "N" action codes expected
             switch(order.f12_ActionCode)
@@ -120,7 +120,8 @@ namespace prineTia.Translator.Obvelio
             if( order.Results.Count == 0) // reject empty results
             {
               m_log.Error("Sample received with no results: " + order.f03_SpecimenIds[0]);
-              return;
+              patient.Orders.Remove(order);
+              continue;
             }
 
             // all controls must have unique sample ID
