@@ -29,14 +29,13 @@ namespace prineTia.QuaritoMapping
         }
 
         /// <summary>
-        /// The RBC row appears twice, so Initialize inserts two identical RBC maps; CBC appears as
-        /// both a result and a test row.
+        /// CBC appears as both a result and a test row.
         /// </summary>
         string[,] codes = new string[,]
         {
             {"R", "CBC", "CBC", "Complete Blood Count",""},
             {"R", "RBC", "RBC", "Red Blood Cell Concentration","10^12/l"},
-            {"R", "RBC", "RBC", "Red Blood Cell Concentration","10^12/l"},
+            {"R", "WBC", "WBC", "White Blood Cell Concentration","10^9/l"},
             {"R", "MCV", "MCV", "Mean Cell Volume","fl"},
             {"R", "HCT", "Hct", "Hematocrit","%"},
             {"R", "MCH", "MCH", "Mean Cell Haemoglobin","pg"},

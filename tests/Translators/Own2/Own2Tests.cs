@@ -61,7 +61,7 @@ namespace prineTia.Tests.Translators.Own2
                 string astm = run.Results();
                 Assert.Contains("\rO|1|S1001||^Complete Blood Count w/ AUto Dif^^CBC|", astm);
                 Assert.Contains("\rR|1|^Haemaglobin Concentration^^Hgb|11.2|g/dL|12.0 to 16.0|L|", astm);
-                Assert.DoesNotContain("WBC", astm);
+                Assert.Contains("\rR|2|^White Blood Cell Concentration^^WBC|6.1|10^9/l||N||F|", astm);
             }
         }
 
