@@ -124,9 +124,11 @@ namespace prineTia.Translator.BioRadD10 {
 
 		private void HandleMessage(xmResourceClosed xm_) {
 			m_log.Debug4("Disconnected");
-			// Once cleared, frames sent to the device are written to an empty resource id until
-			// the resource reopens.
+			// Once cleared, the link and the ASTM session stay disconnected until the resource
+			// reopens.
 			m_ResourceUid = Guid.Empty;
+			LinkState = eLinkState.DISABLED;
+			m_AstmImpl.AstmLinkState = eAstmLinkState.DISCONNECTED;
 		}
 
 		private void HandleMessage(xmDataAvailable xm_) {
