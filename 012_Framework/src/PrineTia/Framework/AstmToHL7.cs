@@ -118,7 +118,7 @@ namespace prineTia.Framework
                             },
                             f05_ResultValues = astmR.f04_ResulValues[0],
                             f06_Units = new xHL7UnitsInfo(hl7) { c02_Text = astmR.f05_Units },
-                            f07_ReferenceRanges = astmR.f06_ReferenceRanges[0].c01_Hi + " to " + astmR.f06_ReferenceRanges[0].c01_Lo,
+                            f07_ReferenceRanges = astmR.f06_ReferenceRanges[0].c01_Lo + " to " + astmR.f06_ReferenceRanges[0].c01_Hi,
                             f11_ResultStatus = astmR.f09_ResultStatus,
                             f14_ObservationTimestamp = astmR.f13_CompletedTimestamp,
                             f16_ObserverId = new xHL7PhysicianInfo(hl7) { c01_ID = astmR.f11_PerformingTech }
