@@ -672,7 +672,7 @@ where
                     param.value = item.Value;
 
                     if (isDefaultParam(param))
-                        continue;
+                        db.Execute( @"Delete From param Where module_name = ? And name = ?", param.module_name, param.name );
 
                     else
                         InsertOrReplaceParam(param);
@@ -745,8 +745,10 @@ where
             {
                 File.Copy( m_dbPath , m_backupPath );
             }
-            catch( Exception )
+            catch( Exception ex )
             {
+                m_log?.Error( "Unable to back up configuration database to " + m_backupPath + ": " + ex.Message );
+                m_backupPath = string.Empty;
                 return string.Empty;
             }
 
@@ -853,16 +855,13 @@ where
                 using (SQLiteConnection db = new SQLiteConnection(m_dbPath, true))
                 {
                     List<xInfo> logLevel = null;
-                    if (db.TableExists("param_default"))
+                    if (db.TableExists("param"))
+                    {
+                        logLevel = db.Query<xInfo>("select value from param where module_name = 'system' and name = 'log_level'");
+                    }
+                    if ((logLevel == null || logLevel.Count == 0) && db.TableExists("param_default"))
                     {
                         logLevel = db.Query<xInfo>("select value from param_default where module_type = 'system' and name = 'log_level'");
-                        if (logLevel.Count == 0)
-                        {
-                            if (db.TableExists("param"))
-                            {
-                                logLevel = db.Query<xInfo>("select value from param where module_name = 'system' and name = 'log_level'");
-                            }
-                        }
                     }
 
                     // 2) Pull from xNodeQuarito::Param[LogLevel]
