@@ -74,7 +74,7 @@ namespace prineTia.Framework
             }
             catch
             {
-                return obj;
+                throw;
             }
         }
 
