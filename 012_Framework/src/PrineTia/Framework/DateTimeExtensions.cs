@@ -97,14 +97,14 @@ namespace prineTia.Framework
         /// <returns></returns>
         public static AgeInfo ToAge(this DateTime birthday_, DateTime customNow_)
         {
-            DateTime _birthDateUtc = birthday_.ToUniversalTime().Date;
-            DateTime _nowDateUtc = customNow_.ToUniversalTime().Date;
+            DateTime _birthDateUtc = birthday_.Date;
+            DateTime _nowDateUtc = customNow_.Date;
 
             int years = _nowDateUtc.Year - _birthDateUtc.Year;
             int months = _nowDateUtc.Month - _birthDateUtc.Month;
             int days = _nowDateUtc.Day;
 
-            int totalDays = (_nowDateUtc - birthday_).Days;
+            int totalDays = (_nowDateUtc - _birthDateUtc).Days;
 
             if (_birthDateUtc > _nowDateUtc.AddYears(-years))
                 years--;
@@ -136,6 +136,8 @@ namespace prineTia.Framework
 
             if (years < 0)
                 throw new Exception("Bad birthday passed to ToAge: " + birthday_.ToShortDateString());
+
+            days = (_nowDateUtc - _birthDateUtc.AddMonths((years * 12) + months)).Days;
 
             return new AgeInfo()
             {
