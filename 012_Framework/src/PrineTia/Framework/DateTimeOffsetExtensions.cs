@@ -21,13 +21,16 @@ namespace prineTia.Framework
 
             CultureInfo _currentCulture = new CultureInfo("en-US");
 
-            // An 8-character string is date only, so the pattern stays at yyyyMMdd.
-            if (sDateTime_.Length == 8)
+            int coreLength = sDateTime_.IndexOfAny(new[] { '.', '+', '-' });
+            if (coreLength < 0) coreLength = sDateTime_.Length;
+
+            // An 8-character value before any '.' or offset is date only, so the pattern stays at yyyyMMdd.
+            if (coreLength == 8)
             {
                 fHasSeconds = false;
             }
 
-            if (sDateTime_.Length > 12)
+            if (coreLength > 12)
             {
                 fFoundTimePart = true;
             }
@@ -52,7 +55,7 @@ namespace prineTia.Framework
             string pattern = "yyyyMMdd";
             if (fHasSeconds)
             {
-                // More than 12 characters means seconds are present: a 14-character value gets
+                // More than 12 characters before any '.' or offset means seconds are present: a 14-character value gets
                 // HHmmss, while a 12-character one gets HHmm.
                 if (fFoundTimePart) pattern += "HHmmss";
                 else pattern += "HHmm";
