@@ -30,7 +30,7 @@ namespace prineTia.Framework
 
         public static decimal? ConvertWeight(this decimal? value, string fromUnits, string toUnits)
         {
-            if (toUnits.ToUpper() == fromUnits.ToUpper())
+            if (!value.HasValue || toUnits.ToUpper() == fromUnits.ToUpper())
                 return value;
 
             switch (toUnits.ToUpper())
@@ -79,13 +79,14 @@ namespace prineTia.Framework
 
         public static decimal? ConvertHeight(this decimal? value, string fromUnits, string toUnits)
         {
+            if (!value.HasValue) return value;
             switch (toUnits.ToUpper())
             {
                 case "IN":
                     return Math.Round(value.ToMM(fromUnits) * .039370M, 3);
 
                 case "FT":
-                    return Math.Round(value.ToMM(fromUnits) * .0032808M, 3);
+                    return Math.Round(value.ToMM(fromUnits) / 304.8M, 3);
 
                 case "M":
                     return Math.Round(value.ToMM(fromUnits) / 1000M, 3);
