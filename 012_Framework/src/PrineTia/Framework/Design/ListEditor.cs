@@ -39,12 +39,13 @@ namespace PrineTia.Framework.Design
 			if (service != null)
 			{
 				// Create the form.
-				ListEditorForm<T> form = new ListEditorForm<T>(value as List<T>);
-
-				// Show the dialog box based on the results return the new text.
-				if (service.ShowDialog(form) == System.Windows.Forms.DialogResult.OK)
+				using (ListEditorForm<T> form = new ListEditorForm<T>(value as List<T>))
 				{
-					return form.Items;
+					// Show the dialog box based on the results return the new text.
+					if (service.ShowDialog(form) == System.Windows.Forms.DialogResult.OK)
+					{
+						return form.Items;
+					}
 				}
 			}
 
