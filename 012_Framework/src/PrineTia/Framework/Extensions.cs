@@ -25,12 +25,12 @@ namespace prineTia.Framework
 
                 if (ptrEnd < 0)
                 {
-                    patternEnd = @"?>" + '\r';
+                    patternEnd = @"?>" + "\r\n";
                     ptrEnd = pb_.GetPatternPosition(ptrStart, patternEnd, PacketEncoding.StringEncoding);
 
                     if (ptrEnd < 0)
                     {
-                        patternEnd = @"?>" + '\n';
+                        patternEnd = @"?>" + '\r';
                         ptrEnd = pb_.GetPatternPosition(ptrStart, patternEnd, PacketEncoding.StringEncoding);
 
                         if (ptrEnd < 0)
@@ -61,6 +61,9 @@ namespace prineTia.Framework
 
             if (length_ < 1 || length_ > data_.Length)
                 throw new System.ArgumentOutOfRangeException("length out of range [1 .. data.Length]");
+
+            if (start_ + length_ > data_.Length)
+                throw new System.ArgumentOutOfRangeException("start + length out of range [0 .. data.Length]");
 
             byte[] newData = new byte[length_];
             System.Buffer.BlockCopy(data_, start_, newData, 0, length_);
@@ -331,7 +334,7 @@ namespace prineTia.Framework
             }
         }
         /// <summary>
-        /// Read until the next field delimiter or eos.
+        /// Read until the next field delimiter, record delimiter or eos.
         /// </summary>
         /// <param name="pb_"></param>
         /// <param name="storage_"></param>
@@ -341,7 +344,7 @@ namespace prineTia.Framework
             {
                 byte curr = pb_.PeekByte();
 
-                if (((char)curr) == storage_.FieldDelimiter)
+                if (((char)curr) == storage_.FieldDelimiter || curr == storage_.RecordDelimiter)
                 {
                     return;
                 }
@@ -366,7 +369,8 @@ namespace prineTia.Framework
             if (ignoreDelimiter_ == eHL7IgnoreDelimiter.Field)
             {
                 pb_.ConsumeField(storage_);
-                pb_.ReadByte();
+                if (!pb_.AtEndOfStream && pb_.PeekByte() == storage_.FieldDelimiter)
+                    pb_.ReadByte();
 
                 return field;
             }
@@ -383,7 +387,7 @@ namespace prineTia.Framework
                     pb_.ReadByte();
 
                     if (pb_.AtEndOfStream)
-                        throw new xAstmParsingException("Expected more data after the escape delimiter, end of stream encountered.");
+                        throw new xHL7ParsingException("Expected more data after the escape delimiter, end of stream encountered.");
 
 
                     pb_.ConsumeEscapeSequence(storage_, lb);
