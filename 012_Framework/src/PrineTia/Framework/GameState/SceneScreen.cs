@@ -91,12 +91,14 @@ namespace PrineTia.Framework.GameState
 
             try
             {
-                Stream inputFile = File.OpenRead(sceneFileName);
-                XmlSerializer xmlSerializer = new XmlSerializer(typeof(Scene), _serializableTypes);
-                // A root element that is not a Scene yields null here instead of an exception.
-                _scene = xmlSerializer.Deserialize(inputFile) as Scene;
-                // If Deserialize throws, the stream is not closed before the exception is wrapped.
-                inputFile.Close();
+                using (Stream inputFile = File.OpenRead(sceneFileName))
+                {
+                    XmlSerializer xmlSerializer = new XmlSerializer(typeof(Scene), _serializableTypes);
+                    // A root element that is not a Scene yields null here instead of an exception.
+                    _scene = xmlSerializer.Deserialize(inputFile) as Scene;
+                    // If Deserialize throws, the stream is still closed before the exception is wrapped.
+                    inputFile.Close();
+                }
             }
             catch (Exception e)
             {
@@ -122,10 +124,12 @@ namespace PrineTia.Framework.GameState
 
             try
             {
-                Stream inputFile = File.OpenRead(sceneFileName);
-                XmlSerializer xmlSerializer = new XmlSerializer(typeof(Scene), _serializableTypes);
-                _scene = xmlSerializer.Deserialize(inputFile) as Scene;
-                inputFile.Close();
+                using (Stream inputFile = File.OpenRead(sceneFileName))
+                {
+                    XmlSerializer xmlSerializer = new XmlSerializer(typeof(Scene), _serializableTypes);
+                    _scene = xmlSerializer.Deserialize(inputFile) as Scene;
+                    inputFile.Close();
+                }
             }
             catch (Exception e)
             {
