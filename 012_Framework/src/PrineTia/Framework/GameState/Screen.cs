@@ -125,6 +125,7 @@ namespace PrineTia.Framework.GameState
             {
                 _content.Unload();
                 _content.Dispose();
+                _content = null;
             }
             // Forces a collection so the content just released is reclaimed right away.
             System.GC.Collect();
