@@ -3,7 +3,7 @@
  * component. Update reads input once, then walks the stack from top to bottom. It tells each
  * screen whether something above already has input focus and whether a non-popup above covers it,
  * and gives input only to the highest active screen. Draw paints from bottom to top. Screens load
- * content in AddScreen when a device exists and otherwise in this component's LoadContent.
+ * content in AddScreen once this component has loaded its content and otherwise in its LoadContent.
  */
 using System;
 using System.Collections.Generic;
@@ -38,6 +38,8 @@ namespace PrineTia.Framework.GameState
         /// A 1 x 1 white texture that FadeBackground stretches over the viewport and tints.
         /// </summary>
         private Texture2D _blankTexture;
+
+        private bool _contentLoaded;
 
         private List<Screen> _screens = new List<Screen>();
         /// <summary>
@@ -84,10 +86,12 @@ namespace PrineTia.Framework.GameState
 
             foreach (Screen screen in _screens)
             {
-                // Screens added before the device existed skipped LoadContent in AddScreen and
-                // receive it here.
+                // Screens added before this component loaded its content skipped LoadContent in
+                // AddScreen and receive it here.
                 screen.LoadContent();
             }
+
+            _contentLoaded = true;
         }
 
         /// <summary>
@@ -95,6 +99,8 @@ namespace PrineTia.Framework.GameState
         /// </summary>
         protected override void UnloadContent()
         {
+            _contentLoaded = false;
+
             if (_spriteBatch != null)
             {
                 _spriteBatch.Dispose();
@@ -226,7 +232,7 @@ namespace PrineTia.Framework.GameState
             // and its SpriteBatch while loading.
             screen.ScreenManager = this;
 
-            if (_graphicsDeviceService != null && _graphicsDeviceService.GraphicsDevice != null)
+            if (_contentLoaded && _graphicsDeviceService != null && _graphicsDeviceService.GraphicsDevice != null)
             {
                 screen.LoadContent();
             }
