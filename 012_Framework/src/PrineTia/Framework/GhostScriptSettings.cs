@@ -13,7 +13,7 @@ namespace prineTia.Framework {
 		int _start;
 		int _end;
 		bool _allPages = true;
-		public bool AllPages { get { return _allPages; } set { _start = -1; _end = -1; _allPages = true; } }
+		public bool AllPages { get { return _allPages; } set { if (value) { _start = -1; _end = -1; } _allPages = value; } }
 		public int Start { get { return _start; } set { _allPages = false; _start = value; } }
 		public int End { get { return _end; } set { _allPages = false; _end = value; } }
 	}
