@@ -89,8 +89,8 @@ namespace PrineTia.Framework.Graphics
 
             TimeSpan time = gameTime.TotalGameTime - _startTime;
 
-            // On looping, only one duration is subtracted and the start is reset to now, so the
-            // overrun carries into the next loop. For example, with a duration of 2 s and an
+            // On looping, only one duration is subtracted and the start is advanced by one duration,
+            // so the overrun carries into the next loop. For example, with a duration of 2 s and an
             // elapsed time of 2.1 s, the animation plays at 0.1 s. Any overrun beyond one extra
             // duration is not wrapped again.
             if (time > _duration)
@@ -98,7 +98,7 @@ namespace PrineTia.Framework.Graphics
                 if (_isLooping)
                 {
                     time = time - _duration;
-                    _startTime = gameTime.TotalGameTime;
+                    _startTime = _startTime + _duration;
                 }
                 else
                 {
@@ -315,12 +315,15 @@ namespace PrineTia.Framework.Graphics
         }
 
         /// <summary>
-        /// Unsupported types are ignored here. A property name that is not found makes GetProperty
-        /// return null, which is then dereferenced.
+        /// Unsupported types are ignored here. A property name that is not found throws an
+        /// ArgumentException.
         /// </summary>
         public void StopAnimatingProperty(string property)
         {
             var propType = typeof(TObjectType).GetProperty(property);
+
+            if (propType == null)
+                throw new ArgumentException(property + " is not a member of " + typeof(TObjectType).FullName + ".", "property");
 
             if (propType.PropertyType == typeof(bool))
             {
@@ -348,6 +351,9 @@ namespace PrineTia.Framework.Graphics
         public void AddKeyFrame<TDataType>(string property, Keyframe<TDataType> keyFrame)
         {
             var propType = typeof(TObjectType).GetProperty(property);
+
+            if (propType == null)
+                throw new ArgumentException(property + " is not a member of " + typeof(TObjectType).FullName + ".", "property");
 
             if (propType.PropertyType != typeof(TDataType))
                 throw new ArgumentException("The type of " + property + " does not match that of the key frame.", "property");
