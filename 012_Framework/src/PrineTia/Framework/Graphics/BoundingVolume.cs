@@ -234,7 +234,7 @@ namespace PrineTia.Framework.Graphics
 
         public void UnregisterTestObject(ObjectX testObject)
         {
-            for (int i = 0; i < _registeredObjects.Count; i++)
+            for (int i = _registeredObjects.Count - 1; i >= 0; i--)
             {
                 if (_registeredObjects[i].Object == testObject)
                     _registeredObjects.RemoveAt(i);
