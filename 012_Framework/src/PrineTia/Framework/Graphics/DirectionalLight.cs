@@ -122,6 +122,8 @@ namespace PrineTia.Framework.Graphics
         public DirectionalLight(DirectionalLight directionalLight)
             : base(directionalLight)
         {
+            _viewpointDistance = directionalLight._viewpointDistance;
+            _direction = directionalLight._direction;
             // When copied outside a scene, ParentScene is null and the matrix remains identity
             // until the light is loaded or updated.
             SetViewProjectionMatrix();
@@ -139,7 +141,8 @@ namespace PrineTia.Framework.Graphics
             // The eye is placed behind the light's position along its direction; for example,
             // direction (0,0,1) with distance 20 puts the eye 20 units toward -Z.
             Vector3 viewPoint = AbsolutePosition + (-_direction * _viewpointDistance);
-            _viewProjectionMatrix = Matrix.CreateLookAt(viewPoint, AbsolutePosition, Vector3.Up);
+            Vector3 up = Math.Abs(Vector3.Dot(_direction, Vector3.Up)) > 0.999f ? Vector3.Forward : Vector3.Up;
+            _viewProjectionMatrix = Matrix.CreateLookAt(viewPoint, AbsolutePosition, up);
             // A 45° square frustum from 1 to 1000 is used; this is an approximation, not a fit to
             // the scene bounds.
             _viewProjectionMatrix *= Matrix.CreatePerspectiveFieldOfView(MathHelper.PiOver4, 1.0f, 1.0f, 1000.0f);
