@@ -269,6 +269,7 @@ namespace PrineTia.Framework.Graphics
                 // At High this loads Shaders\PhongHigh, but the cache key is the unsuffixed
                 // Shaders\Phong, so GetEffect with that name returns a clone of this same effect.
                 _baseEffect = content.Load<Effect>(GetFullName(effectPath));
+                _baseEffect = _baseEffect.Clone(_baseEffect.GraphicsDevice);
                 _effectDictionary.Add(effectPath, _baseEffect);
             }
             catch (Exception e)
@@ -313,7 +314,7 @@ namespace PrineTia.Framework.Graphics
             // Find the full effect name.
             try
             {
-                effect = content.Load<Effect>(GetFullName(effectName));
+                effect = content.Load<Effect>(GetFullName(effectName)).Clone(device);
             }
             catch (Exception e)
             {
