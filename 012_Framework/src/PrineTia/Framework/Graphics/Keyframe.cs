@@ -50,12 +50,11 @@ namespace PrineTia.Framework.Graphics
         /// Compares one keyframe to another, typically used for sorting.
         /// </summary>
         /// <param name="other">Other keyframe to compare to.</param>
-        /// <returns>Returns an int representing how far apart the two keyframes are.</returns>
+        /// <returns>Returns an int representing the order of the two keyframes by time.</returns>
         public int CompareTo(Keyframe<TDataType> other)
         {
-            // The result is the time difference in whole milliseconds, so keyframes less than 1 ms
-            // apart compare as equal, and gaps of more than about 24.8 days overflow the int.
-            return (int)(Time - other.Time).TotalMilliseconds;
+            // The result orders the keyframes by their times.
+            return Time.CompareTo(other.Time);
         } // End Method CompareTo
 
         #endregion  
