@@ -91,30 +91,31 @@ namespace PrineTia.Framework.Graphics
 			}
 
 			/// <summary>
-			/// Determines if two vertices are equal by comparing their hash codes.
+			/// Determines if two vertices are equal by comparing their components.
 			/// </summary>
 			/// <param name="a">The first vertex.</param>
 			/// <param name="b">The second vertex.</param>
 			/// <returns>True if the vertices are equal, false otherwise.</returns>
 			public static bool operator ==(Vertex a, Vertex b)
 			{
-				// Equality rests entirely on GetHashCode, which ORs the component hashes together;
-				// this operator is what Mesh.GetTriangles uses to match a vertex against triangle
-				// corners.
-				return a.GetHashCode() == b.GetHashCode();
+				// Equality compares every component; this operator is what Mesh.GetTriangles uses
+				// to match a vertex against triangle corners.
+				return a.Position == b.Position && a.Normal == b.Normal &&
+				       a.TextureCoordinate == b.TextureCoordinate && a.Tangent == b.Tangent &&
+				       a.Binormal == b.Binormal;
 			}
 
 			/// <summary>
-			/// Determines if two vertices are not equal by comparing their hash codes.
+			/// Determines if two vertices are not equal by comparing their components.
 			/// </summary>
 			/// <param name="a">The first vertex.</param>
 			/// <param name="b">The second vertex.</param>
 			/// <returns>True if the vertices are not equal, false otherwise.</returns>
 			public static bool operator !=(Vertex a, Vertex b)
 			{
-				// Defined as the exact negation of the hash comparison, so == and != never
+				// Defined as the exact negation of ==, so == and != never
 				// disagree.
-				return !(a.GetHashCode() == b.GetHashCode());
+				return !(a == b);
 			}
 
 			/// <summary>
@@ -125,7 +126,7 @@ namespace PrineTia.Framework.Graphics
 			public override bool Equals(object obj)
 			{
 				// Objects that are not a Vertex, including null, are never equal; otherwise the
-				// hash-based == decides.
+				// component-wise == decides.
 				return obj is Vertex && this == (Vertex) obj;
 			}
 
@@ -284,7 +285,7 @@ namespace PrineTia.Framework.Graphics
 				for (int i = 0; i < TriangleCount; i++)
 				{
 					// Each triangle is rebuilt from the index buffer, plane included, before its
-					// corners are compared with the hash-based ==.
+					// corners are compared with the component-wise ==.
 					Triangle triangle = GetTriangle(i);
 
 					// If the A, B, or C vertex contains our vertex
@@ -422,6 +423,10 @@ namespace PrineTia.Framework.Graphics
 				// In the example determinant4 is −1, so distance = 1, one length of d from the ray
 				// origin.
 				float distance = determinant4/determinant1;
+
+				// A hit behind the ray's origin does not count.
+				if (distance < 0)
+					return false;
 
 
 				// Each weight may stray 1e-05 outside [0, 1], so rays landing exactly on an edge
@@ -665,8 +670,8 @@ namespace PrineTia.Framework.Graphics
 								// name is left alone.
 								if (material.DiffuseTextureName != string.Empty)
 									material.DiffuseTextureName = contentFolderName +
-																  material.DiffuseTextureName.Replace(contentFolderName,
-																									  "");
+																  (contentFolderName.Length > 0 ? material.DiffuseTextureName.Replace(contentFolderName,
+																									  "") : material.DiffuseTextureName);
 							}
 							// A separate if rather than else-if, so a material that matches both
 							// types gets both texture names adjusted.
@@ -676,8 +681,8 @@ namespace PrineTia.Framework.Graphics
 
 								if (material.NormalTextureName != string.Empty)
 									material.NormalTextureName = contentFolderName +
-																  material.NormalTextureName.Replace(contentFolderName,
-																									  "");
+																  (contentFolderName.Length > 0 ? material.NormalTextureName.Replace(contentFolderName,
+																									  "") : material.NormalTextureName);
 							}
 						}
 
@@ -702,7 +707,7 @@ namespace PrineTia.Framework.Graphics
 									// Each index is widened to int, so Mesh always stores a single
 									// index type.
 									for (int i = 0; i < shortIndices.Length; i++)
-										indices[i] = shortIndices[i];
+										indices[i] = (ushort) shortIndices[i];
 
 									break;
 								case IndexElementSize.ThirtyTwoBits:
