@@ -920,7 +920,7 @@ namespace PrineTia.Framework.Graphics
             Vector3 objectPosition;
             Vector3 objectNewPosition;
 
-            if (_isCollisionEnabled)
+            if (_isCollisionEnabled && _parentScene != null)
             {
                 foreach (CollisionModel collisionObject in _parentScene.CollisionModels)
                 {
