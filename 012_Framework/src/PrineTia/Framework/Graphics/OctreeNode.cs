@@ -89,7 +89,7 @@ namespace PrineTia.Framework.Graphics
 				ObjectX obj = _objects[i];
 
 				// If the object still needs to stay in this node, move on to next object.
-				if (Contains(obj) != ContainmentType.Disjoint)
+				if (Contains(obj) == ContainmentType.Contains)
 				{
 					i++;
 				}
@@ -185,16 +185,12 @@ namespace PrineTia.Framework.Graphics
 			// Otherwise, search for the object in child octants.
 			foreach (OctreeNode node in _children)
 			{
-				// An object found only in a child's list must lie within that child's bounds, so
-				// disjoint children are skipped. An object that has since moved outside them may
-				// not be found.
-				if (node.Contains(objectToRemove) != ContainmentType.Disjoint)
+				// An object may have moved outside the bounds of the child that holds it, so
+				// every child is searched.
+				if (node.RemoveObject(objectToRemove))
 				{
-					if (node.RemoveObject(objectToRemove))
-					{
-						// Since this object was found, return true.
-						return true;
-					}
+					// Since this object was found, return true.
+					return true;
 				}
 			}
 
