@@ -41,6 +41,7 @@ namespace PrineTia.Framework.Graphics
         };
         private ViewPoints _viewPoint;
         private float _nearClipPlane;
+        private float _zoom;
 
         /// <summary>
         /// The point in space that the image shall be viewed from.
@@ -74,6 +75,7 @@ namespace PrineTia.Framework.Graphics
             // PositionZ is a zoom divisor, not a depth: at 10, the one-unit-wide projection spans
             // 10 world units.
             PositionZ = 10.0f;
+            _zoom = PositionZ;
             NearClipPlane = -100;
             _viewPoint = ViewPoints.Front;
         }
@@ -86,6 +88,7 @@ namespace PrineTia.Framework.Graphics
         {
             _viewPoint = orthographicCamera._viewPoint;
             _nearClipPlane = orthographicCamera._nearClipPlane;
+            _zoom = orthographicCamera._zoom;
         }
 
         /// <summary>
@@ -117,9 +120,11 @@ namespace PrineTia.Framework.Graphics
                     ViewMatrix = Matrix.CreateTranslation(-PositionX, 0, -PositionY) * Matrix.CreateRotationX(-MathHelper.PiOver2);
                     break;
             }
-            // PositionZ 10 scales by 0.1; PositionZ 0 would give an infinite scale, so it must
-            // stay nonzero.
-            ViewMatrix *= Matrix.CreateScale(1 / PositionZ);
+            // PositionZ 10 scales by 0.1; PositionZ 0 would give an infinite scale, so the last
+            // positive value is used whenever PositionZ is not positive.
+            if (PositionZ > 0)
+                _zoom = PositionZ;
+            ViewMatrix *= Matrix.CreateScale(1 / _zoom);
         }
 
         /// <summary>
