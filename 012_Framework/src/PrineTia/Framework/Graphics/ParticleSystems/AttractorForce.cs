@@ -74,9 +74,12 @@ namespace PrineTia.Framework.Graphics.ParticleSystems
         {
             // The change is (origin - p) * s / d², so its length is s / d and it is not scaled by
             // frame time. For example, with s = 1 at distance 2 the velocity changes by 0.5 per
-            // Update. At the origin itself the distance is zero and the result is NaN.
+            // Update. At the origin itself the distance is zero and no force is applied.
+            float distanceSquared = (float)Math.Pow(Vector3.Distance(_origin, particle.Position), 2);
+            if (distanceSquared == 0)
+                return;
             particle.Velocity += (_origin - particle.Position) * _strength /
-                (float)Math.Pow(Vector3.Distance(_origin, particle.Position), 2);
+                distanceSquared;
         }
 
         #endregion
