@@ -376,13 +376,13 @@ namespace PrineTia.Framework.Graphics.ParticleSystems
         }
 
         /// <summary>
-        /// Disposing content obtained from the ContentManager may affect other users of the same
-        /// asset. Fields are not cleared, so Draw after this call would use disposed objects.
+        /// Content obtained from the ContentManager is shared with other users of the same asset,
+        /// so it is left to the ContentManager and only the references are cleared here.
         /// </summary>
         public override void UnloadContent()
         {
-            if (_alphaMap != null) _alphaMap.Dispose();
-            if (_effect != null) _effect.Dispose();
+            _alphaMap = null;
+            _effect = null;
             if (_vertexDeclaration != null) _vertexDeclaration.Dispose();
         }
 
@@ -469,10 +469,11 @@ namespace PrineTia.Framework.Graphics.ParticleSystems
                     particle.Position += particle.Velocity * elapsedTime;
 
                     // Update the particle's other attributes.
-                    particle.Size = MathHelper.Lerp(_startingSize, _endingSize, particle.Age / _lifespan);
+                    float lifeRatio = _lifespan > 0 ? particle.Age / _lifespan : 1f;
+                    particle.Size = MathHelper.Lerp(_startingSize, _endingSize, lifeRatio);
                     // Size and color are interpolated on Age / lifespan, which lies in [0, 1] for
-                    // live particles. With a lifespan of zero this divides by zero.
-                    particle.Color = Vector4.Lerp(_startingColor, _endingColor, particle.Age / _lifespan);
+                    // live particles. With a lifespan of zero the ending values are used.
+                    particle.Color = Vector4.Lerp(_startingColor, _endingColor, lifeRatio);
                     particle.Orientation += _particleRotationRate * elapsedTime;
 
                     // Update the vertex in the particle vertices array.
