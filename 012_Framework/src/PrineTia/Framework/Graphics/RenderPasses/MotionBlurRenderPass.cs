@@ -29,6 +29,11 @@ namespace PrineTia.Framework.Graphics.RenderPasses
         /// </summary>
         private bool _isFirstFrame = true;
 
+        /// <summary>
+        /// Holds the previously blended frame while the next one is drawn into RenderTarget.
+        /// </summary>
+        private RenderTarget2D _blurHistoryTarget;
+
         #endregion
 
         #region Property Region
@@ -81,6 +86,15 @@ namespace PrineTia.Framework.Graphics.RenderPasses
         }
 
         /// <summary>
+        /// Unloads the render targets.
+        /// </summary>
+        public override void UnloadContent()
+        {
+            base.UnloadContent();
+            if (_blurHistoryTarget != null) { _blurHistoryTarget.Dispose(); }
+        }
+
+        /// <summary>
         /// Notifies the render pass it that it needs to create a render target with new dimensions.  
         /// </summary>
         /// <param name="device">GraphicsDevice containing resources.</param>
@@ -90,6 +104,10 @@ namespace PrineTia.Framework.Graphics.RenderPasses
             
             // Create new render target.
             RenderTarget = new RenderTarget2D(device, GetWidth(device), GetHeight(device), 1, SurfaceFormat.Color,
+                device.PresentationParameters.MultiSampleType, device.PresentationParameters.MultiSampleQuality);
+
+            if (_blurHistoryTarget != null) { _blurHistoryTarget.Dispose(); }
+            _blurHistoryTarget = new RenderTarget2D(device, GetWidth(device), GetHeight(device), 1, SurfaceFormat.Color,
                 device.PresentationParameters.MultiSampleType, device.PresentationParameters.MultiSampleQuality);
 
             LoadFullscreenQuad(device, new Point(4, 4));
@@ -107,13 +125,18 @@ namespace PrineTia.Framework.Graphics.RenderPasses
         /// <param name="scene">Scene containing the render pass.</param>
         public override void Begin(GraphicsDevice device, Scene scene)
         {
+            // The last blended frame becomes the history and the other target is drawn into.
+            RenderTarget2D blendedFrame = RenderTarget;
+            RenderTarget = _blurHistoryTarget;
+            _blurHistoryTarget = blendedFrame;
+
             base.Begin(device, scene);
 
             Effect.Begin();
 
-            // On the first frame RenderTarget is empty, so the current image is used as the
+            // On the first frame the history target is empty, so the current image is used as the
             // previous frame and there is no blend with garbage.
-            Effect.Parameters["previousFrame"].SetValue(_isFirstFrame ? PreviousRenderTarget.GetTexture() : RenderTarget.GetTexture());
+            Effect.Parameters["previousFrame"].SetValue(_isFirstFrame ? PreviousRenderTarget.GetTexture() : _blurHistoryTarget.GetTexture());
             Effect.Parameters["screenMap"].SetValue(PreviousRenderTarget.GetTexture());
 
             // Target render target.
