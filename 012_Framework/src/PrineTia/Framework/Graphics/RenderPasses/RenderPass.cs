@@ -86,7 +86,7 @@ namespace PrineTia.Framework.Graphics.RenderPasses
 			}
 			if (_effect != null)
 			{
-				_effect.Dispose();
+				_effect = null;
 			}
 			if (_vertexDeclaration != null)
 			{
