@@ -192,9 +192,10 @@ namespace PrineTia.Framework.Graphics.RenderPasses
 			EffectManager.ShadowBias = _shadowBias;
 			EffectManager.IsSoftShadowEnabled = false;
 			EffectManager.TextureAdjacency = _textureAdjacency;
-			// This line dereferences _light, so a light name must resolve to a DirectionalLight
-			// before End runs.
-			EffectManager.LightViewProjection = _light.ViewProjectionMatrix;
+			// The light's matrix is published only when a light name has resolved to a
+			// DirectionalLight.
+			if (_light != null)
+				EffectManager.LightViewProjection = _light.ViewProjectionMatrix;
 			EffectManager.ShadowMap = RenderTarget.GetTexture();
 
 			device.DepthStencilBuffer = _oldDepthBuffer;
