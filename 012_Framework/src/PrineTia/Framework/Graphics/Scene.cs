@@ -59,9 +59,24 @@ namespace PrineTia.Framework.Graphics
 			set
 			{
 				_size = value;
-				// This rebuilds from a copy of the objects, because ClearObjects empties the
-				// dictionaries that Objects reads.
-				Reconstruct(Objects);
+				// Only the octree is rebuilt, so the objects keep their parents and children.
+				foreach (ObjectX objectX in _objectList.Values)
+				{
+					if (objectX.IsCullable)
+					{
+						_octree.RemoveObject(objectX);
+					}
+				}
+
+				_octree.ClearObjects(_size);
+
+				foreach (ObjectX objectX in _objectList.Values)
+				{
+					if (objectX.IsCullable)
+					{
+						_octree.AddObject(objectX);
+					}
+				}
 			}
 		}
 
@@ -288,7 +303,7 @@ namespace PrineTia.Framework.Graphics
 		public Scene()
 		{
             // The octree is built with the default size; changing Size later clears it and
-            // rebuilds it through Reconstruct.
+            // rebuilds it with the new size.
             _octree = new Octree(this, _size);
 		}
 
@@ -368,9 +383,10 @@ namespace PrineTia.Framework.Graphics
 				{
 					if (!_renderPasses.Exists(IsSoftShadowRenderPass))
 					{
-						// Index 1 keeps the soft shadow pass directly after the shadow pass, which
-						// is always at index 0 at this point.
-						_renderPasses.Insert(1, new PrineTia.Framework.Graphics.RenderPasses.SoftShadowRenderPass());
+						// The soft shadow pass goes directly after the shadow pass, wherever that
+						// pass is in the list.
+						_renderPasses.Insert(_renderPasses.IndexOf(shadowRenderPass) + 1,
+							new PrineTia.Framework.Graphics.RenderPasses.SoftShadowRenderPass());
 					}
 				}
 				else
@@ -539,9 +555,9 @@ namespace PrineTia.Framework.Graphics
 
 					if (!EffectManager.AssignLight(objectX as Light))
 					{
-						// Once the lights run out, the rest of the list is skipped, including any
-						// later shadow light.
-						break; // out of lights
+						// Once the lights run out, the remaining normal lights are skipped, but a
+						// later shadow light is still assigned.
+						continue; // out of lights
 					}
 				}
 			}
@@ -932,8 +948,7 @@ namespace PrineTia.Framework.Graphics
 			}
 
 			_camera = null;
-			// The octree is rebuilt with the current size; this is how a change to Size takes
-			// effect.
+			// The octree is rebuilt with the current size.
 			_octree.ClearObjects(_size);
 			_collisionModels.Clear();
 		}
