@@ -174,15 +174,19 @@ namespace PrineTia.Framework.Graphics
 		public SkinnedModel(SkinnedModel skinnedModel)
 			: base(skinnedModel)
 		{
-			// Bone poses, the pose array, palettes and controller are shared by reference. One
-			// copy's Update therefore overwrites transforms the other also reads, and both copies
-			// advance the same controller time.
-			_bonePoses = skinnedModel._bonePoses;
+			// Bone poses, the pose array, palettes and controller are created per instance, so
+			// each copy poses and animates independently; animations and skin info are shared.
+			_bonePoses = skinnedModel._bonePoses == null ? null : BonePoseCollection.FromModelBoneCollection(skinnedModel.Model.Bones);
 			_animations = skinnedModel._animations;
-			_pose = skinnedModel._pose;
+			_pose = skinnedModel._pose == null ? null : (Matrix[]) skinnedModel._pose.Clone();
 			_skinInfo = skinnedModel._skinInfo;
-			_palette = skinnedModel._palette;
-			_animationController = skinnedModel._animationController;
+			_palette = skinnedModel._palette == null ? null : new Matrix[skinnedModel._palette.Length][];
+			if (_palette != null)
+				for (int i = 0; i < _palette.Length; i++)
+					if (skinnedModel._palette[i] != null)
+						_palette[i] = (Matrix[]) skinnedModel._palette[i].Clone();
+			if (_bonePoses != null)
+				CurrentAnimationName = skinnedModel.CurrentAnimationName;
 		}
 
 		#region Animation Controller
