@@ -201,17 +201,17 @@ namespace PrineTia.Framework.Graphics
             VelocityY = Right.Y * panRate.X;
             VelocityZ = Right.Z * panRate.X;
 
-            VelocityX -= Up.X * panRate.Y;
+            VelocityX += Up.X * panRate.Y;
             VelocityY += Up.Y * panRate.Y;
-            VelocityZ -= Up.Z * panRate.Y;
+            VelocityZ += Up.Z * panRate.Y;
 
             Target.VelocityX = Right.X * panRate.X;
             Target.VelocityY = Right.Y * panRate.X;
             Target.VelocityZ = Right.Z * panRate.X;
 
-            Target.VelocityX -= Up.X * panRate.Y;
+            Target.VelocityX += Up.X * panRate.Y;
             Target.VelocityY += Up.Y * panRate.Y;
-            Target.VelocityZ -= Up.Z * panRate.Y;
+            Target.VelocityZ += Up.Z * panRate.Y;
         }
 
         /// <summary>
@@ -261,13 +261,14 @@ namespace PrineTia.Framework.Graphics
                 zoomRate += (state.Y - lastState.Y) * zoomFactor * distance;
             }
 
-            // Pan is skipped without a target because it would throw. Revolve and Zoom are called
-            // every time, with zero rates when no button is held, so the camera stops when the
-            // buttons are released.
+            // Pan is skipped without a target because it would throw. Revolve is called every
+            // time, and Zoom whenever the camera is not being panned, with zero rates when no
+            // button is held, so the camera stops when the buttons are released.
             if (Target != null)
                 Pan(panRate);
             Revolve(revolveRate);
-            Zoom(zoomRate);	
+            if (Target == null || panRate == Vector2.Zero)
+                Zoom(zoomRate);	
         }
         #endregion
     }
