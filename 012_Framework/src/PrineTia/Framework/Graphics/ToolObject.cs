@@ -55,10 +55,17 @@ namespace PrineTia.Framework.Graphics
         public ToolObject(ToolObject toolObject)
             : base(toolObject)
         {
-            // Arrays and effects are reference types, so the copy shares the same effect,
-            // declaration and vertex data as the source.
-            _effect = toolObject._effect;
-            _vertexDeclaration = toolObject._vertexDeclaration;
+            // Arrays are reference types, so the copy shares the same vertex data as the source.
+            // The copy gets its own effect and declaration so each object can unload independently.
+            if (toolObject._effect != null)
+            {
+                _effect = new BasicEffect(toolObject._effect.GraphicsDevice, null);
+                _effect.VertexColorEnabled = true;
+            }
+
+            if (toolObject._vertexDeclaration != null)
+                _vertexDeclaration = new VertexDeclaration(toolObject._vertexDeclaration.GraphicsDevice,
+                    VertexPositionColor.VertexElements);
             _vertices = toolObject._vertices;
             _indices = toolObject._indices;
         }
