@@ -88,7 +88,7 @@ namespace prineTia.Framework
         {
             using (var conn = new SQLiteConnection(m_idbPath, true))
             {
-                List<iModules> mods = conn.Query<iModules>(@"select 
+                List<iModules> mods = conn.Query<iModules>(@"select distinct 
                         m1.module_pn, 
                         m1.module_root,
                         m1.module_type,
@@ -310,6 +310,8 @@ namespace prineTia.Framework
             ret.module_connector = this.module_connector;
             ret.connector_param = this.connector_param;
             ret.connectorWidget = this.connectorWidget;
+            ret.hostOutWidget = this.hostOutWidget;
+            ret.hostInWidget = this.hostInWidget;
             ret.status = this.status;
             ret.root_name = this.root_name;
             return ret;
