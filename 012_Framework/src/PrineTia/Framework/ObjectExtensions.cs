@@ -44,11 +44,11 @@ namespace prineTia.Framework
                 case eStringAfiOptions.DateOnly:
                     return value_.Serialize("yyyyMMdd");
                 case eStringAfiOptions.DateTimeDTS:
-                    return value_.Serialize("yyyyMMddhhmmss.fff");
+                    return value_.Serialize("yyyyMMddHHmmss.fff");
                 case eStringAfiOptions.DateTimeDTSZ:
-                    return value_.Serialize("yyyyMMddhhmmss.ffffzzzz");
+                    return value_.Serialize("yyyyMMddHHmmss.ffffzzzz");
                 case eStringAfiOptions.DateTimeDTZ:
-                    return value_.Serialize("yyyyMMddhhmmsszzzz");
+                    return value_.Serialize("yyyyMMddHHmmsszzzz");
                 case eStringAfiOptions.DateTimeStandard:
                     return value_.Serialize("yyyyMMddHHmmss");
                 case eStringAfiOptions.DateTimeMedium:
