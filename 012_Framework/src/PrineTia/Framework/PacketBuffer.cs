@@ -525,11 +525,11 @@ namespace prineTia.Framework
         public PatternRange GetPatternRange(string patStart_, string patEnd_, Encoding encoding_)
         {
             // Both patterns are encoded with encoding_. The start pattern is searched from 0, and
-            // the end pattern from the index equal to the start string's character count, whatever
-            // position the start was found at. The returned end is exclusive, so with "<" and ">"
+            // the end pattern from the position the start was found at plus the start string's
+            // character count. The returned end is exclusive, so with "<" and ">"
             // on "<A>" the result is start 0 and end 3, Length 3.
             int mplSpos = GetPatternPosition(0, patStart_, encoding_);
-            int mplEpos = GetPatternPosition(patStart_.Length, patEnd_, encoding_);
+            int mplEpos = GetPatternPosition(mplSpos + patStart_.Length, patEnd_, encoding_);
 
             if (mplSpos < 0 || mplEpos < 0)
                 return PatternRange.Empty;
@@ -542,10 +542,10 @@ namespace prineTia.Framework
         /// </summary>
         public PatternRange GetPatternRange(byte patStart_, byte patEnd_)
         {
-            // The byte form searches for the end byte from index 1. On "xAyBz" with 'A' and 'B' it
-            // finds 1 and 3 and returns the range (1, 4).
+            // The byte form searches for the end byte from the index after the start byte. On
+            // "xAyBz" with 'A' and 'B' it finds 1 and 3 and returns the range (1, 4).
             int mplSpos = GetPatternPosition(0, patStart_);
-            int mplEpos = GetPatternPosition(1, patEnd_);
+            int mplEpos = GetPatternPosition(mplSpos + 1, patEnd_);
 
             if (mplSpos < 0 || mplEpos < 0)
                 return PatternRange.Empty;
@@ -728,7 +728,7 @@ namespace prineTia.Framework
                     pointer_ = Math.Min(Math.Max(pointer_ + offset_, 0), m_size);
                     break;
                 case SeekOrigin.End:
-                    pointer_ = Math.Max(0, Math.Min(pointer_ + offset_, m_size));
+                    pointer_ = Math.Max(0, Math.Min(m_size + offset_, m_size));
                     break;
             }
             return pointer_;
