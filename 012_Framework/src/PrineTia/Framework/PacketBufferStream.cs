@@ -58,8 +58,8 @@ namespace prineTia.Framework
         {
             get
             {
-                // False once no unread bytes remain, which includes a new, empty stream.
-                return (m_pb.ReadPosition < m_pb.Length);
+                // Always readable; Read returns 0 once no unread bytes remain.
+                return true;
             }
         }
 
@@ -136,9 +136,9 @@ namespace prineTia.Framework
             {
                 case SeekOrigin.Begin:
                     {
-                        // Begin requires 0 <= offset < Length, so seeking to exactly Length throws
-                        // IndexOutOfRangeException, and an empty stream rejects every Begin seek.
-                        if ((offset_ >= 0) && (offset_ < m_pb.Length))
+                        // Begin requires 0 <= offset <= Length, otherwise it throws
+                        // IndexOutOfRangeException.
+                        if ((offset_ >= 0) && (offset_ <= m_pb.Length))
                         {
                             m_pb.ReadPosition = (int)offset_;
                             m_pb.WritePosition = (int)offset_;
@@ -152,10 +152,10 @@ namespace prineTia.Framework
                 case SeekOrigin.Current:
                 case SeekOrigin.End:
                     {
-                        // Current and End are both computed from the read head and use the same
-                        // bound as Begin.
-                        var indexToBe = m_pb.ReadPosition + (int)offset_;
-                        if ((indexToBe >= 0) && (indexToBe < m_pb.Length))
+                        // Current is computed from the read head and End from Length; both use the
+                        // same bound as Begin.
+                        var indexToBe = (origin_ == SeekOrigin.End ? (int)m_pb.Length : m_pb.ReadPosition) + (int)offset_;
+                        if ((indexToBe >= 0) && (indexToBe <= m_pb.Length))
                         {
                             m_pb.ReadPosition = indexToBe;
                             m_pb.WritePosition = indexToBe;
