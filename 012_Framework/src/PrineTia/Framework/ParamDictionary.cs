@@ -51,7 +51,7 @@ namespace prineTia.Framework
         public bool ParamBool(string key_, object default_ = null)
         {
             bool res;
-            if(!Boolean.TryParse((string)GetValueObj(key_, default_), out res))
+            if(!Boolean.TryParse(Convert.ToString(GetValueObj(key_, default_)), out res))
                 throw new Exception("Param value for '" + key_ + "' can't be parsed as 'bool'.");
             return res;
         }
