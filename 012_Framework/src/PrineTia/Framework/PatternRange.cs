@@ -60,6 +60,10 @@ namespace prineTia.Framework
 
         public static bool operator == (PatternRange x, PatternRange y)
         {
+            if (object.ReferenceEquals(x, y))
+                return true;
+            if (object.ReferenceEquals(x, null) || object.ReferenceEquals(y, null))
+                return false;
             return (x.start == y.start
                 && x.end == y.end);
         }
