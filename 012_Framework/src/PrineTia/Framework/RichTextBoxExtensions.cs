@@ -26,6 +26,8 @@ namespace prineTia.Framework
             if (!string.IsNullOrEmpty(logFile_))
                 File.AppendAllText(logFile_, text_ + Environment.NewLine);
 
+            Color oldColor = rtb_.SelectionColor;
+            Font oldFont = rtb_.SelectionFont;
             if (error_)
             {
                 // The colour and font are set before the text is appended, so the new text uses
@@ -40,6 +42,10 @@ namespace prineTia.Framework
             rtb_.AppendText(text_);
             if (fNewLine)
                 rtb_.AppendText(Environment.NewLine);
+            if (error_)
+                rtb_.SelectionColor = oldColor;
+            if (font != null && oldFont != null)
+                rtb_.SelectionFont = oldFont;
             // ScrollToCaret brings the new text into view, and Refresh repaints at once instead of
             // waiting for the next paint message.
             rtb_.ScrollToCaret();
