@@ -31,7 +31,7 @@ namespace prineTia.Framework
         public static string Between(this string s, string start_, string end_ = "")
         {
             var Start = s.IndexOf(start_);
-            var End = s.LastIndexOf(end_);
+            var End = end_.Length == 0 ? -1 : s.LastIndexOf(end_);
 
             if (Start == -1)
             {
