@@ -1,7 +1,7 @@
 /*
  * Draws one of three textures for a UI element, chosen by its current state. LoadContent loads the
  * normal, focused and clicked textures and sizes the element from the normal one. Draw picks a
- * texture by State, and UnloadContent disposes all three. LoadContent must run before Draw.
+ * texture by State, and UnloadContent releases all three. LoadContent must run before Draw.
  */
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
@@ -29,8 +29,8 @@ namespace PrineTia.Framework.UI
             : base(button)
         {
             // Only texture references are copied, so the copy and the source share the same
-            // Texture2D objects, and UnloadContent on either disposes textures the other still
-            // holds.
+            // Texture2D objects. The content manager owns them, so UnloadContent on either only
+            // drops its own references.
             _normalSprite = button._normalSprite;
             _focusedSprite = button._focusedSprite;
             _clickedSprite = button._clickedSprite;
@@ -91,17 +91,17 @@ namespace PrineTia.Framework.UI
             // throwing.
             if (_normalSprite != null)
             {
-                _normalSprite.Dispose();
+                _normalSprite = null;
             }
 
             if (_focusedSprite != null)
             {
-                _focusedSprite.Dispose();
+                _focusedSprite = null;
             }
 
             if (_clickedSprite != null)
             {
-                _clickedSprite.Dispose();
+                _clickedSprite = null;
             }
         }
 
