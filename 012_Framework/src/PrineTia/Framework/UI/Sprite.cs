@@ -68,7 +68,8 @@ namespace PrineTia.Framework.UI
 
             if (_sprite != null)
             {
-                _sprite.Dispose();
+                // The ContentManager owns the cached texture and may share it, so only drop the reference.
+                _sprite = null;
             }
         }
 
