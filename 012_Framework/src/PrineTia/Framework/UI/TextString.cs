@@ -121,6 +121,8 @@ namespace PrineTia.Framework.UI
             {
                 throw new Exception("The font named " + ContentNames[0] + " could not be loaded.", ex);
             }
+
+            DefaultSize = _font.MeasureString(_text);
         }
 
         /// <summary>
