@@ -11,12 +11,16 @@ namespace prineTia.Framework
         /// <returns></returns>
         public static string GetFileNameWithoutExtension(string file)
         {
-            string fileName = string.Empty;
             string name = GetFileName(file);
+            string fileName = name;
 
             for (int i = name.Length - 1; i != -1; i--)
             {
-                if (name[i] == '.') fileName = name.Substring(0, i);
+                if (name[i] == '.')
+                {
+                    fileName = name.Substring(0, i);
+                    break;
+                }
             }
 
             return fileName;
@@ -37,6 +41,7 @@ namespace prineTia.Framework
                 if (name[i] == '.')
                 {
                     extension = name.Substring(i);
+                    break;
                 }
             }
 
@@ -73,7 +78,7 @@ namespace prineTia.Framework
         {
             string name = file;
 
-            for (int i = file.Length - 1; i > 0; i--)
+            for (int i = file.Length - 1; i != -1; i--)
             {
                 if (file[i] == '/')
                 {
