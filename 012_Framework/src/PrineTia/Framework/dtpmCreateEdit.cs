@@ -41,7 +41,7 @@ namespace prineTia.Framework
         {
             gb_QUARITO.Visible = false;
 
-            for (int i = gb_QUARITO.Controls.Count; i > 0; i--) gb_QUARITO.Controls.RemoveAt(i - 1);
+            for (int i = gb_QUARITO.Controls.Count; i > 0; i--) if (gb_QUARITO.Controls[i - 1] != btn_Accept && gb_QUARITO.Controls[i - 1] != btn_Cancel) gb_QUARITO.Controls.RemoveAt(i - 1);
             // copy main elements of quaritoModule into platform
             newQuaritoData = quaritoModule.Clone();
 
@@ -96,6 +96,7 @@ namespace prineTia.Framework
                             gb_QUARITO.Controls.Remove(newQuaritoData.connectorWidget as xPrintRawParamsWidget);
                         break;
                 }
+                if (newQuaritoData.connectorWidget != quaritoModule.connectorWidget) ((IDisposable)newQuaritoData.connectorWidget).Dispose();
             }
             switch (newconnector)
             {
@@ -209,7 +210,7 @@ namespace prineTia.Framework
                         p_.Add(kvp.Key, kvp.Value);
                     }
                 }
-                newQuaritoData.module_param = p_;
+                quaritoModule.module_param = p_;
 
                 switch (getValidParam(p_, "module_subtype"))
                 {
@@ -252,7 +253,15 @@ namespace prineTia.Framework
                     default:
                         break;
                 }
+                this.DialogResult = DialogResult.OK;
+                this.Close();
             }
+        }
+
+        private void btn_Cancel_Click(object sender, EventArgs e)
+        {
+            this.DialogResult = DialogResult.Cancel;
+            this.Close();
         }
 
         protected override void Dispose(bool disposing)
@@ -300,6 +309,7 @@ namespace prineTia.Framework
             this.btn_Cancel.TabIndex = 1;
             this.btn_Cancel.Text = "Cancel";
             this.btn_Cancel.UseVisualStyleBackColor = true;
+            this.btn_Cancel.Click += new System.EventHandler(this.btn_Cancel_Click);
             // 
             // btn_Accept
             // 
