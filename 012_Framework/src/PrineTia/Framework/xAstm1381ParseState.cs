@@ -19,12 +19,13 @@ public class xAstm1381ParseState
             if (frameNr < 0 || frameNr > 7) return eAstm1381ParseResult.MissingFrameNr;
 
             int etb = Buffer.GetPatternPosition(stx + 1, (byte)eAstmControlChar.ETB);
-            int etx = -1;
-            if (etb < 0)
+            int etx = Buffer.GetPatternPosition(stx + 1, (byte)eAstmControlChar.ETX);
+            if (etb < 0 || (etx >= 0 && etx < etb))
             {
-                etx = Buffer.GetPatternPosition(stx + 1, (byte)eAstmControlChar.ETX);
+                etb = -1;
                 if (etx < 0) return eAstm1381ParseResult.PartialFrame;
             }
+            else etx = -1;
 
             int chksumStart = (etb > 0 ? etb : etx) + 2;  // Step past terminator.
             if (chksumStart >= Buffer.Length) return eAstm1381ParseResult.PartialFrame;
@@ -34,7 +35,11 @@ public class xAstm1381ParseState
             int crlf = chksumStart + 2;
             if (crlf >= Buffer.Length) return eAstm1381ParseResult.PartialFrame;
 
-            if (Buffer[crlf - 1] != 0x0D || Buffer[crlf] != 0x0A) return eAstm1381ParseResult.PartialFrame;
+            if (Buffer[crlf - 1] != 0x0D || Buffer[crlf] != 0x0A)
+            {
+                Buffer.RemoveRange(stx, crlf - stx + 1);
+                return eAstm1381ParseResult.PartialFrame;
+            }
             byte calcdChksum = xAstmUtil.ChecksumMod256(Buffer.RawUnsafeBuffer, stx + 1, chksumStart - 2 - stx);
 
             eAstm1381ParseResult parseResult = recdChksum == calcdChksum ? eAstm1381ParseResult.None : eAstm1381ParseResult.BadChecksum;
