@@ -20,8 +20,9 @@ namespace prineTia.Framework {
 
         public bool Deserialize(xHL7Field field) {
 
-            DateTimeOffsetExtensions.ParseInternal(field.Contents, out c01_StartTimeStamp);
-            DateTimeOffsetExtensions.ParseInternal(field.Contents, out c02_EndTimeStamp);
+            var components = field.Contents.Split(new[] { Storage.ComponentDelimiter }, StringSplitOptions.None);
+            DateTimeOffsetExtensions.ParseInternal(components[0], out c01_StartTimeStamp);
+            DateTimeOffsetExtensions.ParseInternal(components.Length > 1 ? components[1] : string.Empty, out c02_EndTimeStamp);
 
             return true;
         }
