@@ -64,6 +64,8 @@ namespace prineTia.Framework {
                 f_ = pb_.NextHL7Field(Storage);
                 DateTimeOffsetExtensions.ParseInternal(f_.Contents, out f06_TimeStampEventOccured);
 
+                pb_.ConsumeRecord(Storage);
+
             }
             catch (Exception e) {
                 Storage.ErrorList.Add("Exception: " + e.Message);
