@@ -263,6 +263,7 @@ namespace prineTia.Framework {
                             pb_.ConsumeWhitespace();
                             Dsp.Add(dsp);
                         }
+                        fSuccess = true;
                     }
                     else if (pb_.PeekString(3) == "DSC") {
                         Dsc = new xHL7DSC(Storage);
