@@ -72,11 +72,14 @@ namespace prineTia.Framework
                             xHL7Storage storage = new xHL7Storage();
                             storage.RecordDelimiter1 = '\n';
                             storage.DateTimeFormat = m_datetimeFormat;
+                            PacketBuffer rest = new PacketBuffer();
+                            rest.Write(m_buffer.GetRangeCopy(j + 2, m_buffer.Length - j - 2));
                             m_buffer.RemoveRange(j, m_buffer.Length - j);
                             m_buffer.RemoveRange(0, 1);
                             storage.Deserialize(m_buffer, true);
                             m_cb.OnHl7MessageReceived(storage);
                             m_HL7State = eHL7State.Idle;
+                            if (rest.Length > 0) HandelNewData(rest);
 
                             break;
                         }
@@ -94,15 +97,18 @@ namespace prineTia.Framework
 
                             xHL7Storage storage = new xHL7Storage();
                             storage.DateTimeFormat = m_datetimeFormat;
+                            PacketBuffer rest = new PacketBuffer();
+                            rest.Write(m_buffer.GetRangeCopy(j + 2, m_buffer.Length - j - 2));
                             m_buffer.RemoveRange(j, m_buffer.Length - j);
                             m_buffer.RemoveRange(0, 1);
 
-                            storage.Deserialize(m_buffer, true);
                             storage.RecordDelimiter1 = '\n';
+                            storage.Deserialize(m_buffer, true);
                             m_cb.OnHl7MessageReceived(storage);
                             m_buffer.Clear();
                           
                             m_HL7State = eHL7State.Idle;
+                            if (rest.Length > 0) HandelNewData(rest);
                             break;
                         }
 
@@ -116,6 +122,7 @@ namespace prineTia.Framework
             catch (Exception ex)
             {
                 m_log.Error("Exception: " + ex.StackTrace);
+                m_HL7State = eHL7State.Idle;
             }
 
 
@@ -129,7 +136,7 @@ namespace prineTia.Framework
                 m_log.Debug4("Received from Host:");
                 m_log.Debug4(pb.GetRangeCopyAsString(0, pb.Length));
                 if(!fExpectAck) m_log.Error("Received unexpected Ack/Nak from host.");
-                if(string.IsNullOrEmpty(storage_.Header.f09_MessageType) || storage_.Header.f09_MessageType.Substring(0, 3).ToUpper() != "ACK")
+                if(string.IsNullOrEmpty(storage_.Header.f09_MessageType) || !storage_.Header.f09_MessageType.ToUpper().StartsWith("ACK"))
                 {
                     //Unsupported Message
                     m_log.Info("Unsupported message type: " +storage_.Header.f09_MessageType);
