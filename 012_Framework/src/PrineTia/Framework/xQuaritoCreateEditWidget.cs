@@ -172,6 +172,8 @@ namespace prineTia.Framework
         {
             if (this.NewModule.connectorWidget != null)
             {
+                Control oldWidget = this.NewModule.connectorWidget as Control;
+                bool wasShown = oldWidget != null && this.gb_QUARITO.Controls.Contains(oldWidget);
                 // Matching is by full type name including namespace, so a widget type not listed
                 // here is never removed and would stay under its replacement.
                 switch (this.NewModule.connectorWidget.GetType().ToString())
@@ -218,6 +220,8 @@ namespace prineTia.Framework
                         break;
 
                 }
+                if (wasShown && !this.gb_QUARITO.Controls.Contains(oldWidget))
+                    oldWidget.Dispose();
             }
 
             // Each case must use the same connector name that Accept switches on, because Accept
@@ -286,8 +290,8 @@ namespace prineTia.Framework
                     xClientRestParamsWidget rp = new xClientRestParamsWidget();
                     this.gb_QUARITO.Controls.Add(rp);
                     rp.Location = new Point(5, this.currentPoint.Y);
-                    // ClientRest and Fax load their fields from module_param, not connector_param,
-                    // so their settings persist with the module parameters.
+                    // ClientRest loads its fields from module_param, not connector_param,
+                    // so its settings persist with the module parameters.
                     rp.setParams(this.NewModule.module_param);
                     this.NewModule.connectorWidget = rp;
                     break;
@@ -295,7 +299,7 @@ namespace prineTia.Framework
                     xClientFaxParamsWidget fp = new xClientFaxParamsWidget();
                     this.gb_QUARITO.Controls.Add(fp);
                     fp.Location = new Point(5, this.currentPoint.Y);
-                    fp.setParams(this.NewModule.module_param);
+                    fp.setParams(this.NewModule.connector_param);
                     this.NewModule.connectorWidget = fp;
                     break;
                 default:
@@ -330,7 +334,7 @@ namespace prineTia.Framework
 
             // Uses the same device-type groups as setupQuaritoGb, so the widget read here is the one
             // created there; the null checks cover types that never got a widget.
-            switch (this.NewModule.module_param["device_type"])
+            switch (this.getValidKey(this.NewModule.module_param, "device_type"))
             {
                 case "Instrument":
                     if (this.NewModule.instWidget != null)
