@@ -11,7 +11,7 @@ namespace Extensions {
     }
 
     public static void Inc(this ProgressBar pb_, State state, string msg, long totalFiles, long filesExtracted) {
-      var progress = (int)(filesExtracted / (float)totalFiles * 100);
+      var progress = totalFiles == 0 ? 0 : (int)(filesExtracted / (float)totalFiles * 100);
 
       switch (state) {
         case State.Beg:
@@ -39,7 +39,7 @@ namespace Extensions {
     }
 
     public static void Set(this ProgressBar pb_, int value_) {
-      if (pb_.Value < pb_.Maximum) {
+      if (value_ >= pb_.Minimum && value_ <= pb_.Maximum) {
         pb_.Value = value_;
         pb_.Refresh();
       }
