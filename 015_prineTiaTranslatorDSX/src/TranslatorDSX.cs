@@ -121,6 +121,7 @@ namespace prineTia.Translator.DSX
                         m_RoutedMsgBuffer.Remove(up);
                     }
                     uploads.Clear();
+                    m_lastDownload = vmMsg.Value.MessageUid;
                     vmMsg.Value = null;
                 }
 
@@ -140,7 +141,7 @@ namespace prineTia.Translator.DSX
                     m_DeviceMsgQue.Remove(vmMsg.Value);
                     foreach (var up in uploads)
                     {
-                        this.SendStatusMessage(up.MessageUid, kvStatusCode.kStatus_OperationCompleted, "Downloaded Failed To DSX Instrument", 0);
+                        this.SendStatusMessage(up.MessageUid, kvStatusCode.kStatus_OperationInvalid, "Downloaded Failed To DSX Instrument", 0);
                         m_RoutedMsgBuffer.Remove(up);
                     }
                     uploads.Clear();
@@ -263,7 +264,7 @@ namespace prineTia.Translator.DSX
                             if (order.Results.Count == 0)
                             {
                                 m_log.Error("Sample received with no results: " + order.f03_SpecimenIds[0]);
-                                return;
+                                continue;
                             }
 
                             foreach (var result in order.Results)
