@@ -33,6 +33,8 @@ namespace prineTia.Translator.ShimadzuCSV {
         {
             this.MessageUid = pb_.ReadGuid();
             var str = pb_.ReadInt32();
+            this.ContainerXwmType = System.Text.Encoding.UTF8.GetString(pb_.ReadBytes(str));
+            if (this.Storage == null) this.Storage = new PacketBuffer();
             this.Storage.Write(pb_.ReadBytes(pb_.ReadInt32()));
         }
     }
