@@ -101,6 +101,8 @@ namespace prineTia.Translator.Architect
 
     void IAstm1381Callback.OnAstmMessageFail(xAstmStorage storage_)
     {
+      if (this.vmMsg.Value == null)
+        return;
       this.SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.eFail, $"Instrument Nak'ed message");
       this.m_DeviceMsgQue.Remove(this.vmMsg.Value);
       this.vmMsg.Value = null;
