@@ -26,7 +26,7 @@ namespace xUpdate.Framework
             // https://stackoverflow.com/questions/3934466/get-update-date-of-ftp-file-in-c
             try
             {
-                WebClient req = new WebClient();     
+                using (WebClient req = new WebClient())
                 using(req.OpenRead(oUrl + filepath_))
                 {
                     string lastmodified = req.ResponseHeaders["last-modified"];
@@ -95,7 +95,10 @@ namespace xUpdate.Framework
             try
             {
 
-                webClient.DownloadFile(dlUri, Path.Combine(item_.dstPath, item_.fileName));
+                using (webClient)
+                {
+                    webClient.DownloadFile(dlUri, Path.Combine(item_.dstPath, item_.fileName));
+                }
 
             }
             catch (Exception ex)
@@ -169,6 +172,7 @@ namespace xUpdate.Framework
                         controlName.rtbAdd(ex.Message, false);
                     });
                 }
+                downloadError = ex.Message;
                 downloadState = DownloadState.Error;
 
             }
