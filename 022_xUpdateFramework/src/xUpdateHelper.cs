@@ -234,7 +234,7 @@ namespace xUpdate.Framework
 
                                     controlName.rtbAdd("    Checking version.txt for: " + script_.dbName);
                                   // strPath = file path to version.txt and sql Scripts
-                                  if (File.Exists(System.IO.Path.Combine(strPath, "version.txt")))
+                                  if (File.Exists(System.IO.Path.Combine(strPath, versionName)))
                                     {
                                         string[] lines = File.ReadAllLines(System.IO.Path.Combine(strPath, versionName));
                                         foreach (string line in lines)
@@ -295,7 +295,7 @@ namespace xUpdate.Framework
 
                                             // look for version script to Run
                                             var files = Directory.GetFiles(script_.scriptPath, "*.sql", SearchOption.TopDirectoryOnly).ToList();
-                                            var found = files.FindAll(s => s.Contains(list[0]));
+                                            var found = files.FindAll(s => Path.GetFileName(s).Contains(list[0]));
                                             foreach (var item in found)
                                             {
 
@@ -323,7 +323,7 @@ namespace xUpdate.Framework
         private static xParamDictionary CreateInfoData(string scriptPath, string versionName) 
         {
             xParamDictionary xChanges = new xParamDictionary();
-            if (File.Exists(System.IO.Path.Combine(scriptPath, "version.txt")))
+            if (File.Exists(System.IO.Path.Combine(scriptPath, versionName)))
             {
                 string[] lines = File.ReadAllLines(System.IO.Path.Combine(scriptPath, versionName));
                 foreach (string line in lines)
@@ -370,7 +370,7 @@ namespace xUpdate.Framework
             bool backItup = false;
             // do not backitup if the same version
 
-            if (ConfigDb.Instance.Info.ParamString("schema_version", "0.0") != xChanges.ParamString("schema_version", ""))
+            if (ConfigDb.Instance.Info.ParamString("schema_version", "0.0") != version)
             {
                 controlName.rtbAdd(string.Format("Backing Up {0}\\{1}",dbPath,dbName));
                 BackupdbDB(dbPath, dbName);
@@ -390,7 +390,7 @@ namespace xUpdate.Framework
             foreach (string name in xChanges.Keys)
             {
                 string[] def = xChanges[name].Split('|');
-                xInfo pair = new xInfo(){name = name, value = def[0], description = def[1]};
+                xInfo pair = new xInfo(){name = name, value = def[0], description = def.Length > 1 ? def[1] : string.Empty};
                 ConfigDb.Instance.InsertOrReplaceInfoParam(pair);
                 controlName.rtbAdd("    Updated " + name + " to " + xChanges[name]);
                 Debug.WriteLine($"Updated {pair.name} to {pair.description}");
@@ -399,6 +399,8 @@ namespace xUpdate.Framework
 
         private static dbMySQLInfo getInfo(string xmlFile)
         {
+            try
+            {
                 // Read Xml file
                 dbMySQLInfo infoData = new dbMySQLInfo();
                 XElement recordElements = XElement.Load(xmlFile);
@@ -425,6 +427,11 @@ namespace xUpdate.Framework
 
                 }
                 return infoData;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         private static void buildConnStr(dbMySQLInfo info,string value,string node)
@@ -485,6 +492,7 @@ namespace xUpdate.Framework
             catch (Exception ee)
             {
                 string exp = ee.Message;
+                controlName.rtbAdd($"*** {exe} Failed: " + exp, true);
             }
         }
 
@@ -496,7 +504,7 @@ namespace xUpdate.Framework
             {
                 // look for version script to Run
                List<string> results = Directory.GetFiles(sqlpath, "*.sql", SearchOption.TopDirectoryOnly).ToList();
-                var found = results.FindAll(s => s.Contains(version));
+                var found = results.FindAll(s => Path.GetFileName(s).Contains(version));
                 foreach(var item in found)
                 {
                     controlName.rtbAdd("    Running Update Script: " + Path.GetFileName(item));
@@ -535,6 +543,11 @@ namespace xUpdate.Framework
                             continue;
                         }
                          bool fOkay = zip.ExtractFile(entry, strPath);
+                         if (!fOkay)
+                         {
+                             controlName.rtbAdd("** ERROR **: Unable to extract: " + entry.FilenameInZip, true);
+                             status = false;
+                         }
                     }
                 }
             }
@@ -616,7 +629,7 @@ namespace xUpdate.Framework
         private static void LaunchCommandLineApp(string updateApp_, string application_, string db_, string sqlScript)
         {
             sqlScript = sqlScript.Replace('\\', '/');
-            string appna_ppp = application_+" " +db_+ " " + sqlScript;
+            string appna_ppp = "\"" + application_ + "\" \"" + db_ + "\" \"" + sqlScript + "\"";
             ProcessStartInfo processStartInfo = new ProcessStartInfo
             {
                 CreateNoWindow = false,
@@ -649,8 +662,10 @@ namespace xUpdate.Framework
             controlName.rtbAdd("    Arguments: " + xTargsLog);
 
             proc.Start();
+            var errTask = proc.StandardError.ReadToEndAsync();
             output += proc.StandardOutput.ReadToEnd();
             proc.WaitForExit();
+            output += errTask.Result;
             output = output.Replace("\r", "");
             lOutput = output.Split('\n').ToList();
            lOutput=lOutput.Distinct().ToList();
