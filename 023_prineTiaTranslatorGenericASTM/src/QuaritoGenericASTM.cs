@@ -136,6 +136,8 @@ namespace prineTia.Translator.GenericASTM
         {
             m_log.Debug4("Disconnected");
             m_ResourceUid = Guid.Empty;
+            LinkState = eLinkState.Disconnected;
+            m_AstmImpl.AstmLinkState = eAstmLinkState.Idle;
         }
         //-----------------------------------------------------------
         void HandleMessage(xmDataAvailable xm_)
@@ -157,6 +159,9 @@ namespace prineTia.Translator.GenericASTM
                             LinkState = eLinkState.Disconnected;
                             m_AstmImpl.AstmLinkState = eAstmLinkState.Idle;
                         } break;
+                    default:
+                        PostToParent(xm_);
+                        break;
                 }
             }
             else
