@@ -335,7 +335,7 @@ private void HandleMessage(xmDataAvailable xm_)
         m_log.Debug4("Checking for device_type tunnel on " + route.module_name);
         if (destParams.ParamString("device_type","None")=="Tunnel")
         {
-            results.RecipientEntityUid = route.module_uid; 
+            tunnel.RecipientEntityUid = route.module_uid; 
             PostToParent(new xmRoutedWireMessage(ModuleUid, route.module_uid, tunnel));
         }
         else
