@@ -109,7 +109,8 @@ namespace prineTia.Translator.LabPakOrdersOut
 		/// </summary>
 		private void createList()
 		{
-			string[] messageArry = Buffer.GetRangeCopyAsString(1, Buffer.Length - 1).Split('\r');
+			int epos = Buffer.GetPatternPosition(0, new byte[] { 0x1C, 0x0D });
+			string[] messageArry = Buffer.GetRangeCopyAsString(1, epos - 1).Split('\r');
 			lines.Clear();
 			foreach (string line in messageArry)
 			{
@@ -169,6 +170,7 @@ namespace prineTia.Translator.LabPakOrdersOut
 		private void HandleMessage(xmResourceClosed xm_)
 		{
 			m_log.Info("Resource closed: {0}", xm_.ResourceUid);
+			vmGuid.Value = Guid.Empty;
 			LinkState = eLinkState.Closed;
 			m_ResourceUid = Guid.Empty;
 		}
@@ -205,6 +207,7 @@ namespace prineTia.Translator.LabPakOrdersOut
 						break;
 
 					case eTransportError.ResourceClosedUnexpectedly:
+						vmGuid.Value = Guid.Empty;
 						LinkState = eLinkState.Closed;
 						break;
 				}
