@@ -263,7 +263,7 @@ namespace prineTia.Translator.MiniCap
                         f.WriteString(fullName.Substring(0, 30)); //Patient name - Last Name, First Name left justify and space pad to 30 long
                         // DOB
                         f.WriteString(patient.f08_DOB.ToString("ddMMyyyy")); // patient birth date example 24011966 for 24th of January 1966
-                        f.WriteString(patient.f09_Sex.Substring(0, 1)); // person’s sex (M or F or U)
+                        f.WriteString(patient.f09_Sex.PadRight(1, 'U').Substring(0, 1)); // person’s sex (M or F or U)
                         //Determining the age of a person (lifetime) in full years by subtracting the person’s date of birth from the test date
                         var LivingDate = order.f08_SpecimenCollectionTimestamp - patient.f08_DOB;
                         f.WriteString(CalculateAgeCorrect(patient.f08_DOB, order.f08_SpecimenCollectionTimestamp).ToString().PadLeft(3, '0')); // tells the age of the person
@@ -328,7 +328,9 @@ namespace prineTia.Translator.MiniCap
                     m_log.Error("Unable to deserilize ASTM from " + msg?.GetType() + ", " + msg?.MessageUid);
                     return;
                 }
-                string sampleID = astm.Header.Patients[0].Orders[0].f03_SpecimenIds[0].PadRight(15);
+                var sampleIDs = astm.Header.Patients.SelectMany(p => p.Orders)
+                    .SelectMany(o => o.f05_TestIds.Select(t => o.f03_SpecimenIds[0].PadRight(15))).ToList();
+                int frameIndex = 0;
 
                 var nativeMessages = Generate_Native(astm);
 
@@ -337,6 +339,7 @@ namespace prineTia.Translator.MiniCap
                 {
 
                     var program = message.GetRangeCopy(1, 1);
+                    string sampleID = sampleIDs[frameIndex++];
 
                     MiniCapQueueEntry storage = new MiniCapQueueEntry()
                     { MessageUid = Guid.NewGuid(), xwmMessageUid = msg.MessageUid, 
