@@ -131,7 +131,7 @@ namespace prineTia.Translator.Abacus
                     {
                         testInstance = DateTime.Now;
                     }
-                    specimenId = testInstance.ToString("MMddhhmmss") + this.getFieldValue("Patient ID:").Trim();
+                    specimenId = testInstance.ToString("MMddHHmmss") + this.getFieldValue("Patient ID:").Trim();
 
                     string patientid = getFieldValue("Patient ID:").Trim();
                     astmPatient.f04_LabId = patientid;
@@ -357,6 +357,12 @@ namespace prineTia.Translator.Abacus
 
             if (!parseResult.Has(eAstm1381ParseResult.END_OF_FRAME))
                 return;
+
+            if (parseResult.Has(eAstm1381ParseResult.BAD_CHECKSUM))
+            {
+                m_log.Error("Checksum error in data");
+                return;
+            }
             
             m_log.Debug4("Received from Abacus:" + Environment.NewLine + frame.GetRangeCopyAsString(0, frame.Length));
             PacketBuffer fr = Generate_xAstm(frame);
@@ -446,7 +452,7 @@ namespace prineTia.Translator.Abacus
             int check_sum_low = SOH_position - 1;
 
             byte checksum = (byte)((xAstmUtil.HexCharToInt(Buffer[check_sum_high])*16) + xAstmUtil.HexCharToInt(Buffer[check_sum_low]));
-            byte calculateCheckSum = xAstmUtil.ChecksumMod256(Buffer.RawUnsafeBuffer, START_TX, END_TX);
+            byte calculateCheckSum = xAstmUtil.ChecksumMod256(Buffer.RawUnsafeBuffer, START_TX, END_TX - START_TX);
 
             eAstm1381ParseResult parseResult = eAstm1381ParseResult.NIL;
 
@@ -456,11 +462,9 @@ namespace prineTia.Translator.Abacus
             }
 
             frame_ = new PacketBuffer();            
-            frame_.Write(Buffer.GetRangeCopy(START_TX, END_TX), END_TX - START_TX);
+            frame_.Write(Buffer.GetRangeCopy(START_TX, END_TX - START_TX), END_TX - START_TX);
             
-            Buffer.RemoveRange(0, SOH_position);
-
-            Buffer.Clear();
+            Buffer.RemoveRange(0, SOH_position + 1);
             
             parseResult |= eAstm1381ParseResult.END_OF_FRAME;
             
