@@ -59,7 +59,7 @@ namespace prineTia.Translator.SysmexXP
                             patient.f04_LabId = qpipe;
                             if (qpipe.Length<9)
                                 qpipe = qpipe.PadRight(9, ' ');
-                            String xxx = DateTime.Now.ToString("MMddhhmmss") + qpipe.Substring(0, 9).Trim();
+                            String xxx = DateTime.Now.ToString("MMddHHmmss") + qpipe.Substring(0, 9).Trim();
                             order.f03_SpecimenIds.Clear();
                             order.f03_SpecimenIds.Add(xxx);
                             order.f04_InstumentSpecimenIds.Clear();
