@@ -93,7 +93,7 @@ namespace prineTia.Translator.DCAVantage
                                             break;
                                     }
 
-                                    string timeStamp = DateTime.Now.ToString("MMddhhmmss") + specType;
+                                    string timeStamp = DateTime.Now.ToString("MMddHHmmss") + specType;
                                     order.f03_SpecimenIds[0] = timeStamp;
                                 }
                             }
