@@ -64,15 +64,20 @@ namespace prineTia.Translator.Vitros250
                 {
                     var storage = queued.Storage;
                     var astmHeader = storage.Header;
+                    bool matched = false;
                     foreach (var patient in astmHeader.Patients)
                         foreach (var order in patient.Orders)
                         {
                             if (query.f03_StartingRangeId.fAll || order.ContainsSpecimen(query.f03_StartingRangeId.c02_SpecimenId))
                             {
-                                m_DeviceMsgQue.Add(queued);
-                                m_RoutedMsgBuffer.Remove(queued);
+                                matched = true;
                             }
                         }
+                    if (matched)
+                    {
+                        m_DeviceMsgQue.Add(queued);
+                        m_RoutedMsgBuffer.Remove(queued);
+                    }
                 }
                 ProcessDeviceQue();
                 return;
@@ -195,6 +200,11 @@ namespace prineTia.Translator.Vitros250
         {
             m_log.Debug4("Disconnected");
             m_ResourceUid = Guid.Empty;
+            m_AstmImpl.AstmLinkState = eAstmLinkState.DISCONNECTED;
+            if (LinkState != eLinkState.LINKTERM)
+                ConnectToResource();
+            else
+                LinkState = eLinkState.OFFLINE;
         }
         private void HandleMessage(xmDataAvailable xm_)
         {
