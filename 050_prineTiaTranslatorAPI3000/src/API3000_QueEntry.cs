@@ -24,7 +24,8 @@ namespace prineTia.Translator.API3000
         void IDiskQueueEntry.DQE_Deserialize(PacketBuffer pb_)
         {
             MessageUid = pb_.ReadGuid();
-            int len = pb_.ReadInt32();
+            ContainerXwmType = pb_.ReadStringWithLen();
+            Storage = new PacketBuffer();
             Storage.Write(pb_.ReadBytes(pb_.ReadInt32()));
         }
         #endregion
