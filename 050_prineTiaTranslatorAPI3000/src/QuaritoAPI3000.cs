@@ -174,6 +174,9 @@ namespace prineTia.Translator.API3000
                             ConnectToResource();
                         }
                         break;
+                    default:
+                        this.PostToParent(xm_);
+                        break;
 
                 }
 
