@@ -56,15 +56,13 @@ namespace prineTia.Translator.Urisys1100 {
 		private void HandleMessage(xmDataAvailable xm_) {
 			m_log.Debug2("HandleMessage(xmDataAvailable)");
 			AppendData(xm_.Data);
-			eAstm1381ParseResult gr = GetFrame();
-			if (!gr.Has(eAstm1381ParseResult.Complete))
-				return;
+			for (eAstm1381ParseResult gr = GetFrame(); gr.Has(eAstm1381ParseResult.Complete); gr = GetFrame()) {
 			PacketBuffer pb = Generate_xAstm(lines);
 			if (pb == null) {
 				// Resetting the state makes the next data search for a fresh header, even when the
 				// report could not be converted.
 				parseState = xParseState.None;
-				return;
+				continue;
 			}
 			xwmResults msg = new xwmResults() { BlobType = kvKey.AstmStorage, BinaryBlob = pb.GetRangeCopy(0, pb.Length) };
 			msg.SendingEntityUidType = kvKey.EngineUid;
@@ -77,6 +75,7 @@ namespace prineTia.Translator.Urisys1100 {
 
 			PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, msg));
 			parseState = xParseState.None;
+			}
 		}
 
 		private void HandleMessage(xmError xm_) {
