@@ -45,9 +45,9 @@ namespace prineTia.Translator.Pictus
                 {
                    SendStatusMessage(vmMsg.Value.MessageUid,
                       kvStatusCode.SC_FAIL, "Instrument Nak'ed message");
-                   m_DeviceMsgQue.Remove(vmMsg.Value);
-                   vmMsg.Value = null;
                 }
+                m_DeviceMsgQue.Remove(vmMsg.Value);
+                vmMsg.Value = null;
              }
           } catch (Exception exp)
           {
@@ -446,10 +446,17 @@ namespace prineTia.Translator.Pictus
 
              vmMsg.Value = entry;
 
+             // Format a copy so the stored order keeps its engine values.
+             xAstmStorage storage = entry.Storage;
              if (entry.ContainerXwmType == typeof(xwmOrder).AssemblyQualifiedName)
              {
+                PacketBuffer pbCopy = new PacketBuffer();
+                pbCopy = entry.Storage.Serialize(pbCopy);
+                storage = new xAstmStorage();
+                if (!storage.Deserialize(new PacketBuffer(pbCopy.GetRangeCopy(0, pbCopy.Length), false), true))
+                   throw new InvalidOperationException("Unable to copy queued order " + entry.MessageUid);
 
-                foreach (xAstmPatient patient in entry.Storage.Header.Patients)
+                foreach (xAstmPatient patient in storage.Header.Patients)
                 {
                    // Clear out the physician
                    patient.f14_Physicians.Clear();
@@ -485,21 +492,26 @@ namespace prineTia.Translator.Pictus
                       patient.f26_Location = patient.f03_PracticeId;
                       patient.f03_PracticeId = patient.Orders[0].f03_SpecimenIds[0];
                    }
-                   entry.Storage.Terminator.f03_TerminationCode = "N";
+                   storage.Terminator.f03_TerminationCode = "N";
                 }
              }
 
              PacketBuffer pb = new PacketBuffer();
-             pb = entry.Storage.Serialize(pb);
+             pb = storage.Serialize(pb);
 
              m_log.Debug2("Sent to Pictus:\n" + pb.GetRangeCopyAsString(0, pb.Length));
 
-             m_AstmImpl.QueMessageToDevice(entry.Storage);
+             m_AstmImpl.QueMessageToDevice(storage);
 
           } catch (Exception exp)
           {
              {
                 m_log.Error("Exception: " + exp.StackTrace);
+                if (vmMsg.Value != null)
+                {
+                   m_DeviceMsgQue.Remove(vmMsg.Value);
+                   vmMsg.Value = null;
+                }
              }
           }
 
