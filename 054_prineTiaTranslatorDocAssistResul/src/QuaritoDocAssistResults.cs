@@ -7,6 +7,7 @@
  * own exceptions.
  */
 using System;
+using System.Linq;
 using prineTia.Framework;
 
 namespace prineTia.Translator.DocAssistResults
@@ -60,10 +61,10 @@ namespace prineTia.Translator.DocAssistResults
                             // The visit ID comes from the patient's PV1, so every OBR of one
                             // patient ends up with the same filler order number.
                             observationRequest.f03_FillerOrderNumber = patient.PV1.f19_VisitId;
-                            // Only the first OBX is read, so an OBR without OBX throws here. The
-                            // catch then stops the loops, leaving earlier patients rewritten and
-                            // later ones untouched. With "^" as component delimiter the result
+                            // Only the first OBX is read, so an OBR without OBX keeps its
+                            // filler field as it is. With "^" as component delimiter the result
                             // looks like "Name^Street^City^State^Zip".
+                            if (observationRequest.OBX.Any())
                             observationRequest.f20_Filler1 = string.Format("{0}{1}{2}{3}{4}{5}{6}{7}{8}",
                                 observationRequest.OBX[0].f15_ProducerId.c02_Name,
                                 storage_.ComponentDelimiter,
