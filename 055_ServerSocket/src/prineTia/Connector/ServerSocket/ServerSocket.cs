@@ -14,6 +14,7 @@ namespace prineTia.Connector.ServerSocket {
     private IServerSocketCallback m_cb = null;
     private ServerSocketParams m_SocketParams;
     private volatile bool m_fDestroying = false;
+    private volatile bool m_fAcceptPending = false;
 
     private ConcurrentDictionary<Guid, SocketConnection> m_ConnMap = new ConcurrentDictionary<Guid, SocketConnection>(); // active connections (synchronized access)
     private Socket m_listenSock = null;
@@ -64,11 +65,14 @@ namespace prineTia.Connector.ServerSocket {
     }
 
     private void EndAsyncAccept(IAsyncResult ar_) {
+      m_fAcceptPending = false;
+      Socket acceptedSock = null;
       try {
           if (ar_ == null || m_listenSock == null)
             return;
 
-        SocketConnection conn = new SocketConnection(this, m_cb, m_log, m_listenSock.EndAccept(ar_));
+        acceptedSock = m_listenSock.EndAccept(ar_);
+        SocketConnection conn = new SocketConnection(this, m_cb, m_log, acceptedSock);
         if (m_SocketParams.UseTLS) {
           if (!conn.StartTls(m_SocketParams)) {
             AttemptToBeginAccept();
@@ -78,6 +82,7 @@ namespace prineTia.Connector.ServerSocket {
 
         m_log.Info("Accepted connection from '{0}:{1}' ...", conn.RemoteEndpoint.Address, conn.RemoteEndpoint.Port);
         m_ConnMap.TryAdd(conn.Uid, conn);
+        acceptedSock = null;
 
         // notify the owner that a client has connected
         m_cb.OnClientConnected(conn.Uid);
@@ -88,7 +93,14 @@ namespace prineTia.Connector.ServerSocket {
         // accept new connections
         AttemptToBeginAccept();
       } catch (Exception exc_) {
+        if (acceptedSock != null)
+          acceptedSock.Close();
         m_cb.OnSocketError(Guid.Empty, eTransportError.Exception, "[EndAsyncAccept] " + exc_.Message);
+        try {
+          AttemptToBeginAccept();
+        } catch (Exception excAccept_) {
+          m_cb.OnSocketError(Guid.Empty, eTransportError.Exception, "[EndAsyncAccept] " + excAccept_.Message);
+        }
       }
     }
 
@@ -150,6 +162,7 @@ namespace prineTia.Connector.ServerSocket {
         m_log.Debug2("Bound to '{0}'", m_listenSock.LocalEndPoint);
         m_listenSock.Listen(0);
       } catch (Exception exc_) {
+        DestroyListenSocket();
         m_cb.OnSocketError(Guid.Empty, eTransportError.Exception, "[CreateListenSocket] " + exc_.Message);
       }
     }
@@ -170,15 +183,25 @@ namespace prineTia.Connector.ServerSocket {
     private void AttemptToBeginAccept() {
       if (m_fDestroying)
         return;
-      if (m_listenSock == null)
-        CreateListenSocket();
-      if ((m_SocketParams.ConnectionLimit < 0) ||
-          (m_ConnMap.Count < m_SocketParams.ConnectionLimit)) {
-        m_listenSock.BeginAccept(new AsyncCallback(EndAsyncAccept), null);
-        m_log.Debug2("Ready to accept connections");
-      } else {
-        m_log.Info("Connection limit of " + m_SocketParams.ConnectionLimit + " reached");
-        DestroyListenSocket();
+      lock (m_SyncRoot) {
+        if (m_fAcceptPending)
+          return;
+        if (m_listenSock == null)
+          CreateListenSocket();
+        if ((m_SocketParams.ConnectionLimit < 0) ||
+            (m_ConnMap.Count < m_SocketParams.ConnectionLimit)) {
+          m_fAcceptPending = true;
+          try {
+            m_listenSock.BeginAccept(new AsyncCallback(EndAsyncAccept), null);
+          } catch {
+            m_fAcceptPending = false;
+            throw;
+          }
+          m_log.Debug2("Ready to accept connections");
+        } else {
+          m_log.Info("Connection limit of " + m_SocketParams.ConnectionLimit + " reached");
+          DestroyListenSocket();
+        }
       }
     }
   }
