@@ -47,6 +47,7 @@ namespace prineTia.Connector.ServerSocket {
           sslStream.EndAuthenticateAsServer(aRes);
         } catch (Exception exc_) {
           m_cb.OnSocketError(m_uid, eTransportError.ServiceUnavailable, "Cant't Start TLS [2]:" + exc_.Message);
+          Disconnect(false, true);
           return false;
         }
 
@@ -63,7 +64,7 @@ namespace prineTia.Connector.ServerSocket {
         m_fWritePending = false;
         m_WriteQue.Clear();
         m_cb.OnSocketError(m_uid, eTransportError.ServiceUnavailable, "Can't start TLS: " + exc_.Message);
-        Disconnect(true);
+        Disconnect(true, true);
         return false;
       }
     }
@@ -270,15 +271,19 @@ namespace prineTia.Connector.ServerSocket {
             throw;
             
           m_cb.OnSocketError(m_uid, eTransportError.Exception, ioex_.InnerException.Message);
-          m_fWritePending = false;
-          m_WriteQue.Clear();
+          lock (m_SyncRoot) {
+            m_fWritePending = false;
+            m_WriteQue.Clear();
+          }
           Disconnect(true);
         }
 
         // if the connection has closed
         if (nBytesRecv == 0) {
-          m_fWritePending = false;
-          m_WriteQue.Clear();
+          lock (m_SyncRoot) {
+            m_fWritePending = false;
+            m_WriteQue.Clear();
+          }
           Disconnect(true);
           return;
         }
@@ -294,11 +299,15 @@ namespace prineTia.Connector.ServerSocket {
         if (!m_fDisconnecting && isConnected)
           AsyncRead();
       } catch (ObjectDisposedException) {
-        m_fWritePending = false;
-        m_WriteQue.Clear();
+        lock (m_SyncRoot) {
+          m_fWritePending = false;
+          m_WriteQue.Clear();
+        }
       } catch (Exception exc_) {
-        m_fWritePending = false;
-        m_WriteQue.Clear();
+        lock (m_SyncRoot) {
+          m_fWritePending = false;
+          m_WriteQue.Clear();
+        }
         m_cb.OnSocketError(m_uid, eTransportError.Exception, exc_.Message);
         Disconnect(true);
       }
