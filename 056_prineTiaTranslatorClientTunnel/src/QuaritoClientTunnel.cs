@@ -92,6 +92,7 @@ namespace prineTia.Translator.ClientTunnel
         {
             m_log.Debug4("Resource closed: {0}", xm_.ResourceUid);
             m_ResourceUid = System.Guid.Empty;
+            vmTunnelLog.Value = null;
             LinkState = eLinkState.LS_IDLE;
         }
         private void HandleMessage(xmError xm_)
@@ -193,7 +194,7 @@ namespace prineTia.Translator.ClientTunnel
 
         private void onPacketSent(System.Guid packetUid)
         {
-            if (vmTunnelLog.Value.MessageUid == packetUid)
+            if (vmTunnelLog.Value != null && vmTunnelLog.Value.MessageUid == packetUid)
             {
                 List<xwmTunnel> toDeviceEntry = m_ToDeviceQue.Find(le => le.MessageUid == packetUid);
                 
