@@ -198,6 +198,7 @@ namespace prineTia.Translator.PracticeFusionResults
                 catch(Exception ex)
                 {
                     m_log.Error(ex.Message);
+                    SendStatusMessage(results.MessageUid, kvStatusCode.e3Failed, ex.Message, kvErrorCode.eSuccess, null);
                     return;
 
                 }
@@ -308,12 +309,13 @@ namespace prineTia.Translator.PracticeFusionResults
                     {"accept", m_params.ParamString("res1_accept")}
 
                 };
-                WriteDataToConnector(m_ResourceUid, pb, pd);
                 m_DataState = eDataState.WaitResultsAck;
+                WriteDataToConnector(m_ResourceUid, pb, pd);
                 }
                 catch(Exception ex)
                 {
                     m_log.Error("Rest Error: " + ex.Message);
+                    m_DataState = eDataState.None;
                     onMessageComplete(false, ex.Message);
                 }
 
