@@ -175,9 +175,10 @@ namespace prineTia.Translator.Liaison
 
         void IAstm1381Callback.OnAstmMessageFail(xAstmStorage storage_)
         {
-            if (vmMsg.Value != null && vmMsg.Value.MessageUid != Guid.Empty)
+            if (vmMsg.Value != null)
             {
-                SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.IsAlarm, "Instrument Nak'ed message", kvErrorCode.NoError);
+                if (vmMsg.Value.MessageUid != Guid.Empty)
+                    SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.IsAlarm, "Instrument Nak'ed message", kvErrorCode.NoError);
                 m_DeviceMsgQue.Remove(vmMsg.Value); //Remove the message from the device queue
                 vmMsg.Value = null;
             }
