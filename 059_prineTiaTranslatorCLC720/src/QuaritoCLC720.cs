@@ -120,7 +120,8 @@ namespace prineTia.Translator.CLC720
 
         private void createList()
         {
-            string[] _lines = Buffer.GetRangeCopyAsString(1, Buffer.Length - 1).Split('\r');
+            int end = Buffer.GetPatternPosition(0, new byte[] {28, 13});
+            string[] _lines = Buffer.GetRangeCopyAsString(1, end - 1).Split('\r');
             lines.Clear();
             foreach (string line in _lines)
             {
@@ -251,6 +252,7 @@ namespace prineTia.Translator.CLC720
                     m_log.Debug("QRY Message Received \n" + result);
                     msh_fields = getSegmentFields("QRD");
                     bool ordFound = false;
+                    int ordCount = 0;
                     string sampleId = msh_fields[qrdSampleId];
 
                     // A sample has been loaded
@@ -262,6 +264,7 @@ namespace prineTia.Translator.CLC720
                         foreach (var q in payloads)
                         {
                             m_DeviceMsgQue.Add(q);
+                            ordCount++;
                             m_RoutedMsgBuffer.Remove(q);
                             ordFound = true;
                         }
@@ -273,6 +276,7 @@ namespace prineTia.Translator.CLC720
                         if (payload != null)
                         {
                             m_DeviceMsgQue.Add(payload);
+                            ordCount++;
                             m_RoutedMsgBuffer.Remove(payload);
                             ordFound = true;
                         }
@@ -312,7 +316,8 @@ namespace prineTia.Translator.CLC720
                         m_log.Debug("Sending Ack for Mindray Query\n" + QRYbuf.ToString());
                         this.WriteDataToConnector(m_ResourceUid, QRYbuf);
 
-                        ProcessDeviceQue(lines);
+                        for (int n = 0; n < ordCount; n++)
+                            ProcessDeviceQue(lines);
                         return null;
                     }
                     else
@@ -417,6 +422,7 @@ namespace prineTia.Translator.CLC720
                                     break;
                             }
 
+                            p.Orders.Clear();
                             p.Orders.Add(ord);
 
                             #region Add Results
