@@ -17,7 +17,7 @@ namespace FileDownloader
             TimeSpan timeout_,
             Action<State, string, long, long> progress_)
         {
-            var sc = SynchronizationContext.Current;
+            var sc = SynchronizationContext.Current ?? new SynchronizationContext();
             
             using (var http = new HttpClient())
             {
@@ -34,7 +34,7 @@ namespace FileDownloader
                 }
                 var bytesTotal = response.Content.Headers.ContentLength ?? 0;
 
-                if (bytesTotal <= 0)
+                if (response.Content.Headers.ContentLength <= 0)
                 {
                     if (progress_ != null)
                         sc.Post(_ => progress_(State.Failed, "Requested file " + from_ + " is empty", 0, 0), null);
@@ -42,10 +42,13 @@ namespace FileDownloader
                 }
 
                 var bytesReceived = 0L;
+                var lastPost = DateTime.MinValue;
                 var bytes = new byte[8192 * 10];
 
                 Stream contentStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-                Directory.CreateDirectory(Path.GetDirectoryName(saveTo_));
+                var saveDir = Path.GetDirectoryName(saveTo_);
+                if (!string.IsNullOrEmpty(saveDir))
+                    Directory.CreateDirectory(saveDir);
                 using (var fs = new FileStream(saveTo_, System.IO.FileMode.Create, System.IO.FileAccess.Write))
                 {
                     var bytesRead = 0;
@@ -67,10 +70,10 @@ namespace FileDownloader
                         if (progress_ != null)
                         {
                             var now = DateTime.Now;
-                            if ((now - m_LastPost) > TimeSpan.FromMilliseconds(500))
+                            if ((now - lastPost) > TimeSpan.FromMilliseconds(500))
                             {
                                 sc.Post(_ => progress_(State.Working, "", bytesTotal, bytesReceived), null);
-                                m_LastPost = now;
+                                lastPost = now;
                             }
                         }
                     }
