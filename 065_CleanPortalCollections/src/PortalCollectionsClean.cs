@@ -1,7 +1,7 @@
 /*
  * Reads every client database name from the portal except '_Def'. For each client, it finds
  * samples with orders still in status 'O' and no matching order in the xLab database, then deletes
- * the sample rows of those samples' patients. One proxy serves every query and delete. The two
+ * those sample rows. One proxy serves every query and delete. The two
  * progress bars follow the client loop and the sample loop. Any exception stops the run and leaves
  * the completion label hidden.
  */
@@ -91,12 +91,11 @@ ORDER BY patient_fullname ASC", dbName, dbName, dbName, dbName, dbName);
                         pb_Samples.Value = 0;
                         foreach(System.Data.DataRow sr in sampleTbl.Rows) {
                             pb_Samples.Value += 1;
-                            // Deletes every sample row of the patient, not only the pending one;
-                            // when the patient_id repeats, the later delete finds nothing left.
+                            // Deletes only the pending sample row, matched by its sid.
                             sql = string.Format(@"
 DELETE FROM {0}.sample
 WHERE
-    patient_id = {1}", dbName, sr.ToInt("patient_id", true));
+    sid = {1}", dbName, sr.ToInt("sample_id", true));
                             proxy.Delete(sql);
                         }                        
                     }

@@ -74,7 +74,7 @@ namespace MySqlTools.Tests
         }
 
         [Fact]
-        public void CleanUpDeletesThePatientsOfOpenSamplesWithoutXLabOrder()
+        public void CleanUpDeletesTheOpenSamplesWithoutXLabOrder()
         {
             using (new DesktopUI.Tests.Xvfb())
             using (var proxy = Load())
@@ -82,7 +82,7 @@ namespace MySqlTools.Tests
                 // The form needs an X display; Proceed reads PORTAL_MYSQL and shows no message box on success.
                 using (var form = new PortalCollectionsClean())
                     typeof(PortalCollectionsClean).GetMethod("btn_Proceed_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
-                Assert.Equal("A200,A300", Samples(proxy, "clinic_a"));
+                Assert.Equal("A101,A200,A300", Samples(proxy, "clinic_a"));
                 Assert.Equal("B300", Samples(proxy, "clinic_b"));
             }
         }
