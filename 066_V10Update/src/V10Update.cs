@@ -89,6 +89,7 @@ namespace V10.Update
             }
             rtb_Progress.AppendText(text_);
             rtb_Progress.AppendText(Environment.NewLine);
+            rtb_Progress.SelectionColor = rtb_Progress.ForeColor;
             rtb_Progress.ScrollToCaret();
             rtb_Progress.Refresh();
         }
@@ -232,7 +233,7 @@ namespace V10.Update
                     {
                         Directory.CreateDirectory(Path.Combine(dest, dirName));
                     }
-                    CloneDirectory(directory, Path.Combine(dest, dirName));
+                    if (!CloneDirectory(directory, Path.Combine(dest, dirName))) return false;
                 }
 
                 foreach (var file in Directory.GetFiles(root))
