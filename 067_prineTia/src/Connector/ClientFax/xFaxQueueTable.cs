@@ -43,7 +43,8 @@ namespace prineTia.Connector.ClientFax
                             message_uid = xwm_.MessageUid,
                             status_code = kvStatusCode.New,
                             modified = DateTime.Now
-                        }
+                        },
+                        thisCallDbFileNameProvider
                     );
                 }
                 else
