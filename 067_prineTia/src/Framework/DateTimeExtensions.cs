@@ -21,8 +21,8 @@ namespace prineTia.Framework
 
             years = utcNow.Year - utcBirthday.Year;
             months = utcNow.Month - utcBirthday.Month;
-            days = utcNow.Day;
-            totalDays = (utcNow - birthday_).Days;
+            days = (utcNow - utcBirthday.AddMonths((utcNow.Year - utcBirthday.Year) * 12 + utcNow.Month - utcBirthday.Month - (utcNow.Day < utcBirthday.Day ? 1 : 0))).Days;
+            totalDays = (utcNow - utcBirthday).Days;
 
             if (utcBirthday > utcNow.AddYears(-years))
                 years--;
