@@ -17,8 +17,10 @@ namespace prineTia.Framework
             var provider = new CultureInfo("en-US");
             const DateTimeStyles styles = DateTimeStyles.None;
 
-            if (sDateTime_.Length == 8) includesTime = false;
-            if (sDateTime_.Length > 12) hasSeconds = true;
+            int dateTimeLength = sDateTime_.IndexOfAny(new[] { '+', '-' });
+            if (dateTimeLength < 0) dateTimeLength = sDateTime_.Length;
+            if (dateTimeLength == 8) includesTime = false;
+            if (dateTimeLength > 12) hasSeconds = true;
             if (sDateTime_.Contains('.')) hasMilliseconds = true;
             if (sDateTime_.Contains('+')) hasTimezone = true;
             if (sDateTime_.Contains('-')) hasTimezone = true;
@@ -26,7 +28,7 @@ namespace prineTia.Framework
             if (includesTime)
                 format += hasSeconds ? "HHmmss" : "HHmm";
             if (hasMilliseconds)
-                format += ".ffff";
+                format += ".FFFF";
             if (hasTimezone)
                 format += "zzz";
 
