@@ -45,9 +45,13 @@ namespace prineTia.Framework
 
 
     /// <summary>
-    /// Starts as a no-op, so invoking it is harmless even when no handler was assigned.
+    /// Forwards to LoggerInternal.instance, so setting it through any Logger changes it for all.
     /// </summary>
-    public Action<string> MessageLogged { get; set; } = msg => {};
+    public Action<string> MessageLogged
+    {
+      get { return LoggerInternal.instance.MessageLogged; }
+      set { LoggerInternal.instance.MessageLogged = value; }
+    }
 
 
     public Logger( IProvideLoggerContext lc_ )
