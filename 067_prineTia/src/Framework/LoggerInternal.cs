@@ -113,11 +113,13 @@ namespace prineTia.Framework
         private void DeleteStaleDirs(object state_)
         {
             HashSet<string> logDirsToCheck = new HashSet<string>();
+            HashSet<string> activeDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             lock (m_syncRoot)
             {
                 foreach (var kvp in m_writers)
                 {
                     logDirsToCheck.Add(kvp.Key);
+                    activeDirs.Add(Path.GetDirectoryName(kvp.Value.FilePathBase));
                 }
             }
 
@@ -135,7 +137,7 @@ namespace prineTia.Framework
                     di.EnumerateDirectories("*", SearchOption.TopDirectoryOnly),
                     d =>
                     {
-                        if ((dtNow - d.CreationTime).TotalDays > m_MaxLogAge)
+                        if (!activeDirs.Contains(d.FullName) && (dtNow - d.CreationTime).TotalDays > m_MaxLogAge)
                         {
                             try
                             {
