@@ -26,6 +26,7 @@ namespace prineTia.Framework
         {
             m_bytes = other_.GetRangeCopy(0, other_.Length);
             m_size  = other_.Length;
+            m_writePos = m_size;
         }
 
         public PacketBuffer(int capacity_)
@@ -343,7 +344,7 @@ namespace prineTia.Framework
         public PatternRange GetPatternRange(string patStart_, string patEnd_, Encoding encoding_)
         {
             int start = GetPatternPosition(0,           patStart_, encoding_);
-            int end   = GetPatternPosition(patStart_.Length, patEnd_,   encoding_);
+            int end   = GetPatternPosition(start + patStart_.Length, patEnd_,   encoding_);
 
             if ((start < 0) || (end < 0))
             {
@@ -356,7 +357,7 @@ namespace prineTia.Framework
         public PatternRange GetPatternRange(byte patStart_, byte patEnd_)
         {
             int start = GetPatternPosition(0, patStart_);
-            int end   = GetPatternPosition(1, patEnd_);
+            int end   = GetPatternPosition(start + 1, patEnd_);
 
             if ((start < 0) || (end < 0))
             {
@@ -422,6 +423,8 @@ namespace prineTia.Framework
                     {
                         return iiCopy;
                     }
+
+                    ii = iiCopy;
                 }
             }
 
@@ -470,7 +473,7 @@ namespace prineTia.Framework
                     break;
 
                 case SeekOrigin.End:
-                    pointer_ = Math.Max(0, Math.Min(pointer_ + offset_, m_size));
+                    pointer_ = Math.Max(0, Math.Min(m_size + offset_, m_size));
                     break;
             }
 
@@ -479,7 +482,7 @@ namespace prineTia.Framework
 
         private void StreamCheck(int bytes)
         {
-            if (m_readPos + bytes > m_size)
+            if (bytes > m_size - m_readPos)
             {
                 throw new EndOfStreamException();
             }
