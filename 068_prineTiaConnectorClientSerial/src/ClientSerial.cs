@@ -136,6 +136,7 @@ namespace prineTia.Connector.ClientSerial
 			catch { }
 
 			m_port = null;
+			m_stream = null;
 		}
 
 		public ClientSerial(IClientSerialCallback cb_) : this(cb_, null) { }
@@ -303,8 +304,11 @@ namespace prineTia.Connector.ClientSerial
 				// and the port is closed with notification.
 				if (len == 0)
 				{
-					m_fWritePending = false;
-					m_WriteQue.Clear();
+					lock (m_SyncRoot)
+					{
+						m_fWritePending = false;
+						m_WriteQue.Clear();
+					}
 					Disconnect(true);
 					return;
 				}
@@ -328,13 +332,19 @@ namespace prineTia.Connector.ClientSerial
 			{
 				// A disposed stream ends the read loop quietly: write state is cleared, but no
 				// error is reported and no disconnect starts.
-				m_fWritePending = false;
-				m_WriteQue.Clear();
+				lock (m_SyncRoot)
+				{
+					m_fWritePending = false;
+					m_WriteQue.Clear();
+				}
 			}
 			catch (Exception ex_)
 			{
-				m_fWritePending = false;
-				m_WriteQue.Clear();
+				lock (m_SyncRoot)
+				{
+					m_fWritePending = false;
+					m_WriteQue.Clear();
+				}
 				m_cb.OnSerialError(eTransportError.teConnectionUnavailable, ex_.Message);
 				Disconnect(true);
 			}
