@@ -51,7 +51,9 @@ namespace prineTia.Connector.ClientSerial
                 new { key = "rts", val = Handshake.RequestToSend },
                 new { key = "rts-xon-xoff", val = Handshake.RequestToSendXOnXOff },
             };
-			Handshake = handshakes.FirstOrDefault(arg => arg.key == paramDic_.ParamString("flow_control", null).ToLower()).val;
+			var flowControl = paramDic_.ParamString("flow_control", null);
+			var handshake = handshakes.FirstOrDefault(arg => arg.key == flowControl.ToLower());
+			Handshake = handshake != null ? handshake.val : (Handshake)Enum.Parse(typeof(Handshake), flowControl, true);
         }
     }
 }
