@@ -88,6 +88,8 @@ namespace prineTia.Connector.ClientSerial
 
 			// Each open builds a new port object from the current parameters, with this connector
 			// as its callback.
+			if (m_port != null)
+				m_port.Disconnect(false);
 			m_port = new ClientSerial(this, m_log);
 			if (m_port != null)
 				m_port.Connect(serialParams);
