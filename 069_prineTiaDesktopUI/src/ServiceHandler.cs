@@ -25,6 +25,10 @@ namespace prineTia.DesktopUI
             {
                 throw new Exception(serviceName + " Exception " + ex.Message);
             }
+            finally
+            {
+                service.Close();
+            }
         }
 
         public static void StopService(string serviceName, int timeoutMilliseconds)
@@ -47,6 +51,10 @@ namespace prineTia.DesktopUI
             {
                 throw new Exception(serviceName + " Exception " + ex.Message);
             }
+            finally
+            {
+                service.Close();
+            }
         }
 
         public static void RestartService(string serviceName, int timeoutMilliseconds)
@@ -61,7 +69,8 @@ namespace prineTia.DesktopUI
                 var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
               
-                service.Stop();
+                if (service.Status != ServiceControllerStatus.Stopped)
+                    service.Stop();
                 service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
                 failedNotice = "Failed to start";
 
@@ -80,13 +89,23 @@ namespace prineTia.DesktopUI
             {
                 throw new Exception(serviceName + " Exception " + ex.Message);
             }
+            finally
+            {
+                service.Close();
+            }
         }
 
         public static ServiceControllerStatus StatusService(string serviceName)
         {
             var service = new ServiceController(serviceName);
-
-           return service.Status;
+            try
+            {
+                return service.Status;
+            }
+            finally
+            {
+                service.Close();
+            }
        }
 
         public static bool IsInstalledService(string serviceName)
