@@ -156,6 +156,7 @@ namespace prineTia.DesktopUI
             catch (System.Exception ex)
             {
                 lbl_Feedback.Text = ex.Message;
+                lbl_Feedback.Visible = true;
             }
         }
 
@@ -170,6 +171,8 @@ namespace prineTia.DesktopUI
             // Find returns every entry with this Uid, and only the first match is shown; the cell
             // value is cast back to Guid because it was stored as one.
             List<HL7LogEntry> result = m_DestLogQue.Find(hl => hl.MessageUid == (Guid)fg_Destination.Rows[fg_Destination.MouseRow]["Uid"]);
+            if (result.Count == 0)
+                return;
             rtb_data.Clear();
             StringBuilder sb = new StringBuilder();
             foreach (string l in result[0].Storage.Lines)
@@ -235,6 +238,7 @@ namespace prineTia.DesktopUI
             catch (System.Exception ex)
             {
                 lbl_Feedback.Text = ex.Message;
+                lbl_Feedback.Visible = true;
             }
         }
 
@@ -245,6 +249,8 @@ namespace prineTia.DesktopUI
 
             int row = fg_Source.MouseRow;
             List<HL7LogEntry> result = m_SourceLogQue.Find(hl => hl.MessageUid == (Guid)fg_Source.Rows[fg_Source.MouseRow]["Uid"]);
+            if (result.Count == 0)
+                return;
             rtb_data.Clear();
             StringBuilder sb = new StringBuilder();
             foreach (string l in result[0].Storage.Lines)
@@ -279,7 +285,7 @@ namespace prineTia.DesktopUI
             catch (System.Exception ex)
             {
                 // Only failures outside the two setup methods, such as ReadRoute throwing, reach
-                // here; this is the path that makes the feedback label visible.
+                // here; the setup methods make the feedback label visible themselves.
                 lbl_Feedback.Text = ex.Message;
                 lbl_Feedback.Visible = true;
             }
