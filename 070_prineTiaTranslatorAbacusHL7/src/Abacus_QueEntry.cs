@@ -38,6 +38,8 @@ namespace prineTia.Translator.AbacusHL7
         {
             MessageUid = pb_.ReadGuid();
             Int32 count = pb_.ReadInt32();
+            ContainerXwmType = System.Text.Encoding.UTF8.GetString(pb_.ReadBytes(count));
+            if (Storage == null) Storage = new PacketBuffer();
             Storage.Write(pb_.ReadBytes(pb_.ReadInt32()));
         }
     }//eoc
