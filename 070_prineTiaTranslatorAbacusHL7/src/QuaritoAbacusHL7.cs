@@ -100,10 +100,10 @@ namespace prineTia.Translator.AbacusHL7
                         Buffer.RemoveRange(pos, 2);
 
                         PacketBuffer newFrame = new PacketBuffer();
-                        newFrame.Write(Buffer, 0, Buffer.Length);
+                        newFrame.Write(Buffer, 0, pos);
                         m_log.Debug4("Clearing Buffer");
-                        m_log.Debug4(Buffer.GetRangeCopyAsString(0, Buffer.Length));
-                        Buffer.Clear();
+                        m_log.Debug4(Buffer.GetRangeCopyAsString(0, pos));
+                        Buffer.RemoveRange(0, pos);
                         m_DataState = eDataState.Complete;
                         return newFrame;
 
@@ -123,10 +123,10 @@ namespace prineTia.Translator.AbacusHL7
                         Buffer.RemoveRange(pos, 2);
 
                         PacketBuffer newFrame = new PacketBuffer();
-                        newFrame.Write(Buffer, 0, Buffer.Length);
+                        newFrame.Write(Buffer, 0, pos);
                         m_log.Debug4("Clearing Buffer");
-                        m_log.Debug4(Buffer.GetRangeCopyAsString(0, Buffer.Length));
-                        Buffer.Clear();
+                        m_log.Debug4(Buffer.GetRangeCopyAsString(0, pos));
+                        Buffer.RemoveRange(0, pos);
                         m_DataState = eDataState.Complete;
                         return newFrame;
 
@@ -240,6 +240,7 @@ namespace prineTia.Translator.AbacusHL7
                     ConnectToResource();
                     return;
                 }
+                PostToParent(xm_);
             }
             else
             {
