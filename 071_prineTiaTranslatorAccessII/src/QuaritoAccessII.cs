@@ -108,7 +108,7 @@ namespace prineTia.Translator.AccessII {
                   }
                   else if (order.Results[ndx].f04_ResulValues.Count > 1) {
                     xAstmResult new_result = (xAstmResult)order.Results[ndx].Clone(storage_);
-                    new_result.f02_SequenceNr = 2;
+                    new_result.f02_SequenceNr = order.Results.Count + 1;
                     new_result.f03_TestIds[0].c04_TestCode = order.Results[ndx].f03_TestIds[0].c04_TestCode + "-I"; //Interpretation
                     new_result.f04_ResulValues.Clear();
                     new_result.f04_ResulValues.Add(order.Results[ndx].f04_ResulValues[1]);
@@ -270,11 +270,11 @@ namespace prineTia.Translator.AccessII {
           foreach (var oitr in patientItr.Orders) {
             string specimen_type = String.Empty;
             switch (oitr.f16_SpecimenDescriptor.c01_SpecimenType) {
-            case "SRM": specimen_type = "Serum"; break;
-            case "PLA": specimen_type = "Plasma"; break;
-            case "URN": specimen_type = "Urine"; break;
-            case "BLD": specimen_type = "Blood"; break;
-            case "AMN": specimen_type = "Amniotic"; break;
+            case "SRM": case "Serum": specimen_type = "Serum"; break;
+            case "PLA": case "Plasma": specimen_type = "Plasma"; break;
+            case "URN": case "Urine": specimen_type = "Urine"; break;
+            case "BLD": case "Blood": specimen_type = "Blood"; break;
+            case "AMN": case "Amniotic": specimen_type = "Amniotic"; break;
             }
             oitr.f16_SpecimenDescriptor.c01_SpecimenType = specimen_type;
             oitr.f12_ActionCode = "A";
