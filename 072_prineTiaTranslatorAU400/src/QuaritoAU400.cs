@@ -333,8 +333,9 @@ namespace prineTia.Translator.AU400
                 }
                 int e_of = m_pb.GetPatternPosition(0x03);
                 if (e_of < 0) { return; }
-                if (m_pb.Length == e_of + 2) // complete message
+                if (m_pb.Length >= e_of + 2) // complete message
                 {
+                    m_pb.RemoveRange(e_of + 2, m_pb.Length - (e_of + 2));
                     //Commands sent from AU
                     int idx = Array.IndexOf(auCommands.au_commands, m_pb.GetRangeCopyAsString(1, 2));
                     if (idx < 0)
@@ -383,6 +384,7 @@ namespace prineTia.Translator.AU400
                                                 // build and send the order message
                                                 auOrder order = new auOrder();
                                                 PacketBuffer pb = order.serialize(entry, res);
+                                                foreach (string err in order.errorlist) m_log.Error(err);
                                                 this.sendDataWithLog(pb);
                                                 // save the order
                                                 m_pb_last = new PacketBuffer();
@@ -473,6 +475,7 @@ namespace prineTia.Translator.AU400
             catch (Exception ex)
             {
                 m_log.Error(ex.StackTrace);
+                m_pb.Clear();
             }
         }
 
@@ -613,6 +616,19 @@ namespace prineTia.Translator.AU400
             //Order TestCodes from the ASTM returned from AU query
             xAstmPatient pat = msg_.Storage.Header.Patients[0];
             xAstmOrder o = msg_.Storage.Header.Patients[0].Orders[0];
+            bool found = false;
+            foreach (xAstmPatient p in msg_.Storage.Header.Patients)
+            {
+                foreach (xAstmOrder po in p.Orders)
+                {
+                    if (!found && po.ContainsSpecimen(query.sampleID.Trim()))
+                    {
+                        pat = p;
+                        o = po;
+                        found = true;
+                    }
+                }
+            }
 
             // Pack the remaining headers and test codes
             pb.WriteString(query.sampleID);
@@ -624,7 +640,7 @@ namespace prineTia.Translator.AU400
                 pb.WriteString(pat.f09_Sex);
             pb.WriteString("   ");                 //Fix length
             pb.WriteString("  ");                   //Fix length
-            pb.WriteString(pat.f03_PracticeId.PadRight(20, ' '));
+            pb.WriteString(pat.f03_PracticeId.PadRight(20, ' ').Substring(0, 20));
             string tmp = pat.f06_Patient.c01_LastName + "," + pat.f06_Patient.c02_FirstName + " " + pat.f06_Patient.c03_Initial;
             if (tmp.Length < 20)
                 pb.WriteString(tmp.PadRight(20, ' '));
@@ -640,7 +656,7 @@ namespace prineTia.Translator.AU400
             {
                 if (test.c04_TestCode.Length > 3)
                 {
-                    order.errorlist.Add("Invalid Test Code for AU400/640: " + test.c04_TestCode);
+                    errorlist.Add("Invalid Test Code for AU400/640: " + test.c04_TestCode);
                 }
                 else
                 {
@@ -782,10 +798,10 @@ namespace prineTia.Translator.AU400
                 controlID = controlID.PadRight(9, ' ');
            
             // create the one sample ID used for all orders based on truncated and padded sampleID
-            string sampleID = DateTime.Now.ToString("MMddhhmmss") + controlID.Substring(0,9).Trim();
+            string sampleID = DateTime.Now.ToString("MMddHHmmss") + controlID.Substring(0,9).Trim();
 
             // start of results section
-            for (int offset = startResults; offset < pb_.Length - 2; offset += au.resultLength + au.testLength + 2)
+            for (int offset = startResults; offset < pb_.Length - 2; offset += au.resultLength + au.testLength + au.reagentBottle + 2)
             {
                 // get test code, result and flags
                 var order = new xAstmOrder(storage);
@@ -850,7 +866,7 @@ namespace prineTia.Translator.AU400
             var patient = storage.Header.Patients[0];
 
             // start of results section
-            for (int offset = startResults; offset < pb_.Length - 2; offset += au.resultLength + au.testLength + 2)
+            for (int offset = startResults; offset < pb_.Length - 2; offset += au.resultLength + au.testLength + au.reagentBottle + 2)
             {
                 // get test code, result and flags
                 var order = new xAstmOrder(storage);
