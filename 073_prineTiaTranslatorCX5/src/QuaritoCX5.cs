@@ -44,6 +44,7 @@ namespace prineTia.Translator.CX5
 
         public void HandleNewData(PacketBuffer pb_)
         {
+            lock (m_lineLock)
             switch (lineState)
             {
                 case eCX5LineState.Idle:
@@ -499,6 +500,7 @@ namespace prineTia.Translator.CX5
         private SyncList<xAstmQueueEntry> m_AllMsgQue = new SyncList<xAstmQueueEntry>();
 
         private Queue<PacketBuffer> m_RecordQue = new Queue<PacketBuffer>();
+        private readonly object m_lineLock = new object();
         private Guid m_ResourceUid = Guid.Empty;
         private VarMutex<xAstmQueueEntry> vmMsg = new VarMutex<xAstmQueueEntry>();
 
@@ -540,6 +542,12 @@ namespace prineTia.Translator.CX5
                         LinkState = eLinkState.DETACHED;
                         if (vmMsg.Value != null)
                         {
+                            m_DeviceMsgQue.Remove(vmMsg.Value);
+                            lock (m_lineLock)
+                            {
+                                m_RecordQue.Clear();
+                                lineState = eCX5LineState.Idle;
+                            }
                             SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.ACK_CRITICAL, "Instrument Disconnected");
                             vmMsg.Value = null;
                         }
@@ -649,7 +657,7 @@ namespace prineTia.Translator.CX5
             vmMsg.Value = e;
             cxOrder co = new cxOrder();
             PacketBuffer pb = co.serialize(e);
-            m_RecordQue.Enqueue(pb);
+            lock (m_lineLock) m_RecordQue.Enqueue(pb);
         }
 
         private void ToDeviceQueProc(ManualResetEvent exitEvent_)
@@ -678,6 +686,7 @@ namespace prineTia.Translator.CX5
             {
                 if (exitEvent_.WaitOne(1000)) break;
 
+                lock (m_lineLock)
                 if (lineState == eCX5LineState.Idle)
                 {
                     if (m_RecordQue.Count != 0)
