@@ -48,8 +48,8 @@ namespace prineTia.Translator.CX5
             sbd.Append(" ".PadRight(25, ' ') + ",");        // Spare [25]
             sbd.Append(" ".PadRight(25, ' ') + ",");        // PatFullName(ignored) [25]
 
-            sbd.Append(p.f06_Patient.c01_LastName.PadRight(18,' ') + ",");  // add to the serializer   [Max 18 chars]
-            sbd.Append(p.f06_Patient.c02_FirstName.PadRight(15, ' ') + ","); // add to the serializer   [Max 15 chars]
+            sbd.Append(p.f06_Patient.c01_LastName.PadRight(18,' ').Substring(0, 18) + ",");  // add to the serializer   [Max 18 chars]
+            sbd.Append(p.f06_Patient.c02_FirstName.PadRight(15, ' ').Substring(0, 15) + ","); // add to the serializer   [Max 15 chars]
             if (p.f06_Patient.c03_Initial == string.Empty)
                 p.f06_Patient.c03_Initial = " ";
             sbd.Append(p.f06_Patient.c03_Initial.Substring(0, 1) + ",");                    // add to the serializer   [Max 1 chars]
@@ -60,9 +60,9 @@ namespace prineTia.Translator.CX5
             if (p.f14_Physicians.Count > 0)
             {
                 // required for doctor
-                doctor = p.f14_Physicians[0].c02_LastName + p.f14_Physicians[0].c03_FirstName;
+                doctor = p.f14_Physicians[0].c02_LastName + " " + p.f14_Physicians[0].c03_FirstName;
             }
-            sbd.Append(doctor.PadRight(18, ' ') + ",");  // 18 Chars mx
+            sbd.Append(doctor.PadRight(18, ' ').Substring(0, 18) + ",");  // 18 Chars mx
 
             string drawD = " ";
             string drawT = " ";
