@@ -58,6 +58,7 @@ namespace prineTia.Translator.Envoy500
         DiskBackedSyncList<EnvoyQueEntry> m_RoutedMsgBuffer = null;
 
         VarMutex<Guid> vmGuid = new VarMutex<Guid>();
+        private readonly object m_LineLock = new object();
         private Guid m_ResourceUid = Guid.Empty;
 
         void IEnvoyCallBack.OnCompleteMessageSent()
@@ -427,6 +428,7 @@ namespace prineTia.Translator.Envoy500
                         if (pb_.Length < 2)
                         {
                             this.EnvoyLineState = eEnvoyLineState.DwnLoadNak;
+                            m_TimerBox.StartTimer(eEnvoyTimer.Wait4Response);
                             break;
                         }
 
@@ -448,6 +450,7 @@ namespace prineTia.Translator.Envoy500
 
                 case eEnvoyLineState.DwnLoadNak:
                     {
+                        m_TimerBox.StopTimer(eEnvoyTimer.Wait4Response);
                         byte[] nakResp = pb_.GetRangeCopy(0, 1);
                         int err = (int)nakResp[0];
                         m_log.Debug("Nak Reason = " + GetEnvoyErrorText(err));
@@ -464,6 +467,7 @@ namespace prineTia.Translator.Envoy500
         public void Handle_Wait4ResponseTimeOut(object sender, EventArgs e)
         {
             m_log.Error("No Checksum Acknowledgment Received after 5 seconds");
+            vmGuid.Value = Guid.Empty;
             this.EnvoyLineState = eEnvoyLineState.Idle;
             m_TimerBox.StartTimer(eEnvoyTimer.ReportRequest);
         }
@@ -484,9 +488,13 @@ namespace prineTia.Translator.Envoy500
 
         public void Handle_ReportRequestTimeout(object sender, EventArgs e)
         {
-            this.EnvoyLineState = eEnvoyLineState.StxOutr;
-            m_trans.WriteDataToConnector(m_cb.ProvideResourceUid(), eAstmControlChar.CHR_STX);
-            m_TimerBox.StartTimer(eEnvoyTimer.Wait4Ack);
+            lock (m_LineLock)
+            {
+                if (this.EnvoyLineState == eEnvoyLineState.StxOutd || this.EnvoyLineState == eEnvoyLineState.Send || this.EnvoyLineState == eEnvoyLineState.Cksum || this.EnvoyLineState == eEnvoyLineState.DwnLoadNak) return;
+                this.EnvoyLineState = eEnvoyLineState.StxOutr;
+                m_trans.WriteDataToConnector(m_cb.ProvideResourceUid(), eAstmControlChar.CHR_STX);
+                m_TimerBox.StartTimer(eEnvoyTimer.Wait4Ack);
+            }
         }
 
         /// <summary>
@@ -518,10 +526,14 @@ namespace prineTia.Translator.Envoy500
                 switch (EnvoyLineState)
                 {
                     case eEnvoyLineState.Idle:
-                        m_TimerBox.StopTimer(eEnvoyTimer.ReportRequest);
-                        this.EnvoyLineState = eEnvoyLineState.StxOutd;
-                        m_trans.WriteDataToConnector(m_cb.ProvideResourceUid(), eAstmControlChar.CHR_STX);
-                        m_TimerBox.StartTimer(eEnvoyTimer.Wait4Ack);
+                        lock (m_LineLock)
+                        {
+                            if (this.EnvoyLineState != eEnvoyLineState.Idle) break;
+                            m_TimerBox.StopTimer(eEnvoyTimer.ReportRequest);
+                            this.EnvoyLineState = eEnvoyLineState.StxOutd;
+                            m_trans.WriteDataToConnector(m_cb.ProvideResourceUid(), eAstmControlChar.CHR_STX);
+                            m_TimerBox.StartTimer(eEnvoyTimer.Wait4Ack);
+                        }
                         break;
                     case eEnvoyLineState.Send:
                         EnvoyQueEntry qm = m_ToDeviceMsgQue.Peek();
@@ -563,6 +575,7 @@ namespace prineTia.Translator.Envoy500
                 foreach (var bre in breList)
                 {
                     m_RoutedMsgBuffer.Remove(bre);
+                    break;
                 }
             }
 
@@ -572,6 +585,7 @@ namespace prineTia.Translator.Envoy500
                 foreach (var bre in breList)
                 {
                     m_ToDeviceMsgQue.Remove(bre);
+                    break;
                 }
 
             }
