@@ -76,6 +76,10 @@ namespace prineTia.Translator.Pictus400
             else
             {
                 m_log.Error("Pictus Nak'ed Query message");
+                if (vmMsg.Value != null)
+                {
+                    m_DeviceMsgQue.Remove(vmMsg.Value);
+                }
                 vmMsg.Value = null;
             }
         }
@@ -231,7 +235,7 @@ namespace prineTia.Translator.Pictus400
 
                             if (order.Results.Count == 0)
                             {
-                                storages.Remove(astmStorage);
+                                astmStorage.Header.Patients[0].Orders.Remove(xastmOrder);
                             }
                             else
                             {
@@ -318,7 +322,10 @@ namespace prineTia.Translator.Pictus400
                     }
 
                     if (resultsPb == null)
-                       return;
+                    {
+                        vmQueMsg.Value = false;
+                        return;
+                    }
 
                     PictusQueEntry resultsEntry = new PictusQueEntry();
                     resultsEntry.MessageUid = Guid.NewGuid();
