@@ -190,8 +190,8 @@ namespace prineTia.Translator.PracticeFusionOrders
 
         /// <summary>
         /// Data has been received by the connector. We need to deserialize the message parse and then
-        /// send it to the device. This will do both. In the case of a deserialization failure the documents
-        /// are discarded.
+        /// send it to the device. This will do both. In the case of a deserialization failure the document
+        /// is discarded.
         /// </summary>
         /// <param name="xm"></param>
         void HandleMessage(xmDataAvailable xm_)
@@ -239,10 +239,11 @@ namespace prineTia.Translator.PracticeFusionOrders
                 if (!Storage.Deserialize(pb,true))
                 {
                     m_log.Error("Could Not Deserialize Message");
-                    startTimer();
-                    return;
+                    continue;
                 }
 
+                try
+                {
                 switch (Storage.Header.f09_MessageType.Substring(0, 3).ToUpper())
                 {
                     case "ORM":
@@ -260,6 +261,11 @@ namespace prineTia.Translator.PracticeFusionOrders
                     default:
                         m_log.Info("Unsupported Message Received: " + Storage.Header.f09_MessageType);
                         break;
+                }
+                } catch (Exception e_)
+                {
+                    m_log.Error("Error Processing Message: " + e_.Message);
+                    m_log.Error(e_.StackTrace);
                 }
             }
             startTimer();
@@ -442,6 +448,7 @@ namespace prineTia.Translator.PracticeFusionOrders
             } catch (Exception e_)
             {
                 m_log.Error("Rest Error: " + e_.Message);
+                startTimer();
             }
         }
 
