@@ -30,7 +30,7 @@ namespace prineTia.Translator.Shimadzu
         {
             MessageUid = pb_.ReadGuid();
 
-            var type = pb_.ReadInt32();
+            ContainerXwmType = pb_.ReadStringWithLen();
             if (Storage == null) Storage = new PacketBuffer();
             Storage.Write(pb_.ReadBytes(pb_.ReadInt32()));
         }
