@@ -164,7 +164,7 @@ namespace prineTia.Translator.StatusPlus
                     m_log.Debug4("Checking for device_type tunnel on " + xm.module_name);
                     if (p.ParamString("device_type", "None") == "Tunnel")
                     {
-                        res.RecipientEntityUid = xm.module_uid;
+                        res_tunnel.RecipientEntityUid = xm.module_uid;
 
                         PostToParent(new xmRoutedWireMessage(ModuleUid, xm.module_uid, res_tunnel));
                     }
@@ -402,7 +402,9 @@ namespace prineTia.Translator.StatusPlus
 
             lines = Buffer.GetRangeCopyAsString(0, End).ToString().Split(',').ToList();
 
+            var rest = Buffer.GetRangeCopy(End + 1, Buffer.Length - End - 1);
             Buffer.Clear();
+            Buffer.Write(rest, rest.Length);
             return eAstm1381ParseResult.Complete;
         }
 
