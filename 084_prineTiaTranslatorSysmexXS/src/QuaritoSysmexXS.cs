@@ -65,9 +65,10 @@ namespace prineTia.Translator.SysmexXS
                     if (vmMsg.Value.MessageUid != Guid.Empty)
                     {
                         this.SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.Completed_Unsuccessfully, "Instrument Nak'ed message");
-                        m_DeviceMsgQue.Remove(vmMsg.Value);
-                        vmMsg.Value = null;
                     }
+
+                    m_DeviceMsgQue.Remove(vmMsg.Value);
+                    vmMsg.Value = null;
                 }
             }
             catch (Exception ex)
@@ -209,7 +210,7 @@ namespace prineTia.Translator.SysmexXS
                                 }
 
                                 // Format: 0828080203QC8
-                                string str_Tmp1 = DateTime.Now.ToString("MMddhhmmss") + str_Rest.Substring(0, 9).Trim();
+                                string str_Tmp1 = DateTime.Now.ToString("MMddHHmmss") + str_Rest.Substring(0, 9).Trim();
 
                                 o_LisOrder.f03_SpecimenIds.Clear();
                                 o_LisOrder.f03_SpecimenIds.Add(str_Tmp1);
@@ -482,7 +483,7 @@ namespace prineTia.Translator.SysmexXS
 
                 if (str_PhysName.Length > 20)
                 {
-                    str_PhysName = str_PhysName.PadRight(20, ' ');
+                    str_PhysName = str_PhysName.Substring(0, 20);
                 }
 
                 o_Patient.f14_Physicians[0].c01_ID = string.Empty;
