@@ -140,10 +140,7 @@ namespace prineTia.xLateUI
                 using (SQLiteConnection db = new SQLiteConnection(m_dbPath, true))
                 {
                     List<xParam> p =
-                     db.Query<xParam>(
-                         @"Select *
-                            From param_default as d1
-                            Where d1.name = ?", parms.Key);
+                     db.Table<xParam>().Where(x => x.module_name == _module && x.name == parms.Key).ToList();
 
 
 
