@@ -50,9 +50,12 @@ namespace PrineTia.Framework.Graphics.ParticleSystems
 		public override void Apply(Particle particle, GameTime gameTime)
 		{
 			// This is (p - o) / d^2, a unit direction scaled by Strength / d. At distance 2 with
-			// Strength 1, the velocity gains 0.5 per call. A particle exactly at Origin divides by
-			// zero.
-			particle.Velocity += (particle.Position - _origin) * _strength / (float)Math.Pow(Vector3.Distance(particle.Position, _origin), 2);
+			// Strength 1, the velocity gains 0.5 per call. A particle exactly at Origin gets no
+			// force.
+			float distanceSquared = (float)Math.Pow(Vector3.Distance(particle.Position, _origin), 2);
+			if (distanceSquared == 0)
+				return;
+			particle.Velocity += (particle.Position - _origin) * _strength / distanceSquared;
 		}
 	}
 }
