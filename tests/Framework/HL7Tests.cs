@@ -114,6 +114,22 @@ namespace prineTia.Tests.Framework
         }
 
         [Fact]
+        public void MllpMessagesThatShareAPacketAreAllHandedOver()
+        {
+            var t = new Hl7Translator();
+            byte[] one = Wire("M1"), two = Wire("M2"), three = Wire("M3");
+            t.Impl.HandelNewData(new PacketBuffer(one.Concat(two.Take(50)).ToArray(), true));
+            t.Impl.HandelNewData(new PacketBuffer(two.Skip(50).Concat(three).ToArray(), true));
+            Assert.Equal(new[] { "M1", "M2", "M3" }, t.Received.Select(s => s.Header.f10_MessageControlId));
+        }
+
+        static byte[] Wire(string controlId_)
+        {
+            PacketBuffer pb = Frame(Oru.Replace("MSG0001", controlId_), 0, int.MaxValue);
+            return pb.GetRangeCopy(0, pb.Length);
+        }
+
+        [Fact]
         public void AuditEntriesAreKeptUpToTheLimitAndReadBack()
         {
             string path = Path.Combine(TestDb.NewDir(), "Lab-audit.db");
