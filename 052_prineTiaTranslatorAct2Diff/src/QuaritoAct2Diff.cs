@@ -82,7 +82,7 @@ namespace prineTia.Translator.Act2Diff
                   lotNumber = lotNumber.PadRight(9);
                 }
 
-                string specId = DateTime.Now.ToString("MMddhhmmss") + lotNumber.Substring(0,9).Trim();
+                string specId = DateTime.Now.ToString("MMddHHmmss") + lotNumber.Substring(0,9).Trim();
 
                 foreach (var o in p.Orders)
                 {
@@ -140,7 +140,7 @@ namespace prineTia.Translator.Act2Diff
               m_log.Debug4("Checking for device_type tunnel on " + rm.module_name);
               if (rP.ParamString("device_type", "None") == "Tunnel")
               {
-                w.RecipientEntityUid = rm.module_uid;
+                w2.RecipientEntityUid = rm.module_uid;
                 PostToParent(new xmRoutedWireMessage(ModuleUid, rm.module_uid, w2));
               }
               else
