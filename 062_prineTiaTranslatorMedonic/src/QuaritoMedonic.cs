@@ -106,7 +106,7 @@ public class QuaritoMedonic : xTranslatorBase {
             xParamDictionary p = ConfigDb.Instance.ReadParams( module.module_type, module.module_subtype, module.module_name );
             m_log.Debug4( "Checking for device_type tunnel on "+ module.module_name );
             if ( p.ParamString( "device_type", "None" ) == "Tunnel" ) {
-                xw.RecipientEntityUid = module.module_uid;
+                xwm.RecipientEntityUid = module.module_uid;
                 PostToParent( new xmRoutedWireMessage( ModuleUid, module.module_uid, xwm ) );
             } else {
                 PostToParent( new xmRoutedWireMessage( ModuleUid, module.module_uid, xw ) );
@@ -226,7 +226,7 @@ public class QuaritoMedonic : xTranslatorBase {
         }
 
         if ( isControl ) {
-            astmOrder.f03_SpecimenIds.Add( run_date.ToString( "MMddhhmmss" ) + astmPatient.f04_LabId );
+            astmOrder.f03_SpecimenIds.Add( run_date.ToString( "MMddHHmmss" ) + astmPatient.f04_LabId );
         }
         else {
             astmOrder.f03_SpecimenIds.Add( ident.specimenId );
