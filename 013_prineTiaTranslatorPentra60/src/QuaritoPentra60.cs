@@ -98,12 +98,12 @@ namespace prineTia.Translator.Pentra60
                             }
 
                             // pad the end to 9 characters, and prefix the first 9
-                            // with the current month, day and time (MMddhhmmss)
+                            // with the current month, day and time (MMddHHmmss)
                             if (specimenId.Length < 9)
                             {
                                 specimenId = specimenId.PadRight(9, ' ');
                             }
-                            order.f03_SpecimenIds[0] = DateTime.Now.ToString("MMddhhmmss") + specimenId.Substring(0, 9).Trim();
+                            order.f03_SpecimenIds[0] = DateTime.Now.ToString("MMddHHmmss") + specimenId.Substring(0, 9).Trim();
                         }
 
                         order.f16_SpecimenDescriptor.c01_SpecimenType = @"BLD";
