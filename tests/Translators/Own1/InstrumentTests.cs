@@ -106,16 +106,18 @@ namespace prineTia.Tests.Translators.Own1
         }
 
         [Fact]
-        public void AnAbacusFrameGivesFlaggedResults_OneWithoutItsSerialNumberLineIsDropped()
+        public void AnAbacusFrameGivesFlaggedResults_OneWithoutItsSerialNumberLineOrWithAWrongChecksumIsDropped()
         {
             string text = "Serial No.:\t1234\r\nMode:\tNormal\r\nSample ID:\tS900\r\nPatient ID:\tP900\r\nBirth(ymd):\t1980/03/04\r\n" +
                 "Sex:\tMale\r\nTest date(ymd):\t2024/01/15\r\nTest time(hm):\t10:30\r\nParam\tFlag\tValue\tUnit\tRange\r\n" +
                 "WBC\t+\t12.1\t10^9/l\t(4.0-10.0)\r\nRBC\t \t4.50\t10^12/l\t(4.00-5.50)\r\nHGB\t-\t10.1\tg/dl\t(12.0-16.0)\r\n";
-            string Frame(string text_) => "\x01" + text_ + "\x03" + (("\x01" + text_).Sum((ch) => ch) & 0xFF).ToString("X2") + "\x04";
+            string Frame(string text_, int error_ = 0) => "\x01" + text_ + "\x03" + ((("\x01" + text_).Sum((ch) => ch) + error_) & 0xFF).ToString("X2") + "\x04";
             using (var run = new OwnRun("Abacus"))
             using (TcpClient c = Connect(run.Port))
             {
                 Send(c, Frame(text.Replace("Serial No.:", "Serial:")));
+                Thread.Sleep(500);
+                Send(c, Frame(text, 1));
                 Thread.Sleep(500);
                 Send(c, Frame(text));
                 string r = run.Results(1).Single();
