@@ -66,6 +66,20 @@ namespace prineTia.Tests.Translators.Own1
         }
 
         [Fact]
+        public void AMiniCapQueryForTheSecondSampleOfAnOrderGetsThatSample()
+        {
+            using (var run = new OwnRun("MiniCap"))
+            using (TcpClient c = Connect(run.Port))
+            {
+                run.Server.SendOrder(run.ModuleUid, "H|\\^&|||Host\rP|1||PID1||DOE^JANE||19700520|F\rO|1|S777||^^^P|R||20240115083000\r" +
+                    "P|2||PID2||ROE^ANN||19800101\rO|1|S778||^^^P|R||20240115083000\rL|1|N\r");
+                string answer = null;
+                Assert.True(WaitFor(() => { Send(c, "\x02PS778           \x03"); answer = OwnRun.Answer(c); return answer != "\x02\x06\x03\x02\x04\x03"; }));
+                Assert.StartsWith("\x02\x06\x03\x02P0000S778           ROE,ANN                       01011980U044", answer);
+            }
+        }
+
+        [Fact]
         public void ASelectUrineReportGivesTheUrinalysis_OneWithALineTooShortIsDropped()
         {
             string[] lines = { "Date : 01/15/2024", "Time : 10:30", "ID : 0007-URN123", "Ward : ICU", "Name : DOE JOHN",
