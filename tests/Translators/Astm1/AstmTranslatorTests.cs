@@ -49,6 +49,16 @@ namespace prineTia.Tests.Translators.Astm1
         }
 
         [Fact]
+        public void Obvelio_AnOrderWithoutResultsLeavesTheOtherSamplesOfItsMessage()
+        {
+            using (var run = new AstmRun("Obvelio", "QueryBased"))
+            {
+                run.Send("H|\\^&|||Obvelio", "P|1", "O|1|S1||^^^GLU|R||||||N||||Sp.1", "P|2", "O|1|S2||^^^GLU|R||||||N||||Sp.1", "R|1|^^^GLU|98|mg/dL||N||F", "L|1|N");
+                Assert.Contains("O|1|S2||^^^GLU|R||||||N", run.Results());
+            }
+        }
+
+        [Fact]
         public void BioRadD10_TestCodeTakesItsExtraComponentAndOrdersAreRefused()
         {
             using (var run = new AstmRun("BioRadD10", null))
