@@ -188,7 +188,7 @@ namespace prineTia.Translator.Emerald
                 else
                 {
                     //Creating Specimen id in certain order
-                    string newSpecimenId = runDateTime.ToString("MMddhhmmss") + getFieldValue(frame_, (int)eEmeraldQCRecords.Lot).Trim();
+                    string newSpecimenId = runDateTime.ToString("MMddHHmmss") + getFieldValue(frame_, (int)eEmeraldQCRecords.Lot).Trim();
 
                     order.f03_SpecimenIds.Add(newSpecimenId);
                 }
