@@ -183,6 +183,24 @@ namespace prineTia.Tests.Translators.Astm2
             Assert.EndsWith(end_, string.Join("\r", AstmInstrument.Receive(c)));
         }
 
+        [Theory]
+        [InlineData("Pictus")]
+        [InlineData("Liaison")]
+        public void AnEmptyAnswerTheInstrumentNaksDoesNotHoldUpTheNextAnswer(string name_)
+        {
+            TcpClient c = E.Client(name_);
+            AstmInstrument.Send(c, Query("^S97^S97^B"));
+            NetworkStream s = c.GetStream();
+            Assert.Equal(AstmInstrument.ENQ, s.ReadByte());
+            s.WriteByte(AstmInstrument.ACK);
+            int b;
+            while ((b = s.ReadByte()) != AstmInstrument.EOT)
+                if (b == AstmInstrument.LF)
+                    s.WriteByte(AstmInstrument.NAK);
+            AstmInstrument.Send(c, Query("^S97^S97^B"));
+            Assert.EndsWith("H|\\^&\rL|1|I", string.Join("\r", AstmInstrument.Receive(c)));
+        }
+
         [Fact]
         public void AnUploadOnlyTranslatorRefusesOrdersWithAStatus()
         {
