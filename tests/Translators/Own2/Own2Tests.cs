@@ -49,6 +49,25 @@ namespace prineTia.Tests.Translators.Own2
         }
 
         [Fact]
+        public void TwoUrisysPrintoutsInOneWriteBecomeTwoOrders()
+        {
+            using (var run = new Own2Run("Urisys1100"))
+            using (TcpClient c = Connect(run.Port))
+            {
+                string reports = "";
+                foreach (string id in new[] { "000000000001", "000000000002" })
+                {
+                    reports += "URI :  URISYS 1100\r\nNo. 0012\r\nSample ID: " + id + " \r\n05/02/2024     10:30:15  \r\n\r\n\r\n\r\n\r\n";
+                    for (int i = 0; i < 10; i++)
+                        reports += "  GLU   neg  \r\n";
+                }
+                Send(c, reports);
+                Assert.Contains("\rO|1|000000000001||^^^UA|", run.Results(1));
+                Assert.Contains("\rO|1|000000000002||^^^UA|", run.Results(2));
+            }
+        }
+
+        [Fact]
         public void AMedonicMessageInOneWriteIsAcknowledgedAndMappedByTheDefaultMaps()
         {
             using (var run = new Own2Run("Medonic", "insert into param values ('Medonic', 'specimenid', 'ID', '')"))
