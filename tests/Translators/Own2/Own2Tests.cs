@@ -32,6 +32,19 @@ namespace prineTia.Tests.Translators.Own2
         }
 
         [Fact]
+        public void AStatusPlusRecordThatArrivesWithTheStartOfTheNextKeepsTheNext()
+        {
+            using (var run = new Own2Run("StatusPlus"))
+            using (TcpClient c = Connect(run.Port))
+            {
+                Send(c, "1,01/02/24,10:00,SN1,P42,JOHN DOE,,,OP1,STRIP,Yellow,Clear,GLU,Negative,*\r2,01/02/24,10:05,SN1,");
+                run.Results();
+                Send(c, "P43,MARY ROE,,,OP1,CLINITEST HCG,hCG,Positive,*\r");
+                Assert.Contains("\rR|1|^^^hCG|Positive|||A|", run.Results(2));
+            }
+        }
+
+        [Fact]
         public void AUrisysPrintoutBecomesOneUrineOrder()
         {
             using (var run = new Own2Run("Urisys1100"))
