@@ -176,6 +176,27 @@ namespace prineTia.Tests.Translators.Own2
             }
         }
 
+        [Fact]
+        public void AnAU400QueryForTheSecondOrderOfAMessageGetsThatOrder()
+        {
+            using (var run = new Own2Run("AU400", "insert into param values ('AU400', 'download_type', 'QueryBased', '')"))
+            using (TcpClient c = Connect(run.Port))
+            {
+                run.Server.SendOrder(run.Uid, Order.Replace("L|1|N\r", "P|2|PID78|||ROE^MARY||19800202|F\rO|1|S456||^^^TP|R||||||A||||SRM\rL|1|N\r"));
+                string reply = "";
+                for (int i = 0; i < 20 && !reply.Contains("\x02S "); i++)
+                {
+                    Thread.Sleep(250);
+                    Send(c, AuFrame("R 000101 0042S456"));
+                    reply = ReadUntil(c, '\x03');
+                    c.GetStream().ReadByte();
+                    Send(c, "\x06");
+                }
+                Assert.Contains("\x02S 000101 0042S456    EF     " + "PID78".PadRight(20) + "ROE,MARY".PadRight(20) + "02/02/1980", reply);
+                Assert.EndsWith("TP\x03", reply);
+            }
+        }
+
         static string CxRecord(string fields_, int error_ = 0)
         {
             string body = "[" + fields_ + "]";
