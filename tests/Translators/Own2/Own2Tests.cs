@@ -288,6 +288,32 @@ namespace prineTia.Tests.Translators.Own2
         }
 
         [Fact]
+        public void EveryOrderOfAMessageGoesToTheEnvoy()
+        {
+            using (var run = new Own2Run("Envoy500", "insert into param values ('Envoy500', 'polling_period', '2', '')"))
+            using (TcpClient c = Connect(run.Port))
+            {
+                c.ReceiveTimeout = 15000;
+                Assert.Equal("\x02", ReadUntil(c, '\x02'));
+                Send(c, "\x06");
+                Assert.Equal("R\x04", ReadUntil(c, '\x04'));
+                Send(c, "\x15");
+                run.Server.SendOrder(run.Uid, Order.Replace("L|1|N\r", "O|2|S124||^^^GLU|R||||||A||||SRM\rL|1|N\r"));
+                string sent = "";
+                for (int i = 0; i < 10 && sent.Length < 32; i++)
+                {
+                    ReadUntil(c, '\x02');
+                    Send(c, "\x06");
+                    string got = ReadUntil(c, '\x04');
+                    Send(c, got == "R\x04" ? "\x15" : "Y");
+                    if (got.Length > 15)
+                        sent += got.Substring(0, 15) + " ";
+                }
+                Assert.Equal("00000000000S123 00000000000S124 ", sent);
+            }
+        }
+
+        [Fact]
         public void LabelJobsReachThePrinterAlsoAfterItClosedTheConnection()
         {
             var printer = new TcpListener(IPAddress.Loopback, 0);
