@@ -5,6 +5,8 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using Microsoft.Win32;
+using prineTia.Framework;
+using SQLite;
 using xUpdate.Framework;
 using Xunit;
 
@@ -86,6 +88,28 @@ namespace Updater.Tests
             Assert.Equal("2", File.ReadAllText(Path.Combine(bin, "prineTia.Core.exe")));
             Assert.Equal("1", File.ReadAllText(Path.Combine(bin + "-backup", "prineTia.Core.exe")));
             Assert.Equal($"\"{bin}/prineTia.Core.exe\" --db-path=\"{m_Dir}/prineTia.db\"", Registry.LocalMachine.OpenSubKey(key).GetValue("ImagePath"));
+        }
+
+        [Fact]
+        public void SqliteUpdateBacksUpAndRunsOnlyWhenTheStoredVersionDiffers()
+        {
+            string scripts = Path.Combine(m_Dir, "scripts");
+            Directory.CreateDirectory(scripts);
+            File.WriteAllText(Path.Combine(scripts, "version.txt"), "schema_version=2|second schema");
+            using (var db = new SQLiteConnection(Path.Combine(m_Dir, "xPortal.db")))
+            {
+                db.Execute("create table info (name text primary key, value text, description text)");
+                db.Execute("insert into info values ('schema_version', '2', 'second schema')");
+            }
+            var script = new xUpdateScript { dbType = "sqlite", dbName = "xPortal.db", dbPath = m_Dir, scriptPath = scripts };
+
+            // Already at 2: no backup. At 1: backed up once.
+            xUpdateHelper.UpdateDatabaseInfo(script);
+            Assert.Empty(Directory.GetDirectories(m_Dir, "Backup-*"));
+            ConfigDb.Instance.InsertOrReplaceInfoParam(new xInfo { name = "schema_version", value = "1", description = "" });
+            xUpdateHelper.UpdateDatabaseInfo(script);
+            Assert.Single(Directory.GetDirectories(m_Dir, "Backup-*"));
+            ConfigDb.CloseInstance();
         }
 
         [Fact]
