@@ -40,6 +40,19 @@ namespace prineTia.Tests.Fax
         }
 
         [Fact]
+        public void AFaxSentAgainIsQueuedAsNewOnceMore()
+        {
+            string path = Path.Combine(TestDb.NewDir(), "Fax-queue.db");
+            Func<string> db = () => path;
+            xwmFax fax = Fax(kvPriority.Normal, "444");
+            xFaxQueueTable.Save(fax, db);
+            xFaxQueueTable.Update(new { message_uid = fax.MessageUid, status_code = kvStatusCode.Failure, modified = DateTime.Now }, db);
+
+            xFaxQueueTable.Save(fax, db);
+            Assert.Equal(fax.MessageUid, xFaxQueueTable.Next(kvStatusCode.New, db).message_uid);
+        }
+
+        [Fact]
         public void AFaxFromTheDataServerIsSentAndItsStatusReported()
         {
             string dir = TestDb.NewDir(), pdf = Path.Combine(dir, "report.pdf"), sent = Path.Combine(dir, "sent");
