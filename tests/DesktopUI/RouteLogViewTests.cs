@@ -47,5 +47,25 @@ namespace DesktopUI.Tests
             Assert.Equal(new[] { "PID|1||INT456||Doe^John" }, Rows(view, "fg_Destination", "PID"));
             Assert.Equal(new[] { "Sent" }, Rows(view, "fg_Destination", "Status"));
         }
+
+        [Fact]
+        public void ARouteToAMissingModuleSaysSo()
+        {
+            ConfigDb db = TestDb.Open(
+                "insert into info values ('engine_name', 'lab1', '')",
+                "insert into module values (1, 1, 'translator', 'LabPakResultsIn', 'LabA', 'system', 'x.dll', null, null, 'a1a1a1a1-0000-4000-8000-000000000001', 'Lab A')",
+                "insert into route values (1, 'LabA', 'HostA', 'Lab A to Host A')");
+
+            var view = new xLate_ViewLog(db);
+            using (var form = new Form())
+            {
+                form.Controls.Add(view);
+                form.Show();
+                ((ListBox)view.Controls.Find("lb_Routes", true).Single()).SelectedIndex = 1;
+                var feedback = (Label)view.Controls.Find("lbl_Feedback", true).Single();
+                Assert.True(feedback.Visible);
+                Assert.Equal("Module for HostA Not Found", feedback.Text);
+            }
+        }
     }
 }
