@@ -25,5 +25,15 @@ namespace prineTia.Tests.Framework
             Assert.False(p.ContainsKey("port_number"));
             Assert.Equal("11111111-2222-3333-4444-555555555555", p["engine_uid"]);
         }
+
+        [Fact]
+        public void EngineLogLevelSetInParamOverridesTheDefault()
+        {
+            var db = TestDb.Open(
+                "insert into param_default values ('system', '*', 'log_level', 'Info', '')",
+                "insert into param values ('system', 'log_level', 'Debug', '')");
+
+            Assert.Equal(LL.Debug, ((IProvideLoggerContext)db).MaxLogLevel);
+        }
     }
 }
