@@ -53,6 +53,15 @@ namespace prineTia.Tests.Framework
             Assert.Equal(Oru, Text(storage));
         }
 
+        [Fact]
+        public void ObservationTimeWithMinutesAndAnOffsetIsRead()
+        {
+            var storage = Parse(Oru.Replace("20240102095000|LAB1", "202401020950-0500|LAB1"));
+
+            var obx = storage.Header.Patients[0].ORC[0].OBR[0].OBX[0];
+            Assert.Equal(new DateTimeOffset(2024, 1, 2, 9, 50, 0, TimeSpan.FromHours(-5)), obx.f14_ObservationTimestamp);
+        }
+
         /// <summary>
         /// A translator with the HL7 link; its connector is a second, never started instance whose
         /// queue keeps what the translator writes.
