@@ -71,5 +71,14 @@ namespace Updater.Tests
             Assert.Equal(new[] { (State.Progress, "Files to Extract 3", 0), (State.Pending, "", 33), (State.Pending, "", 66), (State.Pending, "", 66), (State.Finish, "Extract Complete", 100) }, seen);
             Assert.Equal("sub/c.exe", File.ReadAllText(Path.Combine(dir, "bin", "sub", "c.exe")));
         }
+
+        [Fact]
+        public void BarStaysAtZeroWhileTheDownloadSizeIsUnknown()
+        {
+            var bar = new ProgressBar();
+            bar.Reset(100);
+            bar.Inc(State.Working, "", 0, 8192);
+            Assert.Equal(0, bar.Value);
+        }
     }
 }
