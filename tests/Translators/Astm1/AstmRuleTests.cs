@@ -1,4 +1,4 @@
-// Rules the ASTM translators of issue 7 share: the link outlives a message the translator cannot
+// Rules the ASTM translators share: the link outlives a message the translator cannot
 // take, UploadOnly refuses orders, and Auto orders kept on disk go out after a restart.
 using System.Linq;
 using System.Threading;

@@ -1,4 +1,4 @@
-// One run per ASTM translator of issue 7 in the real engine: the instrument's message reaches the
+// One run per ASTM translator in the real engine: the instrument's message reaches the
 // stand-in data server after the translator's own rules; orders go out or are refused.
 using System.Linq;
 using System.Threading;
