@@ -57,24 +57,24 @@ namespace prineTia.Translator.Urisys1100 {
 			m_log.Debug2("HandleMessage(xmDataAvailable)");
 			AppendData(xm_.Data);
 			for (eAstm1381ParseResult gr = GetFrame(); gr.Has(eAstm1381ParseResult.Complete); gr = GetFrame()) {
-			PacketBuffer pb = Generate_xAstm(lines);
-			if (pb == null) {
-				// Resetting the state makes the next data search for a fresh header, even when the
-				// report could not be converted.
-				parseState = xParseState.None;
-				continue;
-			}
-			xwmResults msg = new xwmResults() { BlobType = kvKey.AstmStorage, BinaryBlob = pb.GetRangeCopy(0, pb.Length) };
-			msg.SendingEntityUidType = kvKey.EngineUid;
-			msg.SendingEntityUid = ConfigDb.Instance.EngineUid;
-			msg.RecipientEntityUidType = kvKey.ServerApp;
-			// An empty recipient with the ServerApp type leaves the choice of server to the routed
-			// message's target.
-			msg.RecipientEntityUid = Guid.Empty;
-			msg.SourceDeviceUid = ModuleUid;
+				PacketBuffer pb = Generate_xAstm(lines);
+				if (pb == null) {
+					// Resetting the state makes the next data search for a fresh header, even when the
+					// report could not be converted.
+					parseState = xParseState.None;
+					continue;
+				}
+				xwmResults msg = new xwmResults() { BlobType = kvKey.AstmStorage, BinaryBlob = pb.GetRangeCopy(0, pb.Length) };
+				msg.SendingEntityUidType = kvKey.EngineUid;
+				msg.SendingEntityUid = ConfigDb.Instance.EngineUid;
+				msg.RecipientEntityUidType = kvKey.ServerApp;
+				// An empty recipient with the ServerApp type leaves the choice of server to the routed
+				// message's target.
+				msg.RecipientEntityUid = Guid.Empty;
+				msg.SourceDeviceUid = ModuleUid;
 
-			PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, msg));
-			parseState = xParseState.None;
+				PostToParent(new xmRoutedWireMessage(ModuleUid, ConfigDb.Instance.QuaritoDataServerUid, msg));
+				parseState = xParseState.None;
 			}
 		}
 
