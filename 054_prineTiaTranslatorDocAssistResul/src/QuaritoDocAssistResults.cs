@@ -65,16 +65,16 @@ namespace prineTia.Translator.DocAssistResults
                             // filler field as it is. With "^" as component delimiter the result
                             // looks like "Name^Street^City^State^Zip".
                             if (observationRequest.OBX.Any())
-                            observationRequest.f20_Filler1 = string.Format("{0}{1}{2}{3}{4}{5}{6}{7}{8}",
-                                observationRequest.OBX[0].f15_ProducerId.c02_Name,
-                                storage_.ComponentDelimiter,
-                                observationRequest.OBX[0].f15_ProducerId.c03_Address,
-                                storage_.ComponentDelimiter,
-                                observationRequest.OBX[0].f15_ProducerId.c04_City,
-                                storage_.ComponentDelimiter,
-                                observationRequest.OBX[0].f15_ProducerId.c05_State,
-                                storage_.ComponentDelimiter,
-                                observationRequest.OBX[0].f15_ProducerId.c06_Zip);
+                                observationRequest.f20_Filler1 = string.Format("{0}{1}{2}{3}{4}{5}{6}{7}{8}",
+                                    observationRequest.OBX[0].f15_ProducerId.c02_Name,
+                                    storage_.ComponentDelimiter,
+                                    observationRequest.OBX[0].f15_ProducerId.c03_Address,
+                                    storage_.ComponentDelimiter,
+                                    observationRequest.OBX[0].f15_ProducerId.c04_City,
+                                    storage_.ComponentDelimiter,
+                                    observationRequest.OBX[0].f15_ProducerId.c05_State,
+                                    storage_.ComponentDelimiter,
+                                    observationRequest.OBX[0].f15_ProducerId.c06_Zip);
                         }
                     }
                 }
