@@ -9,7 +9,6 @@ namespace FileDownloader
 {
     public class FileDownloader
     {
-        private static DateTime m_LastPost = DateTime.MinValue;
         public static async Task<bool> StartDownload (
             string from_,
             string saveTo_,
