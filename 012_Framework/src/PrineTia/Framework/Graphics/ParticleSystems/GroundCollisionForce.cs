@@ -15,10 +15,10 @@ namespace PrineTia.Framework.Graphics.ParticleSystems
     {
         private float _height;
         /// <summary>
-        /// The default of 5 is clamped to [0, 1] as in the setter; the two-argument
+        /// The default is 1, the top of the setter's [0, 1] range; the two-argument
         /// constructor bypasses that clamp.
         /// </summary>
-        private float _elasticity = MathHelper.Clamp(5.0f, 0.0f, 1.0f);
+        private float _elasticity = 1.0f;
 
         [DisplayName("Ground Plane Height"), Description("Height of the xz ground plane along the y-axis.")]
         public float Height
