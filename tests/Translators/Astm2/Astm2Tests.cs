@@ -193,10 +193,7 @@ namespace prineTia.Tests.Translators.Astm2
             NetworkStream s = c.GetStream();
             Assert.Equal(AstmInstrument.ENQ, s.ReadByte());
             s.WriteByte(AstmInstrument.ACK);
-            int b;
-            while ((b = s.ReadByte()) != AstmInstrument.EOT)
-                if (b == AstmInstrument.LF)
-                    s.WriteByte(AstmInstrument.NAK);
+            NakEveryFrame(s);
             AstmInstrument.Send(c, Query("^S97^S97^B"));
             Assert.EndsWith("H|\\^&\rL|1|I", string.Join("\r", AstmInstrument.Receive(c)));
         }
@@ -217,11 +214,17 @@ namespace prineTia.Tests.Translators.Astm2
             NetworkStream s = E.Client("AccessII").GetStream();
             Assert.Equal(AstmInstrument.ENQ, s.ReadByte());
             s.WriteByte(AstmInstrument.ACK);
+            NakEveryFrame(s);
+            Assert.Equal(1, E.Statuses("AccessII", kvStatusCode.Failure));
+        }
+
+        // Answers every frame of the message on the line with NAK, up to its EOT.
+        static void NakEveryFrame(NetworkStream s)
+        {
             int b;
             while ((b = s.ReadByte()) != AstmInstrument.EOT)
                 if (b == AstmInstrument.LF)
                     s.WriteByte(AstmInstrument.NAK);
-            Assert.Equal(1, E.Statuses("AccessII", kvStatusCode.Failure));
         }
     }
 }

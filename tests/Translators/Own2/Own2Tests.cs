@@ -155,15 +155,7 @@ namespace prineTia.Tests.Translators.Own2
             using (TcpClient c = Connect(run.Port))
             {
                 run.Server.SendOrder(run.Uid, Order);
-                string reply = "";
-                for (int i = 0; i < 20 && !reply.Contains("\x02S "); i++)
-                {
-                    Thread.Sleep(250);
-                    Send(c, AuFrame("R 000101 0042S123"));
-                    reply = ReadUntil(c, '\x03');
-                    c.GetStream().ReadByte();
-                    Send(c, "\x06");
-                }
+                string reply = AuQuery(c, "S123");
                 Assert.Contains("\x02S 000101 0042S123    EM     " + "PID77".PadRight(20) + "DOE,JOHN".PadRight(20) + "01/01/1970", reply);
                 Assert.EndsWith("GLUALT\x03", reply);
                 Assert.Equal(kvStatusCode.Complete, run.Wait<xwmStatusReport>().StatusCode);
@@ -183,18 +175,25 @@ namespace prineTia.Tests.Translators.Own2
             using (TcpClient c = Connect(run.Port))
             {
                 run.Server.SendOrder(run.Uid, Order.Replace("L|1|N\r", "P|2|PID78|||ROE^MARY||19800202|F\rO|1|S456||^^^TP|R||||||A||||SRM\rL|1|N\r"));
-                string reply = "";
-                for (int i = 0; i < 20 && !reply.Contains("\x02S "); i++)
-                {
-                    Thread.Sleep(250);
-                    Send(c, AuFrame("R 000101 0042S456"));
-                    reply = ReadUntil(c, '\x03');
-                    c.GetStream().ReadByte();
-                    Send(c, "\x06");
-                }
+                string reply = AuQuery(c, "S456");
                 Assert.Contains("\x02S 000101 0042S456    EF     " + "PID78".PadRight(20) + "ROE,MARY".PadRight(20) + "02/02/1980", reply);
                 Assert.EndsWith("TP\x03", reply);
             }
+        }
+
+        // Queries the AU400 for a sample until the order the stand-in sent has reached it; ACKs the answer.
+        static string AuQuery(TcpClient c, string sid_)
+        {
+            string reply = "";
+            for (int i = 0; i < 20 && !reply.Contains("\x02S "); i++)
+            {
+                Thread.Sleep(250);
+                Send(c, AuFrame("R 000101 0042" + sid_));
+                reply = ReadUntil(c, '\x03');
+                c.GetStream().ReadByte();
+                Send(c, "\x06");
+            }
+            return reply;
         }
 
         static string CxRecord(string fields_, int error_ = 0)
