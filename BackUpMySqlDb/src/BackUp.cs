@@ -52,6 +52,8 @@ namespace BackUpMySqlDb
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
                     process.WaitForExit();
+                    if (process.ExitCode != 0)
+                        fDumpedSuccessfully = false;
                     process.OutputDataReceived -= new DataReceivedEventHandler(HandleDataReceived);
                     process.ErrorDataReceived -= new DataReceivedEventHandler(HandleErrorReceived);
                 });
@@ -67,6 +69,7 @@ namespace BackUpMySqlDb
 
         public async Task<bool> RestoreDbCompressed(string dbName_, string filePath_)
         {
+            fDumpedSuccessfully = true;
             try
             {
                 if (!IsSafeArgument(dbName_) || !IsSafeArgument(filePath_))
@@ -94,6 +97,8 @@ namespace BackUpMySqlDb
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
                     process.WaitForExit();
+                    if (process.ExitCode != 0)
+                        fDumpedSuccessfully = false;
                     process.OutputDataReceived -= new DataReceivedEventHandler(HandleDataReceived);
                     process.ErrorDataReceived -= new DataReceivedEventHandler(HandleDataReceived);
                 });
@@ -112,6 +117,7 @@ namespace BackUpMySqlDb
             string mysqlapp;
             string rarPath;
             string fullPath;
+            fDumpedSuccessfully = true;
 
             try
             {
@@ -150,6 +156,8 @@ namespace BackUpMySqlDb
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
                     process.WaitForExit();
+                    if (process.ExitCode != 0)
+                        fDumpedSuccessfully = false;
                     process.OutputDataReceived -= new DataReceivedEventHandler(HandleDataReceived);
                     process.ErrorDataReceived -= new DataReceivedEventHandler(HandleDataReceived);
                 });

@@ -118,7 +118,7 @@ namespace prineTia.Translator.Act2Diff
               SendingEntityUid = ModuleUid,
               RecipientEntityUidType = kvKey.UidModule,
               BlobType = kvKey.WireResults,
-              BinaryBlob = pb.GetRangeCopy(0, pb.Length)
+              BinaryBlob = storage_.Serialize(pb).GetRangeCopy(0, pb.Length)
             };
 
             xwmResults w = new xwmResults
@@ -130,7 +130,7 @@ namespace prineTia.Translator.Act2Diff
               RecipientEntityUid = Guid.Empty,
               SourceDeviceUid = ModuleUid,
               BlobType = kvKey.WireResults,
-              BinaryBlob = storage_.Serialize(pb).GetRangeCopy(0, pb.Length)
+              BinaryBlob = pb.GetRangeCopy(0, pb.Length)
             };
 
 

@@ -301,10 +301,10 @@ namespace prineTia.Translator.Emerald
                     result.Clear();
                     break;
                 case eEmeraldCommand.Connect:
-                    string[] items = Buffer.ToString().Split(';'); 
+                    string[] items = rec_pb.ToString().Split(';'); 
                     if (items.Length > 2)
                     {
-                        resp_pb.WriteString("ACK_CONNECT;" + items[2]);
+                        resp_pb.WriteString("ACK_CONNECT;" + items[2] + "\r");
                         WriteDataToConnector(m_ResourceUid, Guid.Empty, resp_pb);
                     }
                     else
@@ -322,10 +322,10 @@ namespace prineTia.Translator.Emerald
                     parseState = xParseState.Calibration;
                     break;
                 case eEmeraldCommand.EndCalibration:
-                    string[] items_cali = Buffer.ToString().Split(';'); 
+                    string[] items_cali = rec_pb.ToString().Split(';'); 
                     if (items_cali.Length > 3)
                     {
-                        resp_pb.WriteString("ACK_CALI;" + items_cali[3]);
+                        resp_pb.WriteString("ACK_CALI;" + items_cali[3] + "\r");
                         WriteDataToConnector(m_ResourceUid, Guid.Empty, resp_pb);
                     }
                     else

@@ -17,6 +17,7 @@ namespace prineTia.Translator.Liasys330
         private ThreadProcImpl m_ThreadToDevice = null;
 
         private VarMutex<xAstmQueueEntry> vmMsg = new VarMutex<xAstmQueueEntry>();
+        private List<xAstmQueueEntry> m_AllMsgQue = new List<xAstmQueueEntry>();   // the entries merged into the message out
 
         public
 
@@ -32,9 +33,12 @@ namespace prineTia.Translator.Liasys330
         {
             if (vmMsg.Value != null)
             {
-                this.SendStatusMessage(vmMsg.Value.MessageUid, kvStatusCode.StatusCode_Pass, "Download successful");
+                foreach (var sent in m_AllMsgQue)
+                {
+                    this.SendStatusMessage(sent.MessageUid, kvStatusCode.StatusCode_Pass, "Download successful");
 
-                m_RoutedMsgBuffer.Remove(vmMsg.Value);
+                    m_RoutedMsgBuffer.Remove(sent);
+                }
                 m_DeviceMsgQue.Remove(vmMsg.Value);
                 vmMsg.Value = null;
             }
@@ -306,6 +310,7 @@ namespace prineTia.Translator.Liasys330
             }
 
             vmMsg.Value = msg;
+            m_AllMsgQue.Clear();
 
             // Data is transformed into one big message.
             var newStorage = new xAstmStorage();
@@ -333,6 +338,8 @@ namespace prineTia.Translator.Liasys330
                         continue;
                     }
                 }
+
+                m_AllMsgQue.Add(msg);
 
                 foreach (var patient in msg.Storage.Header.Patients)
                 {

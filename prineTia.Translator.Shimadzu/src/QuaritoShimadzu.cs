@@ -383,7 +383,11 @@ namespace prineTia.Translator.Shimadzu
                         RecordDelimiter = (char)eAstmControlChar.VT
                     };
                     store.DateTimeFormat = "yyyyMMddHHmm";
-                    store.Deserialize(entry.Storage, fReadChildren_: true);
+                    if (store.Deserialize(entry.Storage, fReadChildren_: true) == false)
+                    {
+                        m_log.Error("Unable to deserialize HL7 result frame " + entry.MessageUid);
+                        continue;
+                    }
 
                     var pbl = HL7toAstmResults(store);
                     foreach(var pb in pbl)

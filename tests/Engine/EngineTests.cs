@@ -1,4 +1,7 @@
+using System.Diagnostics;
+using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using Xunit;
@@ -31,6 +34,30 @@ namespace prineTia.Tests.Engine
                 }
                 lock (log)
                     Assert.Contains("no running module", log.ToString());
+            }
+            finally
+            {
+                engine.Stop();
+            }
+        }
+
+        [Fact]
+        public void ServerSocketTakesTheTlsCertificateItsSettingNames()
+        {
+            string dir = TestDb.NewDir(), pfx = Path.Combine(dir, "site.pfx");
+            Process.Start("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {dir}/key.pem -out {dir}/cert.pem -days 1 -subj /CN=site-cert").WaitForExit();
+            Process.Start("openssl", $"pkcs12 -export -inkey {dir}/key.pem -in {dir}/cert.pem -out {pfx} -passout pass:pw -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1").WaitForExit();
+            int port = FreePort();
+            var engine = Start(new StringBuilder(), Module("A", "Passthrough", "Passthrough", "ServerSocket", "port_number", port.ToString(),
+                "use_tls", "true", "tls_certificate", pfx, "tls_certificate_password", "pw"));
+            try
+            {
+                using (TcpClient a = Connect(port))
+                using (var tls = new SslStream(a.GetStream(), false, (sender_, certificate_, chain_, errors_) => true))
+                {
+                    tls.AuthenticateAsClient("site-cert");
+                    Assert.Contains("CN=site-cert", tls.RemoteCertificate.Subject);
+                }
             }
             finally
             {

@@ -40,5 +40,33 @@ namespace prineTia.Tests.Engine
                 host.Stop();
             }
         }
+
+        [Fact]
+        public void AnAct2DiffResultGoesIntoTheTunnelWithItsRecords()
+        {
+            int instrumentPort = FreePort();
+            var tunnelPeer = new TcpListener(IPAddress.Loopback, 0);
+            tunnelPeer.Start();
+            var engine = Start(new StringBuilder(),
+                Module("Act2Diff", "Act2Diff", "Act2Diff", "ServerSocket", "port_number", instrumentPort.ToString()),
+                Module("Tunnel-out", "ClientTunnel", "ClientTunnel", "ClientSocket", "host_name", "127.0.0.1", "port_number", ((IPEndPoint)tunnelPeer.LocalEndpoint).Port.ToString()),
+                "insert into param values ('Tunnel-out', 'device_type', 'Tunnel', '')",
+                "insert into route values (1, 'Act2Diff', 'Tunnel-out', '')");
+            try
+            {
+                using (TcpClient instrument = Connect(instrumentPort))
+                using (TcpClient tunnel = tunnelPeer.AcceptTcpClient())
+                {
+                    AstmInstrument.Send(instrument, "H|\\^&|||ACT2DIFF|||||||P", "P|1", "O|1|S52||^^^DIF", "R|1|^^^WBC|7.5|10^3/uL||N||F", "L|1|N");
+                    tunnel.ReceiveTimeout = 10000;
+                    Assert.Contains("R|1|^^^WBC|7.5", Receive(tunnel));
+                }
+            }
+            finally
+            {
+                engine.Stop();
+                tunnelPeer.Stop();
+            }
+        }
     }
 }

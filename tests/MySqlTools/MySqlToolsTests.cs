@@ -113,8 +113,21 @@ namespace MySqlTools.Tests
                 Assert.True(await new BackUp(new CallBack()).DumpDbCompressed("portal", folder));
                 proxy.Delete("DROP DATABASE portal");
                 // The archive's name is dated: portal_YYYYHHMM.rar.
-                Assert.True(await new BackUp(new CallBack()).RestoreDbCompressed("portal", Directory.GetFiles(folder, "portal_*.rar").Single()));
+                string archive = Directory.GetFiles(folder, "portal_*.rar").Single();
+                Assert.True(await new BackUp(new CallBack()).RestoreDbCompressed("portal", archive));
                 Assert.Equal(3, proxy.DtQuery("SELECT db_name FROM portal.clients").Rows.Count);
+
+                // mysql refuses a wrong password: the restore reports it.
+                string password = Environment.GetEnvironmentVariable("BACKUP_DB_PASSWORD");
+                Environment.SetEnvironmentVariable("BACKUP_DB_PASSWORD", "wrong");
+                try
+                {
+                    Assert.False(await new BackUp(new CallBack()).RestoreDbCompressed("portal", archive));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("BACKUP_DB_PASSWORD", password);
+                }
             }
         }
     }

@@ -59,6 +59,12 @@ namespace Updater.Tests
             Assert.True(xUpdateConfig.Initialize(config, m => false));
             Assert.All(xUpdateConfig.m_DownloadList, d => Assert.Null(d.dstPath));
             Assert.Empty(xUpdateConfig.m_ScriptList);
+
+            // The same for an installed DataServer that needs no update.
+            File.WriteAllText(Path.Combine(bin, "DataServer.exe"), "9");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("xLab>", "dataserver>"));
+            Assert.True(xUpdateConfig.Initialize(config, m => false));
+            Assert.Empty(xUpdateConfig.m_ScriptList);
         }
 
         [Fact]

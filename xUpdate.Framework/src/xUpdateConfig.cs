@@ -455,9 +455,10 @@ namespace xUpdate.Framework
                 }
                 else
                 {
-                  // The script item stays queued even when no update is required for this program.
                   data.progDownload.dstPath = null;
                   data.progExtract.dstPath = null;
+                  if (!String.IsNullOrEmpty(data.updateScript.dbType))
+                    m_ScriptList.Remove(data.updateScript);
                   xUpdateHelper.controlName.rtbAdd("xDataServer Update Not Required");
                 }
               }

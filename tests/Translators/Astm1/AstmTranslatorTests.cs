@@ -156,6 +156,15 @@ namespace prineTia.Tests.Translators.Astm1
                 run.Send("H|\\^&|||LIASYS", "Q|1|^S3031||^^^ALL||||||||O", "L|1|N");
                 Assert.Equal(new[] { "H|\\^&", "P|1|PID30|LAB30||Doe^Jon||19800101|M", "O|1|S3031||^^^GLU|S||||||A||||1||||||||||O", "O|2|S3031||^^^CHOL|S||||||A||||1||||||||||O", "L|1" }, run.Receive());
                 Assert.Equal(kvStatusCode.Complete, run.Status().StatusCode);
+
+                // Two queued orders go out merged in one message, and each is done with then.
+                run.Order(Lis, "P|1|PID31", "O|1|S3032||^^^GLU", "L|1|N");
+                run.Order(Lis, "P|1|PID32", "O|1|S3033||^^^GLU", "L|1|N");
+                Thread.Sleep(1000);
+                run.Send("H|\\^&|||LIASYS", "Q|1|^ALL||^^^ALL||||||||O", "L|1|N");
+                Assert.Equal(2, run.Receive().Count(r => r.StartsWith("P|")));
+                Assert.Equal(kvStatusCode.Complete, run.Status().StatusCode);
+                Assert.Equal(kvStatusCode.Complete, run.Status().StatusCode);
             }
         }
 

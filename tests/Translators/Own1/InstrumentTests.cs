@@ -165,6 +165,9 @@ namespace prineTia.Tests.Translators.Own1
                 Assert.Contains("\rR|2|^^^PLT|95|||LL||F|", r);
                 Assert.Contains("\rR|3|^^^GRA|4.5|||>||F|", r);
                 Assert.Equal(3, r.Split('\r').Count(line => line.StartsWith("R|")));
+
+                Send(c, "CONNECT;1;EM-23\rRESULT_READY\r");
+                Assert.Equal("ACK_CONNECT;EM-23\rACK_RESULT_READY\r", OwnRun.Answer(c));
             }
         }
     }

@@ -15,7 +15,10 @@ namespace prineTia.Connector.ServerSocket {
       ConnectionLimit = paramDic_.ParamInt("connection_limit", "-1");
       UseTLS = paramDic_.ParamBool("use_tls", "false");
       if (UseTLS) {
-        TlsCertificate = new X509Certificate2(xUtil.ExtractResource(asm_, "Resources.prineTia.pfx"));
+        string certificateFile = paramDic_.ParamString("tls_certificate", "");
+        TlsCertificate = certificateFile.Length > 0
+          ? new X509Certificate2(certificateFile, paramDic_.ParamString("tls_certificate_password", ""))
+          : new X509Certificate2(xUtil.ExtractResource(asm_, "Resources.prineTia.pfx"));
       }
     }
 

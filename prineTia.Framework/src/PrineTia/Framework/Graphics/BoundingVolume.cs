@@ -214,9 +214,8 @@ namespace PrineTia.Framework.Graphics
         public BoundingVolume(BoundingVolume boundingVolume)
             : base(boundingVolume)
         {
-            // The same list instance is shared, so a registration made on either volume is seen by
-            // both.
-            _registeredObjects = boundingVolume._registeredObjects;
+            // Each registration is copied, so the two volumes keep their own enter and leave state.
+            _registeredObjects = boundingVolume._registeredObjects.ConvertAll(r => new RegisteredObject(r.Object, r.IsIntersecting));
         }
 
         #region Methods

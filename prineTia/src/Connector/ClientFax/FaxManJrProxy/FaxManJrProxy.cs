@@ -149,22 +149,26 @@ namespace prineTia.Connector.ClientFax.FaxManJrProxy
 			{
 				m_log.Error("Exception: " + e.Message + "\n" + e.StackTrace + "\n");
 
-				// Reflect status back in DB
-				xFaxQueueTable.Update(new { message_uid = fd_.context.message_uid, status_code = kvStatusCode.Error, status_message = "Exception: " + e.Message, modified = DateTime.Now });
-
-				// Post to parent connector
-				this.RpcPostToParent(new xwmRpcRequest()
+				// No context yet: the queue lookup itself failed, so there is no fax to report on
+				if (null != fd_.context)
 				{
-					RequestCode = kvRequestCode.FaxOperation,
-					StatusCode = kvStatusCode.Error,
-					ErrorCode = kvErrorCode.Exception,
-					Message = e.Message,
-					Params =
+					// Reflect status back in DB
+					xFaxQueueTable.Update(new { message_uid = fd_.context.message_uid, status_code = kvStatusCode.Error, status_message = "Exception: " + e.Message, modified = DateTime.Now });
+
+					// Post to parent connector
+					this.RpcPostToParent(new xwmRpcRequest()
 					{
-						{ "message_uid", fd_.context.message_uid.ToString() },
-						{ "phone_number", fd_.context.phone_number },
-					}
-				});
+						RequestCode = kvRequestCode.FaxOperation,
+						StatusCode = kvStatusCode.Error,
+						ErrorCode = kvErrorCode.Exception,
+						Message = e.Message,
+						Params =
+						{
+							{ "message_uid", fd_.context.message_uid.ToString() },
+							{ "phone_number", fd_.context.phone_number },
+						}
+					});
+				}
 
 				// keep processing
 				fd_.faxing.CancelFax();
