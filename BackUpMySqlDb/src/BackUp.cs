@@ -44,7 +44,7 @@ namespace BackUpMySqlDb
                     process.StartInfo.FileName = "cmd.exe";
                     process.EnableRaisingEvents = true;
 
-                    process.StartInfo.Arguments = " /c " + mysqlapp + " -v -u root " + QuoteArgument(dbName_) + " -p" + DbPassword + " <" + QuoteArgument(filePath_);
+                    process.StartInfo.Arguments = " /c " + QuoteArgument(mysqlapp) + " -v -u root " + QuoteArgument(dbName_) + " -p" + DbPassword + " <" + QuoteArgument(filePath_);
                     UseShellOfPlatform(process.StartInfo);
                     process.OutputDataReceived += new DataReceivedEventHandler(HandleDataReceived);
                     process.ErrorDataReceived += new DataReceivedEventHandler(HandleErrorReceived);
@@ -89,7 +89,7 @@ namespace BackUpMySqlDb
                     process.StartInfo.FileName = "cmd.exe";
                     process.EnableRaisingEvents = true;
 
-                    process.StartInfo.Arguments = " /c " + ToolPath("rar.exe") + " -inul p " + QuoteArgument(filePath_) + " " + QuoteArgument(dbName_ + "-dump.sql") + " | " + ToolPath("mysql.exe") + " -v -u backupuser -p" + DbPassword;
+                    process.StartInfo.Arguments = " /c " + QuoteArgument(ToolPath("rar.exe")) + " -inul p " + QuoteArgument(filePath_) + " " + QuoteArgument(dbName_ + "-dump.sql") + " | " + QuoteArgument(ToolPath("mysql.exe")) + " -v -u backupuser -p" + DbPassword;
                     UseShellOfPlatform(process.StartInfo);
                     process.OutputDataReceived += new DataReceivedEventHandler(HandleDataReceived);
                     process.ErrorDataReceived += new DataReceivedEventHandler(HandleDataReceived);
@@ -148,7 +148,7 @@ namespace BackUpMySqlDb
                     process.StartInfo.FileName = "cmd.exe";
                     process.EnableRaisingEvents = true;
 
-                    process.StartInfo.Arguments = " /c " + mysqlapp + " -v -u backupuser --routines --databases " + QuoteArgument(dbName_) + " --hex-blob" + " | " + rarPath + " a " + QuoteArgument("-si" + dbName_ + "-dump.sql") + " -ag_YYYYHHMM" + " " + QuoteArgument(fullPath + ".rar");
+                    process.StartInfo.Arguments = " /c " + QuoteArgument(mysqlapp) + " -v -u backupuser --routines --databases " + QuoteArgument(dbName_) + " --hex-blob" + " | " + QuoteArgument(rarPath) + " a " + QuoteArgument("-si" + dbName_ + "-dump.sql") + " -ag_YYYYHHMM" + " " + QuoteArgument(fullPath + ".rar");
                     UseShellOfPlatform(process.StartInfo);
                     process.OutputDataReceived += new DataReceivedEventHandler(HandleDataReceived);
                     process.ErrorDataReceived += new DataReceivedEventHandler(HandleDataReceived);
@@ -188,13 +188,17 @@ namespace BackUpMySqlDb
             return Path.Combine(folder, exeName_);
         }
 
-        // Off Windows, runs the "cmd.exe /c" command line through /bin/sh instead (the line one
-        // argument, its backslashes and quotes escaped).
+        // On Windows, puts the "cmd.exe /c" command line in one more pair of quotes, which cmd takes
+        // off, so that the quoted tool path it starts with stays whole; off Windows, runs the line
+        // through /bin/sh instead (the line one argument, its backslashes and quotes escaped).
         static void UseShellOfPlatform(ProcessStartInfo startInfo_)
         {
-            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                return;
             string commandLine = startInfo_.Arguments.Substring(" /c ".Length);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                startInfo_.Arguments = " /c \"" + commandLine + "\"";
+                return;
+            }
             startInfo_.FileName = "/bin/sh";
             startInfo_.Arguments = "-c \"" + commandLine.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
         }

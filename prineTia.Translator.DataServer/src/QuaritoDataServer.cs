@@ -207,6 +207,7 @@ namespace prineTia.Translator.DataServer
         {
             m_log.Debug4("Posting xwmLogin");
             m_ResourceUid = xm_.ResourceUid;
+            m_ps = new xWireParseState();
             LinkState = eLinkState.eLdtChannelOpened;
         }
 

@@ -196,9 +196,9 @@ namespace prineTia.Translator.Emerald
                 order.f06_Priorities.Add("R");
 	            order.f12_ActionCode ="N";
 	            order.f16_SpecimenDescriptor.c01_SpecimenType="BLD";
-	            String testTimeStamp = runDateTime.ToString("MM/dd/yyyy HH:mm:ss");
+	            String testTimeStamp = runDateTime.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 	            DateTime dateTime;
-                DateTime.TryParse(testTimeStamp, out dateTime);
+                DateTime.TryParse(testTimeStamp, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dateTime);
 	            order.f23_ResultsReportTimestamp= dateTime;
 	            order.f26_RecordType = "F";
 	            int seq = 1;

@@ -65,7 +65,7 @@ namespace prineTia.Translator.LabPakResultsIn
             return;
           }
 
-          createList();
+          createList(DxEnd);
 
           Buffer.RemoveRange(0, DxEnd + 2);
           changeDataState(eDataState.Complete);
@@ -83,7 +83,7 @@ namespace prineTia.Translator.LabPakResultsIn
             return;
           }
 
-          createList();
+          createList(DxEnd);
 
           Buffer.RemoveRange(0, DxEnd + 2);
           changeDataState(eDataState.Complete);
@@ -91,9 +91,9 @@ namespace prineTia.Translator.LabPakResultsIn
       }
     }
 
-    void createList()
+    void createList(Int32 end_)
     {
-      string bufferstring = Buffer.GetRangeCopyAsString(1, Buffer.Length - 1);
+      string bufferstring = Buffer.GetRangeCopyAsString(1, end_ - 1);
       string[] delimiter = { "\r" };
       string[] lines1 = bufferstring.Split(delimiter, System.StringSplitOptions.None);
 

@@ -101,7 +101,7 @@ namespace prineTia.Translator.Qualigen
                 {
                     result.result += value[i];
                 }
-                else if (Char.IsNumber(value[i]) || value[i]=='.')
+                else if (Char.IsNumber(value[i]) || value[i]=='.' || value[i]=='-')
                 {
                     val += value[i];
                 }
@@ -165,13 +165,13 @@ namespace prineTia.Translator.Qualigen
                 //      EX: +4.22748,  93 %
                 qr = extractQualResult(list[0].Trim());
                 //      EX: 2022/05/12 15:50:08
-                date = list[1].Trim();
-                instrument = list[2].Trim();
-                model = list[3].Trim();
+                date = list[2].Trim();
+                instrument = list[3].Trim();
+                model = list[4].Trim();
                 //      EX: 203310
-                testCode = list[4].Trim();
+                testCode = list[5].Trim();
                 //      EX: 2
-                unitInformation = list[5].Trim();
+                unitInformation = list[6].Trim();
 
                 //      EX: 02  5 25
             }

@@ -465,6 +465,7 @@ namespace prineTia.Translator.Vidas30
 								m_log.Error(vmGuid.Value.Storage[0]);
 								SendStatusMessage(vmGuid.Value.xwmMessageUid, kvStatusCode.ERROR, Environment.NewLine + "Vidas Nak'ed message: " + vmGuid.Value.Storage[0],kvErrorCode.UNCLASSIFIED_ERROR,null);
 								m_ToDeviceMsgQue.Remove(vmGuid.Value);
+								m_RoutedMsgBuffer.Remove(vmGuid.Value);
 								vmGuid.Value = null;
 								SleepTime = 5000;
 								VidasLineState = eVidasLineState.Idle;

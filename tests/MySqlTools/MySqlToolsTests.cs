@@ -22,9 +22,11 @@ namespace MySqlTools.Tests
         {
             Default("PORTAL_MYSQL", "Server=127.0.0.1;Port=3307;User ID=root;Password=secret");
             Default("BACKUP_DB_PASSWORD", "secret");
-            // One tools folder: mysql and mysqldump linked beside the rar stand-in the build copies here.
-            Process.Start("ln", "-sf /usr/bin/mysql /usr/bin/mysqldump " + AppDomain.CurrentDomain.BaseDirectory).WaitForExit();
-            Default("BACKUP_TOOLS_DIR", AppDomain.CurrentDomain.BaseDirectory);
+            // One tools folder, its path with a space: mysql, mysqldump and the rar stand-in the build
+            // copies beside the tests.
+            string tools = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "backup tools")).FullName;
+            Process.Start("ln", $"-sf /usr/bin/mysql /usr/bin/mysqldump {Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rar")} \"{tools}\"").WaitForExit();
+            Default("BACKUP_TOOLS_DIR", tools);
             if (Environment.GetEnvironmentVariable("MYSQL_HOME") == null)
             {
                 string home = Path.Combine(Path.GetTempPath(), "mysqltools-tests");

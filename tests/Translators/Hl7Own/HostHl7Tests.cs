@@ -36,7 +36,8 @@ namespace prineTia.Tests.Translators.Hl7Own
             using (var run = new Hl7Run(Instrument("LP-in", "LabPakResultsIn", port)))
             using (TcpClient host = Connect(port))
             {
-                Send(host, Mllp(Oru));
+                // Two messages in one write: the first is taken up to its end.
+                Send(host, Mllp(Oru) + Mllp(Oru.Replace("M51", "M52")));
                 string ack = ReadUntil(host, "\x1c\r");
                 Assert.StartsWith("\vMSH|^~\\&|PRINETIA|SITE|LABPAK|LAB|", ack);
                 Assert.EndsWith("||ACK^R01|M51|P|2.3|||NE|\rMSA|AA|M51|Message Accepted\r\x1c\r", ack);

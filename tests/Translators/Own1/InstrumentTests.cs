@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
@@ -146,28 +147,37 @@ namespace prineTia.Tests.Translators.Own1
         [Fact]
         public void AnEmeraldResultIsAckedAndItsFlagsMapped_OneWithABadRunDateIsAckedAndDropped()
         {
-            using (var run = new OwnRun("Emerald"))
-            using (TcpClient c = Connect(run.Port))
+            // Under a culture that writes the day before the month.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-GB");
+            try
             {
-                Send(c, "CONNECT;1;EM-22\r");
-                Assert.Equal("ACK_CONNECT;EM-22\r", OwnRun.Answer(c));
-                foreach (string date in new[] { "2024-01-15", "01/15/2024" })
+                using (var run = new OwnRun("Emerald"))
+                using (TcpClient c = Connect(run.Port))
                 {
-                    Send(c, "RESULT_READY\r");
-                    Assert.Equal("ACK_RESULT_READY\r", OwnRun.Answer(c));
-                    Send(c, "RESULT;1\rDATE;" + date + "\rTIME;10:30:00\rMODE;NORMAL\rUNIT;1\rSEQ;12\rSID;S321\rPID;P321\r" +
-                        "WBC;7.1;10^9/l;h\rPLT;95;10^9/l;L\rGRA;4.5;10^9/l;D\rEND_RESULT\r");
-                    Assert.Equal("ACK_RESULT;OK\r", OwnRun.Answer(c));
-                }
-                string r = run.Results(1).Single();
-                Assert.Contains("\rP|1||P321\rO|1|S321||^^^CBC|R||||||N||||BLD|||||||20240115103000|||F\r", r);
-                Assert.Contains("\rR|1|^^^WBC|7.1|||H||F|", r);
-                Assert.Contains("\rR|2|^^^PLT|95|||LL||F|", r);
-                Assert.Contains("\rR|3|^^^GRA|4.5|||>||F|", r);
-                Assert.Equal(3, r.Split('\r').Count(line => line.StartsWith("R|")));
+                    Send(c, "CONNECT;1;EM-22\r");
+                    Assert.Equal("ACK_CONNECT;EM-22\r", OwnRun.Answer(c));
+                    foreach (string date in new[] { "2024-01-15", "01/15/2024" })
+                    {
+                        Send(c, "RESULT_READY\r");
+                        Assert.Equal("ACK_RESULT_READY\r", OwnRun.Answer(c));
+                        Send(c, "RESULT;1\rDATE;" + date + "\rTIME;10:30:00\rMODE;NORMAL\rUNIT;1\rSEQ;12\rSID;S321\rPID;P321\r" +
+                            "WBC;7.1;10^9/l;h\rPLT;95;10^9/l;L\rGRA;4.5;10^9/l;D\rEND_RESULT\r");
+                        Assert.Equal("ACK_RESULT;OK\r", OwnRun.Answer(c));
+                    }
+                    string r = run.Results(1).Single();
+                    Assert.Contains("\rP|1||P321\rO|1|S321||^^^CBC|R||||||N||||BLD|||||||20240115103000|||F\r", r);
+                    Assert.Contains("\rR|1|^^^WBC|7.1|||H||F|", r);
+                    Assert.Contains("\rR|2|^^^PLT|95|||LL||F|", r);
+                    Assert.Contains("\rR|3|^^^GRA|4.5|||>||F|", r);
+                    Assert.Equal(3, r.Split('\r').Count(line => line.StartsWith("R|")));
 
-                Send(c, "CONNECT;1;EM-23\rRESULT_READY\r");
-                Assert.Equal("ACK_CONNECT;EM-23\rACK_RESULT_READY\r", OwnRun.Answer(c));
+                    Send(c, "CONNECT;1;EM-23\rRESULT_READY\r");
+                    Assert.Equal("ACK_CONNECT;EM-23\rACK_RESULT_READY\r", OwnRun.Answer(c));
+                }
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
             }
         }
     }

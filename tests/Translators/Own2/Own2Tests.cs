@@ -1,9 +1,11 @@
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using prineTia.Framework;
 using prineTia.QuaritoMapping;
+using SQLite;
 using Xunit;
 using static prineTia.Tests.EngineRun;
 using static prineTia.Tests.Translators.Own2.Own2Run;
@@ -137,6 +139,19 @@ namespace prineTia.Tests.Translators.Own2
                 Assert.Equal("\x02\x1emtmpr|piPID77|si|ciS123|rtGLU|\r\n\x1d", block);
                 Assert.Equal("\r\n", ReadUntil(c, '\n'));
                 Assert.Equal(Hex(block.Substring(1).Sum(ch => ch)) + "\r\n", ReadUntil(c, '\n'));
+
+                // Sent again after two NAKs; the third gives GLU's entry up, on disk too (ALT's waits).
+                for (int i = 0; i < 2; i++)
+                {
+                    Send(c, "\x15");
+                    Assert.Equal(block, ReadUntil(c, '\x1d'));
+                    ReadUntil(c, '\n');
+                    ReadUntil(c, '\n');
+                }
+                Send(c, "\x15");
+                Assert.Equal(kvStatusCode.ERROR, run.Wait<xwmStatusReport>().StatusCode);
+                using (var db = new SQLiteConnection(Path.Combine(ConfigDb.Instance.DatabaseDir, "Vidas30-queue.db")))
+                    Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from queue"));
             }
         }
 

@@ -53,6 +53,8 @@ namespace prineTia.Framework
             if (getValidParam(newQuaritoData.module_param, "device_type") == "Instrument")
             {
                 newQuaritoData.instWidget = new xInstrumentParamsWidget(db, dbi);
+                gb_QUARITO.Controls.Add(newQuaritoData.instWidget);
+                newQuaritoData.instWidget.Location = new System.Drawing.Point(5, 190);
                 newQuaritoData.instWidget.setParams(newQuaritoData.module_param);
             }
             newQuaritoData.quaritoWidget.ConnectorChangedEvent += quaritoWidget_ConnectorChangedEvent;

@@ -43,16 +43,17 @@ namespace prineTia.Connector.ClientFax.FaxManJrProxy
                 }
                 else
                 {
-                    if (fd.faxing.DeviceStatus == DeviceStatuses.Dialing ||
-                        fd.faxing.DeviceStatus == DeviceStatuses.Sending)
+                    if (fd.context == null &&
+                        (fd.faxing.DeviceStatus == DeviceStatuses.Dialing ||
+                        fd.faxing.DeviceStatus == DeviceStatuses.Sending))
                     {
                         log_.Debug3(
                             string.Format(
                                 "CanSendNow(): Canceling receive mode on {0}",
                                 fd.faxing.Modem.Port));
 
-                        // A device that is dialing or sending has its current fax cancelled and is
-                        // handed out at once, before later devices are checked.
+                        // A device that is dialing or sending without a fax of ours has that call
+                        // cancelled and is handed out at once, before later devices are checked.
                         fd.faxing.CancelFax();
 
                         return fd;
