@@ -450,11 +450,7 @@ namespace prineTia.Translator.Pictus
              xAstmStorage storage = entry.Storage;
              if (entry.ContainerXwmType == typeof(xwmOrder).AssemblyQualifiedName)
              {
-                PacketBuffer pbCopy = new PacketBuffer();
-                pbCopy = entry.Storage.Serialize(pbCopy);
-                storage = new xAstmStorage();
-                if (!storage.Deserialize(new PacketBuffer(pbCopy.GetRangeCopy(0, pbCopy.Length), false), true))
-                   throw new InvalidOperationException("Unable to copy queued order " + entry.MessageUid);
+                storage = entry.Storage.Clone();
 
                 foreach (xAstmPatient patient in storage.Header.Patients)
                 {
