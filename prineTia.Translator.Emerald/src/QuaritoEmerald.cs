@@ -213,13 +213,13 @@ namespace prineTia.Translator.Emerald
                         result.f02_SequenceNr = seq++;
                         result.f03_TestIds.Add(new xAstmTestInfo(aStm) { c04_TestCode = resultFields[0] });
                         double _result;
-                        if(!double.TryParse(resultFields[1], out _result))
+                        if(!double.TryParse(resultFields[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _result))
                         {
                             result.f04_ResulValues.Add(resultFields[1]);
                         }
                         else
                         {
-                            result.f04_ResulValues.Add(_result.ToString());
+                            result.f04_ResulValues.Add(_result.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         }
                         string astmAbnormalFlag = "N";
                         if (resultFields[3].Length > 0)

@@ -74,7 +74,9 @@ namespace prineTia.Translator.Liasys330
                     {
                         foreach (var order in p.Orders)
                         {
-                            if (query.f03_StartingRangeId.fAll || order.ContainsSpecimen(query.f03_StartingRangeId.c02_SpecimenId))
+                            // a message goes to the device once, however many of its orders match
+                            if ((query.f03_StartingRangeId.fAll || order.ContainsSpecimen(query.f03_StartingRangeId.c02_SpecimenId))
+                                && this.m_DeviceMsgQue.Find(itm => itm == msg).Count == 0)
                             {
                                 this.m_DeviceMsgQue.Add(msg);
                             }

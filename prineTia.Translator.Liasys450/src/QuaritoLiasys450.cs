@@ -192,6 +192,7 @@ namespace prineTia.Translator.Liasys450
                                     var newPatientRcd = patientRcd.Clone(vmEntry.Storage, true);
 
                                     vmResAllQuHeader.Patients.Add(newPatientRcd);
+                                    break;  // the clone carries all of the patient's orders
                                 }
                                 
                             }

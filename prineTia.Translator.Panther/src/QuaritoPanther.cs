@@ -225,7 +225,8 @@ namespace prineTia.Translator.Panther
                     pt.FormatDateTime_f08 = "yyyyMMdd";
                     foreach(xAstmOrder ord in pt.Orders)
                     {
-                        ord.f26_RecordType = "Q";
+                        if (ord.f26_RecordType != "Y")      //  A no-information record stays one
+                            ord.f26_RecordType = "Q";
                     }
                 }
                 pb = new PacketBuffer();
@@ -275,6 +276,9 @@ namespace prineTia.Translator.Panther
                     foreach (Guid uid in vmMsg.Value.GuidList.FindAll(g => g != Guid.Empty))
                         this.SendStatusMessage(uid, kvStatusCode.mc_sndme_completed, "Download Complete");
                 }
+                //  A downloaded order leaves the disk-backed buffer
+                foreach (xAstmQueueEntry sent in m_RoutedMsgBuffer.Find(itm => itm.MessageUid == vmMsg.Value.MessageUid || (vmMsg.Value.GuidList != null && vmMsg.Value.GuidList.Contains(itm.MessageUid))))
+                    m_RoutedMsgBuffer.Remove(sent);
                 vmMsg.Value = null;
             }
             

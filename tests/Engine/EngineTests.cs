@@ -4,6 +4,8 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using static prineTia.Tests.EngineRun;
 
@@ -38,6 +40,21 @@ namespace prineTia.Tests.Engine
             finally
             {
                 engine.Stop();
+            }
+        }
+
+        [Fact]
+        public void AStopDoesNotWaitForeverOnAPeerThatReadsNothing()
+        {
+            int portA = FreePort(), portB = FreePort();
+            var engine = Start(new StringBuilder(), Passthrough("A", portA), Passthrough("B", portB), "insert into route values (1, 'A', 'B', '')");
+            using (TcpClient a = Connect(portA), b = Connect(portB))
+            {
+                string chunk = new string('x', 65536);
+                for (int i = 0; i < 256; i++)
+                    Send(a, chunk);     // 16 MB that B never reads
+                Thread.Sleep(2000);
+                Assert.True(Task.Run(() => engine.Stop()).Wait(30000));
             }
         }
 

@@ -17,6 +17,7 @@ namespace prineTia.Tests.Translators.Astm1
             {
                 run.Send("H|\\^&|||D-10", "P|1", "O|1|BAD||^^^A1c", "R|1|^^^A1c|5.6|%", "L|1|N");
                 Assert.True(run.Logged("Exception from OnAstmMessageReceived"));
+                run.Send("H|\\^&|||D-10", "O|1|NOPATIENT||^^^A1c", "R|1|^^^A1c^1|5.6|%", "L|1|N");     // an order with no patient to hang on
                 run.Send("H|\\^&|||D-10", "P|1", "O|1|GOOD||^^^A1c", "R|1|^^^A1c^1|5.6|%", "L|1|N");
                 Assert.StartsWith("O|1|GOOD|", run.Results()[2]);
             }

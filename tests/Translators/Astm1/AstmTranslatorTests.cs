@@ -158,7 +158,7 @@ namespace prineTia.Tests.Translators.Astm1
                 Assert.Equal(kvStatusCode.Complete, run.Status().StatusCode);
 
                 // Two queued orders go out merged in one message, and each is done with then.
-                run.Order(Lis, "P|1|PID31", "O|1|S3032||^^^GLU", "L|1|N");
+                run.Order(Lis, "P|1|PID31", "O|1|S3032||^^^GLU", "O|2|S3034||^^^CHOL", "L|1|N");
                 run.Order(Lis, "P|1|PID32", "O|1|S3033||^^^GLU", "L|1|N");
                 Thread.Sleep(1000);
                 run.Send("H|\\^&|||LIASYS", "Q|1|^ALL||^^^ALL||||||||O", "L|1|N");

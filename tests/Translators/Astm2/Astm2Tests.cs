@@ -56,8 +56,10 @@ namespace prineTia.Tests.Translators.Astm2
 
             List<string> got = E.Download("Panther", Order("P|1|MRN47|||DOE^ANN||19750505|F", "O|1|S47A||^^^HIV"), Query("^S47A\\^S47B"));
             Assert.Single(got, r => r.StartsWith("O|1|S47A||^^^HIV|R|") && r.EndsWith("|Q"));
-            Assert.Single(got, r => r.StartsWith("O|1|S47B|"));
+            Assert.Single(got, r => r.StartsWith("O|1|S47B|") && r.EndsWith("|Y"));
             Assert.Equal(1, E.Statuses("Panther", kvStatusCode.Complete));
+            AstmInstrument.Send(E.Client("Panther"), Query("^S47A"));     // a downloaded order is done with
+            Assert.EndsWith("L|1|I", string.Join("\r", AstmInstrument.Receive(E.Client("Panther"))));
         }
 
         [Fact]
@@ -115,7 +117,8 @@ namespace prineTia.Tests.Translators.Astm2
                 "R|1|^^^GLU|250|mg/dL||E||V", "L|1|N").Single();
             Assert.Contains("\rO|1|S60||^^^GLU|||||||N\rR|1|^^^GLU|250|mg/dL||||F\r", astm);
 
-            List<string> got = E.Download("Liasys450", Order("P|1|MRN60|LAB60||DOE^MAX^Q^JR||19550505|M", "O|1|S60||^^^GLU\\^^^CHOL|R||||||||||URN"), Query("ALL"));
+            List<string> got = E.Download("Liasys450", Order("P|1|MRN60|LAB60||DOE^MAX^Q^JR||19550505|M", "O|1|S60||^^^GLU\\^^^CHOL|R||||||||||URN\rO|2|S60B||^^^ALB|R||||||||||URN"), Query("ALL"));
+            Assert.Single(got, r => r.StartsWith("P|"));
             Assert.Equal("P|1|MRN60|LAB60||DOE^MAX||19550505|M|||||||||||||||||||||||||| ", got[1]);
             Assert.Equal(new[] { "O|1|S60||^^^GLU|||||||||||1^ ||||||||||F||||| ", "O|2|S60||^^^CHOL|||||||||||1^ ||||||||||F||||| " }, got.Skip(2).Take(2));
             Assert.Equal(1, E.Statuses("Liasys450", kvStatusCode.Success));

@@ -100,6 +100,19 @@ namespace prineTia.Tests.Translators.Hl7Hosts
             }
         }
 
+        [Fact]
+        public void AnInstrumentsAstmResultReachesTheHostAsAnObservationResult()
+        {
+            using (TcpClient host = Connect(m_run.Ports["GEResults"]))
+            {
+                Guid uid = m_run.Server.SendResults(Uid("GEResults"), kvKey.ASTM, "H|\\^&|||INST\rP|1|EXT1|INT1||DOE^JANE\rO|1|S1||^^^GLU\rR|1|^^^GLU|95|mg/dL||N||F\rL|1|N\r");
+                string oru = ReadUntil(host, "\x1c\r");
+                Assert.Contains("|ORU^R01|", oru);
+                Ack(host, oru, "AA");
+                Assert.Equal(kvStatusCode.Complete, m_run.Status(uid).StatusCode);
+            }
+        }
+
         [Theory]
         [InlineData("BelbeTia", "ORM^O01", "F", "B", "||AA|", "||A.123.B\r", "OBR|1|123||")]
         [InlineData("EvleLor", "ORM^O01", "O", "B", "|U||AA|")]

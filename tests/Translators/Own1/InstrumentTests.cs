@@ -18,7 +18,7 @@ namespace prineTia.Tests.Translators.Own1
         {
             var f = new string[74];
             f[1] = "CD1800"; f[5] = "OP1"; f[6] = "01/15/2024"; f[7] = "10:30"; f[8] = "S555"; f[9] = "\"DOE, JOHN\"";
-            f[16] = "072"; f[22] = "452"; f[23] = "138"; f[29] = "250"; f[73] = "1";
+            f[16] = "072"; f[22] = "452"; f[23] = "138"; f[24] = "412"; f[29] = "250"; f[73] = "1";
             string text = string.Join(",", f) + ",";
             using (var run = new OwnRun("CD1800"))
             using (TcpClient c = Connect(run.Port))
@@ -32,7 +32,8 @@ namespace prineTia.Tests.Translators.Own1
                 Assert.Contains("\rO|1|S555||^^^CBC|", r);
                 Assert.Contains("\rR|1|^^^WBC|7.2|k/uL||N||F||OP1|20240115103000|", r);
                 Assert.Contains("\rR|5|^^^RBC|4.52|", r);
-                Assert.Contains("\rR|6|^^^HGB|13.8|", r);
+                Assert.Contains("\rR|6|^^^HGB|13.8|g/dL|", r);
+                Assert.Contains("\rR|7|^^^HCT|41.2|%|", r);
                 Assert.Contains("\rR|12|^^^PLT|250|K/uL|", r);
             }
         }
@@ -147,8 +148,8 @@ namespace prineTia.Tests.Translators.Own1
         [Fact]
         public void AnEmeraldResultIsAckedAndItsFlagsMapped_OneWithABadRunDateIsAckedAndDropped()
         {
-            // Under a culture that writes the day before the month.
-            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-GB");
+            // Under a culture that writes the day before the month and a decimal comma.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
             try
             {
                 using (var run = new OwnRun("Emerald"))

@@ -199,6 +199,7 @@ namespace prineTia.Framework
             PacketBuffer pb = new PacketBuffer();
             Stack<xAstmRecordBase> recStack = new Stack<xAstmRecordBase>();
             xAstmStorage storage = null;
+            bool fParseFailed = false;      // a record of the message in hand did not parse
 
             while (true)
             {
@@ -223,6 +224,8 @@ namespace prineTia.Framework
                         }
                         if (!TryParseFrames(pb, storage, recStack))
                         {
+                            fParseFailed = true;
+                            if (recStack.Count == 0) recStack.Push(storage.Header);     // the message still runs to its L record
                             pb.Clear();
                             PacketBuffer pbErr = new PacketBuffer();
                             m_log.BinaryDumpAt(LL.Error, "Unable to parse ASTM frame:", frame.Serialize(pbErr).GetRangeCopy(0, pbErr.Length), pbErr.Length);
@@ -232,6 +235,7 @@ namespace prineTia.Framework
                 }
                 catch (Exception ex)
                 {
+                    fParseFailed = true;
                     m_log.Debug2(nameof(FromDeviceQueProc) + ex.Message);
                 }
 
@@ -240,7 +244,11 @@ namespace prineTia.Framework
                     pb.Clear();
                     try
                     {
-                        m_cb.OnAstmMessageReceived(storage);
+                        // A message missing a record is dropped, not passed on as received.
+                        if (fParseFailed)
+                            m_log.Error("ASTM message dropped: a record of it did not parse");
+                        else
+                            m_cb.OnAstmMessageReceived(storage);
                     }
                     catch (Exception ex)
                     {
@@ -248,6 +256,7 @@ namespace prineTia.Framework
                         m_log.Error("Exception from OnAstmMessageReceived: " + ex.Message + "\n" + ex.StackTrace);
                     }
                     storage = null;
+                    fParseFailed = false;
                 }
             }
         }

@@ -131,7 +131,7 @@ namespace prineTia.Framework
                 f05_ReceivingApplication = new xHL7DH(storage) { NameSpaceID = m_params.ParamString("receiving_application", "") },
                 f06_ReceivingFacility = new xHL7DH(storage) { NameSpaceID = m_params.ParamString("receiving_facility", "") },
                 f07_Timestamp = astmStorage.Header.f14_Timestamp.ToDateTimeOffset(),
-                f09_MessageType = "ORM^O01",
+                f09_MessageType = "ORU^R01",
                 f10_MessageControlId = Guid.NewGuid().ToString("D"),
                 f15_AcceptAckType = "AL",
                 f11_ProcessingId = m_params.ParamString("processingid", "T"),

@@ -111,9 +111,10 @@ namespace prineTia.Connector.ServerSocket {
       m_fDisconnecting = true;
 
       // if a disconnect is happening anywhere, it might be in the
-      // middle of a write - we need to wait for the write que to
-      // drain before closing the socket
-      while (m_WriteQue.Count > 0 || m_fWritePending)
+      // middle of a write - we wait up to 3 s for the write que to
+      // drain before closing the socket (a peer that reads nothing
+      // would hold it forever)
+      for (int waited = 0; (m_WriteQue.Count > 0 || m_fWritePending) && waited < 3000; waited += 10)
         System.Threading.Thread.Sleep(10);
 
       if (m_sock == null)
